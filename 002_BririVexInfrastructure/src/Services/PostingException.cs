@@ -1,0 +1,15 @@
+/*
+ * Declares a sealed exception type that carries only a caller-supplied message, with no inner
+ * exception.
+ */
+using System;
+using BririVex.Domain.Catalog;
+using BririVex.Domain.Sales;
+using BririVex.Infrastructure.Persistence;
+
+namespace BririVex.Infrastructure.Services;
+
+public sealed class PostingException : Exception
+{
+    public PostingException(string message) : base(message) { }
+}

@@ -1,0 +1,6 @@
+using System.Security.Cryptography;
+using BririVex.Domain.Accounting;
+using BririVex.Domain.Accounting.Entities;
+using BririVex.Infrastructure.Data;
+
+namespace BririVex.Infrastructure.Services;

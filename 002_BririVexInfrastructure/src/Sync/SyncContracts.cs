@@ -1,0 +1,36 @@
+/*
+ * Records passed between hubs: a node pushes its changes with its NodeId and gets back outcome
+ * counts, then pulls changes from a sequence cursor and pulls again while HasMore stays true.
+ */
+namespace BririVex.Infrastructure.Sync;
+
+// Lo que viaja entre hubs. Espejo del Domain.Sync.Change, pero desacoplado
+// para que el protocolo no dependa del layout interno de la entidad.
+public sealed record ChangeDto(
+    Guid ChangeId,
+    Guid BatchId,
+    string EntityType,
+    Guid EntityId,
+    Guid? CompanyId,
+    Guid? BranchId,
+    BririVex.Domain.Sync.ChangeOp Op,
+    string Payload,
+    long Version,
+    Guid OriginNodeId,
+    long Seq);
+
+/// <summary>
+/// Each change also carries its own OriginNodeId.
+/// </summary>
+public sealed record PushRequest(Guid NodeId, IReadOnlyList<ChangeDto> Changes);
+public sealed record PushResult(int Applied, int Skipped, int Conflicts);
+
+/// <summary>
+/// LastSeq is the cursor for the next pull.
+/// </summary>
+public sealed record PullResult(
+    IReadOnlyList<ChangeDto> Changes,
+    long LastSeq,
+    // true si el server cortó por maxBytes y todavía hay más cambios por
+    // enviar. El cliente puede re-pullear con el nuevo cursor.
+    bool HasMore);

@@ -1,0 +1,18 @@
+/*
+ * Named payment methods, whose implicit values count up from zero in listed order.
+ */
+namespace BririVex.Domain.Sales;
+
+public enum TenderType
+{
+    Cash,
+    Card,
+    Upi,
+    Wallet,
+    Cheque,
+    BankTransfer,
+    Credit,
+    LoyaltyPoints,
+    CreditNote,
+    GiftVoucher
+}

@@ -1,0 +1,41 @@
+/*
+ * Declares the request shapes for ledger receipts and payments, head-wise expenses and
+ * against-bill settlements on an authorized controller routed at api/accounts. It also holds a
+ * permission helper: the helper looks up the role permission for a module in the check's
+ * permission map and passes it, with the check's action, to PermissionAttribute.Allowed.
+ */
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using BririVex.Api.Security;
+using BririVex.Domain.Security;
+using BririVex.Infrastructure.Services;
+
+namespace BririVex.Api.Controllers;
+
+[ApiController]
+[Authorize]
+[Route("api/accounts")]
+public sealed partial class AccountsController : ControllerBase
+{
+  /// <summary>A ledger voucher — a receipt into or a payment out of a ledger head.</summary>
+  public sealed record LedgerVoucherDto(DateOnly Date, bool IsReceipt, Guid LedgerId, decimal Amount, string PayMode, Guid? AccountId, string? InstrumentNo, DateOnly? InstrumentDate, string? Reference, string? Narration, string? Remarks);
+
+  /// <summary>A standalone Head-wise Expenses entry.</summary>
+  public sealed record ExpenseDto(DateOnly Date, Guid LedgerId, Guid? CategoryId, decimal Amount, decimal GstPercent, bool InterState, string PayMode, Guid? AccountId, string? InstrumentNo, DateOnly? InstrumentDate, string? Reference, string? Narration, string? Remarks);
+
+  /// <summary>Against-Bill settlement — receipt from a debtor or payment to a creditor.</summary>
+  public sealed record SettlementDto(DateOnly Date, Guid PartyId, decimal Amount, decimal Discount, string PayMode, Guid? AccountId, string? InstrumentNo, DateOnly? InstrumentDate, bool AutoAllocate, List<BillAllocationRequest> Allocations, string? Reference, string? Narration, string? Remarks);
+
+  private static bool HasPermission(string module, ref AccountsController.PermissionCheck check)
+  {
+    // A module with no entry in the map is denied outright, so a missing entry means no access
+    // rather than a default allowance.
+    if (!check.perms.TryGetValue(module, out RolePermission? roleperm)) return false;
+    else
+    {
+      // The verdict depends on both the role permission and check.action, so one module can be
+      // allowed for one action and denied for another.
+      return BririVex.Api.Security.PermissionAttribute.Allowed(roleperm, check.action);
+    }
+  }
+}

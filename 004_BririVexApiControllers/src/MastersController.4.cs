@@ -1,0 +1,68 @@
+/*
+ * Creates ledger account groups and item categories for the current company from POSTed data. Each
+ * handler rejects a blank name or an existing trimmed name, builds the entity, saves it through
+ * ccq and returns the new Id.
+ */
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using BririVex.Api.Crypto;
+using BririVex.Domain.Accounting;
+using BririVex.Domain.Auth;
+using BririVex.Domain.Catalog;
+using BririVex.Domain.Hospitality;
+using BririVex.Domain.Hr;
+using BririVex.Domain.Organization;
+using BririVex.Domain.Parties;
+using BririVex.Domain.Tax;
+using BririVex.Infrastructure.Auth;
+using BririVex.Infrastructure.Db;
+
+namespace BririVex.Api.Controllers;
+
+public sealed partial class MastersController : ControllerBase
+{
+    // ---------- Employee ----------
+    public sealed partial record EmployeeDto;
+
+    // ---------- Pay mode links ----------
+    public sealed record PayModeLinkDto(string PayMode, Guid? AccountId);
+
+    // ---------- Account-group Create ----------
+    [HttpPost("account-groups")]
+    public async Task<IActionResult> CreateAccountGroup([FromBody] AccountGroupDto d)
+    {
+        if (string.IsNullOrWhiteSpace(d.Name)) return Bad("Group name is required.");
+        // The lookup uses the trimmed name, the same value saved below, so " Cash" and "Cash"
+        // count as duplicates.
+        if (await ccq.AccountGroups.AnyAsync(g => g.Name == d.Name.Trim())) return Bad("This group already exists.");
+        var nature = d.Nature;
+        // A found parent's nature overrides the requested one. For example, Income requested under
+        // an Expense parent stores Expense. If no group has that ParentId, the requested nature is
+        // kept.
+        if (d.ParentId is { } pid)
+            nature = (await ccq.AccountGroups.FirstOrDefaultAsync(g => g.Id == pid))?.Nature ?? nature;
+        var g2 = new AccountGroup
+        {
+            CompanyId = Company, Name = d.Name.Trim(), ParentId = d.ParentId, Nature = nature,
+            AffectsGrossProfit = d.AffectsGrossProfit, PrintOrder = d.PrintOrder
+        };
+        ccq.AccountGroups.Add(g2);
+        // Id is read only after SaveChangesAsync, so a key the store sets on insert is returned.
+        await ccq.SaveChangesAsync();
+        return Ok(new { Id = g2.Id });
+    }
+
+    // ---------- CategoryMaster (product groups) ----------
+    [HttpPost("categories")]
+    public async Task<IActionResult> CreateCat([FromBody] CategoryDto d)
+    {
+        if (string.IsNullOrWhiteSpace(d.Name)) return Bad("Name is required.");
+        // Trimming matches the account-group handler.
+        if (await ccq.Categories.AnyAsync(c => c.Name == d.Name.Trim())) return Bad("This item group already exists.");
+        var c = new Category { CompanyId = Company, Name = d.Name.Trim(), LocalName = N(d.LocalName), ParentId = d.ParentId, SortOrder = d.SortOrder };
+        ccq.Categories.Add(c);
+        await ccq.SaveChangesAsync();
+        return Ok(new { Id = c.Id });
+    }
+}
