@@ -287,7 +287,7 @@ public sealed partial class AccountsController : ControllerBase
         }
         // Cash is resolved from the account marked with the Cash system value rather than from
         // settings. No match gives the default Guid, which is reported as null.
-        var cash = await db.Accounts.AsNoTracking().Where(a => a.System == Accounts.Cash).Select(a => a.Id).FirstOrDefaultAsync();
+        var cash = await db.Accounts.AsNoTracking().Where(a => a.System == SystemAccount.Cash).Select(a => a.Id).FirstOrDefaultAsync();
         res["Cash"] = cash == default ? null : cash;
         return Ok(res);
     }
@@ -318,7 +318,7 @@ public sealed partial class AccountsController : ControllerBase
                      // Pre-period unclears still show.
                      && (e.ClearedOn == null || e.ClearedOn >= from)
                      // Cancelled vouchers never clear and must not appear.
-                     && (e.Voucher.Status == DocumentStatus.Approved || e.Voucher.Status == DocumentStatus.Posted));
+                     && (e.Voucher.Status == DocumentStatus.Posted || e.Voucher.Status == DocumentStatus.Posted));
 
         // The status match is case-sensitive. Any other value keeps both cleared and uncleared
         // entries.

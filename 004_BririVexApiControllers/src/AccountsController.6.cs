@@ -35,7 +35,7 @@ public sealed partial class AccountsController : ControllerBase
         // lines are needed for the opening balance and the uncleared totals.
         var rows = await (from e in db.VoucherEntries.AsNoTracking()
                           join v in db.Vouchers.AsNoTracking() on e.VoucherId equals v.Id
-                          where e.AccountId == accountId && v.Status == VoucherStatus.Posted && v.Date <= to
+                          where e.AccountId == accountId && v.Status == DocumentStatus.Posted && v.Date <= to
                           select new
                           {
                               e.Id, e.VoucherId, v.Date, v.Number, v.Type, v.Narration,

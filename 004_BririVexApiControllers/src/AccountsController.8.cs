@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using BririVex.Infrastructure.Persistence;
 using BririVex.Domain.Accounting;
+using BririVex.Domain.Common;
 
 namespace BririVex.Api.Controllers;
 
@@ -43,7 +44,7 @@ public sealed partial class AccountsController : ControllerBase
         // summed after the rows are loaded.
         var movs = (await db.VoucherEntries.AsNoTracking()
                 .Join(db.Vouchers.AsNoTracking(), e => e.VoucherId, v => v.Id, (e, v) => new { e, v })
-                .Where(x => ledgerIds.Contains(x.e.AccountId) && x.v.Status == VoucherStatus.Posted)
+                .Where(x => ledgerIds.Contains(x.e.AccountId) && x.v.Status == DocumentStatus.Posted)
                 .Select(x => new { x.e.AccountId, x.e.Debit, x.e.Credit })
                 .ToListAsync())
             .GroupBy(x => x.AccountId)

@@ -13,6 +13,7 @@ using Microsoft.EntityFrameworkCore;
 using BririVex.Api.Security;
 using BririVex.Domain.Accounting;
 using BririVex.Domain.Catalog;
+using BririVex.Domain.Common;
 using BririVex.Domain.Security;
 using BririVex.Infrastructure.Data;
 using BririVex.Infrastructure.Services;
@@ -70,7 +71,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
     /// permission key differ.
     /// </summary>
     [HttpPost("expense")]
-    [Permission("accounts.expense", PermissionAction.Add)]
+    [Permission("accounts.expense", PermissionAction.Create)]
     public Task<IActionResult> Expense(ExpenseDto d) => Run(() => _posting.PostExpenseIncomeAsync(Company, Branch, isExpense: true, Map(d)));
 
     // PUT = EDIT: re-post the existing voucher identified by id.
@@ -79,7 +80,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
     public Task<IActionResult> EditExpense(Guid id, ExpenseDto d) => Run(() => _posting.PostExpenseIncomeAsync(Company, Branch, isExpense: true, Map(d), replaceVoucherId: id));
 
     [HttpPost("income")]
-    [Permission("accounts.income", PermissionAction.Add)]
+    [Permission("accounts.income", PermissionAction.Create)]
     public Task<IActionResult> Income(ExpenseDto d) => Run(() => _posting.PostExpenseIncomeAsync(Company, Branch, isExpense: false, Map(d)));
 
     [HttpPut("income/{id:guid}")]
@@ -91,7 +92,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
     /// mapping.
     /// </summary>
     [HttpPost("contra")]
-    [Permission("accounts.contra", PermissionAction.Add)]
+    [Permission("accounts.contra", PermissionAction.Create)]
     public Task<IActionResult> Contra(ContraRequest d) => Run(() => _posting.PostContraAsync(Company, Branch, d));
 
     [HttpPut("contra/{id:guid}")]
@@ -99,7 +100,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
     public Task<IActionResult> EditContra(Guid id, ContraRequest d) => Run(() => _posting.PostContraAsync(Company, Branch, d, replaceVoucherId: id));
 
     [HttpPost("voucher")]
-    [Permission("accounts.voucher", PermissionAction.Add)]
+    [Permission("accounts.voucher", PermissionAction.Create)]
     public Task<IActionResult> LedgerVoucher(LedgerVoucherDto d) => Run(() => _posting.PostLedgerVoucherAsync(Company, Branch, Map(d)));
 
     [HttpPut("voucher/{id:guid}")]
@@ -111,7 +112,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
     /// settlement.
     /// </summary>
     [HttpPost("receipt")]
-    [Permission("accounts.receipt", PermissionAction.Add)]
+    [Permission("accounts.receipt", PermissionAction.Create)]
     public Task<IActionResult> Receipt(SettlementDto d) => Run(() => _posting.PostSettlementAsync(Company, Branch, isReceipt: true, Map(d)));
 
     [HttpPut("receipt/{id:guid}")]
@@ -119,7 +120,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
     public Task<IActionResult> EditReceipt(Guid id, SettlementDto d) => Run(() => _posting.PostSettlementAsync(Company, Branch, isReceipt: true, Map(d), replaceVoucherId: id));
 
     [HttpPost("payment")]
-    [Permission("accounts.payment", PermissionAction.Add)]
+    [Permission("accounts.payment", PermissionAction.Create)]
     public Task<IActionResult> Payment(SettlementDto d) => Run(() => _posting.PostSettlementAsync(Company, Branch, isReceipt: false, Map(d)));
 
     [HttpPut("payment/{id:guid}")]
@@ -127,7 +128,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
     public Task<IActionResult> EditPayment(Guid id, SettlementDto d) => Run(() => _posting.PostSettlementAsync(Company, Branch, isReceipt: false, Map(d), replaceVoucherId: id));
 
     [HttpPost("journal")]
-    [Permission("accounts.journal", PermissionAction.Add)]
+    [Permission("accounts.journal", PermissionAction.Create)]
     public Task<IActionResult> Journal(JournalRequest d) => Run(() => _posting.PostJournalAsync(Company, Branch, d));
 
     [HttpPut("journal/{id:guid}")]
@@ -219,7 +220,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
         if (!string.IsNullOrWhiteSpace(payMode)) { var pm = payMode.Trim(); q = q.Where(v => v.Entries.Any(e => e.PaymentMode == pm)); }
         // By default only Posted vouchers appear; includeCancelled drops the status filter
         // entirely rather than adding cancelled ones to it.
-        if (!includeCancelled) q = q.Where(v => v.Status == VoucherStatus.Posted);
+        if (!includeCancelled) q = q.Where(v => v.Status == DocumentStatus.Posted);
         if (!string.IsNullOrWhiteSpace(search))
         {
             // The escaped text is wrapped in % so it matches anywhere in a field, and backslash is

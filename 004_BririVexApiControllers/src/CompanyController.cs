@@ -86,7 +86,7 @@ public sealed class CompanyController(BririVexDbContext db, IRequestContext ctx)
 
     /// <summary>The whole company record for the settings screen.</summary>
     [HttpGet("details")]
-    [Permission(CompanyPermission, PermissionAction.Read)]
+    [Permission(CompanyPermission, PermissionAction.View)]
     public async Task<IActionResult> Details()
     {
         var c = await _db.Companies.AsNoTracking().FirstOrDefaultAsync(x => x.Id == Company);
@@ -142,7 +142,7 @@ public sealed class CompanyController(BririVexDbContext db, IRequestContext ctx)
     /// Whole-record save — identity, tax ids, and the invoice-print footer.
     /// </summary>
     [HttpPut]
-    [Permission(CompanyPermission, PermissionAction.Update)]
+    [Permission(CompanyPermission, PermissionAction.Edit)]
     public async Task<IActionResult> Update(CompanyDto d)
     {
         // Loaded with tracking, because Update edits this entity in place and SaveChangesAsync
@@ -370,7 +370,7 @@ public sealed class CompanyController(BririVexDbContext db, IRequestContext ctx)
     // ---- Branches -------------------------------------------------------
     /// <summary>Every branch with its address.</summary>
     [HttpGet("branches")]
-    [Permission(CompanyPermission, PermissionAction.Read)]
+    [Permission(CompanyPermission, PermissionAction.View)]
     public async Task<IActionResult> Branches()
     {
         var rows = await _db.Branches.AsNoTracking().ToListAsync();
@@ -490,7 +490,7 @@ public sealed class CompanyController(BririVexDbContext db, IRequestContext ctx)
 
     /// <summary>Change a branch.</summary>
     [HttpPut("branches/{id:guid}")]
-    [Permission(CompanyPermission, PermissionAction.Update)]
+    [Permission(CompanyPermission, PermissionAction.Edit)]
     public async Task<IActionResult> UpdateBranch(Guid id, BranchDto d)
     {
         var b = await _db.Branches.FirstOrDefaultAsync(x => x.Id == id);

@@ -8,6 +8,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using BririVex.Domain.Common;
 using BririVex.Domain.Sales;
 using BririVex.Infrastructure.Data;
 
@@ -35,7 +36,7 @@ public sealed class DashboardController : ControllerBase
         var branch = _ctx.BranchId!.Value;
         var today = DateOnly.FromDateTime(DateTime.Now);
         var issued = await _db.SalesDocuments.AsNoTracking()
-            .Where(s => s.BranchId == branch && s.Date == today && s.Status == SaleStatus.Issued && s.Kind == SaleKind.Sale)
+            .Where(s => s.BranchId == branch && s.Date == today && s.Status == DocumentStatus.Posted && s.Kind == SalesKind.Sales)
             .Select(s => s.NetAmount)
             .ToListAsync();
 
@@ -66,7 +67,7 @@ public sealed class DashboardController : ControllerBase
         // dated from that day on.
         var month = new DateOnly(today.Year, today.Month, 1);
         var monthNet = await _db.SalesDocuments.AsNoTracking()
-            .Where(s => s.BranchId == branch && s.Date >= month && s.Status == SaleStatus.Issued && s.Kind == SaleKind.Sale)
+            .Where(s => s.BranchId == branch && s.Date >= month && s.Status == DocumentStatus.Posted && s.Kind == SalesKind.Sales)
             .Select(s => s.NetAmount)
             .ToListAsync();
 
@@ -107,7 +108,7 @@ public sealed class DashboardController : ControllerBase
         // This query is not run here. It is the shared base for the docs, monthDocs and recent
         // queries.
         var issued = _db.SalesDocuments.AsNoTracking()
-            .Where(s => s.BranchId == branch && s.Status == SaleStatus.Issued && s.Kind == SaleKind.Sale);
+            .Where(s => s.BranchId == branch && s.Status == DocumentStatus.Posted && s.Kind == SalesKind.Sales);
         // One round trip loads every issued sale from the earliest needed date through today. The
         // trend, hourly, month and previous-span figures are all cut from this list.
         var docs = await issued.Where(s => s.Date >= from && s.Date <= today)

@@ -60,7 +60,7 @@ public sealed class ImportController : ControllerBase
 
     /// <summary>Run the import.</summary>
     [HttpPost("run")]
-    [Permission("settings.import", PermissionAction.Use)]
+    [Permission("settings.import", PermissionAction.Create)]
     public async Task<IActionResult> Run(LegacyImportOptions o, CancellationToken ct)
     {
         try

@@ -216,7 +216,7 @@ public sealed class ItemsController(BririVexDbContext db, IRequestContext ctx) :
         return Ok(new { code = Math.Max(max + 1, 1001).ToString() });
     }
 
-    [HttpPost, Permission("master.items", PermissionAction.Add)]
+    [HttpPost, Permission("master.items", PermissionAction.Create)]
     public async Task<IActionResult> Create(ItemDto d)
     {
         var err = await ValidateAsync(d, null);

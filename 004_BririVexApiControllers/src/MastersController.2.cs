@@ -15,7 +15,6 @@ using BririVex.Api.Security;
 using BririVex.Domain.Accounting;
 using BririVex.Domain.Catalog;
 using BririVex.Domain.Common;
-using BririVex.Domain.Network;
 using BririVex.Domain.Organization;
 using BririVex.Domain.Parties;
 using BririVex.Domain.Sales;
@@ -43,7 +42,7 @@ public sealed partial class MastersController : ControllerBase
 
     /// <summary>Every tender mode carrying money.</summary>
     private static readonly TenderType[] LinkableModes =
-        [TenderType.Cheque, TenderType.BankTransfer, TenderType.Card, TenderType.Wallet, TenderType.Qr];
+        [TenderType.Cheque, TenderType.BankTransfer, TenderType.Card, TenderType.Wallet, TenderType.Upi];
 
     private async Task<bool> Allowed(string screen, PermissionAction action)
     {

@@ -8,13 +8,9 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using BririVex.Api.Crypto;
 using BririVex.Domain.Accounting;
-using BririVex.Domain.Auth;
 using BririVex.Domain.Catalog;
-using BririVex.Domain.Hospitality;
-using BririVex.Domain.Hr;
 using BririVex.Domain.Organization;
 using BririVex.Domain.Parties;
-using BririVex.Domain.Tax;
 using BririVex.Infrastructure.Auth;
 using BririVex.Infrastructure.Db;
 

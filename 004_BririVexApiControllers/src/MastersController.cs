@@ -69,7 +69,7 @@ public sealed partial class MastersController(BririVexDbContext db, IRequestCont
     }
 
     /// <summary>Create one row. Name is required and unique within its group.</summary>
-    [HttpPost("lookups"), Security.Permission("master.lookups", PermissionAction.Add)]
+    [HttpPost("lookups"), Security.Permission("master.lookups", PermissionAction.Create)]
     public async Task<IActionResult> CreateLookup(LookupDto d)
     {
         // Validation runs before the new entity exists, so a bad request never adds anything to
@@ -188,7 +188,7 @@ public sealed partial class MastersController(BririVexDbContext db, IRequestCont
         }));
     }
 
-    [HttpPost("categories"), Security.Permission("master.item-groups", PermissionAction.Add)]
+    [HttpPost("categories"), Security.Permission("master.item-groups", PermissionAction.Create)]
     public async Task<IActionResult> CreateCategory(CategoryDto d)
     {
         if (string.IsNullOrWhiteSpace(d.Name)) return Bad("Name is required.");
@@ -249,7 +249,7 @@ public sealed partial class MastersController(BririVexDbContext db, IRequestCont
             id = u.Id, code = u.Code, name = u.Name, uqc = u.Uqc, decimalPlaces = u.DecimalPlaces,
         }).ToListAsync());
 
-    [HttpPost("units"), Security.Permission("master.units", PermissionAction.Add)]
+    [HttpPost("units"), Security.Permission("master.units", PermissionAction.Create)]
     public async Task<IActionResult> CreateUnit(UnitDto d)
     {
         // The code is trimmed and upper-cased, so "kg " and "KG" collide in the duplicate check.
@@ -306,7 +306,7 @@ public sealed partial class MastersController(BririVexDbContext db, IRequestCont
         }));
     }
 
-    [HttpPost("account-groups"), Security.Permission("master.account-groups", PermissionAction.Add)]
+    [HttpPost("account-groups"), Security.Permission("master.account-groups", PermissionAction.Create)]
     public async Task<IActionResult> CreateAccountGroup(AccountGroupDto d)
     {
         if (string.IsNullOrWhiteSpace(d.Name)) return Bad("Group name is required.");

@@ -183,7 +183,7 @@ public sealed class PosController : ControllerBase
     public async Task<IActionResult> Held()
     {
         var held = await _db.SalesDocuments.AsNoTracking()
-            .Where(d => d.BranchId == Branch && d.Status == DocumentStatus.Held)
+            .Where(d => d.BranchId == Branch && d.Status == DocumentStatus.Draft)
             .OrderByDescending(d => d.CreatedAtUtc)
             .Select(d => new { d.Id, d.Number, d.CustomerName, d.CustomerMobile, d.NetAmount,
                                d.TotalItems, d.CreatedAtUtc, d.CashierId })
@@ -197,7 +197,7 @@ public sealed class PosController : ControllerBase
     {
         var doc = await _db.SalesDocuments.AsNoTracking()
             .Include(x => x.Lines).Include(x => x.Tenders)
-            .FirstOrDefaultAsync(x => x.Id == id && x.Status == DocumentStatus.Held && x.BranchId == Branch);
+            .FirstOrDefaultAsync(x => x.Id == id && x.Status == DocumentStatus.Draft && x.BranchId == Branch);
         return doc is null ? NotFound() : Ok(doc);
     }
 
@@ -210,7 +210,7 @@ public sealed class PosController : ControllerBase
     public async Task<IActionResult> DiscardHeld(Guid id)
     {
         var doc = await _db.SalesDocuments.FirstOrDefaultAsync(x => x.Id == id
-            && x.Status == DocumentStatus.Held && x.BranchId == Branch);
+            && x.Status == DocumentStatus.Draft && x.BranchId == Branch);
         if (doc is null) return NotFound();
         doc.Status = DocumentStatus.Cancelled;
         doc.CancelReason = "Held bill discarded";

@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using BririVex.Api.Contracts;
 using BririVex.Api.Supporting;
-using BririVex.Domain.Events;
+using BririVex.Domain.Common;
 using BririVex.Domain.Purchasing;
 using BririVex.Domain.Security;
 using BririVex.Infrastructure;
@@ -27,11 +27,11 @@ public sealed partial class PurchaseController : ControllerBase
         // Because of the kind and branch filters, an id that belongs to a return document or to
         // another branch also ends in NotFound.
         var doc = await ccx.PurchaseDocuments.AsNoTracking().Include(x => x.Lines)
-            .FirstOrDefaultAsync(x => x.Id == id && x.Kind == DocKind.Purchase && x.BranchId == Branch);
+            .FirstOrDefaultAsync(x => x.Id == id && x.Kind == PurchaseKind.Bill && x.BranchId == Branch);
         if (doc is null) return NotFound();
         // الكميات المرتجعة سابقاً (مرتجعات مشتريات مرتبطة) لكل صنف
         var returned = await ccx.PurchaseDocuments.AsNoTracking().Include(x => x.Lines)
-            .Where(x => x.ReferenceDocumentId == id && x.Kind == DocKind.Return && x.Status != DocStatus.Cancelled)
+            .Where(x => x.ReferenceDocumentId == id && x.Kind == PurchaseKind.Return && x.Status != DocumentStatus.Cancelled)
             .SelectMany(x => x.Lines)
             .Select(l => new { l.ItemId, l.Qty, l.FreeQty })
             .ToListAsync();

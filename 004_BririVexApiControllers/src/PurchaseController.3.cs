@@ -14,7 +14,6 @@ using BririVex.Domain.Accounting;
 using BririVex.Domain.Catalog;
 using BririVex.Domain.Common;
 using BririVex.Domain.Purchasing;
-using BririVex.Domain.Stock;
 using BririVex.Infrastructure.Persistence;
 
 namespace BririVex.Api.Controllers;
@@ -26,7 +25,7 @@ public sealed partial class PurchaseController : ControllerBase
     public async Task<IActionResult> List([FromQuery] Guid? companyId, [FromQuery] Guid? locationId,
         [FromQuery] DateOnly? from, [FromQuery] DateOnly? to, [FromQuery] Guid? fiscalYearId,
         [FromQuery] Guid? supplierId, [FromQuery] string? q,
-        [FromQuery] PurchaseKind kind = PurchaseKind.TaxInvoice, CancellationToken ct = default)
+        [FromQuery] PurchaseKind kind = PurchaseKind.Bill, CancellationToken ct = default)
     {
         // Missing dates default to a window from 14 days ago to today, so a call with no dates
         // covers 15 calendar days inclusive.
@@ -51,7 +50,7 @@ public sealed partial class PurchaseController : ControllerBase
                 || d.SupplierInvoiceNo != null && d.SupplierInvoiceNo.ToLower().Contains(s)
                 || db.Suppliers.Any(x => x.Id == d.SupplierId && x.Name.ToLower().Contains(s)));
         }
-        var ti = kind == PurchaseKind.TaxInvoice;
+        var ti = kind == PurchaseKind.Bill;
         // Without any filter, return only the most recent 100 instead of everything ever.
         bool all = companyId == null && locationId == null && from == null && to == null
             && fiscalYearId == null && supplierId == null && string.IsNullOrWhiteSpace(q);
@@ -232,7 +231,7 @@ public sealed partial class PurchaseController : ControllerBase
         // minus returned Qty+FreeQty, so it can be negative. An item that was returned but never
         // invoiced gets no entry.
         var left = (await db.PurchaseDocuments.AsNoTracking()
-            .Where(x => x.Kind == PurchaseKind.PurchaseInvoice && x.ReferenceDocumentId == id
+            .Where(x => x.Kind == PurchaseKind.Bill && x.ReferenceDocumentId == id
                 && x.Status != DocumentStatus.Cancelled)
             .SelectMany(x => x.ItemLines)
             .ToListAsync(ct))

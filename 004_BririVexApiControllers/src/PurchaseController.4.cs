@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using BririVex.Api.Contracts;
 using BririVex.Application.Documents;
 using BririVex.Domain.Common;
-using BririVex.Domain.Documents;
 
 namespace BririVex.Api.Controllers;
 

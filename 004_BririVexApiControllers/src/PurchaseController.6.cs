@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using BririVex.Domain.Accounting;
 using BririVex.Domain.Catalog;
+using BririVex.Domain.Common;
 using BririVex.Domain.Parties;
 using BririVex.Domain.Purchasing;
 using BririVex.Domain.Security;
@@ -39,9 +40,9 @@ public sealed partial class PurchaseController : ControllerBase
         }
         // Read access on any one of the three screens is enough. A denial always names the
         // register screen.
-        if (!await CanAny(PermissionAction.Read, RegisterScreen(d.Kind), EntryScreen(d.Kind), "purchase.barcode-print"))
+        if (!await CanAny(PermissionAction.View, RegisterScreen(d.Kind), EntryScreen(d.Kind), "purchase.barcode-print"))
         {
-            return Denied(RegisterScreen(d.Kind), PermissionAction.Read);
+            return Denied(RegisterScreen(d.Kind), PermissionAction.View);
         }
         // Sorting the lines here also orders lineInfo, because lineInfo is projected from d.Lines
         // below.
@@ -59,8 +60,8 @@ public sealed partial class PurchaseController : ControllerBase
         Party? party = await db.Parties.AsNoTracking().FirstOrDefaultAsync(p => p.Id == d.SupplierId);
         // Only purchase orders can be converted, and only by a purchase bill that references them
         // and is not cancelled.
-        bool converted = d.Kind == PurchaseKind.PurchaseOrder &&
-            await db.PurchaseDocuments.AnyAsync(x => x.ReferenceDocumentId == id && x.Kind == PurchaseKind.PurchaseBill && x.Status != PurchaseStatus.Cancelled);
+        bool converted = d.Kind == PurchaseKind.Order &&
+            await db.PurchaseDocuments.AnyAsync(x => x.ReferenceDocumentId == id && x.Kind == PurchaseKind.Bill && x.Status != DocumentStatus.Cancelled);
         List<Guid> ownVouchers = await db.Vouchers.AsNoTracking().Where(v => v.SourceDocumentId == id).Select(v => v.Id).ToListAsync();
         List<Guid> billIds = await db.OpenBills.AsNoTracking().Where(b => b.DocumentId == id).Select(b => b.Id).ToListAsync();
         // The document counts as locked when any allocation against its open bills comes from a

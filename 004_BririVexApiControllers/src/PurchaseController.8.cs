@@ -14,6 +14,7 @@ using BririVex.Api.Filters;
 using BririVex.Api.Support;
 using BririVex.Application.Services.Purchasing;
 using BririVex.Domain.Catalog;
+using BririVex.Domain.Common;
 using BririVex.Domain.Parties;
 using BririVex.Domain.Purchasing;
 using BririVex.Domain.Security;
@@ -34,7 +35,7 @@ public sealed partial class PurchaseController(PosDbContext db, PurchasingServic
         // Read-only query; only active documents of the purchase kind in the caller's branch can
         // appear.
         var q = db.PurchaseDocuments.AsNoTracking()
-            .Where(d => d.BranchId == Branch && d.Kind == PurchaseKind.Purchase && d.Status == DocumentState.Active);
+            .Where(d => d.BranchId == Branch && d.Kind == PurchaseKind.Bill && d.Status == DocumentStatus.Posted);
         // A document id overrides every other filter, so the date range and supplier are ignored
         // when it is given.
         if (documentId.HasValue) q = q.Where(d => d.Id == documentId.Value);

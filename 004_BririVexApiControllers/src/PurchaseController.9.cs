@@ -17,7 +17,6 @@ using Microsoft.Extensions.Configuration;
 using BririVex.Domain.Accounting;
 using BririVex.Domain.Common;
 using BririVex.Domain.Inventory;
-using BririVex.Domain.Masters;
 using BririVex.Domain.Purchasing;
 using BririVex.Domain.Security;
 using BririVex.Infrastructure.Data;
@@ -113,10 +112,10 @@ namespace BririVex.Api.Controllers
             Dictionary<Guid, string> converted;
             // Only purchase orders get this lookup. Cancelled purchases are ignored, and several
             // purchases from one order are joined as "P-1, P-2".
-            if (kind == PurchaseKind.PurchaseOrder)
+            if (kind == PurchaseKind.Order)
             {
                 var pairs = await ccx.PurchaseDocuments.AsNoTracking()
-                    .Where(d => d.Kind == PurchaseKind.Purchase
+                    .Where(d => d.Kind == PurchaseKind.Bill
                              && d.Status != DocumentStatus.Cancelled
                              && d.ReferenceDocumentId != null
                              && ids.Contains(d.ReferenceDocumentId!.Value))

@@ -3,7 +3,8 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using BririVex.Api.Security;
 using BririVex.Domain.Catalog;
-using BririVex.Domain.Contacts;
+using BririVex.Domain.Common;
+using BririVex.Domain.Parties;
 using BririVex.Domain.Purchasing;
 using BririVex.Domain.Security;
 using BririVex.Infrastructure.Data;
@@ -28,7 +29,7 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
     /// <summary>Entry screen for a doc kind: purchase / return / order.</summary>
     private static string EntryScreen(PurchaseKind k) => k switch
     {
-        PurchaseKind.PurchaseReturn => "purchase.return",
+        PurchaseKind.Return => "purchase.return",
         PurchaseKind.Order => "purchase.order",
         _ => "purchase.entry"
     };
@@ -36,7 +37,7 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
     /// <summary>Register screen for a doc kind. Orders manage on the Purchase Order page.</summary>
     private static string RegisterScreen(PurchaseKind k) => k switch
     {
-        PurchaseKind.PurchaseReturn => "purchase.return-register",
+        PurchaseKind.Return => "purchase.return-register",
         PurchaseKind.Order => "purchase.order",
         _ => "purchase.register"
     };
@@ -184,8 +185,8 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
                 return j >= 0 ? j + 1 : 0;
             }
             var histQ = db.PurchaseDocuments.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Active && !x.BlockedBack && !x.BlockedForPrice
-                    && x.BranchId == Branch && x.Kind == PurchaseKind.Purchase)
+                .Where(x => x.Status == DocumentStatus.Posted && !x.BlockedBack && !x.BlockedForPrice
+                    && x.BranchId == Branch && x.Kind == PurchaseKind.Bill)
                 .SelectMany(x => x.Lines.Where(l => l.ItemId == it.Id && l.Semi == null)
                     .Select(l => new { At = x.CreatedAt, l.Id, BatchId = l.BatchId, Qty = l.ReceivedCases,
                         PackQty = l.PackingRequired,
@@ -206,9 +207,9 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
             // are dropped. onlyBatch = lot scan: the rows are that batch's own purchases.
             IQueryable<PurchaseLine> batchQ = db.PurchaseLines.AsNoTracking()
                 .Where(l => l.BatchId != null && !l.CostSuperseded
-                    && l.Document.Status == DocumentStatus.Active && !l.Document.BlockedBack && !l.Document.BlockedForPrice
+                    && l.Document.Status == DocumentStatus.Posted && !l.Document.BlockedBack && !l.Document.BlockedForPrice
                     && l.Document.BranchId == Branch
-                    && l.Document.Kind == PurchaseKind.Purchase && l.ItemId == it.Id && l.Semi == null);
+                    && l.Document.Kind == PurchaseKind.Bill && l.ItemId == it.Id && l.Semi == null);
             if (onlyBatch is { } wb) batchQ = batchQ.Where(l => l.BatchId == wb);
             var fromBatch = (await batchQ
                 .Select(l => new { At = l.Document.CreatedAt, BatchId = l.BatchId!.Value, Row = l.Id,
@@ -275,9 +276,9 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
         // Batch-linked purchase rows, newest posting first.
         var batchRows = (await db.PurchaseLines.AsNoTracking()
             .Where(l => l.ItemId == id && l.BatchId != null
-                     && l.Document.Status == DocumentStatus.Active && !l.Document.BlockedForPrice
+                     && l.Document.Status == DocumentStatus.Posted && !l.Document.BlockedForPrice
                      && l.Document.BranchId == Branch
-                     && l.Document.Kind == PurchaseKind.Purchase)
+                     && l.Document.Kind == PurchaseKind.Bill)
             .Select(l => new { l.Document.Number, l.Document.Date, l.BatchId,
                 Supplier = l.Document.Supplier.Name,
                 Invoice = l.Document.SupplierInvoiceNumber,
@@ -294,9 +295,9 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
         // Item-level rows: corrections (BlockedBack) and superseded cost facts are excluded.
         var itemRows = (await db.PurchaseLines.AsNoTracking()
             .Where(l => l.ItemId == id && l.BatchId == null && l.Semi == null
-                     && l.Document.Status == DocumentStatus.Active && !l.Document.BlockedForPrice
+                     && l.Document.Status == DocumentStatus.Posted && !l.Document.BlockedForPrice
                      && l.Document.BranchId == Branch
-                     && l.Document.Kind == PurchaseKind.Purchase && !l.CostSuperseded && !l.BlockedBack)
+                     && l.Document.Kind == PurchaseKind.Bill && !l.CostSuperseded && !l.BlockedBack)
             .Select(l => new { l.Document.Number, l.Document.Date,
                 Supplier = l.Document.Supplier.Name,
                 Invoice = l.Document.SupplierInvoiceNumber,
@@ -376,7 +377,7 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
             var q = db.PurchaseDocuments.AsNoTracking()
                 .Where(x => x.BranchId == Branch && x.Kind == kind);
 
-            q = q.Where(x => (x.Status == DocumentStatus.Active && !x.BlockedBack && !x.BlockedForPrice) || x.CreatedBy == mine);
+            q = q.Where(x => (x.Status == DocumentStatus.Posted && !x.BlockedBack && !x.BlockedForPrice) || x.CreatedBy == mine);
 
             if (from is null && to is null) q = q.Where(x => x.Date == DateOnly.FromDateTime(DateTime.Today));
             else
@@ -385,8 +386,8 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
                 if (to is { } t) q = q.Where(x => x.Date <= t);
             }
             if (supplierId is { } s) q = q.Where(x => x.SupplierId == s);
-            if (withCancelled) q = q.Where(x => x.Status == DocumentStatus.Active || x.CreatedBy == mine);
-            else q = q.Where(x => x.Status == DocumentStatus.Active);
+            if (withCancelled) q = q.Where(x => x.Status == DocumentStatus.Posted || x.CreatedBy == mine);
+            else q = q.Where(x => x.Status == DocumentStatus.Posted);
             // IN INVOICE = any line's item has the purchase in-invoice flag (display filter
             // only — no stock/cost/totals effect).
             if (taxInvoice is { } ti)
@@ -434,7 +435,7 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
                 netAmount = x.NetAmount,
                 status = x.Status.ToString(),
                 // Back is display-only: the invoice was returned to the supplier.
-                statusLabel = x.Status != DocumentStatus.Active ? x.Status.ToString()
+                statusLabel = x.Status != DocumentStatus.Posted ? x.Status.ToString()
                     : (x.BlockedForPrice ? "Block for price"
                     : (x.BlockedBack ? "Back"
                     : (x.RemainingAmount <= 0 ? "Paid"
@@ -461,7 +462,7 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
     public async Task<IActionResult> Returnable(Guid id)
     {
         var isReturn = await db.PurchaseDocuments.AsNoTracking()
-            .AnyAsync(x => x.Id == id && x.Kind == PurchaseKind.PurchaseReturn);
+            .AnyAsync(x => x.Id == id && x.Kind == PurchaseKind.Return);
         if (!await Can(isReturn ? "purchase.return" : "purchase.entry", PermissionAction.Create))
             return Denied(isReturn ? "purchase.return" : "purchase.entry", PermissionAction.Create);
         return Ok(await posting.ReturnableAsync(id));
@@ -483,8 +484,8 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
     [HttpPut("documents/{id:guid}")]
     public async Task<IActionResult> Edit(Guid id, PurchaseRequest req)
     {
-        if (!await Can(EntryScreen(req.Kind), PermissionAction.Update))
-            return Denied(EntryScreen(req.Kind), PermissionAction.Update);
+        if (!await Can(EntryScreen(req.Kind), PermissionAction.Edit))
+            return Denied(EntryScreen(req.Kind), PermissionAction.Edit);
         try
         {
             var d = await posting.ReplaceAsync(Company, Branch, ctx.UserId!.Value, id, req);
@@ -520,7 +521,7 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
         // The whole candidate set, with each line's packing sizes, is loaded in one query.
         var q = db.PurchaseLines.AsNoTracking()
             .Where(l => l.Document.Status != DocumentStatus.Cancelled
-                        && l.Document.Kind == PurchaseKind.Purchase);
+                        && l.Document.Kind == PurchaseKind.Bill);
         if (documentId is { } docId) q = q.Where(l => l.DocumentId == docId);
         else
         {

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using BririVex.Api.Security;
 using BririVex.Domain.Catalog;
+using BririVex.Domain.Common;
 using BririVex.Domain.Inventory;
 using BririVex.Domain.Security;
 using BririVex.Infrastructure.Data;
@@ -75,7 +76,7 @@ public sealed class RepackController : ControllerBase
     /// <summary>The bulk item's active pack items, each with its unit, pack size, MRP, selling rate,
     /// cost (landing cost, else purchase price), live stock and first barcode.
     /// Sorted by pack size (smallest first), then by name.</summary>
-    [HttpGet("packs/{bulkItemId:guid}"), Permission("stock.repack", PermissionAction.Read)]
+    [HttpGet("packs/{bulkItemId:guid}"), Permission("stock.repack", PermissionAction.View)]
     public async Task<IActionResult> Packs(Guid bulkItemId)
     {
         // Only active items whose RepackFromItemId points at this bulk are returned; inactive
@@ -201,7 +202,7 @@ public sealed class RepackController : ControllerBase
     }
 
     /// <summary>One re-pack with its pack lines — for the detail view.</summary>
-    [HttpGet("{id:guid}"), Permission("stock.repack", PermissionAction.Read)]
+    [HttpGet("{id:guid}"), Permission("stock.repack", PermissionAction.View)]
     public async Task<IActionResult> Get(Guid id)
     {
         // Scoped to the branch, so an entry from another branch answers 404 like a missing one.
@@ -214,7 +215,7 @@ public sealed class RepackController : ControllerBase
     }
 
     /// <summary>Cancel a re-pack, with an optional reason.</summary>
-    [HttpPost("{id:guid}/cancel"), Permission("stock.repack", PermissionAction.Cancel)]
+    [HttpPost("{id:guid}/cancel"), Permission("stock.repack", PermissionAction.Delete)]
     public async Task<IActionResult> Cancel(Guid id, CancelBody? b)
     {
         try
@@ -230,7 +231,7 @@ public sealed class RepackController : ControllerBase
     /// <summary>Re-pack history for the period: the bulk consumed, packed and wasted, the packs made and the cost.
     /// Without a page it returns the flat list; with one it pages it, counts live and cancelled entries
     /// and totals the live ones.</summary>
-    [HttpGet, Permission("stock.repack", PermissionAction.Read)]
+    [HttpGet, Permission("stock.repack", PermissionAction.View)]
     public async Task<IActionResult> List([FromQuery] DateOnly? from, [FromQuery] DateOnly? to,
         [FromQuery] Guid? bulkItemId, [FromQuery] int? page = null, [FromQuery] int? size = null,
         [FromQuery] string? sort = null, [FromQuery] bool desc = false, [FromQuery] string? q = null)
@@ -279,7 +280,7 @@ public sealed class RepackController : ControllerBase
     /// <summary>Pack lines of the posted re-packs in the period, one row per line with its cost, value,
     /// sale value and margin at the line's selling rate. Narrowed by bulk item, pack item and search text;
     /// paged with totals when a page is asked for.</summary>
-    [HttpGet("lines"), Permission("stock.repack", PermissionAction.Read)]
+    [HttpGet("lines"), Permission("stock.repack", PermissionAction.View)]
     public async Task<IActionResult> Lines([FromQuery] DateOnly? from, [FromQuery] DateOnly? to, [FromQuery] Guid? bulkItemId,
         [FromQuery] Guid? itemId, [FromQuery] int? page = null, [FromQuery] int? size = null, [FromQuery] string? sort = null,
         [FromQuery] bool desc = false, [FromQuery] string? q = null)
@@ -287,7 +288,7 @@ public sealed class RepackController : ControllerBase
         // Unlike List, only Posted entries are read, so lines of cancelled repacks never appear.
         var (f, t) = Range(from, to);
         var entries = cdb.RepackEntries.AsNoTracking()
-            .Where(p => p.BranchId == Branch && p.Date >= f && p.Date <= t && p.Status == RepackStatus.Posted);
+            .Where(p => p.BranchId == Branch && p.Date >= f && p.Date <= t && p.Status == DocumentStatus.Posted);
         if (bulkItemId is not null) { var bid = bulkItemId.Value; entries = entries.Where(p => p.BulkItemId == bid); }
         // The date, status and bulk filters run in the database; the item and text filters below
         // run on the joined rows in memory.
@@ -334,7 +335,7 @@ public sealed class RepackController : ControllerBase
     /// <summary>The label queue of a re-pack: one row per pack line with the barcode it prints (the lot
     /// barcode, else the item's first barcode, else its code) and the labels still pending;
     /// <c>POST labels/printed</c> records a print.</summary>
-    [HttpGet("{id:guid}/labels"), Permission("stock.repack", PermissionAction.Read)]
+    [HttpGet("{id:guid}/labels"), Permission("stock.repack", PermissionAction.View)]
     public async Task<IActionResult> Labels(Guid id)
     {
         // Branch-scoped like Get; another branch's entry answers 404.
@@ -379,7 +380,7 @@ public sealed class RepackController : ControllerBase
     /// <summary>
     /// Printing adds to counters rather than setting them, so repeated calls accumulate.
     /// </summary>
-    [HttpPost("labels/printed"), Permission("stock.repack", PermissionAction.Read)]
+    [HttpPost("labels/printed"), Permission("stock.repack", PermissionAction.View)]
     public async Task<IActionResult> Printed(PrintedDto dto)
     {
         var ids = dto.Lines.Select(l => l.LineId).ToList();

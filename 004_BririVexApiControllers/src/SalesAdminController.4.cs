@@ -38,18 +38,18 @@ public sealed partial class SalesAdminController : ControllerBase
         var outstanding = openBills.Sum(b => b.Amount - b.Settled);
 
         // Other kinds get an empty map, so every lookup below finds zero already returned.
-        var returnedQty = d.Kind == SalesKind.SalesInvoice
+        var returnedQty = d.Kind == SalesKind.Sales
             ? await svc.ReturnedQtyAsync(d.Id)
             : new Dictionary<(Guid, Guid?), decimal>();
 
-        var returns = d.Kind == SalesKind.SalesInvoice
+        var returns = d.Kind == SalesKind.Sales
             ? await db.SalesDocuments.AsNoTracking()
-                .Where(x => x.ReferenceDocumentId == (Guid?)d.Id && x.Kind == SalesKind.SalesReturn && x.Status == DocStatus.Posted)
+                .Where(x => x.ReferenceDocumentId == (Guid?)d.Id && x.Kind == SalesKind.SalesReturn && x.Status == DocumentStatus.Posted)
                 .Select(x => new { x.Id, x.Number, x.Date, x.NetAmount })
                 .ToListAsync()
             : null;
 
-        var q = d.Kind == SalesKind.SalesQuotation
+        var q = d.Kind == SalesKind.Quotation
             ? await db.QuotationTerms.AsNoTracking().FirstOrDefaultAsync(t => t.DocumentId == d.Id)
             : null;
 

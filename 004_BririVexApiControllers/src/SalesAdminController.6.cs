@@ -27,8 +27,8 @@ public sealed partial class SalesAdminController : ControllerBase
 
         var d = await cdh.SalesDocuments.AsNoTracking().Include(x => x.Lines).Include(x => x.Tenders)
                     .FirstOrDefaultAsync(x => x.BranchId == Branch
-                        && x.Kind == SalesDocumentKind.Bill && x.Number == number
-                        && x.Status != DocumentStatus.Deleted);
+                        && x.Kind == SalesKind.Sales && x.Number == number
+                        && x.Status != DocumentStatus.Cancelled);
         // A stored number may carry a prefix ('<prefix>/00042'). The user types the
         // plain part, so fall back to a match that ENDS with '/<number>' (the '/'
         // keeps '00042' from matching inside '000424').
@@ -40,8 +40,8 @@ public sealed partial class SalesAdminController : ControllerBase
             // '42' or '00042' both search for '/00042'.
             var cands = await cdh.SalesDocuments.AsNoTracking()
                 .Where(x => x.BranchId == Branch
-                    && x.Kind == SalesDocumentKind.Bill
-                    && x.Status != DocumentStatus.Deleted
+                    && x.Kind == SalesKind.Sales
+                    && x.Status != DocumentStatus.Cancelled
                     && x.Number.EndsWith(tail))
                 .OrderByDescending(x => x.Date).Select(x => x.Id).FirstOrDefaultAsync();
             // The query above fetched only the Id, so the bill is reloaded here with its lines and

@@ -89,7 +89,7 @@ public sealed partial class SalesAdminController : ControllerBase
 
                 // An already cancelled quotation is not cancelled again, but the replacement is
                 // still posted.
-                if (target.Status == DocumentStatus.Active)
+                if (target.Status == DocumentStatus.Posted)
                 {
                     await admin.CancelAsync(Company, Branch, ctx.UserId!.Value, old,
                         "Edited — replaced by a new quotation");

@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using BririVex.Domain.Accounting;
 using BririVex.Domain.Catalog;
+using BririVex.Domain.Common;
 using BririVex.Domain.Organization;
 using BririVex.Domain.Sales;
 using BririVex.Infrastructure.Data;
@@ -36,10 +37,10 @@ public sealed partial class SalesAdminController : ControllerBase
         // matches exactly the listed documents.
         IQueryable<SalesDocument> docs = db.SalesDocuments.AsNoTracking().Where(d => d.BranchId == Branch && d.Kind == kind
             && d.Date >= from && d.Date <= to
-            && (d.Status == SalesStatus.Posted || d.Status == SalesStatus.Cancelled));
+            && (d.Status == DocumentStatus.Posted || d.Status == DocumentStatus.Cancelled));
         // Status ternary: only Posted/Cancelled filter; any other value leaves all docs.
-        if (f.Status == "Posted") docs = docs.Where(d => d.Status == SalesStatus.Posted);
-        else if (f.Status == "Cancelled") docs = docs.Where(d => d.Status == SalesStatus.Cancelled);
+        if (f.Status == "Posted") docs = docs.Where(d => d.Status == DocumentStatus.Posted);
+        else if (f.Status == "Cancelled") docs = docs.Where(d => d.Status == DocumentStatus.Cancelled);
         // Each optional filter applies only when its value was supplied; CounterId is matched
         // against the document's NodeId.
         if (f.CashierId is { } cs) docs = docs.Where(d => d.CashierId == cs);
@@ -85,9 +86,9 @@ public sealed partial class SalesAdminController : ControllerBase
             : [];
         // For invoice lists, the net amounts of posted sales returns that reference each listed
         // document are summed; for example, returns of 100 and 50 give 150.
-        Dictionary<Guid, decimal> returned = kind == SalesKind.TaxInvoice
+        Dictionary<Guid, decimal> returned = kind == SalesKind.Sales
             ? (await db.SalesDocuments.AsNoTracking().Where(d => d.Kind == SalesKind.SalesReturn
-                && d.Status == SalesStatus.Posted && d.ReferenceDocumentId != null
+                && d.Status == DocumentStatus.Posted && d.ReferenceDocumentId != null
                 && ids.Contains(d.ReferenceDocumentId!.Value))
                 .Select(d => new { d.ReferenceDocumentId, d.NetAmount }).ToListAsync())
               .GroupBy(x => x.ReferenceDocumentId!.Value).ToDictionary(g => g.Key, g => g.Sum(x => x.NetAmount))
@@ -124,8 +125,8 @@ public sealed partial class SalesAdminController : ControllerBase
                 d.ReferenceNumber, d.TaxableAmount,
                 d.TaxType == InvoiceTaxType.IGST ? d.Tax : 0m, d.TaxType == InvoiceTaxType.IGST ? 0m : d.Tax / 2,
                 d.TaxType == InvoiceTaxType.IGST ? 0m : d.Tax / 2, d.NetAmount,
-                d.Status == SalesStatus.Posted
-                    ? (d.Kind == SalesKind.TaxInvoice ? Math.Max(0m, d.NetAmount - paid) : 0m) : 0m,
+                d.Status == DocumentStatus.Posted
+                    ? (d.Kind == SalesKind.Sales ? Math.Max(0m, d.NetAmount - paid) : 0m) : 0m,
                 returnedAmt, d.Cost == null ? null : d.TaxableAmount - d.Cost.Value,
                 d.Kind == SalesKind.Quotation ? (open.TryGetValue(d.Id, out var b) ? b : d.NetAmount) : null,
                 tr?.ValidUntil, tr == null ? null

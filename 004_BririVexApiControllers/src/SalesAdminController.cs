@@ -137,10 +137,10 @@ public sealed partial class SalesAdminController : ControllerBase
         bool Pending = false, int? Page = null, int? Size = null, string? Sort = null, bool Desc = false);
     [HttpGet("bills")]
     [Permission("sales.register", PermissionAction.View)]
-    public Task<IActionResult> Bills([FromQuery] RegisterQuery q) => Register(SalesKind.Bill, q);
+    public Task<IActionResult> Bills([FromQuery] RegisterQuery q) => Register(SalesKind.Sales, q);
     [HttpGet("returns")]
     [Permission("sales.return-register", PermissionAction.View)]
-    public Task<IActionResult> Returns([FromQuery] RegisterQuery q) => Register(SalesKind.Return, q);
+    public Task<IActionResult> Returns([FromQuery] RegisterQuery q) => Register(SalesKind.SalesReturn, q);
     [HttpGet("quotations")]
     [Permission("sales.quotation-register", PermissionAction.View)]
     public Task<IActionResult> Quotations([FromQuery] RegisterQuery q) => Register(SalesKind.Quotation, q);
@@ -170,8 +170,8 @@ public sealed partial class SalesAdminController : ControllerBase
     {
         var d = await db.SalesDocuments.AsNoTracking().Include(x => x.Lines).Include(x => x.Tenders).FirstOrDefaultAsync(x => x.Id == id && x.BranchId == Branch);
         if (d == null) return NotFound(new { error = "Document not found." });
-        var screen = d.Kind == SalesKind.Return ? "sales.return-register" : d.Kind == SalesKind.Quotation ? "sales.quotation-register" : "sales.register";
-        if (!await Can(screen, PermissionAction.View) && !await Can(d.Kind == SalesKind.Return ? "sales.return" : d.Kind == SalesKind.Quotation ? "sales.quotation" : "sales.reprint", PermissionAction.View))
+        var screen = d.Kind == SalesKind.SalesReturn ? "sales.return-register" : d.Kind == SalesKind.Quotation ? "sales.quotation-register" : "sales.register";
+        if (!await Can(screen, PermissionAction.View) && !await Can(d.Kind == SalesKind.SalesReturn ? "sales.return" : d.Kind == SalesKind.Quotation ? "sales.quotation" : "sales.reprint", PermissionAction.View))
             return Forbidden(screen, PermissionAction.View);
         return Ok(await DetailAsync(d));
     }
@@ -196,8 +196,8 @@ public sealed partial class SalesAdminController : ControllerBase
             totalAmount = d.GrandTotal, convertedAmount = d.ConvertedAmount, discountPercent = d.DiscountPercent,
             profitAmount = d.ProfitAmount, syncId = d.SyncId, reference = d.Reference, remark = d.Remark,
             cashier, counter, counterTypeName = typeName, owner, company,
-            status = d.Status == SalesStatus.Posted ? "Active" : d.Status == SalesStatus.Cancelled ? "Cancelled" : "Converted",
-            cancelReason = d.Status == SalesStatus.Cancelled ? d.CancelReason : null,
+            status = d.Status == DocumentStatus.Posted ? "Active" : d.Status == DocumentStatus.Cancelled ? "Cancelled" : "Converted",
+            cancelReason = d.Status == DocumentStatus.Cancelled ? d.CancelReason : null,
             tenders = d.Tenders.Select(t => new { payMode = payNames.GetValueOrDefault(t.PayModeId) ?? "", amount = t.Amount }),
             lines = d.Lines.OrderBy(x => x.SortOrder).Select(x => new
             {
@@ -214,7 +214,7 @@ public sealed partial class SalesAdminController : ControllerBase
             showHeaderTwo = d.PrintHeader == BillDisplay.Show || (d.StoredPrintHeader is { } ph && ph != BillDisplay.Hide) || layout.PrintHeader == BillDisplay.Show,
             headerTwo = d.HeaderTwoText ?? layout.HeaderTwoText,
             showCustomerHeader = d.CustomerHeader ?? layout.CustomerHeader,
-            landscape = d.LandscapeOverride ?? posting.IsLandscape(d.Kind == SalesKind.Bill ? BillKind.InvoiceBill : d.Kind == SalesKind.Return ? BillKind.ReturnBill : BillKind.Quotation, layout.AppType),
+            landscape = d.LandscapeOverride ?? posting.IsLandscape(d.Kind == SalesKind.Sales ? BillKind.InvoiceBill : d.Kind == SalesKind.SalesReturn ? BillKind.ReturnBill : BillKind.Quotation, layout.AppType),
             exchangeMode = d.ExchangeMode,
             blankMode = false,
             returnType = d.ReturnType,
@@ -238,7 +238,7 @@ public sealed partial class SalesAdminController : ControllerBase
         if (kind == null) return NotFound(new { error = "Document not found." });
         var (screen, action) = kind switch
         {
-            SalesKind.Return => ("sales.return-register", PermissionAction.Delete),
+            SalesKind.SalesReturn => ("sales.return-register", PermissionAction.Delete),
             SalesKind.Quotation => ("sales.quotation", PermissionAction.Edit),
             _ => ("sales.register", PermissionAction.Delete),
         };

@@ -915,12 +915,12 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
             (SystemAccount.DiscountReceived, "Discount received", "Supplier discounts"),
             (SystemAccount.FreightInward, "Freight inward", "Freight on purchases"),
             (SystemAccount.FreightOutward, "Freight outward", "Delivery charges"),
-            (SystemAccount.CardCharges, "Card charges", "Card surcharge collected"),
+            (SystemAccount.CardChargesCollected, "Card charges", "Card surcharge collected"),
             (SystemAccount.CashShortExcess, "Cash short / excess", "Shift closing difference"),
             (SystemAccount.StockAdjustment, "Stock adjustment", "Damage / physical stock difference"),
-            (SystemAccount.WalkIn, "Walk-in customer", "Sales without a customer ledger"),
+            (SystemAccount.WalkInCustomer, "Walk-in customer", "Sales without a customer ledger"),
             (SystemAccount.LoyaltyRedeemed, "Loyalty redemption", "Points redeemed as payment"),
-            (SystemAccount.RateDifference, "Opening balance difference", "Balancing figure for openings")
+            (SystemAccount.OpeningBalanceDifference, "Opening balance difference", "Balancing figure for openings")
     };
 
     /// <summary>
@@ -939,14 +939,13 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     {
         return t switch
         {
-            DocumentType.SalesInvoice => "Sales invoice",
-            DocumentType.TaxInvoice => "Tax invoice (B2B)",
-            DocumentType.BillOfSupply => "Bill of supply",
+            DocumentType.TaxInvoice => "Sales invoice",
+            DocumentType.Bill => "Bill of supply",
             DocumentType.SalesReturn => "Sales return",
             DocumentType.SalesOrder => "Sales order",
             DocumentType.PurchaseReturn => "Purchase return",
             DocumentType.PurchaseOrder => "Purchase order",
-            DocumentType.GoodsReceipt => "Goods receipt",
+            DocumentType.Purchase => "Goods receipt",
             DocumentType.StockAdjustment => "Stock adjustment",
             DocumentType.StockTransfer => "Stock transfer",
             DocumentType.CreditNote => "Credit note",

@@ -167,7 +167,7 @@ public sealed class DataSeeder
             FullName = "Administrator",
             RoleId = admin.Id,
             PasswordHash = _hasher.Hash(r.AdminPassword),
-            HomePage = Domain.Security.HomePage.Dashboard,
+            HomePage = Domain.Security.HomePage.Admin,
         });
 
         // Nothing before this line touches the database apart from the initialised check, so a
@@ -353,7 +353,7 @@ public sealed class DocumentNumberService
     private Task<bool> ExistsAsync(Guid companyId, Guid branchId, DocumentType type,
         string number, CancellationToken ct) => type switch
     {
-        DocumentType.TaxInvoice or DocumentType.RetailBill or DocumentType.SalesReturn
+        DocumentType.TaxInvoice or DocumentType.Bill or DocumentType.SalesReturn
             or DocumentType.SalesQuote or DocumentType.SalesOrder
             => _db.SalesDocuments.IgnoreQueryFilters().AnyAsync(d =>
                 d.CompanyId == companyId && d.BranchId == branchId && d.Number == number, ct),
@@ -370,7 +370,7 @@ public sealed class DocumentNumberService
     /// </summary>
     public static string DefaultPattern(DocumentType t) => t switch
     {
-        DocumentType.TaxInvoice or DocumentType.RetailBill => "{NODE}/{FY}/{SEQ}",
+        DocumentType.TaxInvoice or DocumentType.Bill => "{NODE}/{FY}/{SEQ}",
         DocumentType.SalesReturn => "SR{NODE}/{FY}/{SEQ}",
         DocumentType.SalesQuote => "Q{NODE}/{FY}/{SEQ}",
         DocumentType.SalesOrder => "SO{NODE}/{FY}/{SEQ}",
@@ -380,7 +380,7 @@ public sealed class DocumentNumberService
         DocumentType.Journal => "AJ/{FY}/{SEQ}",
         DocumentType.StockIssue => "ISS/{FY}/{SEQ}",
         DocumentType.StockReceipt => "INW/{FY}/{SEQ}",
-        DocumentType.Repackaging => "RPK/{FY}/{SEQ}",
+        DocumentType.Repack => "RPK/{FY}/{SEQ}",
         _ => t.ToString()[..Math.Min(3, t.ToString().Length)].ToUpperInvariant() + "/{FY}/{SEQ}",
     };
 }

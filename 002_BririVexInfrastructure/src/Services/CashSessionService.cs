@@ -71,13 +71,13 @@ public sealed class CashSessionService
         // alone.
         var docs = await _db.SalesDocuments.AsNoTracking().Include(d => d.Tenders)
             .Where(d => d.BranchId == s.BranchId && d.CashierId == s.CashierId
-                     && (d.Kind == SalesKind.Invoice || d.Kind == SalesKind.PosTab)
-                     && (d.Status == DocumentStatus.Posted || d.Status == DocumentStatus.Voided)
+                     && (d.Kind == SalesKind.Sales || d.Kind == SalesKind.PosTab)
+                     && (d.Status == DocumentStatus.Posted || d.Status == DocumentStatus.Cancelled)
                      && d.BilledAtUtc >= s.OpenedAtUtc && d.BilledAtUtc <= to)
             .ToListAsync(ct);
 
         var sales = docs.Where(d => d.Status == DocumentStatus.Posted).ToList();
-        var invoices = sales.Where(d => d.Kind == SalesKind.Invoice).ToList();
+        var invoices = sales.Where(d => d.Kind == SalesKind.Sales).ToList();
         var tabs = sales.Where(d => d.Kind == SalesKind.PosTab).ToList();
 
         // Invoice cash is net of change returned. For example, a cash tender of 500 with 120
@@ -100,7 +100,7 @@ public sealed class CashSessionService
             .ToList();
 
         // Only voided invoices are reported. Voided tabs are loaded but ignored.
-        var voids = docs.Where(d => d.Status == DocumentStatus.Voided && d.Kind == SalesKind.Invoice).ToList();
+        var voids = docs.Where(d => d.Status == DocumentStatus.Cancelled && d.Kind == SalesKind.Sales).ToList();
         // For example, a float of 1000, cash sales of 380 and tab cash of 50 give an expected
         // 1330.
         var expected = s.OpeningFloat + cashSales - tabCash;
@@ -199,7 +199,7 @@ public sealed class CashSessionService
             }
 
             var cashAcc = await SystemAccount(BririVex.Domain.Accounting.SystemAccount.Cash);
-            var diffAcc = await SystemAccount(BririVex.Domain.Accounting.SystemAccount.DifferencesInCash);
+            var diffAcc = await SystemAccount(BririVex.Domain.Accounting.SystemAccount.CashShortExcess);
             // The voucher date comes from local time, while the session and audit timestamps use
             // UTC.
             var today = DateOnly.FromDateTime(DateTime.Now);

@@ -299,7 +299,7 @@ public sealed class LegacyImportService
                         res.Warnings.Add($"Item {code} {name}: sales rate {item.SalePrice:0.00} is above MRP {item.Mrp:0.00} — billing will block it until corrected.");
                 }
 
-                // Keeps one retail tier per level in step with the legacy price. A price of zero
+                // Keeps one rate tier per level in step with the legacy price. A price of zero
                 // or less removes the tier from both the item and the context. A positive price
                 // updates the existing tier or adds a new one, so re-running with UpdateExisting
                 // leaves one tier per level.
@@ -313,7 +313,7 @@ public sealed class LegacyImportService
                     }
                     if (existingTier == null)
                     {
-                        existingTier = new ItemPriceTier { ItemId = item.Id, Mode = PricingMode.Retail, Level = level };
+                        existingTier = new ItemPriceTier { ItemId = item.Id, Mode = PricingMode.FixedPrice, Level = level };
                         item.PriceTiers.Add(existingTier);
                     }
                     existingTier.Price = price;

@@ -4,9 +4,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BririVex.Domain.Common;
-using BririVex.Domain.Entities.Accounting;
-using BririVex.Domain.Enums;
-using BririVex.Domain.Options;
 using BririVex.Infrastructure.Persistence;
 using BririVex.Infrastructure.Security;
 using System;

@@ -305,7 +305,7 @@ public sealed class PurchasePostingService
             CompanyId = companyId,
             BranchId = branchId,
             Kind = req.Kind,
-            Status = DocumentStatus.Final,
+            Status = DocumentStatus.Posted,
             Date = date,
             SupplierId = supplier.Id,
             SupplierName = supplier.Name,
@@ -443,7 +443,7 @@ public sealed class PurchasePostingService
         // RoundOff is the signed adjustment, positive when the total was rounded up. Example: if
         // 1234.56 rounds to 1235, RoundOff is 0.44. PostVouchersAsync books it on the debit or
         // credit side according to its sign.
-        doc.NetAmount = GstCalculator.Round(raw, RoundingMode.ToRupee);
+        doc.NetAmount = GstCalculator.Round(raw, RoundingMode.NearestRupee);
         doc.RoundOff = doc.NetAmount - raw;
 
         // The special discount is taken after rounding, so the amount owed to the supplier can end
@@ -745,7 +745,7 @@ public sealed class PurchasePostingService
 
         var v = new Voucher
         {
-            CompanyId = doc.CompanyId, BranchId = doc.BranchId, Status = DocumentStatus.Final,
+            CompanyId = doc.CompanyId, BranchId = doc.BranchId, Status = DocumentStatus.Posted,
             Type = ret ? VoucherType.DebitNote : VoucherType.Purchase,
             Number = doc.Number, Date = doc.Date, SourceDocumentId = doc.Id,
             Narration = ret
@@ -758,7 +758,7 @@ public sealed class PurchasePostingService
                  {
                      SystemAccount.Purchase, SystemAccount.PurchaseReturn, SystemAccount.InputCgst,
                      SystemAccount.InputSgst, SystemAccount.InputIgst, SystemAccount.InputCess,
-                     SystemAccount.FreightInward, SystemAccount.PurchaseRoundOff,
+                     SystemAccount.FreightInward, SystemAccount.RoundOff,
                      SystemAccount.DiscountReceived, SystemAccount.Cash,
                  })
             await SystemAccountAsync(doc.CompanyId, sys, ct);
@@ -812,8 +812,8 @@ public sealed class PurchasePostingService
         // Balance check: the debits come to raw plus a positive round-off, which is NetAmount, and
         // the credits come to the special discount plus payable, which is also NetAmount. A
         // negative round-off is credited instead, and then both sides equal raw.
-        if (doc.RoundOff > 0) Add(Acc(SystemAccount.PurchaseRoundOff), doc.RoundOff, "Round off");
-        else Cr(Acc(SystemAccount.PurchaseRoundOff), -doc.RoundOff, "Round off");
+        if (doc.RoundOff > 0) Add(Acc(SystemAccount.RoundOff), doc.RoundOff, "Round off");
+        else Cr(Acc(SystemAccount.RoundOff), -doc.RoundOff, "Round off");
         Cr(Acc(SystemAccount.DiscountReceived), doc.SpecialDiscount, "Special discount");
         // The supplier is credited with payable, the amount after the special discount, and that
         // same amount drives the open bill.
@@ -832,7 +832,7 @@ public sealed class PurchasePostingService
             // voucher and a return gets a Receipt voucher.
             var pv = new Voucher
             {
-                CompanyId = doc.CompanyId, BranchId = doc.BranchId, Status = DocumentStatus.Final,
+                CompanyId = doc.CompanyId, BranchId = doc.BranchId, Status = DocumentStatus.Posted,
                 Type = ret ? VoucherType.Receipt : VoucherType.Payment,
                 Number = doc.Number, Date = doc.Date, SourceDocumentId = doc.Id,
                 Narration = ret ? "Refund received for " + doc.Number : "Paid against " + doc.Number,
@@ -981,9 +981,9 @@ public sealed class PurchasePostingService
             PostStock(doc, reverse: true);
             // Reverse every posted voucher of this document, skipping earlier reversals.
             foreach (var vc in await _db.Vouchers.Include(v => v.Entries)
-                .Where(v => v.SourceDocumentId == doc.Id && v.Status == DocumentStatus.Final).ToListAsync(ct))
+                .Where(v => v.SourceDocumentId == doc.Id && v.Status == DocumentStatus.Posted).ToListAsync(ct))
             {
-                // Reversal vouchers carry the same source document and Final status, so this
+                // Reversal vouchers carry the same source document and Posted status, so this
                 // narration test keeps them from being reversed again.
                 if (vc.Narration?.StartsWith("Reversal") == true) continue;
                 // Each reversal keeps the voucher's type and number, is dated today, and swaps
@@ -991,7 +991,7 @@ public sealed class PurchasePostingService
                 // did.
                 var rv = new Voucher
                 {
-                    CompanyId = vc.CompanyId, BranchId = vc.BranchId, Status = DocumentStatus.Final,
+                    CompanyId = vc.CompanyId, BranchId = vc.BranchId, Status = DocumentStatus.Posted,
                     Type = vc.Type, Number = vc.Number, Date = DateOnly.FromDateTime(DateTime.Now),
                     SourceDocumentId = doc.Id, Narration = "Reversal of " + vc.Narration + " — " + reason,
                 };

@@ -77,8 +77,8 @@ public sealed class RepostingService
                 d => d.Id,
                 (l, d) => new { l, d })
             .Where(x => x.d.CompanyId == companyId
-                        && x.d.Kind == BririVex.Domain.Purchasing.PurchaseDocumentKind.Invoice
-                        && x.d.Status == BririVex.Domain.Purchasing.PurchaseDocumentStatus.Posted)
+                        && x.d.Kind == BririVex.Domain.Purchasing.PurchaseKind.Bill
+                        && x.d.Status == DocumentStatus.Posted)
             .Select(x => new {
                 x.l.ItemId, x.d.Date, x.d.CreatedAtUtc, x.l.LineNo, x.l.LandingCost })
             .ToListAsync(ct);

@@ -3,7 +3,6 @@
  * values compare equal.
  */
 using BririVex.Domain.Catalog;
-using BririVex.Domain.Customers;
 using BririVex.Domain.Inventory;
 using BririVex.Domain.Sales;
 using BririVex.Infrastructure.Data;
@@ -33,6 +32,6 @@ public sealed record ReturnRequest(
     Guid? CustomerId = null,
     string? CustomerName = null,
     string? CustomerMobile = null,
-    PricingMode PricingMode = PricingMode.Default,
+    PricingMode PricingMode = PricingMode.Retail,
     string? Remarks = null,
     DateOnly? Date = null);

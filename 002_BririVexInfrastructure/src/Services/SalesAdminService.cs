@@ -91,7 +91,7 @@ public sealed class SalesAdminService
             // sale references it, so either record alone blocks the plain cancel.
             var terms = await _db.QuotationTerms.FirstOrDefaultAsync(t => t.DocumentId == doc.Id, ct);
             var converted = terms?.ConvertedInvoiceId is not null
-                            || await _db.SalesDocuments.AnyAsync(d => d.ReferenceDocumentId == doc.Id && d.Kind == SalesKind.Sale
+                            || await _db.SalesDocuments.AnyAsync(d => d.ReferenceDocumentId == doc.Id && d.Kind == SalesKind.Sales
                                                                       && d.Status == DocumentStatus.Posted, ct);
             if (converted)
                 throw new PostingException(
@@ -107,15 +107,15 @@ public sealed class SalesAdminService
 
         // Only sales are checked for posted returns; the numbers of every blocking return are
         // listed so the user knows which to cancel first.
-        if (doc.Kind == SalesKind.Sale
-            && await _db.SalesDocuments.Where(d => d.ReferenceDocumentId == doc.Id && d.Kind == SalesKind.Return
+        if (doc.Kind == SalesKind.Sales
+            && await _db.SalesDocuments.Where(d => d.ReferenceDocumentId == doc.Id && d.Kind == SalesKind.SalesReturn
                                                                                    && d.Status == DocumentStatus.Posted)
                    .Select(d => d.Number).ToListAsync(ct) is { Count: > 0 } returns)
             throw new PostingException($"{doc.Number} has sales returns ({string.Join(", ", returns)}). Cancel the returns first.");
 
         // A credit note that has already been used on a bill cannot simply disappear — it would
         // reduce what that bill reconciles against.
-        if (doc.Kind == SalesKind.Return && await CreditNoteUsedAsync(doc.Id, ct) > 0)
+        if (doc.Kind == SalesKind.SalesReturn && await CreditNoteUsedAsync(doc.Id, ct) > 0)
             throw new PostingException($"Credit note {doc.Number} has already been used on a bill.");
 
         // Receipts and bill-wise adjustments against this invoice must be reversed in Accounts first —
@@ -237,7 +237,7 @@ public sealed class SalesAdminService
         // Only posted returns that reference this bill are summed, so a cancelled return gives its
         // quantity back to what can be returned.
         var returns = await _db.SalesLines.Join(_db.SalesDocuments, l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
-            .Where(x => x.d.ReferenceDocumentId == billId && x.d.Kind == SalesKind.Return && x.d.Status == DocumentStatus.Posted)
+            .Where(x => x.d.ReferenceDocumentId == billId && x.d.Kind == SalesKind.SalesReturn && x.d.Status == DocumentStatus.Posted)
             .Select(x => new { x.l.ItemId, x.l.BatchId, x.l.Qty }).ToListAsync(ct);
         // Grouping is by item and batch together, so the same item in two batches, or with no
         // batch, keeps separate totals. A bill with no returns yields an empty dictionary.
@@ -269,10 +269,10 @@ public sealed class SalesAdminService
         var date = req.Date ?? DateOnly.FromDateTime(DateTime.Now);
         if (acc.BooksLockedUpTo is { } lk && date <= lk)
             throw new PostingException($"Books are locked up to {lk:dd-MM-yyyy}.");
-        // A missing or unrecognised "sales.rounding" setting falls back to HalfUp, so rounding
+        // A missing or unrecognised "sales.rounding" setting falls back to NearestRupee, so rounding
         // below always has a mode.
         var roundingMode = Enum.TryParse<RoundingMode>(
-            await _settings.GetAsync(companyId, "sales.rounding", branchId), out var rm) ? rm : RoundingMode.HalfUp;
+            await _settings.GetAsync(companyId, "sales.rounding", branchId), out var rm) ? rm : RoundingMode.NearestRupee;
 
         SalesDocument doc;
         Party? customer;
@@ -282,7 +282,7 @@ public sealed class SalesAdminService
         {
             // ---------- against a bill ----------
             var bill = await _db.SalesDocuments.AsNoTracking().Include(d => d.Lines)
-                           .FirstOrDefaultAsync(d => d.Id == billId && d.BranchId == branchId && d.Kind == SalesKind.Sale, ct)
+                           .FirstOrDefaultAsync(d => d.Id == billId && d.BranchId == branchId && d.Kind == SalesKind.Sales, ct)
                        ?? throw new PostingException("Bill not found.");
             // The bill is read untracked, so copying its values onto the return never changes the
             // bill itself.
@@ -386,7 +386,7 @@ public sealed class SalesAdminService
             // When no customer id resolves, a mobile match is tried, skipping vendor parties so a
             // supplier is never picked as the customer.
             if (customer is null && !string.IsNullOrWhiteSpace(req.CustomerMobile))
-                customer = await _db.Parties.FirstOrDefaultAsync(p => p.Mobile == req.CustomerMobile && p.Type != PartyType.Vendor, ct);
+                customer = await _db.Parties.FirstOrDefaultAsync(p => p.Mobile == req.CustomerMobile && p.Type != PartyType.Supplier, ct);
 
             // Place of supply falls back from the branch's state to the company's. The customer's
             // state, when known, decides whether the return is inter-state.
@@ -522,7 +522,7 @@ public sealed class SalesAdminService
         // added. The count excludes the new return, so the first return of the day gets serial 1.
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
         doc.Number = await _numbers.NextAsync(companyId, branchId, DocumentType.SalesReturn, date, acc.FinancialYearStartMonth, ct);
-        doc.DaySerial = await _db.SalesDocuments.CountAsync(d => d.BranchId == branchId && d.Date == date && d.Kind == SalesKind.Return, ct) + 1;
+        doc.DaySerial = await _db.SalesDocuments.CountAsync(d => d.BranchId == branchId && d.Date == date && d.Kind == SalesKind.SalesReturn, ct) + 1;
         _db.SalesDocuments.Add(doc);
         // Posting receives the already built document and the resolved customer. The adjustment
         // below looks only at tracked, unsaved rows that posting leaves in the context for this
@@ -543,7 +543,7 @@ public sealed class SalesAdminService
         CompanyId = companyId,
         BranchId = branchId,
         NodeId = _node.NodeId,
-        Kind = SalesKind.Return,
+        Kind = SalesKind.SalesReturn,
         TaxType = bill?.TaxType ?? InvoiceTaxType.B2C,
         Status = DocumentStatus.Posted,
         Date = date,
@@ -609,7 +609,7 @@ public sealed class SalesAdminService
 
         // A posted sale already pointing at this quotation blocks conversion, except one carrying
         // the same client document id as this request.
-        var byRef = await _db.SalesDocuments.Where(d => d.ReferenceDocumentId == q.Id && d.Kind == SalesKind.Sale
+        var byRef = await _db.SalesDocuments.Where(d => d.ReferenceDocumentId == q.Id && d.Kind == SalesKind.Sales
                                                        && d.Status == DocumentStatus.Posted && d.Id != clientDocumentId)
             .Select(d => d.Number).FirstOrDefaultAsync(ct);
         if (byRef is not null) throw new PostingException($"Quotation {q.Number} is already converted to invoice {byRef}.");
@@ -618,7 +618,7 @@ public sealed class SalesAdminService
         // fields line for line. Exchange value is zero and stock adjustment is passed as false.
         var req = new SaleRequest(
             ClientDocumentId: clientDocumentId,
-            Kind: SalesKind.Sale,
+            Kind: SalesKind.Sales,
             Lines: q.Lines.OrderBy(l => l.LineNo)
                 .Select(l => new SaleLineRequest(l.ItemId, l.Qty, l.BatchId, l.Price, l.DiscountPercent,
                     l.DiscountPercent > 0 ? 0 : l.DiscountAmount, l.FreeQty, l.SalesmanId, l.SerialNumbers, null)).ToList(),

@@ -170,7 +170,7 @@ public sealed class SalesPostingService
 
         // A missing or unrecognised rounding setting falls back to rounding to the paise.
         var rounding = Enum.TryParse<RoundingMode>(await _settings.GetAsync(companyId, "sales.rounding", branchId), out var r)
-            ? r : RoundingMode.Paise;
+            ? r : RoundingMode.None;
         var pointValue = await _settings.GetDecimalAsync(companyId, "loyalty.pointValue", branchId);
 
         var bill = GstCalculator.Calculate(new BillInput(lineInputs, isInterState,
@@ -384,7 +384,7 @@ public sealed class SalesPostingService
 
         // Walk-in bills, and customers without a ledger, post their share to the POS cash system
         // account.
-        var partyAccount = customer?.LedgerId ?? await SystemAccountAsync(doc.CompanyId, SystemAccount.PosCash, ct);
+        var partyAccount = customer?.LedgerId ?? await SystemAccountAsync(doc.CompanyId, SystemAccount.WalkInCustomer, ct);
         var cash = await SystemAccountAsync(doc.CompanyId, SystemAccount.Cash, ct);
 
         decimal cardCharges = 0;
@@ -396,7 +396,7 @@ public sealed class SalesPostingService
             if (t.Type == TenderType.Cash) amt -= doc.ChangeReturned;     // only the amount kept is cash-in
             switch (t.Type)
             {
-                case TenderType.LoyaltyPoints: E(await SystemAccountAsync(doc.CompanyId, SystemAccount.LoyaltyLiability, ct), amt, "Points redeemed"); break;
+                case TenderType.LoyaltyPoints: E(await SystemAccountAsync(doc.CompanyId, SystemAccount.LoyaltyRedeemed, ct), amt, "Points redeemed"); break;
                 case TenderType.CreditAgainstInvoice: break;              // party debited with the balance due below
                 default:
                     // A tender with no account falls back to the cash account here, even when it
@@ -411,18 +411,18 @@ public sealed class SalesPostingService
         E(partyAccount, doc.BalanceDue, "Balance due");
         // The less amount is a discount given, so it sits on the debit side with the money
         // received.
-        E(await SystemAccountAsync(doc.CompanyId, SystemAccount.Discount, ct), doc.LessAmount, "Less amount");
+        E(await SystemAccountAsync(doc.CompanyId, SystemAccount.DiscountAllowed, ct), doc.LessAmount, "Less amount");
 
         void EC(Guid acc, decimal amt, string? n = null) { if (amt == 0) return;
             v.Entries.Add(new VoucherEntry { VoucherId = v.Id, AccountId = acc, Debit = ret ? amt : 0, Credit = ret ? 0 : amt, Narration = n }); }
         // Freight and loading charges are credited to sales together with the taxable value. Their
         // GST is expected to be inside the tax totals credited below.
         EC(await SystemAccountAsync(doc.CompanyId, ret ? SystemAccount.SalesReturn : SystemAccount.Sales, ct), doc.TaxableAmount + doc.ChargesAmount);
-        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.Cgst, ct), doc.CgstAmount);
-        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.Sgst, ct), doc.SgstAmount);
-        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.Igst, ct), doc.IgstAmount);
-        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.Cess, ct), doc.CessAmount);
-        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.CardCharges, ct), cardCharges);
+        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.OutputCgst, ct), doc.CgstAmount);
+        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.OutputSgst, ct), doc.SgstAmount);
+        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.OutputIgst, ct), doc.IgstAmount);
+        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.OutputCess, ct), doc.CessAmount);
+        EC(await SystemAccountAsync(doc.CompanyId, SystemAccount.CardChargesCollected, ct), cardCharges);
 
         var roundAcc = await SystemAccountAsync(doc.CompanyId, SystemAccount.RoundOff, ct);
         // A positive round-off (net rounded up) is credited; a negative one is debited by its

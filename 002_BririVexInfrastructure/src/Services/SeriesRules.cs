@@ -27,7 +27,7 @@ public static class SeriesRules
 
     /// <summary>GST documents (Sale, Estimate, CN, DN, SalesOrder and draft/challan numbers).</summary>
     public static bool IsGstDocument(DocumentType t)
-        => t is DocumentType.Sale or DocumentType.Estimate or DocumentType.CreditNote
+        => t is DocumentType.TaxInvoice or DocumentType.SalesQuote or DocumentType.CreditNote
             or DocumentType.DebitNote or DocumentType.SalesOrder
             or DocumentType.DraftSale or DocumentType.ReplacementChallan;
 

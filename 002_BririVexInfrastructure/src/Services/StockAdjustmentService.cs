@@ -180,7 +180,7 @@ public sealed class StockAdjustmentService
                 : throw new PostingException($"Default account '{s}' is not set up (Settings → Default posting accounts).");
         }
 
-        var adjAccount = await SysAccount(SystemAccount.StockAdjustmentAccount);
+        var adjAccount = await SysAccount(SystemAccount.StockAdjustment);
         var stockAccount = await SysAccount(SystemAccount.Stock);
         decimal a = Math.Abs(net);
 

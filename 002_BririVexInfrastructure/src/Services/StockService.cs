@@ -67,7 +67,7 @@ public sealed class StockService
         // falls back to Amount.
         var format = new ScaleBarcodeFormat(
             prefix, 5, 5,
-            Enum.TryParse<ScaleValueKind>(kindRaw, out var k) ? k : ScaleValueKind.Amount,
+            Enum.TryParse<ScaleValueKind>(kindRaw, out var k) ? k : ScaleValueKind.PricePaise,
             true);
 
         var items = new List<Item>();

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using BririVex.Domain.Accounting;
-using BririVex.Domain.Accounting.Entities;
 using BririVex.Infrastructure.Data;
 
 namespace BririVex.Infrastructure.Services;

@@ -62,7 +62,7 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
         var nature = await db.AccountGroups.Where(g => g.Id == ledger.GroupId).Select(g => g.Nature).FirstOrDefaultAsync(ct);
         // These two checks together reject a ledger under the wrong group, and also one whose
         // group lookup finds nothing.
-        if (isExpense && nature != AccountNature.Expenses) throw new PostingException($"{ledger.Name} is not an expense ledger (it must be under an expense group).");
+        if (isExpense && nature != AccountNature.Expense) throw new PostingException($"{ledger.Name} is not an expense ledger (it must be under an expense group).");
         if (!isExpense && nature != AccountNature.Income) throw new PostingException($"{ledger.Name} is not an income ledger (it must be under an income group).");
 
         // The gross is rounded once here, and every tax figure below is worked from this rounded
@@ -335,7 +335,7 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
         var v = new Voucher
         {
             CompanyId = companyId, BranchId = branchId,
-            Type = d.Type, Status = DocumentStatus.Active, Date = d.Date,
+            Type = d.Type, Status = DocumentStatus.Posted, Date = d.Date,
             Number = old?.Number ?? await numbers.NextAsync(companyId, branchId, DocTypeOf(d.Type), d.Date,
                          company.FinancialYearStartMonth, ct),
             Narration = d.Narration, CategoryId = d.CategoryId, Reference = d.Reference,
@@ -419,7 +419,7 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
     {
         // A voucher that is already cancelled, including one replaced by an edit, cannot be
         // cancelled again.
-        if (v.Status != DocumentStatus.Active) throw new PostingException($"Voucher {v.Number} is already cancelled.");
+        if (v.Status != DocumentStatus.Posted) throw new PostingException($"Voucher {v.Number} is already cancelled.");
         // Vouchers raised by a bill, marked by a source document or a non-manual type, are left to
         // that bill's own cancel or return.
         if (v.SourceDocumentId is not null || Array.IndexOf(ManualTypes, v.Type) < 0)
@@ -544,7 +544,7 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
         // its reversal rows.
         var q = db.VoucherEntries.AsNoTracking().Join(db.Vouchers.AsNoTracking(),
                 e => e.VoucherId, v => v.Id, (e, v) => new { e, v })
-            .Where(x => x.e.AccountId == accountId && x.v.Status == DocumentStatus.Active)
+            .Where(x => x.e.AccountId == accountId && x.v.Status == DocumentStatus.Posted)
             .Select(x => new { x.v.Date, x.e.Debit, x.e.Credit });
         // The as-of date is inclusive.
         if (asOf is { } d) q = q.Where(x => x.Date <= d);

@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using BririVex.Domain;
 using BririVex.Domain.Common;
 using BririVex.Domain.Sync;
-using BririVex.Domain.Sync.Commands;
 using BririVex.Infrastructure.Data;
 
 namespace BririVex.Infrastructure.Sync;

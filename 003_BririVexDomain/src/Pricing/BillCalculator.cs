@@ -14,8 +14,12 @@ public enum RoundingMode
     /// Default mode for BillInput.
     /// </summary>
     NearestRupee,
-    AlwaysUp,
-    AlwaysDown
+    Up,
+    Down,
+
+    /// <summary>No rounding: the total is kept to the paisa.</summary>
+    None,
+    NearestFiftyPaise
 }
 
 /// <summary>Inputs for building a bill.</summary>

@@ -27,7 +27,7 @@ public class SalesDocument : Entity, IBranchScoped, IPostedDocument
 
     /// <summary>
     /// Number is the printed document number and DaySerial a separate int counter. Kind and Status
-    /// vary independently: a quotation is a Status, not a Kind.
+    /// vary independently: a quotation is a Kind, not a Status.
     /// </summary>
     public string Number { get; set; } = "";
     public SalesKind Kind { get; set; }
@@ -264,7 +264,7 @@ public class Tender : Entity
     public string? Reference { get; set; }
     public DateOnly? ChequeDate { get; set; }
 
-    /// <summary>For <see cref="TenderType.Credit"/>: the issued customer-credit note consumed.</summary>
+    /// <summary>For <see cref="TenderType.CreditNote"/>: the issued customer-credit note consumed.</summary>
     public Guid? CreditNoteId { get; set; }
 }
 
@@ -302,7 +302,7 @@ public class CashSession : Entity, IBranchScoped
 }
 
 /// <summary>
-/// Carried on a <see cref="DocumentStatus.Quotation"/> row. The bill itself is the document — its
+/// Carried on a <see cref="SalesKind.Quotation"/> row. The bill itself is the document — its
 /// trail is the quotation register.
 /// </summary>
 public class QuotationTerms : Entity, IBranchScoped

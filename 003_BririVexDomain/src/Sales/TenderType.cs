@@ -11,7 +11,7 @@ public enum TenderType
     Wallet,
     Cheque,
     BankTransfer,
-    Credit,
+    CreditAgainstInvoice,
     LoyaltyPoints,
     CreditNote,
     GiftVoucher

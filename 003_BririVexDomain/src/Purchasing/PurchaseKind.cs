@@ -1,0 +1,12 @@
+/*
+ * The kinds of purchase document.
+ */
+namespace BririVex.Domain.Purchasing;
+
+public enum PurchaseKind
+{
+    /// <summary>A purchase bill (goods receipt).</summary>
+    Bill,
+    Return,
+    Order
+}
