@@ -163,8 +163,9 @@ public sealed class LicenceService
             // The agent is cut to 300 characters exactly as it is stored below, so the comparison
             // can match. Only active PC rows are searched, and the row found takes over the new
             // id.
+            var stored = ua.Length > 300 ? ua[..300] : ua;
             var byIp = await db.LicenceDevices.FirstOrDefaultAsync(d => !d.IsMobile && !d.Removed
-                    && d.LastIp == ip && d.UserAgent == (ua.Length > 300 ? ua[..300] : ua), ct);
+                    && d.LastIp == ip && d.UserAgent == stored, ct);
             if (byIp != null) { byIp.DeviceId = deviceId; dev = byIp; }
         }
 

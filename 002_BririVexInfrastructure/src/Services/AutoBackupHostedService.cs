@@ -47,7 +47,7 @@ public sealed class AutoBackupHostedService(
                     // that day even when its UTC date is the next one.
                     if (enabled && !backup.List().Any(f => f.CreatedUtc.ToLocalTime().Date == DateTime.Now.Date))
                     {
-                        var file = await backup.CreateAsync(automatic: true, companyId, ct: stop);
+                        var file = await backup.CreateAsync(auto: true, companyId, null, ct: stop);
                         var keep = int.TryParse(await settings.GetAsync(companyId, "backup.keepCount"), out var n) ? n : 30;
                         backup.Prune(keep);
                         log.LogInformation("Automatic backup created: {File}", file.Name);

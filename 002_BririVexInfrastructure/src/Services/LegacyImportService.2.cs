@@ -18,37 +18,6 @@ using BririVex.Infrastructure.Data;
 
 namespace BririVex.Infrastructure.Services;
 
-/// <summary>Legacy (SQL Server) companies detected on a server.</summary>
-public record LegacyCompany(string Id, int Items, int Customers, int Suppliers, string? Name);
-
-/// <summary>
-/// Each flag switches one part of the import on or off; Suffix must pass ValidSuffix or ImportAsync
-/// throws before it opens a connection.
-/// </summary>
-public record LegacyImportOptions(
-    string ConnectionString,
-    string Suffix,        // legacy company id
-    bool Items = true,
-    bool Parties = true,
-    bool OpeningStock = true,
-    bool OutstandingAsOpening = true,
-    bool ClearMrpWhenRateAbove = false,
-    bool UpdateExisting = false);
-
-public record LegacyImportResult
-{
-    /// <summary>
-    /// Counters and lists that ImportAsync fills as it goes and returns as its only report.
-    /// </summary>
-    public int UnitsCreated, CategoriesCreated, LookupsCreated;
-    public int ItemsCreated, ItemsUpdated, ItemsSkipped;
-    public int CustomersCreated, SuppliersCreated, PartiesSkipped;
-    public int OpeningStockRows;
-    public List<string> NegativeStock { get; } = new();
-    public List<string> Warnings { get; } = new();
-    public List<string> MrpCleared { get; } = new();
-}
-
 /// <summary>
 /// Reads a legacy (SQL Server) company and writes it into BririVex for the
 /// destination company/branch. Migration is read-only on the source.

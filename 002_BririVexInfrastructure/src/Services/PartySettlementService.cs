@@ -4,8 +4,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BririVex.Domain.Common;
-using BririVex.Infrastructure.Persistence;
-using BririVex.Infrastructure.Security;
 using System;
 using System.Collections.Generic;
 

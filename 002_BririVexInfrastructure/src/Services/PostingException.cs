@@ -5,7 +5,6 @@
 using System;
 using BririVex.Domain.Catalog;
 using BririVex.Domain.Sales;
-using BririVex.Infrastructure.Persistence;
 
 namespace BririVex.Infrastructure.Services;
 

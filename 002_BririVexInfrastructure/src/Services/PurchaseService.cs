@@ -29,6 +29,31 @@ public sealed record PurchaseRequest(
     Guid? ReferenceDocumentId = null,
     string? Remarks = null);
 
+/// <summary>
+/// One keyed purchase row: packs × units per pack at a pack rate, with its discounts, GST rate,
+/// selling prices and batch details.
+/// </summary>
+public sealed record PurchaseLineRequest(
+    Guid ItemId,
+    decimal Packs,
+    decimal PerPack = 1m,
+    decimal PackRate = 0m,
+    decimal FreeQty = 0m,
+    decimal DiscountPercent = 0m,
+    decimal DiscountAmount = 0m,
+    decimal SpecialDiscount = 0m,
+    decimal GstPercent = 0m,
+    decimal Mrp = 0m,
+    decimal SalePrice = 0m,
+    decimal SaleMarginPercent = 0m,
+    decimal WholesalePrice = 0m,
+    decimal WholesaleMarginPercent = 0m,
+    Guid? BatchId = null,
+    string? BatchNo = null,
+    string? LotBarcode = null,
+    DateOnly? MfgDate = null,
+    DateOnly? ExpiryDate = null);
+
 /// <summary>Per-line figures in the transaction currency.</summary>
 public sealed record PurchaseLineCalc(
     decimal Qty,

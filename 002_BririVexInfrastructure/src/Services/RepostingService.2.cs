@@ -115,8 +115,8 @@ public sealed class RepostingService
     }
 
     /// <summary>
-    /// Rebuilds each open bill's <c>PaidTotal</c> from its non-cancelled tenders and its
-    /// <c>Balance</c> as Total − PaidTotal. Closed (settled) bills are left untouched.
+    /// Rebuilds each open bill's <c>Settled</c> from its live allocations, so its balance is
+    /// Amount − Settled. Fully settled bills are left untouched.
     /// </summary>
     public async Task<RepostResult> OpenBillsAsync(Guid companyId, bool apply, CancellationToken ct = default)
     {
@@ -126,13 +126,12 @@ public sealed class RepostingService
 
         var billIds = bills.Select(b => b.Id).ToList();
 
-        // Tenders for every loaded bill are fetched, closed ones included; cancelled tenders are
-        // removed in memory before summing.
-        var paidByBill = (await _db.HospitalityTenders.AsNoTracking()
+        // Allocations for every loaded bill are fetched; those of cancelled vouchers are deleted
+        // and so never read.
+        var paidByBill = (await _db.BillAllocations.AsNoTracking()
                 .Where(a => billIds.Contains(a.OpenBillId))
-                .Select(a => new { a.OpenBillId, a.Amount, a.Cancelled })
+                .Select(a => new { a.OpenBillId, a.Amount })
                 .ToListAsync(ct))
-            .Where(a => !a.Cancelled)
             .GroupBy(a => a.OpenBillId)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Amount));
 
@@ -146,29 +145,26 @@ public sealed class RepostingService
         foreach (var b in bills)
         {
             // Never re-state a settled bill.
-            if (b.Status == OpenBillStatus.Closed) continue;
+            if (b.Amount - b.Settled == 0) continue;
 
-            // A bill with no live tenders gets paid 0, so its expected balance equals its Total.
+            // A bill with no allocations gets paid 0, so its expected balance equals its Amount.
             var paid = paidByBill.GetValueOrDefault(b.Id);
-            var balance = b.Total - paid;
-            // Both fields must already match for the bill to be skipped; with Total 100 and live
-            // tenders of 30, the expected values are PaidTotal 30 and Balance 70.
-            if (b.PaidTotal == paid && b.Balance == balance) continue;
+            var balance = b.Amount - paid;
+            // Settled must already match for the bill to be skipped; with Amount 100 and
+            // allocations of 30, the expected values are Settled 30 and balance 70.
+            if (b.Settled == paid) continue;
 
             // When the party is not among this company's parties, the first 8 characters of its id
             // are used instead.
             var partyLabel = partyMap.FirstOrDefault(p => p.Id == b.PartyId)?.Name
                 ?? b.PartyId.ToString()[..8];
-            var label = $"{b.Code} · {partyLabel}";
-            // The change row reports only the old and new Balance, although PaidTotal is also
-            // written when apply is set.
-            changes.Add(new RepostChange(b.Id, label, b.Balance, balance));
+            var label = $"{b.BillNo} · {partyLabel}";
+            // The change row reports the old and new balance; Settled is what is written when
+            // apply is set.
+            changes.Add(new RepostChange(b.Id, label, b.Amount - b.Settled, balance));
 
             if (apply)
-            {
-                b.PaidTotal = paid;
-                b.Balance = balance;
-            }
+                b.Settled = paid;
         }
         if (apply && changes.Count > 0) await _db.SaveChangesAsync(ct);
         return new RepostResult("open-bills", bills.Count, changes.Count, apply, changes);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BririVex.Domain.Catalog;
 using BririVex.Domain.Sales;
-using BririVex.Infrastructure.Persistence;
 
 namespace BririVex.Infrastructure.Services;
 

@@ -615,7 +615,7 @@ public sealed class SalesAdminService
         if (byRef is not null) throw new PostingException($"Quotation {q.Number} is already converted to invoice {byRef}.");
 
         // The request reuses the quotation's quantities, prices, discounts, charges and customer
-        // fields line for line. Exchange value is zero and stock adjustment is passed as false.
+        // fields line for line.
         var req = new SaleRequest(
             ClientDocumentId: clientDocumentId,
             Kind: SalesKind.Sales,
@@ -629,17 +629,15 @@ public sealed class SalesAdminService
             PricingMode: q.PricingMode,
             TaxType: q.TaxType,
             PlaceOfSupply: q.PlaceOfSupply,
-            BillDiscount: q.BillDiscount,
-            ExchangeValue: 0,
+            BillDiscountAmount: q.BillDiscount,
             LessAmount: q.LessAmount,
-            Freight: q.Freight.Amount,
+            FreightAmount: q.Freight.Amount,
             FreightGstPercent: q.Freight.GstPercent,
-            Loading: q.Loading.Amount,
+            LoadingAmount: q.Loading.Amount,
             LoadingGstPercent: q.Loading.GstPercent,
             SalesmanId: q.SalesmanId,
-            FromQuotationId: q.Id,
-            AdjustStock: false,
-            Narration: $"Against quotation {q.Number}");
+            ReferenceDocumentId: q.Id,
+            Remarks: $"Against quotation {q.Number}");
 
         // The invoice is created and posted by SalesPostingService; the stamp below is written
         // only after that call returns without throwing.

@@ -479,5 +479,3 @@ public sealed class SalesPostingService
     }
 }
 
-/// <summary>A user-facing posting failure (negative stock, unbalanced) — shown to the cashier as-is.</summary>
-public sealed class PostingException(string message) : Exception(message);
