@@ -65,9 +65,9 @@ public sealed class ImportController : ControllerBase
     {
         try
         {
-            // The request's cancellation token and the caller's user reference are handed to the
-            // service.
-            var result = await new LegacyImportService(db).ImportAsync(o, ctx.UserReference, ct);
+            // The import goes into the caller's company and branch, with the request's cancellation
+            // token.
+            var result = await new LegacyImportService(db).ImportAsync(ctx.CompanyId!.Value, ctx.BranchId!.Value, o, ct);
             return Ok(result);
         }
         catch (ArgumentException ex)
@@ -79,7 +79,7 @@ public sealed class ImportController : ControllerBase
         catch (Exception ex) when (ex is Microsoft.Data.SqlClient.SqlException or InvalidOperationException)
         {
             log.LogError(ex, "Legacy import failed");
-            return BadRequest(new { error = "The import failed and was rolled back: " + ex.Message });
+            return BadRequest(new { error = "The import failed; the parts finished before it stay saved: " + ex.Message });
         }
     }
 }

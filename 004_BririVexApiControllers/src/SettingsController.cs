@@ -543,7 +543,7 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     {
         // SMS rows are listed without a branch, matching SaveSms, which always stores them at
         // company level.
-        List<SettingsAdminService.Row> list = await this._settings.ListAsync(this.Company, "sms");
+        List<SettingsAdminService.Row> list = await this._settings.ListAsync(this.Company, "sms", null);
         return this.Ok(list);
     }
 

@@ -40,7 +40,7 @@ public sealed class SyncController : ControllerBase
     public async Task<IActionResult> Register(RegisterTerminalRequest r, [FromServices] IRequestContext ctx)
     {
         // Only a central install keeps the node registry that counters authenticate against.
-        if (_opt.Mode != DeploymentMode.Central)
+        if (_opt.Mode != DeploymentMode.Server)
             return BadRequest(new { error = "Counters can only be registered on the central server." });
         // Length is checked before upper-casing, so "ab" becomes "AB" and the uniqueness check
         // below compares the normalized code.
@@ -86,7 +86,7 @@ public sealed class SyncController : ControllerBase
         if (node is null || node.Id != req.NodeId) return Unauthorized();
         // Counter may only push its own company's data.
         if (req.Changes.Any(c => c.CompanyId.HasValue && c.CompanyId != node.CompanyId)) return Forbid();
-        var result = await _engine.ApplyAsync(_db, req.Changes, fromCenter: true);
+        var result = await _engine.ApplyAsync(_db, req.Changes, relog: true);
         return Ok(result);
     }
 

@@ -48,6 +48,9 @@ public sealed class SyncClient : BackgroundService
     private readonly ILogger<SyncClient> _log;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
+    /// <summary>The headers a counter sends its node id and key in.</summary>
+    public const string HeaderNode = "X-Node-Id", HeaderKey = "X-Node-Key";
+
     public SyncStatus Status { get; private set; } = new(false, null, 0, null);
 
     public SyncClient(IServiceScopeFactory scopes, IHttpClientFactory http,
@@ -93,10 +96,10 @@ public sealed class SyncClient : BackgroundService
             var client = _http.CreateClient("sync");
             client.BaseAddress = new Uri(_opt.ServerUrl!.TrimEnd('/') + "/");
             // Removing first leaves exactly one value for each header.
-            client.DefaultRequestHeaders.Remove("X-Node-Id");
-            client.DefaultRequestHeaders.Remove("X-Node-Key");
-            client.DefaultRequestHeaders.Add("X-Node-Id", _node.NodeId.ToString());
-            client.DefaultRequestHeaders.Add("X-Node-Key", _opt.NodeKey ?? "");
+            client.DefaultRequestHeaders.Remove(HeaderNode);
+            client.DefaultRequestHeaders.Remove(HeaderKey);
+            client.DefaultRequestHeaders.Add(HeaderNode, _node.NodeId.ToString());
+            client.DefaultRequestHeaders.Add(HeaderKey, _opt.NodeKey ?? "");
 
             // ---- PUSH ---- whole unsent tail, batch-at-a-time.
             // Batch membership = whole group: expand each page so a boundary
