@@ -73,7 +73,7 @@ public static class Printing
             // A port of zero or below falls back to 9100. The connect is waited on for at most
             // four seconds, and the using declaration disposes the TcpClient when the method
             // leaves.
-            if (!tcp.ConnectAsync(host.Trim(), port <= 0 ? 9100 : port).Wait(TimeSpan.FromSeconds(4)) || !tcp.Connected)
+            if (!tcp.ConnectAsync(host.Trim(), port <= 0 ? 9100 : port).ContinueWith(_ => { }).Wait(TimeSpan.FromSeconds(4)) || !tcp.Connected)
                 throw new InvalidOperationException(
                     $"No answer from the printer at {host}:{(port <= 0 ? 9100 : port)}. Check its IP address and that it is on the same network.");
             using var stream = tcp.GetStream();
