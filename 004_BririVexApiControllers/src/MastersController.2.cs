@@ -20,8 +20,6 @@ using BririVex.Domain.Parties;
 using BririVex.Domain.Sales;
 using BririVex.Domain.Security;
 using BririVex.Infrastructure.Data;
-using BririVex.Infrastructure.Platform;
-using BririVex.Infrastructure.Printing;
 using BririVex.Infrastructure.Services;
 
 namespace BririVex.Api.Controllers;

@@ -9,8 +9,6 @@ using BririVex.Domain.Parties;
 
 namespace BririVex.Api.Controllers;
 
-[ApiController, Authorize]
-[Route("api/masters")]
 public sealed partial class MastersController : ControllerBase
 {
     /// <summary>
@@ -27,10 +25,10 @@ public sealed partial class MastersController : ControllerBase
         string? BankName, string? AccountName, string? AccountNumber, string? Ifsc,
         string? BranchName, string? UpiId, PricingMode PriceLevel, decimal CreditLimit,
         int CreditDays, decimal OpeningBalance, bool OpeningIsDebit,
-        DateOnly? DateOfBirth, DateOnly? Anniversary, string? MembershipCardNo, bool IsActive);
+        DateOnly? DateOfBirth, DateOnly? Anniversary, string? MembershipCardNo, bool IsActive = true);
 
     /// <summary>
-    /// Unlike PartyDto, IsActive defaults to true, so a body that leaves it out gives an active
+    /// As in PartyDto, IsActive defaults to true, so a body that leaves it out gives an active
     /// employee. BasicSalary and RentAmount carry no range limit on the record.
     /// </summary>
     public sealed record EmployeeDto(

@@ -1,31 +1,25 @@
 /*
- * Creates ledger account groups and item categories for the current company from POSTed data. Each
- * handler rejects a blank name or an existing trimmed name, builds the entity, saves it through
- * ccq and returns the new Id.
+ * Creates ledger account groups for the current company from POSTed data. The handler rejects a
+ * blank name or an existing trimmed name, builds the entity, saves it through ccq and returns the
+ * new Id.
  */
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using BririVex.Api.Crypto;
 using BririVex.Domain.Accounting;
 using BririVex.Domain.Catalog;
 using BririVex.Domain.Organization;
 using BririVex.Domain.Parties;
-using BririVex.Infrastructure.Auth;
-using BririVex.Infrastructure.Db;
 
 namespace BririVex.Api.Controllers;
 
 public sealed partial class MastersController : ControllerBase
 {
-    // ---------- Employee ----------
-    public sealed partial record EmployeeDto;
-
     // ---------- Pay mode links ----------
     public sealed record PayModeLinkDto(string PayMode, Guid? AccountId);
 
     // ---------- Account-group Create ----------
-    [HttpPost("account-groups")]
+    [HttpPost("account-groups"), Security.Permission("master.account-groups", Domain.Security.PermissionAction.Create)]
     public async Task<IActionResult> CreateAccountGroup([FromBody] AccountGroupDto d)
     {
         if (string.IsNullOrWhiteSpace(d.Name)) return Bad("Group name is required.");
@@ -47,18 +41,5 @@ public sealed partial class MastersController : ControllerBase
         // Id is read only after SaveChangesAsync, so a key the store sets on insert is returned.
         await ccq.SaveChangesAsync();
         return Ok(new { Id = g2.Id });
-    }
-
-    // ---------- CategoryMaster (product groups) ----------
-    [HttpPost("categories")]
-    public async Task<IActionResult> CreateCat([FromBody] CategoryDto d)
-    {
-        if (string.IsNullOrWhiteSpace(d.Name)) return Bad("Name is required.");
-        // Trimming matches the account-group handler.
-        if (await ccq.Categories.AnyAsync(c => c.Name == d.Name.Trim())) return Bad("This item group already exists.");
-        var c = new Category { CompanyId = Company, Name = d.Name.Trim(), LocalName = N(d.LocalName), ParentId = d.ParentId, SortOrder = d.SortOrder };
-        ccq.Categories.Add(c);
-        await ccq.SaveChangesAsync();
-        return Ok(new { Id = c.Id });
     }
 }

@@ -19,7 +19,7 @@ namespace BririVex.Api.Controllers;
 public sealed partial class MastersController : ControllerBase
 {
     [HttpGet("parties")]
-    public async Task<IActionResult> Parties(string? q, PartyType? type, string? stat, string? sort, bool desc, int? page, int? size, int take)
+    public async Task<IActionResult> Parties(string? q, PartyType? type, string? stat, string? sort, bool desc, int? page, int? size, int take = 5000)
     {
         var query = db.Parties.AsNoTracking();
         // Each type filter only excludes the opposite type, so Both parties appear in either view;
@@ -52,7 +52,7 @@ public sealed partial class MastersController : ControllerBase
                 PartyType = (int)p.Type,
                 Kind = p.Type == PartyType.Both ? "customer" : p.Type.ToString().ToLowerInvariant(),
                 isActive = p.IsActive,
-                p.Phone,
+                Phone = p.Mobile,
                 p.Mobile,
                 p.Email,
                 City = p.Address.City,
@@ -115,7 +115,7 @@ public sealed partial class MastersController : ControllerBase
             PartyType = (int)p.Type,
             Kind = p.Type == PartyType.Both ? "customer" : p.Type.ToString().ToLowerInvariant(),
             isActive = p.IsActive,
-            p.Phone,
+            Phone = p.Mobile,
             p.Mobile,
             p.Email,
             City = p.Address.City,

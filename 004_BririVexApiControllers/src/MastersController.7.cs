@@ -1,5 +1,5 @@
 /*
- * Serves the till's unit and tax-rate lookups as read-only queries, and stores each pay mode's
+ * Serves the till's tax-rate lookup as a read-only query, and stores each pay mode's
  * ledger link as a company-wide setting row keyed by the pay mode's name.
  */
 using Microsoft.AspNetCore.Authorization;
@@ -20,11 +20,6 @@ namespace BririVex.Api.Controllers;
 /// </summary>
 public sealed partial class MastersController : ControllerBase
 {
-    [HttpGet("units")]
-    public async Task<IActionResult> Units() =>
-        Ok(await db.Units.AsNoTracking().OrderBy(u => u.Code)
-            .Select(u => new { u.Id, u.Code, u.Name, u.Uqc, u.DecimalPlaces }).ToListAsync());
-
     [HttpGet("taxrates")]
     public async Task<IActionResult> TaxRates() =>
         Ok((await db.TaxRates.AsNoTracking()
@@ -32,7 +27,7 @@ public sealed partial class MastersController : ControllerBase
             .OrderBy(t => t.GstPercent).ThenBy(t => t.CessPercent));
 
     /// <summary>Point several pay modes at a bank / cash ledger.</summary>
-    [HttpPut("paymodes/links"), Authorize(Roles = "Admin")]
+    [HttpPut("paymodes/links"), Security.Permission("master.paymode-bank", Domain.Security.PermissionAction.Edit)]
     public async Task<IActionResult> SavePayModeLinks([FromBody] PayModeLinkDto[] links)
     {
         foreach (var l in links)

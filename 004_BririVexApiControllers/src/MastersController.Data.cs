@@ -17,6 +17,9 @@ namespace BririVex.Api.Controllers;
 /// <summary>Account ledgers and customer/supplier masters.</summary>
 public sealed partial class MastersController
 {
+    /// <summary>The shared DbContext, under the name the ledger, party and account-group actions use.</summary>
+    private BririVexDbContext ccq => db;
+
     // --- Account groups / ledgers ------------------------------------------
 
     [HttpDelete("account-groups/{id:guid}")]

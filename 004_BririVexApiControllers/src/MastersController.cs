@@ -1,7 +1,7 @@
 /*
  * Serves the back-office master lists over HTTP under one route: generic lookup rows that share a
  * table and are told apart by group, a self-referencing item group tree, units of measure, a
- * static tax rate list and a self-referencing account group tree. Every write action carries a
+ * company's tax rate list and a self-referencing account group tree. Every write action carries a
  * permission attribute naming a screen key and an add, edit or delete action, while most reads
  * carry none. Writes follow the same path: load the tracked row, validate, copy the trimmed DTO
  * values onto the entity, then save once through the shared DbContext. Deletes first look for rows
@@ -46,7 +46,7 @@ public sealed partial class MastersController(BririVexDbContext db, IRequestCont
 
     // ---- Reference masters ---------------------------------------------
     /// <summary>The lookup groups + their labels (drives the generic screen).</summary>
-    [HttpGet("lookup-groups"), Security.Permission("master.lookups")]
+    [HttpGet("lookup-groups"), Security.Permission("master.lookups", PermissionAction.View)]
     public IActionResult Groups() =>
         Ok(LookupGroups.Select(g => new { key = g.Item1, label = g.Item2 }));
 
@@ -254,9 +254,10 @@ public sealed partial class MastersController(BririVexDbContext db, IRequestCont
     {
         // The code is trimmed and upper-cased, so "kg " and "KG" collide in the duplicate check.
         // Decimal places are clamped to 0–3, so 5 is stored as 3 and -1 as 0.
+        if (string.IsNullOrWhiteSpace(d.Code) || string.IsNullOrWhiteSpace(d.Name)) return Bad("Code and name are required.");
         var code = d.Code.Trim().ToUpperInvariant();
         if (await db.Units.AnyAsync(u => u.Code == code)) return Bad("This unit already exists.");
-        var u = new Unit { Code = code, Name = d.Name.Trim(), Uqc = N(d.Uqc), DecimalPlaces = Math.Clamp(d.DecimalPlaces, 0, 3) };
+        var u = new Unit { CompanyId = Company, Code = code, Name = d.Name.Trim(), Uqc = N(d.Uqc), DecimalPlaces = Math.Clamp(d.DecimalPlaces, 0, 3) };
         db.Units.Add(u);
         await db.SaveChangesAsync();
         return Ok(new { id = u.Id });
@@ -287,7 +288,7 @@ public sealed partial class MastersController(BririVexDbContext db, IRequestCont
     }
 
     [HttpGet("tax-rates")]
-    public Task<IActionResult> TaxRates() => Task.FromResult<IActionResult>(Ok(TaxRateCatalog.All));
+    public Task<IActionResult> TaxRateList() => TaxRates();
 
     [HttpGet("account-groups")]
     public async Task<IActionResult> AccountGroups()
@@ -304,24 +305,6 @@ public sealed partial class MastersController(BririVexDbContext db, IRequestCont
             nature = g.Nature.ToString(), g.AffectsGrossProfit,
             g.PrintOrder, g.IsSystem,
         }));
-    }
-
-    [HttpPost("account-groups"), Security.Permission("master.account-groups", PermissionAction.Create)]
-    public async Task<IActionResult> CreateAccountGroup(AccountGroupDto d)
-    {
-        if (string.IsNullOrWhiteSpace(d.Name)) return Bad("Group name is required.");
-        // Account group names are unique across the whole set, whatever their parent.
-        var exists = await db.AccountGroups.AnyAsync(x => x.Name == d.Name.Trim());
-        if (exists) return Bad("This group already exists.");
-        var g = new AccountGroup
-        {
-            CompanyId = Company, Name = d.Name.Trim(), ParentId = d.ParentId,
-            Nature = d.Nature, AffectsGrossProfit = d.AffectsGrossProfit,
-            PrintOrder = d.PrintOrder,
-        };
-        db.AccountGroups.Add(g);
-        await db.SaveChangesAsync();
-        return Ok(new { id = g.Id });
     }
 
     [HttpPut("account-groups/{id:guid}"), Security.Permission("master.account-groups", PermissionAction.Edit)]
