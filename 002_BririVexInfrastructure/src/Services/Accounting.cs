@@ -203,7 +203,7 @@ public sealed class DataSeeder
             });
 
         // Groups are created before accounts because each account needs its group's Id; Sundry
-        // Creditors, Bank Accounts, Stock-in-hand and Fixed Assets start with no accounts.
+        // Creditors, Bank Accounts and Fixed Assets start with no accounts.
         var capital = AddGroup("Capital Account", AccountNature.Equity);
         var current = AddGroup("Current Liabilities", AccountNature.Liability);
         var duties = AddGroup("Duties & Taxes", AccountNature.Liability, current.Id);
@@ -212,7 +212,7 @@ public sealed class DataSeeder
         var cash = AddGroup("Cash-in-hand", AccountNature.Asset, assets.Id);
         AddGroup("Bank Accounts", AccountNature.Asset, assets.Id);
         var debtors = AddGroup("Sundry Debtors", AccountNature.Asset, assets.Id);
-        AddGroup("Stock-in-hand", AccountNature.Asset, assets.Id);
+        var stock = AddGroup("Stock-in-hand", AccountNature.Asset, assets.Id);
         AddGroup("Fixed Assets", AccountNature.Asset);
         var sales = AddGroup("Sales Accounts", AccountNature.Income, gp: true);
         var purchase = AddGroup("Purchase Accounts", AccountNature.Expense, gp: true);
@@ -226,6 +226,7 @@ public sealed class DataSeeder
         AddAccount(capital, "Opening Balance Difference", SystemAccount.OpeningBalanceDifference);
         AddAccount(cash, "Cash", SystemAccount.Cash, bank: true);
         AddAccount(debtors, "Walk-in Customer", SystemAccount.WalkInCustomer);
+        AddAccount(stock, "Stock in Hand", SystemAccount.Stock);
         AddAccount(sales, "Sales", SystemAccount.Sales);
         AddAccount(sales, "Sales Return", SystemAccount.SalesReturn);
         AddAccount(purchase, "Purchase", SystemAccount.Purchase);

@@ -51,6 +51,106 @@ public sealed class StoresService
 
     // ---------------------------------------------------------- gate passes
 
+    /// <summary>
+    /// Post a Goods Inward, Goods Issue or Damage entry. An issue sent to another branch also
+    /// writes the StockTransfer that branch receives; a damage entry posts its loss as a voucher.
+    /// </summary>
+    public async Task<StoreDocument> PostStoreDocAsync(Guid companyId, Guid branchId, StoreDocRequest req,
+        CancellationToken ct = default)
+    {
+        // As in production, rows with no item or zero quantity are dropped without error.
+        var rows = req.Lines.Where(l => l.ItemId != Guid.Empty && l.Qty != 0).ToList();
+        if (rows.Count == 0) throw new PostingException("Add at least one item.");
+        if (rows.Any(l => l.Qty < 0)) throw new PostingException("Quantity must be greater than zero.");
+        // A damage line takes its own reason, else the entry's, and it must be Damage or Expiry.
+        if (req.Kind == StoreDocKind.Damage && rows.Any(l => !IsDamageReason(N(l.Reason) ?? req.Reason)))
+            throw new PostingException("Choose Damage or Expiry as the reason.");
+        // Only an issue is sent to another branch; ToBranchId is ignored on the other kinds.
+        var to = req.Kind == StoreDocKind.GoodsIssue ? req.ToBranchId : null;
+        if (to == branchId) throw new PostingException("Choose another branch to send the goods to.");
+        if (to is { } tb && !await _db.Branches.AnyAsync(b => b.Id == tb && b.CompanyId == companyId, ct))
+            throw new PostingException("The receiving branch does not exist.");
+
+        var company = await _db.Companies.FirstAsync(c => c.Id == companyId, ct);
+        var date = req.Date ?? DateOnly.FromDateTime(DateTime.Now);
+        CheckLock(company.BooksLockedUpTo, date);
+
+        var (items, batches, units) = await LoadAsync(rows.Select(l => l.ItemId), rows.Select(l => l.BatchId), ct);
+        // Stock leaving the branch (issue, damage) must be on hand.
+        if (req.Kind != StoreDocKind.GoodsInward)
+            await CheckStockAsync(companyId, branchId, rows.Select(l => (l.ItemId, l.BatchId, l.Qty)), items, ct);
+
+        // A transfer is numbered in the StockTransfer series, which the receipt's StockTransferIn
+        // series answers; other entries in their own series.
+        var doc = new StoreDocument
+        {
+            CompanyId = companyId, BranchId = branchId, Kind = req.Kind,
+            Status = DocumentStatus.Posted, Date = date,
+            Number = await _numbers.NextAsync(companyId, branchId, to != null ? DocumentType.StockTransfer
+                : req.Kind switch
+                {
+                    StoreDocKind.GoodsInward => DocumentType.StockReceipt,
+                    StoreDocKind.GoodsIssue => DocumentType.StockIssue,
+                    _ => DocumentType.StockAdjustment,
+                }, date, company.FinancialYearStartMonth, ct),
+            OtherBranchId = to, Reason = N(req.Reason), Remarks = N(req.Remarks),
+        };
+
+        int i = 0;
+        foreach (var l in rows)
+        {
+            if (!items.TryGetValue(l.ItemId, out var it)) throw new PostingException("An item on the entry no longer exists.");
+            Batch? b = l.BatchId is { } bid ? batches.GetValueOrDefault(bid) : null;
+            if (l.BatchId != null && (b == null || b.ItemId != it.Id))
+                throw new PostingException($"{it.Name}: the batch does not belong to this item.");
+
+            // A cost given on the line wins; otherwise the batch cost, landing cost, purchase price.
+            var cost = l.UnitCost ?? CostOf(it, b);
+            doc.Lines.Add(new StoreDocumentLine
+            {
+                DocumentId = doc.Id, LineNo = ++i, ItemId = it.Id, BatchId = b?.Id,
+                ItemCode = it.Code, ItemName = it.Name, UnitCode = units.GetValueOrDefault(it.UnitId, "NOS"),
+                Qty = l.Qty, UnitCost = R4(cost), Value = R2(l.Qty * cost),
+                Reason = req.Kind == StoreDocKind.Damage ? NormalizeDamage(N(l.Reason) ?? req.Reason) : N(l.Reason),
+            });
+        }
+        doc.TotalQty = doc.Lines.Sum(l => l.Qty);
+        doc.TotalValue = doc.Lines.Sum(l => l.Value);
+        _db.StoreDocuments.Add(doc);
+
+        // Inward adds stock; an issue and a damage line (Damaged or Expiry) take it out.
+        foreach (var l in doc.Lines)
+            AddMovement(companyId, branchId, l.ItemId, l.BatchId,
+                req.Kind == StoreDocKind.GoodsInward ? MovementType.StockIn
+                : req.Kind == StoreDocKind.GoodsIssue ? MovementType.AdjustmentOut
+                : l.Reason == "Expiry" ? MovementType.Expiry : MovementType.Damaged,
+                date, doc.Id, l.Id, doc.Number, req.Kind == StoreDocKind.GoodsInward ? l.Qty : -l.Qty, l.UnitCost);
+
+        // The receiving branch sees the transfer as pending until it books the receipt.
+        if (to is { } toBranch)
+        {
+            var t = new StockTransfer
+            {
+                Number = doc.Number, Date = date, FromBranchId = branchId, ToBranchId = toBranch,
+                Status = DocumentStatus.Posted, Remarks = doc.Remarks,
+                LinesJson = JsonSerializer.Serialize(doc.Lines.Select(l => new TransferLine
+                {
+                    ItemId = l.ItemId, BatchId = l.BatchId, ItemCode = l.ItemCode, ItemName = l.ItemName,
+                    UnitCode = l.UnitCode, Qty = l.Qty, UnitCost = l.UnitCost,
+                }).ToList(), Json),
+            };
+            _db.StockTransfers.Add(t);
+            doc.TransferId = t.Id;
+        }
+
+        // Damaged or expired stock is a loss: debit the adjustment ledger, credit stock.
+        if (req.Kind == StoreDocKind.Damage)
+            await PostVoucherAsync(doc, SystemAccount.StockAdjustment, SystemAccount.Stock, $"Damage {doc.Number}", ct);
+
+        await _db.SaveChangesAsync(ct);
+        return doc;
+    }
+
     /// <summary>Receive a transfer sent to this branch as a Transfer In entry.</summary>
     public async Task<StoreDocument> ReceiveTransferAsync(Guid companyId, Guid branchId, Guid transferId,
         DateOnly? date, string remarks, CancellationToken ct = default)
@@ -84,7 +184,7 @@ public sealed class StoresService
 
         var doc = new StoreDocument
         {
-            CompanyId = companyId, BranchId = branchId, Kind = StoreDocKind.TransferIn,
+            CompanyId = companyId, BranchId = branchId, Kind = StoreDocKind.GoodsInward,
             Status = DocumentStatus.Posted, Date = d,
             Number = await _numbers.NextAsync(companyId, branchId, DocumentType.StockTransferIn, d,
                 company.FinancialYearStartMonth, ct),
@@ -144,7 +244,7 @@ public sealed class StoresService
             // Cancelling the sending side is blocked once the transfer is received; otherwise the
             // transfer becomes Cancelled, which drops it from PendingTransfersAsync and makes
             // ReceiveTransferAsync reject it.
-            if (doc.Kind == StoreDocKind.TransferOut)
+            if (doc.Kind == StoreDocKind.GoodsIssue)
             {
                 if (t.Received) throw new PostingException(
                     "The receiving branch has already received this transfer. Ask them to cancel the receipt first.");
@@ -153,7 +253,7 @@ public sealed class StoresService
             else
                 t.Received = false;
         }
-        else if (doc.Kind == StoreDocKind.TransferIn)
+        else if (doc.Kind == StoreDocKind.GoodsInward)
         {
             // Cancelling stock in takes stock back out — make sure that is still possible.
             var items = await _db.Items.Where(i => doc.Lines.Select(l => l.ItemId).Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
