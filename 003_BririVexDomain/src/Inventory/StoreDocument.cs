@@ -1,5 +1,5 @@
 /*
- * Holds the store documents (goods inward, goods issue, damage, transfer out and transfer in) with
+ * Holds the store documents (goods inward, goods issue and damage) with
  * their lines, and the branch-to-branch transfer whose lines travel as JSON until the receiving
  * branch books them.
  */
@@ -48,9 +48,7 @@ public enum StoreDocKind
 {
     GoodsInward,
     GoodsIssue,
-    Damage,
-    TransferOut,
-    TransferIn
+    Damage
 }
 
 /// <summary>
