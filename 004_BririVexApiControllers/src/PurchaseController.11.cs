@@ -26,12 +26,12 @@ public sealed partial class PurchaseController
         if (!await CanAny(PermissionAction.View, AnyPurchaseScreen))
             return Denied("purchase.entry", PermissionAction.View);
 
-        var party  = await ccx.Parties.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id);
+        var party  = await db.Parties.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id);
         if (party == null) return NotFound();
         // FirstAsync throws if the current company or branch row is missing, unlike the party
         // lookup, which returns 404.
-        var company = await ccx.Companies.AsNoTracking().FirstAsync(c => c.Id == Company.Id);
-        var branch  = await ccx.Branches.AsNoTracking().FirstAsync(b => b.Id == Branch.Id);
+        var company = await db.Companies.AsNoTracking().FirstAsync(c => c.Id == Company);
+        var branch  = await db.Branches.AsNoTracking().FirstAsync(b => b.Id == Branch);
 
         // Origin is the branch's state, falling back to the company's.
         var originState = branch.Address.StateCode ?? company.Address.StateCode;
@@ -41,7 +41,7 @@ public sealed partial class PurchaseController
 
         // Only three columns are fetched, and the sums and count below run in memory over this one
         // list.
-        var bills = await ccx.OpenBills.AsNoTracking().Where(b => b.PartyId == id)
+        var bills = await db.OpenBills.AsNoTracking().Where(b => b.PartyId == id)
             .Select(b => new { b.IsReceivable, b.Amount, b.Settled }).ToListAsync();
         var onAccount   = bills.Where(b => !b.IsReceivable).Sum(b => b.Amount - b.Settled);
         var openExpense = bills.Where(b =>  b.IsReceivable).Sum(b => b.Amount - b.Settled);

@@ -29,15 +29,15 @@ public sealed partial class PurchaseController : ControllerBase
     {
         // The permission check runs before the blank-query shortcut, so a caller without
         // permission is denied even when the search is empty.
-        if (!await Can("purchase.barcode-print")) return Denied("purchase.barcode-print");
+        if (!await Can("purchase.barcode-print", PermissionAction.View)) return Denied("purchase.barcode-print", PermissionAction.View);
         if (string.IsNullOrWhiteSpace(q)) return Ok(Array.Empty<object>());
 
         // Barcodes are eager-loaded because each row prints the first one. Results are ordered by
         // name and capped at 40.
-        var items = await ccx.Items.AsNoTracking().Include(i => i.Barcodes).Where(i => i.IsActive)
+        var items = await db.Items.AsNoTracking().Include(i => i.Barcodes).Where(i => i.IsActive)
             .WhereMatches(q).OrderBy(i => i.Name).Take(40).ToListAsync();
-        var look = await ccx.Lookups.AsNoTracking().ToDictionaryAsync(l => l.Id, l => l.Name);
-        var units = await ccx.Units.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.Code);
+        var look = await db.Lookups.AsNoTracking().ToDictionaryAsync(l => l.Id, l => l.Name);
+        var units = await db.Units.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.Code);
         // For example, an item with no barcodes and an unknown unit id gets its code as the
         // barcode and "NOS" as the unit. Its lineId and number stay null because no document line
         // exists.

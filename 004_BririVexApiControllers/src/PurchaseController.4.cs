@@ -7,24 +7,19 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using BririVex.Api.Contracts;
-using BririVex.Application.Documents;
 using BririVex.Domain.Common;
 
 namespace BririVex.Api.Controllers;
 
-[ApiController]
-[Authorize]
-[Route("api/purchase")]
 public sealed partial class PurchaseController : ControllerBase
 {
     async Task<List<object>> BuildSelectionsAsync(List<BririVex.Domain.Catalog.Item> items, Guid? onlyBatch = null)
     {
         var taxIds = items.Select(i => i.TaxRateId).ToList();
-        var taxRatesById = await ccx.TaxRates.AsNoTracking()
+        var taxRatesById = await db.TaxRates.AsNoTracking()
             .Where(t => taxIds.Contains(t.Id)).ToDictionaryAsync(t => t.Id);
         var unitIds = items.Select(i => i.UnitId).ToList();
-        var units = await ccx.Units.AsNoTracking()
+        var units = await db.Units.AsNoTracking()
             .Where(u => unitIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => u.Code);
         var selections = new List<object>();
         foreach (var i in items)
@@ -36,26 +31,25 @@ public sealed partial class PurchaseController : ControllerBase
             // item-level row with an empty batch number and null dates.
             object Selection(BririVex.Domain.Catalog.Batch? b, decimal stock) => new
             {
-                itemId = i.Id, batchId = b?.Id, itemCode = i.Code, barcode = i.Barcode,
+                itemId = i.Id, batchId = b?.Id, itemCode = i.Code, barcode = i.Barcodes.FirstOrDefault()?.Barcode,
                 itemName = i.Name, unitCode = units.TryGetValue(i.UnitId, out var uc) ? uc : "",
-                batchNumber = b?.BatchNumber ?? "",
+                batchNumber = b?.BatchNo ?? "",
                 expiryDate = b != null && b.ExpiryDate.HasValue ? b.ExpiryDate.Value.ToString("yyyy-MM-dd") : null,
-                productionDate = b != null && b.ProductionDate.HasValue ? b.ProductionDate.Value.ToString("yyyy-MM-dd") : null,
-                expiryMonths = b?.ExpiryMonths,
-                currentStock = FormatStockForClient(stock), unitFactor = Math.Round(UnitPriceCalculator.GetItemUnitFactor(i), 6), stock2 = 0m, basePrice = i.PurchasePrice,
-                taxRateId = i.TaxRateId, taxRatePercent = t?.RatePercent ?? 0m,
-                minimumSalePrice = i.MinimumSalePrice, lineQty = 0, lineUnitPrice = i.PurchasePrice,
-                defaultExpiryMonths = i.DefaultExpiryMonths, batchMethod = batchMethodName(i.BatchMethod)
+                productionDate = b != null && b.MfgDate.HasValue ? b.MfgDate.Value.ToString("yyyy-MM-dd") : null,
+                // Stock and rates are kept in the item's own unit, so its unit factor is 1.
+                currentStock = FormatStockForClient(stock), unitFactor = 1m, stock2 = 0m, basePrice = i.PurchasePrice,
+                taxRateId = i.TaxRateId, taxRatePercent = t?.GstPercent ?? 0m,
+                lineQty = 0, lineUnitPrice = i.PurchasePrice
             };
 
-            var totalStock = await cda.OnHandAsync(Company, Branch, i.Id);
+            var totalStock = await stock.OnHandAsync(Company, Branch, i.Id);
             List<BririVex.Domain.Catalog.Batch> batches;
             // A requested batch is loaded by id alone, without checking its item or whether the
             // item tracks batches.
             if (onlyBatch is Guid ob)
-                batches = await ccx.Batches.AsNoTracking().Where(b => b.Id == ob).ToListAsync();
+                batches = await db.Batches.AsNoTracking().Where(b => b.Id == ob).ToListAsync();
             else if (i.TrackBatches)
-                batches = await ccx.Batches.AsNoTracking().Where(b => b.ItemId == i.Id).ToListAsync();
+                batches = await db.Batches.AsNoTracking().Where(b => b.ItemId == i.Id).ToListAsync();
             else
                 batches = [];
 
@@ -74,7 +68,7 @@ public sealed partial class PurchaseController : ControllerBase
             // gives 17 batch rows, and older batches with stock are not listed.
             foreach (var b in batches.OrderByDescending(b => b.CreatedAtUtc).Take(20))
             {
-                var bs = await cda.OnHandAsync(Company, Branch, i.Id, b.Id);
+                var bs = await stock.OnHandAsync(Company, Branch, i.Id, b.Id);
                 // A requested batch is listed whatever its stock.
                 if (bs <= 0 && onlyBatch == null) continue;
                 selections.Add(Selection(b, bs));
@@ -82,4 +76,8 @@ public sealed partial class PurchaseController : ControllerBase
         }
         return selections;
     }
+
+    /// <summary>A stock quantity as the client shows it: to three decimals, as stock is
+    /// written elsewhere ("0.###").</summary>
+    static decimal FormatStockForClient(decimal stock) => Math.Round(stock, 3);
 }

@@ -29,12 +29,13 @@ public sealed partial class PurchaseController : ControllerBase
     /// <param name="id">Identifier.</param>
     /// <returns>Response.</returns>
     [HttpGet("{id:guid}")]
+    [HttpGet("documents/{id:guid}")]
     public async Task<IActionResult> Get(Guid id)
     {
         // Filtering by branch means a document from another branch gets the same 404 as a missing
         // id.
-        PurchaseDocument? d = await db.PurchaseDocuments.AsNoTracking().Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id && x.BranchId == Branch);
-        if (d is null)
+        PurchaseDocument? d = await posting.LoadAsync(id);
+        if (d is null || d.BranchId != Branch)
         {
             return NotFound();
         }
@@ -76,7 +77,7 @@ public sealed partial class PurchaseController : ControllerBase
         {
             v.Number,
             type = v.Type.ToString(),
-            date = DateOnly.FromDateTime(v.Date),
+            date = v.Date,
             v.Narration,
             entries = v.Entries.Select(e => new { account = accNames.GetValueOrDefault(e.AccountId) ?? "—", e.Debit, e.Credit }),
             debit = v.Entries.Sum(e => e.Debit),

@@ -35,7 +35,7 @@ public sealed partial class PurchaseController : ControllerBase
         // twenty-row cutoff stays consistent. Returns, orders and unposted documents are excluded.
         var list = await db.PurchaseLines.AsNoTracking()
             .Join(db.PurchaseDocuments.AsNoTracking(), l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
-            .Where(x => x.l.ItemId == id && x.d.Kind == (int)PurchaseKind.Bill && x.d.Status == (int)DocumentStatus.Posted)
+            .Where(x => x.l.ItemId == id && x.d.Kind == PurchaseKind.Bill && x.d.Status == DocumentStatus.Posted)
             .OrderByDescending(x => x.d.Date).ThenByDescending(x => x.d.CreatedAtUtc)
             .Select(x => new
             {

@@ -10,9 +10,6 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using BririVex.Api.Filters;
-using BririVex.Api.Support;
-using BririVex.Application.Services.Purchasing;
 using BririVex.Domain.Catalog;
 using BririVex.Domain.Common;
 using BririVex.Domain.Parties;
@@ -21,7 +18,7 @@ using BririVex.Domain.Security;
 
 namespace BririVex.Api.Controllers;
 
-public sealed partial class PurchaseController(PosDbContext db, PurchasingService purchasing) : ControllerBase
+public sealed partial class PurchaseController : ControllerBase
 {
     // ---- أكواد طباعة باركود الموردين ----
 
@@ -31,7 +28,7 @@ public sealed partial class PurchaseController(PosDbContext db, PurchasingServic
         [FromQuery] DateOnly? to, [FromQuery] Guid? supplierId)
     {
         // The permission check runs before any query, so a denied caller causes no database work.
-        if (!await Can("purchase.barcode-print")) return Denied("purchase.barcode-print");
+        if (!await Can("purchase.barcode-print", PermissionAction.View)) return Denied("purchase.barcode-print", PermissionAction.View);
         // Read-only query; only active documents of the purchase kind in the caller's branch can
         // appear.
         var q = db.PurchaseDocuments.AsNoTracking()
@@ -65,9 +62,10 @@ public sealed partial class PurchaseController(PosDbContext db, PurchasingServic
         // per-row lookup.
         var items = await db.Items.AsNoTracking().Include(i => i.Barcodes).Include(i => i.PriceTiers)
             .Where(i => itemIds.Contains(i.Id)).ToDictionaryAsync(i => i.Id);
-        // Category, brand and country names all resolve through this single lookup table, which is
-        // loaded in full.
+        // Brand names resolve through the lookup table and category names through the categories,
+        // both loaded in full.
         var look = await db.Lookups.AsNoTracking().ToDictionaryAsync(l => l.Id, l => l.Name);
+        var cats = await db.Categories.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name);
         var units = await db.Units.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.Code);
 
         return Ok(rows.Select(r =>
@@ -80,21 +78,19 @@ public sealed partial class PurchaseController(PosDbContext db, PurchasingServic
                 docNo = r.Number, docDate = r.Date,
                 supplierId = r.SupplierId, supplierCode = sup.GetValueOrDefault(r.SupplierId), supplierName = r.SupplierName,
                 itemId = r.line.ItemId, itemCode = it?.Code ?? "", itemName = it?.Name ?? "",
-                itemSpec = it?.ItemSpec, barcode = r.line.Barcode ?? it?.DefaultBarcode,
-                categoryName = it == null ? null : look.GetValueOrDefault(it.CategoryId),
+                itemSpec = it?.Description, barcode = r.line.LotBarcode ?? it?.Barcodes.FirstOrDefault()?.Barcode,
+                categoryName = it?.CategoryId == null ? null : cats.GetValueOrDefault(it.CategoryId.Value),
                 brandName = it?.BrandId == null ? null : look.GetValueOrDefault(it.BrandId.Value),
-                countryName = it?.CountryId == null ? null : look.GetValueOrDefault(it.CountryId.Value),
-                unitName = it == null ? "" : units.GetValueOrDefault(it.UnitId), altUnitName = r.line.AltUnitName,
-                productionDate = it?.ProductionDate, expiryDate = it?.ExpiryDate,
-                priceSale = it?.SalePrice ?? 0m, priceCost = r.line.UnitCost,
-                extraCost = r.line.ExtraCost, altConv = r.line.AltConversion, vat = r.line.VatRate,
-                priceAlt1 = it?.PriceAlt1 ?? 0m, priceAlt2 = it?.PriceAlt2 ?? 0m, priceAlt3 = it?.PriceAlt3 ?? 0m,
-                priceAlt4 = it?.PriceAlt4 ?? 0m, priceAlt5 = it?.PriceAlt5 ?? 0m,
+                unitName = it == null ? "" : units.GetValueOrDefault(it.UnitId),
+                productionDate = r.line.MfgDate, expiryDate = r.line.ExpiryDate,
+                priceSale = it?.SalePrice ?? 0m, priceCost = r.line.LandingCost,
+                altConv = r.line.PerPack, vat = r.line.GstPercent,
                 // تسعير الجملة من شرائح الصنف (الكمية/السعر)
-                prices = it == null ? new List<object>() : it.PriceTiers.OrderBy(t => t.Priority)
-                    .Select(t => (object)new { quantity = t.Quantity, price = t.Price }).ToList(),
-                altPrices = it == null ? new List<object>() : it.AltPriceTiers.OrderBy(t => t.Priority)
-                    .Select(t => (object)new { quantity = t.Quantity, price = t.Price }).ToList()
+                prices = it == null ? new List<object>() : it.PriceTiers.Where(t => t.Level == null).OrderBy(t => t.MinQty)
+                    .Select(t => (object)new { quantity = t.MinQty, price = t.Price }).ToList(),
+                // The item's named rate levels ("Rate 1".."Rate 3").
+                altPrices = it == null ? new List<object>() : it.PriceTiers.Where(t => t.Level != null).OrderBy(t => t.Level)
+                    .Select(t => (object)new { quantity = t.MinQty, price = t.Price }).ToList()
             };
         }));
     }

@@ -31,7 +31,6 @@ namespace BririVex.Api.Controllers
         /// Paged (with status counts and column totals) when a page is given.
         /// </summary>
         [HttpGet]
-        [Authorize(Policy = MenuRoutePolicies.RegisterPurchase)]
         public async Task<IActionResult> List([FromQuery] PurchaseKind kind,
             [FromQuery] DateOnly? from, [FromQuery] DateOnly? to,
             [FromQuery] Guid? supplierId, [FromQuery] bool includeCancelled = false,
@@ -47,7 +46,7 @@ namespace BririVex.Api.Controllers
 
             // Branch and kind are always applied first, and every later filter only narrows this
             // query, which is also reused below as the id subquery.
-            var q = ccx.PurchaseDocuments.AsNoTracking()
+            var q = db.PurchaseDocuments.AsNoTracking()
                 .Where(d => d.BranchId == Branch && d.Kind == kind);
             // Both date bounds are inclusive, so from and to on the same day return that day's
             // documents.
@@ -93,12 +92,12 @@ namespace BririVex.Api.Controllers
             // matches by id alone, with no branch or kind filter.
             var refIds = projected.Where(d => d.ReferenceDocumentId.HasValue)
                 .Select(d => d.ReferenceDocumentId!.Value).Distinct().ToList();
-            var refs = await ccx.PurchaseDocuments.AsNoTracking()
+            var refs = await db.PurchaseDocuments.AsNoTracking()
                 .Where(d => refIds.Contains(d.Id))
                 .ToDictionaryAsync(d => d.Id, d => d.Number);
 
             // Open-bill balance per document (Amount − Settled), summed client-side.
-            var balLines = await ccx.OpenBills.AsNoTracking()
+            var balLines = await db.OpenBills.AsNoTracking()
                 .Where(b => b.DocumentId != null && ids.Contains(b.DocumentId!.Value))
                 .Select(b => new { DocId = (Guid?)b.DocumentId, b.Amount, b.Settled })
                 .ToListAsync();
@@ -114,7 +113,7 @@ namespace BririVex.Api.Controllers
             // purchases from one order are joined as "P-1, P-2".
             if (kind == PurchaseKind.Order)
             {
-                var pairs = await ccx.PurchaseDocuments.AsNoTracking()
+                var pairs = await db.PurchaseDocuments.AsNoTracking()
                     .Where(d => d.Kind == PurchaseKind.Bill
                              && d.Status != DocumentStatus.Cancelled
                              && d.ReferenceDocumentId != null

@@ -55,48 +55,6 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
     private ObjectResult Denied(string screen, PermissionAction a)
         => StatusCode(403, new { error = $"You do not have '{a}' rights on '{screen}'." });
 
-    /// <summary>Form context: suppliers, price-list names and real locations — each list
-    /// gated on its own setup rights.</summary>
-    [HttpGet("context")]
-    public async Task<IActionResult> Context()
-    {
-        if (!await CanAny(PermissionAction.View, "purchase.entry", "purchase.return", "purchase.order"))
-            return Denied("purchase.entry", PermissionAction.View);
-
-        var suppliers = !await CanAny(PermissionAction.Create, "supplier.create", "supplier.modify")
-            ? null
-            : await db.Parties.AsNoTracking()
-                .Where(p => p.Type != PartyType.Customer && p.IsActive)
-                .OrderBy(p => p.Name)
-                .Select(p => new { p.Id, p.Code, p.Name, p.CreditPeriodDays })
-                .ToListAsync();
-        var priceLists = !await CanAny(PermissionAction.Create, "pricelist.create", "pricelist.modify")
-            ? null
-            : await db.PriceLists.AsNoTracking()
-                .Where(p => p.IsActive)
-                .OrderBy(p => p.Name)
-                .Select(p => new { p.Id, p.Name })
-                .ToListAsync();
-        // Real inventory locations of the branch, the system one first.
-        var locations = await db.StockLocations.AsNoTracking()
-            .Where(l => l.ItemType == StockBucketType.Real && l.LocationType == StockLocationType.Inventory
-                     && l.BranchId == Branch && l.IsActive)
-            .OrderByDescending(l => l.IsSystem).ThenBy(l => l.Name)
-            .Select(l => new { l.Id, l.Name, l.IsSystem }).ToListAsync();
-        // Consignment source (driver) locations, for the form's source picker.
-        var consignmentSources = await db.StockLocations.AsNoTracking()
-            .Where(l => l.ItemType == StockBucketType.Real && l.Consignment
-                     && l.LocationType == StockLocationType.Mobile
-                     && l.BranchId == Branch && l.IsActive)
-            .OrderBy(l => l.Name)
-            .Select(l => new { l.Id, l.Name, l.LinkedUserId }).ToListAsync();
-        // The caller's own permission set rides along with the form context.
-        var perms = await PermissionCache.GetAsync(HttpContext.RequestServices, User.FindFirst("role")?.Value);
-        var myPermissions = perms.ToDictionary(kv => kv.Key,
-            kv => PermissionAttribute.Packed(kv.Value));
-        return Ok(new { suppliers, priceLists, locations, consignmentSources, myPermissions });
-    }
-
     /// <summary>Supplier basics for the entry form's header.</summary>
     [HttpGet("supplier/{id:guid}")]
     public async Task<IActionResult> Supplier(Guid id)
@@ -105,7 +63,7 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
             return Denied("purchase.entry", PermissionAction.View);
         var supplier = await db.Parties.AsNoTracking()
             .Where(p => p.Id == id && p.Type != PartyType.Customer)
-            .Select(p => new { p.Id, p.Code, p.Name, p.CreditPeriodDays })
+            .Select(p => new { p.Id, p.Code, p.Name, p.CreditDays })
             .FirstOrDefaultAsync();
         return supplier is null ? NotFound() : Ok(supplier);
     }
@@ -174,47 +132,43 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
         foreach (var it in items)
         {
             // Newest purchase history per packing (packQty) for this item, ordered by the
-            // document's posting timestamp (CreatedAt), newest first. Newest post wins per packing.
+            // document's posting timestamp (CreatedAtUtc), newest first. Newest post wins per packing.
             // idx assigns the candidate-row key the frontend joins on: -2 = 0.5×, -1 = the
-            // item's packing, 0 = history, k = extra packing k-1.
+            // item's own unit, 0 = history, k = extra packing (pack barcode) k-1.
+            var extraPackings = await db.ItemBarcodes.AsNoTracking().Where(b => b.ItemId == it.Id).ToListAsync();
+            var itemBatches = await db.Batches.AsNoTracking().Where(b => b.ItemId == it.Id).ToListAsync();
             int idx(decimal pq)
             {
                 if (pq == 0.5m) return -2;
-                if (pq == it.Packing) return -1;
-                var j = it.ExtraPackings.Select(e => e.PackQty).ToList().IndexOf(pq);
+                if (pq == 1m) return -1;
+                var j = extraPackings.Select(e => e.PackQty).ToList().IndexOf(pq);
                 return j >= 0 ? j + 1 : 0;
             }
             var histQ = db.PurchaseDocuments.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Posted && !x.BlockedBack && !x.BlockedForPrice
+                .Where(x => x.Status == DocumentStatus.Posted
                     && x.BranchId == Branch && x.Kind == PurchaseKind.Bill)
-                .SelectMany(x => x.Lines.Where(l => l.ItemId == it.Id && l.Semi == null)
-                    .Select(l => new { At = x.CreatedAt, l.Id, BatchId = l.BatchId, Qty = l.ReceivedCases,
-                        PackQty = l.PackingRequired,
-                        l.Cost, l.Mrp, l.Mop, l.Mdp, l.Msp, l.CurrencyMinor, l.RateToBase,
-                        Pool = (Guid?)x.SourceLocationId }));
-            // Locked candidates: never draw from these costs.
-            var drawnFrom = await EntryMath.DrawnLockedLinesAsync(db, Company, Branch, it.Id);
-            var drawnSemi = await EntryMath.DrawnFlagsAsync(db, Company, Branch, it.Id);
+                .SelectMany(x => x.Lines.Where(l => l.ItemId == it.Id),
+                    (x, l) => new { At = x.CreatedAtUtc, l.Id, BatchId = l.BatchId, Qty = l.Packs,
+                        PackQty = l.PerPack,
+                        Cost = l.PackRate, l.Mrp, Mop = l.SalePrice, Mdp = l.WholesalePrice });
             if (onlyBatch is { } wantedBatch) histQ = histQ.Where(h => h.BatchId == wantedBatch);
             var hist = await histQ.ToListAsync();
-            var byPack = hist.Where(h => !drawnFrom.Contains(h.Id)
-                    && !(drawnSemi.TryGetValue(h.Id, out var dr) && dr && h.Pool != null))
+            var byPack = hist
                 .GroupBy(h => h.PackQty)
                 .Select(g => new { PackQty = g.Key, Row = g.OrderByDescending(h => h.At).First() })
                 .ToDictionary(g => g.PackQty, g => g.Row);
 
-            // Batch-linked history is a per-batch fact: no pack filter. Superseded cost facts
-            // are dropped. onlyBatch = lot scan: the rows are that batch's own purchases.
-            IQueryable<PurchaseLine> batchQ = db.PurchaseLines.AsNoTracking()
-                .Where(l => l.BatchId != null && !l.CostSuperseded
-                    && l.Document.Status == DocumentStatus.Posted && !l.Document.BlockedBack && !l.Document.BlockedForPrice
-                    && l.Document.BranchId == Branch
-                    && l.Document.Kind == PurchaseKind.Bill && l.ItemId == it.Id && l.Semi == null);
+            // Batch-linked history is a per-batch fact: no pack filter.
+            // onlyBatch = lot scan: the rows are that batch's own purchases.
+            var batchQ = db.PurchaseDocuments.AsNoTracking()
+                .Where(x => x.Status == DocumentStatus.Posted
+                    && x.BranchId == Branch && x.Kind == PurchaseKind.Bill)
+                .SelectMany(x => x.Lines.Where(l => l.BatchId != null && l.ItemId == it.Id),
+                    (x, l) => new { At = x.CreatedAtUtc, BatchId = l.BatchId!.Value, Row = l.Id,
+                    Qty = l.Packs, Cost = l.PackRate,
+                    l.Mrp, Mop = l.SalePrice, Mdp = l.WholesalePrice });
             if (onlyBatch is { } wb) batchQ = batchQ.Where(l => l.BatchId == wb);
             var fromBatch = (await batchQ
-                .Select(l => new { At = l.Document.CreatedAt, BatchId = l.BatchId!.Value, Row = l.Id,
-                    Qty = l.ReceivedCases, l.Cost,
-                    l.Mrp, l.Mop, l.Mdp, l.Msp, l.CurrencyMinor, l.RateToBase })
                 .ToListAsync())
                 .GroupBy(h => h.BatchId)
                 .Select(g => new { BatchId = g.Key, Row = g.OrderByDescending(h => h.At).First() })
@@ -223,35 +177,27 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
             candidates.Add(new
             {
                 itemId = it.Id, itemCode = it.Code, itemName = it.Name,
-                itemLevelBatches = it.BatchLevel != BatchLevel.BatchWise,
-                sellable = it.ItemType != ItemType.Service,
-                pieceUnit = it.PieceUnit,
-                // Carton leftover of tangible items — advisory note for the operator.
-                leftover = it.ItemType == ItemType.Tangible ? ItemMapper.CartonLeftover(it) : (decimal?)null,
-                // Always include the item's own packing, even when never received.
+                itemLevelBatches = !it.TrackBatches,
+                // Always include the item's own unit, even when never received.
                 // fromHistory flags the numbers as taken from a posted row.
-                historyAll = byPack.Keys.Append(it.Packing).Distinct().OrderBy(pq => pq)
+                historyAll = byPack.Keys.Append(1m).Distinct().OrderBy(pq => pq)
                     .Select(pq => byPack.TryGetValue(pq, out var v)
                         ? (object)new { cases = v.Qty, cost = v.Cost,
-                            mrp = v.Mrp, mop = v.Mop, mdp = v.Mdp, msp = v.Msp,
-                            packQty = pq, fromHistory = true, idx = idx(pq), lineId = (Guid?)v.Id, pool = v.Pool }
-                        : new { cases = 0m, cost = 0m, mrp = 0m, mop = 0m, mdp = 0m, msp = 0m,
-                            packQty = pq, fromHistory = false, idx = idx(pq), lineId = (Guid?)null, pool = (Guid?)null })
+                            mrp = v.Mrp, mop = v.Mop, mdp = v.Mdp,
+                            packQty = pq, fromHistory = true, idx = idx(pq), lineId = (Guid?)v.Id }
+                        : new { cases = 0m, cost = 0m, mrp = 0m, mop = 0m, mdp = 0m,
+                            packQty = pq, fromHistory = false, idx = idx(pq), lineId = (Guid?)null })
                     .ToList(),
                 batches = onlyBatch is null
-                    ? it.Batches.OrderBy(b => b.Number).Select(b => (object)new
+                    ? itemBatches.OrderBy(b => b.BatchNo).Select(b => (object)new
                 {
-                    batchId = b.Id, batchNumber = b.Number,
-                    // Advisory only: a Master-saved batch has no InitialStockLine row, so
-                    // qty/expiry come back null.
-                    quantity = b.InitialStockLine?.Quantity,
-                    expiryDate = b.InitialStockLine?.ExpiryDate,
+                    batchId = b.Id, batchNumber = b.BatchNo,
+                    expiryDate = b.ExpiryDate,
                     lastQty = fromBatch.TryGetValue(b.Id, out var e) ? e.Qty : (decimal?)null,
                     cost = fromBatch.TryGetValue(b.Id, out var e2) ? e2.Cost : (decimal?)null,
                     mrp = fromBatch.TryGetValue(b.Id, out var e3) ? e3.Mrp : (decimal?)null,
                     mop = fromBatch.TryGetValue(b.Id, out var e4) ? e4.Mop : (decimal?)null,
                     mdp = fromBatch.TryGetValue(b.Id, out var e5) ? e5.Mdp : (decimal?)null,
-                    msp = fromBatch.TryGetValue(b.Id, out var e6) ? e6.Msp : (decimal?)null,
                     row = fromBatch.TryGetValue(b.Id, out var e7) ? e7.Row : (Guid?)null,
                     barcode = b.LotBarcode,
                 }).ToList()
@@ -274,50 +220,44 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
         if (item is null) return NotFound();
 
         // Batch-linked purchase rows, newest posting first.
-        var batchRows = (await db.PurchaseLines.AsNoTracking()
-            .Where(l => l.ItemId == id && l.BatchId != null
-                     && l.Document.Status == DocumentStatus.Posted && !l.Document.BlockedForPrice
-                     && l.Document.BranchId == Branch
-                     && l.Document.Kind == PurchaseKind.Bill)
-            .Select(l => new { l.Document.Number, l.Document.Date, l.BatchId,
-                Supplier = l.Document.Supplier.Name,
-                Invoice = l.Document.SupplierInvoiceNumber,
-                Qty = l.ReceivedCases, Cost = l.Cost,
-                Mrp = l.Mrp, Mop = l.Mop, Mdp = l.Mdp, Msp = l.Msp,
-                l.RateToBase, Pool = (Guid?)l.Document.SourceLocationId,
-                l.CostSuperseded, l.BlockedBack,
-                CountLabel = l.ReceivedCaseCount,
-                l.PackingRequired, l.SkidPacksPerRack, l.Document.CreatedAt,
-                l.Document.CurrencyMinor })
+        var batchRows = (await db.PurchaseDocuments.AsNoTracking()
+            .Where(x => x.Status == DocumentStatus.Posted
+                     && x.BranchId == Branch
+                     && x.Kind == PurchaseKind.Bill)
+            .SelectMany(x => x.Lines.Where(l => l.ItemId == id && l.BatchId != null),
+                (x, l) => new { x.Number, x.Date, l.BatchId,
+                Supplier = x.SupplierName,
+                Invoice = x.SupplierInvoiceNo,
+                Qty = l.Packs, Cost = l.PackRate,
+                Mrp = l.Mrp, Mop = l.SalePrice, Mdp = l.WholesalePrice,
+                l.Rate, l.NetAmount,
+                l.PerPack, CreatedAt = x.CreatedAtUtc })
             .ToListAsync())
             .OrderByDescending(l => l.CreatedAt).ToList();
 
-        // Item-level rows: corrections (BlockedBack) and superseded cost facts are excluded.
-        var itemRows = (await db.PurchaseLines.AsNoTracking()
-            .Where(l => l.ItemId == id && l.BatchId == null && l.Semi == null
-                     && l.Document.Status == DocumentStatus.Posted && !l.Document.BlockedForPrice
-                     && l.Document.BranchId == Branch
-                     && l.Document.Kind == PurchaseKind.Bill && !l.CostSuperseded && !l.BlockedBack)
-            .Select(l => new { l.Document.Number, l.Document.Date,
-                Supplier = l.Document.Supplier.Name,
-                Invoice = l.Document.SupplierInvoiceNumber,
-                Qty = l.ReceivedCases, l.Cost,
-                l.Mrp, l.Mop, l.Mdp, l.Msp,
-                l.PackingRequired, l.SkidPacksPerRack, l.Document.CreatedAt,
-                l.Document.CurrencyMinor,
-                l.RateToBase, Pool = (Guid?)l.Document.SourceLocationId,
-                CountLabel = l.ReceivedCaseCount })
+        // Item-level rows.
+        var itemRows = (await db.PurchaseDocuments.AsNoTracking()
+            .Where(x => x.Status == DocumentStatus.Posted
+                     && x.BranchId == Branch
+                     && x.Kind == PurchaseKind.Bill)
+            .SelectMany(x => x.Lines.Where(l => l.ItemId == id && l.BatchId == null),
+                (x, l) => new { x.Number, x.Date,
+                Supplier = x.SupplierName,
+                Invoice = x.SupplierInvoiceNo,
+                Qty = l.Packs, Cost = l.PackRate,
+                Mrp = l.Mrp, Mop = l.SalePrice, Mdp = l.WholesalePrice,
+                l.PerPack, CreatedAt = x.CreatedAtUtc,
+                l.Rate, l.NetAmount })
             .ToListAsync())
             .OrderByDescending(l => l.CreatedAt).ToList();
 
         var batches = (await db.Batches.AsNoTracking()
-            .Where(b => b.ItemId == id).OrderBy(b => b.Number).ToListAsync())
+            .Where(b => b.ItemId == id).OrderBy(b => b.BatchNo).ToListAsync())
             .Select(b => new
             {
                 id = b.Id,
-                number = b.Number, lotBarcode = b.LotBarcode,
-                openedOn = b.OpenedOn, reopenedOn = b.ReopenedOn,
-                supplierPartyId = b.SupplierPartyId, noStock = b.NoStock, weight = b.Weight,
+                number = b.BatchNo, lotBarcode = b.LotBarcode,
+                expiryDate = b.ExpiryDate, supplierPartyId = b.SupplierId,
             }).ToList();
         return Ok(new
         {
@@ -326,26 +266,21 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
                 document = l.Number, date = l.Date, batch = batches.FirstOrDefault(b => b.id == l.BatchId)?.number,
                 qty = l.Qty, supplier = l.Supplier, invoice = l.Invoice,
                 cost = l.Cost,
-                mrp = l.Mrp, mop = l.Mop, mdp = l.Mdp, msp = l.Msp,
-                rate = PricingService.EffectiveRate(l.RateToBase, l.CurrencyMinor, l.Pool),
-                packed = l.PackingRequired > 0 ? (decimal?)(l.Qty * l.PackingRequired) : null,
-                skidPacked = l.SkidPacksPerRack > 0 ? (decimal?)(l.Qty * l.SkidPacksPerRack) : null,
-                lineTotal = PricingService.LineAmountBase(l.Qty, l.Cost, l.RateToBase, l.CurrencyMinor, l.Pool),
+                mrp = l.Mrp, mop = l.Mop, mdp = l.Mdp,
+                rate = l.Rate,
+                packed = l.PerPack > 0 ? (decimal?)(l.Qty * l.PerPack) : null,
+                lineTotal = l.NetAmount,
                 batched = true,
-                count = l.CountLabel,
             }).Concat(itemRows.Select(l => (object)new
             {
-                // Item-level rows display the item's own packing.
                 document = l.Number, date = l.Date, batch = (string?)null,
                 qty = l.Qty, supplier = l.Supplier, invoice = l.Invoice,
                 cost = l.Cost,
-                mrp = l.Mrp, mop = l.Mop, mdp = l.Mdp, msp = l.Msp,
-                rate = PricingService.EffectiveRate(l.RateToBase, l.CurrencyMinor, l.Pool),
-                packed = item.Packing > 0 ? (decimal?)(l.Qty * item.Packing) : null,
-                skidPacked = l.SkidPacksPerRack > 0 ? (decimal?)(l.Qty * l.SkidPacksPerRack) : null,
-                lineTotal = PricingService.LineAmountBase(l.Qty, l.Cost, l.RateToBase, l.CurrencyMinor, l.Pool),
+                mrp = l.Mrp, mop = l.Mop, mdp = l.Mdp,
+                rate = l.Rate,
+                packed = l.PerPack > 0 ? (decimal?)(l.Qty * l.PerPack) : null,
+                lineTotal = l.NetAmount,
                 batched = false,
-                count = l.CountLabel,
             })),
             locationStockAll = await stock.ItemStockAllLocations(Company, Branch, id, null),
             locationStock = await stock.ItemStockByLocation(Company, Branch, id, null),
@@ -369,15 +304,13 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
         if (!await Can(RegisterScreen(kind), PermissionAction.View))
             return Denied(RegisterScreen(kind), PermissionAction.View);
         var mine = ctx.UserId!.Value;
-        var scope = await RecordVisibility.ScopeAsync(
-            HttpContext.RequestServices, Company, Branch, mine, RegisterScreen(kind));
 
         IQueryable<PurchaseDocument> filtered(bool withCancelled)
         {
             var q = db.PurchaseDocuments.AsNoTracking()
                 .Where(x => x.BranchId == Branch && x.Kind == kind);
 
-            q = q.Where(x => (x.Status == DocumentStatus.Posted && !x.BlockedBack && !x.BlockedForPrice) || x.CreatedBy == mine);
+            q = q.Where(x => x.Status == DocumentStatus.Posted || x.CreatedBy == mine);
 
             if (from is null && to is null) q = q.Where(x => x.Date == DateOnly.FromDateTime(DateTime.Today));
             else
@@ -388,19 +321,17 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
             if (supplierId is { } s) q = q.Where(x => x.SupplierId == s);
             if (withCancelled) q = q.Where(x => x.Status == DocumentStatus.Posted || x.CreatedBy == mine);
             else q = q.Where(x => x.Status == DocumentStatus.Posted);
-            // IN INVOICE = any line's item has the purchase in-invoice flag (display filter
-            // only — no stock/cost/totals effect).
+            // IN INVOICE = the bill is a tax invoice (display filter only — no stock/cost/totals
+            // effect).
             if (taxInvoice is { } ti)
-                q = q.Where(x => x.Lines.Any(l => l.Item != null && l.Item.PurchaseInInvoice == ti));
-            // The caller's row scope as a filter; it applies to the totals as well.
-            q = RecordVisibility.Apply(q, x => x.UserId, scope, Company, Branch, mine);
+                q = q.Where(x => x.IsTaxInvoice == ti);
 
             var term = (search ?? "").Trim();
             if (term.Length > 0)
             {
-                q = q.Where(x => x.Number.Contains(term) || x.Supplier.Name.Contains(term)
-                              || (x.SupplierInvoiceNumber != null
-                                  && x.SupplierInvoiceNumber.Contains(term)));
+                q = q.Where(x => x.Number.Contains(term) || x.SupplierName.Contains(term)
+                              || (x.SupplierInvoiceNo != null
+                                  && x.SupplierInvoiceNo.Contains(term)));
             }
             return q;
         }
@@ -412,48 +343,42 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
         {
             "number" => desc ? filtered(includeCancelled).OrderByDescending(x => x.Number)
                              : filtered(includeCancelled).OrderBy(x => x.Number),
-            "supplier" => desc ? filtered(includeCancelled).OrderByDescending(x => x.Supplier.Name)
-                               : filtered(includeCancelled).OrderBy(x => x.Supplier.Name),
+            "supplier" => desc ? filtered(includeCancelled).OrderByDescending(x => x.SupplierName)
+                               : filtered(includeCancelled).OrderBy(x => x.SupplierName),
             "amount" => desc ? filtered(includeCancelled).OrderByDescending(x => x.NetAmount)
                              : filtered(includeCancelled).OrderBy(x => x.NetAmount),
             _ => filtered(includeCancelled).OrderByDescending(x => x.Date).ThenByDescending(x => x.Number),
         };
         var p = Math.Max(page ?? 1, 1);
         var s = Math.Max(size ?? 10, 1);
-        var docs = await q2
+        var docs = (await q2
             .Skip((p - 1) * s).Take(s)
+            .Select(x => new
+            {
+                x.Id, x.Number, x.Date, x.SupplierInvoiceNo, x.SupplierName,
+                Lines = x.Lines.Count, x.TaxableAmount, x.NetAmount, x.PaidAmount, x.Status,
+                // The document's open bills: what is still owed on it and what was settled.
+                Bills = db.OpenBills.Where(b => b.DocumentId == x.Id).Select(b => new { b.Amount, b.Settled }).ToList(),
+            })
+            .ToListAsync())
             .Select(x => new
             {
                 id = x.Id,
                 number = x.Number,
                 date = x.Date,
-                invoiceNumber = x.SupplierInvoiceNumber,
-                supplierName = x.Supplier.Name,
-                lines = x.Lines.Count,
-                totalCost = x.TotalCost,
-                totalSellAmount = x.TotalSellAmount,
+                invoiceNumber = x.SupplierInvoiceNo,
+                supplierName = x.SupplierName,
+                lines = x.Lines,
+                totalCost = x.TaxableAmount,
                 netAmount = x.NetAmount,
                 status = x.Status.ToString(),
-                // Back is display-only: the invoice was returned to the supplier.
                 statusLabel = x.Status != DocumentStatus.Posted ? x.Status.ToString()
-                    : (x.BlockedForPrice ? "Block for price"
-                    : (x.BlockedBack ? "Back"
-                    : (x.RemainingAmount <= 0 ? "Paid"
-                    : (x.Allocations.Any() ? "Partial" : "Unpaid")))),
+                    : (x.Bills.Sum(b => b.Amount - b.Settled) <= 0 ? "Paid"
+                    : (x.PaidAmount > 0 || x.Bills.Any(b => b.Settled > 0) ? "Partial" : "Unpaid")),
             })
-            .ToListAsync();
+            .ToList();
 
         return Ok(new { page = docs, totalCount = totals.count, totals = totals.lines });
-    }
-
-    [HttpGet("documents/{id:guid}")]
-    public async Task<IActionResult> Get(Guid id)
-    {
-        var d = await posting.LoadAsync(id);
-        if (d is null || d.BranchId != Branch) return NotFound();
-        if (!await Can(EntryScreen(d.Kind), PermissionAction.View))
-            return Denied(EntryScreen(d.Kind), PermissionAction.View);
-        return Ok(d);
     }
 
     /// <summary>Eligible lines of a selected return-against purchase, with the qty already
@@ -461,11 +386,10 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
     [HttpGet("documents/{id:guid}/returnable")]
     public async Task<IActionResult> Returnable(Guid id)
     {
-        var isReturn = await db.PurchaseDocuments.AsNoTracking()
-            .AnyAsync(x => x.Id == id && x.Kind == PurchaseKind.Return);
-        if (!await Can(isReturn ? "purchase.return" : "purchase.entry", PermissionAction.Create))
-            return Denied(isReturn ? "purchase.return" : "purchase.entry", PermissionAction.Create);
-        return Ok(await posting.ReturnableAsync(id));
+        // The id is the purchase returned against; the rights are those of the return being made.
+        if (!await Can("purchase.return", PermissionAction.Create))
+            return Denied("purchase.return", PermissionAction.Create);
+        return await posting.ReturnableAsync(Branch, id) is { } r ? Ok(r) : NotFound();
     }
 
     [HttpPost("documents")]
@@ -509,8 +433,7 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
     /// Purchase lines that still owe barcode labels — one row per (purchase line, packing),
     /// remaining = received boxes less labels already printed. documentId scopes to one
     /// purchase (the entry form hands off with it); otherwise the date range applies. Each
-    /// row carries the purchase's remark and the batch's own description as
-    /// <c>batchRemark</c>.
+    /// row carries the purchase's remark.
     /// </summary>
     [HttpGet("label-lines")]
     public async Task<IActionResult> LabelLines([FromQuery] DateOnly? from, [FromQuery] DateOnly? to,
@@ -519,42 +442,35 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
         if (!await Can("purchase.barcode-print", PermissionAction.View))
             return Denied("purchase.barcode-print", PermissionAction.View);
         // The whole candidate set, with each line's packing sizes, is loaded in one query.
-        var q = db.PurchaseLines.AsNoTracking()
-            .Where(l => l.Document.Status != DocumentStatus.Cancelled
-                        && l.Document.Kind == PurchaseKind.Bill);
-        if (documentId is { } docId) q = q.Where(l => l.DocumentId == docId);
+        var q = db.PurchaseDocuments.AsNoTracking()
+            .Where(x => x.Status != DocumentStatus.Cancelled
+                        && x.Kind == PurchaseKind.Bill);
+        if (documentId is { } docId) q = q.Where(x => x.Id == docId);
         else
         {
-            if (from is { } f) q = q.Where(l => l.Document.Date >= f);
-            if (to is { } t) q = q.Where(l => l.Document.Date <= t);
+            if (from is { } f) q = q.Where(x => x.Date >= f);
+            if (to is { } t) q = q.Where(x => x.Date <= t);
         }
-        if (supplierId is { } s) q = q.Where(l => l.Document.SupplierId == s);
+        if (supplierId is { } s) q = q.Where(x => x.SupplierId == s);
         var lines = await q
-            .Select(l => new
+            .SelectMany(x => x.Lines, (x, l) => new
             {
-                lineId = l.Id, date = l.Document.Date, document = l.Document.Number,
+                lineId = l.Id, date = x.Date, document = x.Number,
                 expiryDate = l.ExpiryDate,
-                lotBarcode = l.Batch != null ? l.Batch.LotBarcode : null,
-                quantity = l.ReceivedCases,
-                topUp = l.BatchId != null,
-                item = l.Item.Name, itemCode = l.Item.Code,
-                remark = l.Document.Remark, level = l.Item.BatchLevel,
-                packs = l.Batch != null ? l.Batch.PackingSizes : null,
-                itemPacking = l.Item.Packing,
-                itemExtras = l.Item.ExtraPackings.Select(e => e.PackQty).ToList(),
-                batchRemark = l.Batch != null ? l.Batch.Description : null,
+                lotBarcode = l.LotBarcode,
+                quantity = l.Packs,
+                item = l.ItemName, itemCode = l.ItemCode,
+                remark = x.Remarks,
+                itemPacking = l.PerPack,
+                itemExtras = db.ItemBarcodes.Where(b => b.ItemId == l.ItemId).Select(b => b.PackQty).ToList(),
                 batchId = l.BatchId,
                 printed = l.LabelsPrinted,
-                cost = l.Cost, rateToBase = l.RateToBase,
+                cost = l.LandingCost,
                 itemId = l.ItemId,
-                // Label facts: supplier + PO code on every label row; the three
-                // header remarks print once per invoice.
-                supplier = l.Document.Supplier.Name,
-                poCode = l.Document.Order != null ? l.Document.Order.Number : null,
-                invoiceRemark = l.Document.InvoiceRemarks,
-                rateRemark = l.Document.RateRemarks,
-                printRemark = l.Document.PrintRemark,
-                mrp = l.Mrp, mop = l.Mop, mdp = l.Mdp,
+                // Label facts: supplier + PO code on every label row.
+                supplier = x.SupplierName,
+                poCode = db.PurchaseDocuments.Where(o => o.Id == x.ReferenceDocumentId).Select(o => o.Number).FirstOrDefault(),
+                mrp = l.Mrp, mop = l.SalePrice, mdp = l.WholesalePrice,
             })
             .ToListAsync();
 
@@ -562,14 +478,10 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
         foreach (var pq in lines.GroupBy(l => l.date))
           foreach (var it in pq.GroupBy(i => i.itemId))
           {
-            // At most one row per (line, packing). The packing set is the item's packing
-            // plus its extras, and for batch-wise items the batch's own packing sizes.
+            // At most one row per (line, packing). The packing set is the line's packing
+            // plus the item's pack barcodes.
             var sizes = it.Select(l => l.itemPacking).Concat(it.SelectMany(l => l.itemExtras))
                     .Where(v => v > 0).ToHashSet();
-            foreach (var l in it.Where(x => x.level == BatchLevel.BatchWise)) sizes.UnionWith(
-                (l.packs ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
-                    .Select(s => decimal.TryParse(s.Trim(), System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0m)
-                    .Where(v => v > 0));
             foreach (var l in it)
             {
                 var received = l.quantity;
@@ -584,10 +496,8 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
                         batchId = l.batchId, lotBarcode = l.lotBarcode,
                         itemCode = l.itemCode, item = l.item,
                         expiryDate = l.expiryDate,
-                        // Top-up lines carry their added quantity.
-                        qtyLabel = l.topUp ? "Add Qty: " + l.quantity.ToString(System.Globalization.CultureInfo.InvariantCulture) : "",
                         remark = l.remark, date = l.date, document = l.document,
-                        unitCost = EntryMath.PerBase(l.cost, packQty, l.rateToBase),
+                        unitCost = l.cost,
                         mrp = l.mrp, mop = l.mop, mdp = l.mdp,
                         // Received quantity (pieces) + full prices — label PDF columns.
                         receivedQty = received * packQty,
@@ -596,10 +506,6 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
                         // Label facts.
                         supplier = l.supplier,
                         poCode = l.poCode,
-                        invoiceRemark = l.invoiceRemark,
-                        rateRemark = l.rateRemark,
-                        printRemark = l.printRemark,
-                        batchRemark = l.batchRemark,
                     });
                 }
             }

@@ -192,6 +192,61 @@ public sealed class PurchasePostingService
         await tx.CommitAsync(ct);
     }
 
+    /// <summary>One document with its lines, read without tracking; null when the id is unknown.</summary>
+    public Task<PurchaseDocument?> LoadAsync(Guid id, CancellationToken ct = default)
+        => _db.PurchaseDocuments.AsNoTracking().Include(d => d.Lines).FirstOrDefaultAsync(d => d.Id == id, ct);
+
+    /// <summary>
+    /// A purchase bill of the branch with its lines, each carrying how much of its item can still
+    /// be returned. Null when the id is not a bill of this branch.
+    /// </summary>
+    public async Task<object?> ReturnableAsync(Guid branchId, Guid id, CancellationToken ct = default)
+    {
+        // Because of the kind and branch filters, an id that belongs to a return document or to
+        // another branch also gives null.
+        var doc = await _db.PurchaseDocuments.AsNoTracking().Include(x => x.Lines)
+            .FirstOrDefaultAsync(x => x.Id == id && x.Kind == PurchaseKind.Bill && x.BranchId == branchId, ct);
+        if (doc is null) return null;
+        // The quantities already returned (live purchase returns against this bill), per item.
+        var returned = await _db.PurchaseDocuments.AsNoTracking()
+            .Where(x => x.ReferenceDocumentId == id && x.Kind == PurchaseKind.Return && x.Status != DocumentStatus.Cancelled)
+            .SelectMany(x => x.Lines)
+            .Select(l => new { l.ItemId, l.Qty, l.FreeQty })
+            .ToListAsync(ct);
+        // Remaining is computed per item across all of its lines. For example, lines of 10+2 and 5
+        // for one item, minus returns totalling 4, gives 13. Returned items that are not on this
+        // invoice are ignored.
+        var left = doc.Lines.GroupBy(l => l.ItemId).ToDictionary(g => g.Key,
+            g => g.Sum(l => l.Qty + l.FreeQty) - returned.Where(r => r.ItemId == g.Key).Sum(r => r.Qty + r.FreeQty));
+        // Lines sharing an item each show that item's whole remaining figure. The lookup always
+        // succeeds because the keys come from these same lines.
+        return new
+        {
+            doc.Id, doc.Number, doc.Date, doc.SupplierId, doc.SupplierInvoiceNo,
+            doc.RatesIncludeTax, doc.IsTaxInvoice,
+            lines = doc.Lines.OrderBy(l => l.LineNo).Select(l => new { Line = l,
+                RemainingBase = left[l.ItemId] })
+        };
+    }
+
+    /// <summary>
+    /// Headline figures of a filtered register: the number of documents, and the line count and
+    /// the cost and net totals of those documents. When cancelled documents are listed, they add
+    /// nothing to the totals.
+    /// </summary>
+    public static async Task<(int count, Dictionary<string, decimal> lines)> TotalsAsync(
+        BririVexDbContext db, IQueryable<PurchaseDocument> docs, bool includeCancelled, CancellationToken ct = default)
+    {
+        var count = await docs.CountAsync(ct);
+        var live = includeCancelled ? docs.Where(d => d.Status != DocumentStatus.Cancelled) : docs;
+        return (count, new Dictionary<string, decimal>
+        {
+            ["lines"] = await live.SelectMany(d => d.Lines).CountAsync(ct),
+            ["totalCost"] = await live.Select(d => d.TaxableAmount).SumExactAsync(db, ct),
+            ["netAmount"] = await live.Select(d => d.NetAmount).SumExactAsync(db, ct),
+        });
+    }
+
     // ── core ─────────────────────────────────────────────────────
 
     private async Task<PurchaseDocument> BuildAndPostAsync(Guid companyId, Guid branchId, Guid userId,

@@ -46,6 +46,26 @@ public sealed class StockService
     }
 
     /// <summary>
+    /// The item's on-hand quantity (of one batch when batchId is given) at every branch of the
+    /// company, one row per branch.
+    /// </summary>
+    public async Task<List<LocationStock>> ItemStockAllLocations(Guid companyId, Guid branchId, Guid itemId,
+        Guid? batchId, CancellationToken ct = default)
+    {
+        var rows = new List<LocationStock>();
+        foreach (var b in await _db.Branches.AsNoTracking().Where(x => x.CompanyId == companyId)
+                     .OrderBy(x => x.Name).ToListAsync(ct))
+            rows.Add(new LocationStock(b.Id, b.Name, await OnHandAsync(companyId, b.Id, itemId, batchId, ct)));
+        return rows;
+    }
+
+    /// <summary>The item's on-hand quantity (of one batch when batchId is given) at the given branch.</summary>
+    public async Task<List<LocationStock>> ItemStockByLocation(Guid companyId, Guid branchId, Guid itemId,
+        Guid? batchId, CancellationToken ct = default)
+        => (await ItemStockAllLocations(companyId, branchId, itemId, batchId, ct))
+            .Where(r => r.BranchId == branchId).ToList();
+
+    /// <summary>
     /// Understand what was scanned: a barcode, an internal batch/lot
     /// barcode, a weighing-scale label, an item PLU, or a plain code.
     /// </summary>
@@ -244,3 +264,6 @@ public sealed class StockService
             .FirstOrDefault()
             ?? basePrice;
 }
+
+/// <summary>One branch's on-hand quantity of an item.</summary>
+public sealed record LocationStock(Guid BranchId, string Name, decimal Qty);
