@@ -46,15 +46,15 @@ public sealed partial class AccountsController : ControllerBase
     }
 
     /// <summary>
-    /// Reversal vouchers are treated as not found here. The permission check runs after the lookup,
-    /// so an unknown id gives 404 and a known id without view rights gives 403.
+    /// The permission check runs after the lookup, so an unknown id gives 404 and a known id
+    /// without view rights gives 403.
     /// </summary>
     [HttpGet("vouchers/{id:guid}")]
     public async Task<IActionResult> Voucher(Guid id)
     {
         var v = await db.Vouchers.AsNoTracking()
             .Include(x => x.Entries)
-            .FirstOrDefaultAsync(x => x.Id == id && x.Type != VoucherType.Reversal);
+            .FirstOrDefaultAsync(x => x.Id == id);
         if (v is null) return NotFound(new { error = "Voucher not found." });
         if (!await AllowedFor(v.Type, PermissionAction.View)) return Forbid();
 
@@ -64,7 +64,7 @@ public sealed partial class AccountsController : ControllerBase
         // cash.
         var names = await db.Accounts.IgnoreQueryFilters().AsNoTracking()
             .Where(a => a.CompanyId == Company && accountIds.Contains(a.Id))
-            .ToDictionaryAsync(a => a.Id, a => new { a.Name, a.IsBankOrCash });
+            .ToDictionaryAsync(a => a.Id, a => new AccInfo(a.Name, a.IsBankOrCash, a.System, ""));
         // The party query runs only when the voucher has a party; otherwise the name stays null.
         var partyName = v.PartyId is null ? null
             : await db.Parties.AsNoTracking().Where(p => p.Id == v.PartyId).Select(p => p.Name).FirstOrDefaultAsync();
@@ -72,15 +72,15 @@ public sealed partial class AccountsController : ControllerBase
         decimal tax = 0; // tax lives on expense/income vouchers only, on the debit side
         if (v.Type is VoucherType.Expense or VoucherType.Income)
         {
-            // Tax is the sum of debits on the two tax accounts, and every other voucher type
+            // Tax is the sum of debits on the GST ledgers, and every other voucher type
             // reports 0. For example, an input tax debit of 180 gives tax 180.
-            tax = v.Entries.Where(e => (e.AccountId == TaxSeedService.InputTaxAccountId || e.AccountId == TaxSeedService.PayableAccountId)
+            tax = v.Entries.Where(e => names.GetValueOrDefault(e.AccountId)?.IsTax == true
                                     && e.Debit > 0)
                            .Sum(e => e.Debit);
         }
-        // Discount is credit minus debit on the discount account for every voucher type. A credit
+        // Discount is credit minus debit on the discount ledgers for every voucher type. A credit
         // of 50 gives 50, and a debit of 50 gives -50.
-        var discount = v.Entries.Where(e => e.AccountId == DiscountSeedService.AccountId).Sum(e => e.Credit - e.Debit);
+        var discount = v.Entries.Where(e => names.GetValueOrDefault(e.AccountId)?.IsDiscount == true).Sum(e => e.Credit - e.Debit);
 
         // The first bank or cash entry in entry order supplies the account line and the instrument
         // fields. With no such entry, both stay null.
@@ -89,8 +89,7 @@ public sealed partial class AccountsController : ControllerBase
         // debit 1000, input tax debit 180 and bank credit 1180 give total 1000. For other types
         // every debit entry counts.
         var entries = v.Type is VoucherType.Expense or VoucherType.Income
-            ? v.Entries.Where(e => e.AccountId != TaxSeedService.InputTaxAccountId
-                                && e.AccountId != TaxSeedService.PayableAccountId
+            ? v.Entries.Where(e => names.GetValueOrDefault(e.AccountId)?.IsTax != true
                                 && e.Debit > 0).ToList()
             : v.Entries.Where(e => e.Debit > 0).ToList();
         var total = entries.Sum(e => e.Debit);
@@ -118,7 +117,7 @@ public sealed partial class AccountsController : ControllerBase
             reference = v.Reference,
             narration = v.Narration,
             remarks = v.Remarks,
-            invoiceRef = BillingService.ParseInvoiceRef(v),
+            invoiceRef = v.Reference,
             cancelReason = v.CancelReason,
             total,
             tax,
@@ -131,15 +130,13 @@ public sealed partial class AccountsController : ControllerBase
                 debit = e.Debit,
                 credit = e.Credit,
                 e.Narration,
-                e.DepartmentId,
-                e.ReferenceVoucherId,
             }),
         });
     }
 
     /// <summary>
-    /// The kind is matched case-insensitively. "all" or any unknown kind means every type except
-    /// Reversal.
+    /// The kind is matched case-insensitively. "all" or any unknown kind means every manual
+    /// voucher type.
     /// </summary>
     [HttpGet("ledgers")]
     public async Task<IActionResult> Ledgers([FromQuery] string kind = "all")
@@ -150,7 +147,7 @@ public sealed partial class AccountsController : ControllerBase
             "income" => [VoucherType.Income],
             "contra" => [VoucherType.Contra],
             "journal" => [VoucherType.Journal],
-            _ => Enum.GetValues<VoucherType>().Where(x => x != VoucherType.Reversal).ToArray(),
+            _ => VoucherPostingService.ManualTypes,
         };
         // No permission for ANY of the requested types → 403, not "no rows".
         var granted = new List<VoucherType>();
@@ -161,11 +158,10 @@ public sealed partial class AccountsController : ControllerBase
             if (await AllowedFor(t, PermissionAction.View)) granted.Add(t);
         if (granted.Count == 0) return Forbid();
 
-        // Every matching voucher is loaded with its entries and departments, newest first with
-        // ties broken by number descending. No page slice is applied, since page and size are
-        // passed as null below.
+        // Every matching voucher is loaded with its entries, newest first with ties broken by
+        // number descending. No page slice is applied: the page size below is the row count.
         var vouchers = await db.Vouchers.AsNoTracking()
-            .Include(v => v.Entries).ThenInclude(e => e.Department)
+            .Include(v => v.Entries)
             .Where(v => granted.Contains(v.Type))
             .OrderByDescending(v => v.Date).ThenByDescending(v => v.Number)
             .ToListAsync();
@@ -173,12 +169,12 @@ public sealed partial class AccountsController : ControllerBase
         // Categories and users are loaded whole so Summary can resolve names by id without further
         // queries.
         var names = await AccountInfoAsync();
-        var cats = await db.Categories.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name);
-        var users = await db.Users.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.Name);
+        var cats = await db.Lookups.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name);
+        var users = await db.Users.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.UserName);
 
         var rows = vouchers.Select(v => Summary(v, names, cats, users)).ToList();
         // Cancelled rows still appear but must not add to money totals.
-        return Ok(PageSummaries(rows, null, null, null, false));
+        return Ok(PageSummaries(rows, null, rows.Count, null, false));
     }
 
     /// <summary>Account running balance. Dr-positive.</summary>
@@ -207,7 +203,7 @@ public sealed partial class AccountsController : ControllerBase
         var p = await db.Parties.AsNoTracking().FirstOrDefaultAsync(x => x.Id == partyId);
         if (p is null) return NotFound(new { error = "Party not found." });
 
-        var bills = await posting.OpenBillsAsync(partyId, receivable, editingVoucherId: editingVoucherId);
+        var bills = await posting.OpenBillsAsync(partyId, receivable, releaseVoucherId: editingVoucherId);
         // Whole-ledger closing balance, so the UI can show balance-before + bills-total
         // = balance-after.
         var (_, _, _, closing) = await posting.BalanceAsync(p.LedgerId);
@@ -239,7 +235,7 @@ public sealed partial class AccountsController : ControllerBase
         if (pendingOnly)
         {
             // Any bill on the ledger qualifies here, whatever its remaining amount.
-            var ownParties = query.Where(p => p.Ledger.Bills.Any());
+            var ownParties = query.Where(p => db.OpenBills.Any(b => b.PartyId == p.Id));
 
             // A party's own ledger can carry an opening balance with no bills against it.
             var withOpening = (await posting.LedgersWithBalanceAsync(query.Select(p => p.LedgerId))).ToList();
@@ -262,11 +258,17 @@ public sealed partial class AccountsController : ControllerBase
                 p.Id,
                 p.Name,
                 p.Mobile,
-                p.PartyRef,
+                partyRef = p.Code,
                 type = p.Type.ToString(),
                 p.CreditLimit,
                 p.CreditDays,
-                closingBalance = p.Ledger.Bills.Sum(b => (decimal?)(b.IsReceivable ? b.Remaining : -b.Remaining)) ?? p.Ledger.OpeningDebit - p.Ledger.OpeningCredit,
+                closingBalance = db.OpenBills.Where(b => b.PartyId == p.Id).Sum(b => (decimal?)(b.IsReceivable ? b.Amount - b.Settled : b.Settled - b.Amount))
+                    ?? db.Accounts.Where(a => a.Id == p.LedgerId).Select(a => a.OpeningBalance).FirstOrDefault(),
+                // The party's ledger and its balance, Dr-positive: the opening plus the entries of
+                // posted vouchers.
+                p.LedgerId,
+                balance = db.Accounts.Where(a => a.Id == p.LedgerId).Select(a => a.OpeningBalance).FirstOrDefault()
+                    + db.VoucherEntries.Where(e => e.AccountId == p.LedgerId && db.Vouchers.Any(v => v.Id == e.VoucherId && v.Status == DocumentStatus.Posted)).Sum(e => e.Debit - e.Credit),
             })
             .ToListAsync();
         // The id filter is applied after pendingOnly, so with pendingOnly set, a party without a
@@ -312,7 +314,7 @@ public sealed partial class AccountsController : ControllerBase
         // still uncleared, or cleared inside the period, shows up, while one cleared before the
         // period does not.
         var q = db.VoucherEntries.AsNoTracking()
-            .Include(e => e.Voucher)
+            .Join(db.Vouchers, x => x.VoucherId, v => v.Id, (x, Voucher) => new { x.Id, x.AccountId, x.Debit, x.Credit, x.InstrumentNo, x.InstrumentDate, x.ClearedOn, Voucher })
             .Where(e => e.AccountId == accountId
                      && e.Voucher.Date <= to
                      // Pre-period unclears still show.
@@ -379,11 +381,13 @@ public sealed partial class AccountsController : ControllerBase
         return NoContent();
     }
 
-    // Live accounts of the company keyed by id, with whether they are bank/cash.
+    // Live accounts of the company keyed by id, with whether they are bank/cash, their system role
+    // and their group's name.
     private async Task<Dictionary<Guid, AccInfo>> AccountInfoAsync() =>
         await db.Accounts.AsNoTracking().IgnoreQueryFilters()
             .Where(a => a.CompanyId == Company)
-            .ToDictionaryAsync(a => a.Id, a => new AccInfo(a.Name, a.IsBankOrCash, a.System));
+            .Select(a => new { a.Id, Info = new AccInfo(a.Name, a.IsBankOrCash, a.System, db.AccountGroups.IgnoreQueryFilters().Where(g => g.Id == a.GroupId).Select(g => g.Name).FirstOrDefault() ?? "") })
+            .ToDictionaryAsync(a => a.Id, a => a.Info);
 
     // A cancelled voucher carries its reversal entries; leave them out.
     private static List<VoucherEntry> Originals(Voucher v) =>
@@ -460,8 +464,8 @@ public sealed partial class AccountsController : ControllerBase
         // These local functions read the names map captured from the call. Unknown accounts count
         // as neither bank nor cash, and NameOf gives them an empty string.
         bool IsBankOrCash(VoucherEntry x) => names.TryGetValue(x.AccountId, out var n) && n.IsBankOrCash;
-        bool IsTax(VoucherEntry x) => x.AccountId == TaxSeedService.InputTaxAccountId || x.AccountId == TaxSeedService.PayableAccountId;
-        bool IsDiscount(VoucherEntry x) => x.AccountId == DiscountSeedService.AccountId;
+        bool IsTax(VoucherEntry x) => names.TryGetValue(x.AccountId, out var n) && n.IsTax;
+        bool IsDiscount(VoucherEntry x) => names.TryGetValue(x.AccountId, out var n) && n.IsDiscount;
         string NameOf(VoucherEntry x) => names.TryGetValue(x.AccountId, out var n) ? n.Name : "";
     }
 
@@ -472,10 +476,10 @@ public sealed partial class AccountsController : ControllerBase
         // the role.
         var perms = await PermissionCache.GetAsync(HttpContext.RequestServices,
             User.FindFirst("role")?.Value);
-        // A feature grants access only if it is present and its Can check passes for the requested
+        // A feature grants access only if it is present and Allowed passes for the requested
         // action.
-        bool P(string feature) => perms.TryGetValue(feature, out var p) && p.Can(action);
-        // Any type not listed, Reversal included, is denied.
+        bool P(string feature) => perms.TryGetValue(feature, out var p) && PermissionAttribute.Allowed(p, action);
+        // Any type not listed (the types bills post) is denied.
         return t switch
         {
             VoucherType.Expense => P("accounts.expense"),

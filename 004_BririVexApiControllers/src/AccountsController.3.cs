@@ -1,6 +1,6 @@
 /*
- * Declares the request shapes for ledger receipts and payments, head-wise expenses and
- * against-bill settlements on an authorized controller routed at api/accounts. It also holds a
+ * Declares the request shapes for ledger receipts and payments and head-wise expenses (the
+ * against-bill settlement shape is in AccountsController.4). It also holds a
  * permission helper: the helper looks up the role permission for a module in the check's
  * permission map and passes it, with the check's action, to PermissionAttribute.Allowed.
  */
@@ -12,9 +12,6 @@ using BririVex.Infrastructure.Services;
 
 namespace BririVex.Api.Controllers;
 
-[ApiController]
-[Authorize]
-[Route("api/accounts")]
 public sealed partial class AccountsController : ControllerBase
 {
   /// <summary>A ledger voucher — a receipt into or a payment out of a ledger head.</summary>
@@ -23,8 +20,8 @@ public sealed partial class AccountsController : ControllerBase
   /// <summary>A standalone Head-wise Expenses entry.</summary>
   public sealed record ExpenseDto(DateOnly Date, Guid LedgerId, Guid? CategoryId, decimal Amount, decimal GstPercent, bool InterState, string PayMode, Guid? AccountId, string? InstrumentNo, DateOnly? InstrumentDate, string? Reference, string? Narration, string? Remarks);
 
-  /// <summary>Against-Bill settlement — receipt from a debtor or payment to a creditor.</summary>
-  public sealed record SettlementDto(DateOnly Date, Guid PartyId, decimal Amount, decimal Discount, string PayMode, Guid? AccountId, string? InstrumentNo, DateOnly? InstrumentDate, bool AutoAllocate, List<BillAllocationRequest> Allocations, string? Reference, string? Narration, string? Remarks);
+  /// <summary>The role's permission map by screen, and the action HasPermission tests in it.</summary>
+  private readonly record struct PermissionCheck(IReadOnlyDictionary<string, RolePermission> perms, PermissionAction action);
 
   private static bool HasPermission(string module, ref AccountsController.PermissionCheck check)
   {

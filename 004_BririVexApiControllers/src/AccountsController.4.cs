@@ -22,8 +22,17 @@ public sealed partial class AccountsController : ControllerBase
 
     public sealed record ClearDto(Guid EntryId, DateOnly? ClearedOn);
 
+    /// <summary>One line of the bank reconciliation list; BeforePeriod marks a line dated before From.</summary>
+    public sealed record ClearRow(Guid EntryId, bool BeforePeriod, DateOnly Date, decimal Debit, decimal Credit,
+        string? InstrumentNo, DateOnly? InstrumentDate, DateOnly? ClearedOn);
+
     /// <summary>
-    /// With no access modifier, this nested record is private to AccountsController.
+    /// With no access modifier, this nested record is private to AccountsController. Group is the
+    /// name of the account's group; tax and discount ledgers are told by their System role.
     /// </summary>
-    sealed record AccInfo(string Name, bool IsBankOrCash, SystemAccount System);
+    sealed record AccInfo(string Name, bool IsBankOrCash, SystemAccount System, string Group)
+    {
+        public bool IsTax => TaxOrDiscount.Contains(System) && !IsDiscount;
+        public bool IsDiscount => System is SystemAccount.DiscountAllowed or SystemAccount.DiscountReceived;
+    }
 }

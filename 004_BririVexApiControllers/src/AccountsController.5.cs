@@ -1,19 +1,21 @@
 /*
- * Builds a clearance report from party entries (debtors and creditors) in cleared vouchers that
- * also touch a bank or cash account. One query loads those party entries with their payment
- * details. A second query collects the bank or cash account names of the same vouchers as their
- * particulars. All the figures are then worked out in memory from the loaded rows.
+ * Builds a clearance report from party entries (the ledgers of debtors and creditors) in posted
+ * vouchers that also touch a bank or cash account. One query loads those party entries with the
+ * payment details of the voucher's bank or cash line. A second query collects the bank or cash
+ * account names of the same vouchers as their particulars. All the figures are then worked out
+ * in memory from the loaded rows.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Mvc;
 using BririVex.Domain.Accounting;
+using BririVex.Domain.Common;
 
 namespace BririVex.Api.Controllers;
 
 public sealed partial class AccountsController
 {
     /// <summary>
-    /// Gets the party (debtor and creditor) entries of cleared bank and cash vouchers for the
+    /// Gets the party (debtor and creditor) entries of posted bank and cash vouchers for the
     /// clearance report: the balance of entries dated before the start date and cleared by the
     /// end date, the entries matching the requested clearance state, and the deposit and
     /// withdrawal totals still uncleared at the end date.
@@ -26,23 +28,21 @@ public sealed partial class AccountsController
     public async Task<IActionResult> GetClearedBalances(DateOnly from, DateOnly to, string status)
     {
         // The account id keys the names; particulars use only the Name of each entry.
-        Dictionary<Guid, AccInfo> names = await cw(cu.TenantId);
+        Dictionary<Guid, AccInfo> names = await AccountInfoAsync();
+        // A party's ledger stands for a debtor or creditor account; bank and cash ledgers carry the flag.
+        var partyLedgers = db.Parties.Select(p => p.LedgerId);
+        var bankLedgers = db.Accounts.Where(a => a.IsBankOrCash).Select(a => a.Id);
         // Returns one row per qualifying party entry, so a voucher with two such entries gives two
-        // rows that share the same payment fields.
+        // rows that share the same payment fields, those of its first bank or cash line.
         var vouchers = await (
 
-            from v in mt.Vouchers
-            where v.IsCleared
-                  && v.Type != VoucherType.IncomeTax
-                  && v.Entries.Any(c => c.Account!.Category == AccountCategory.BankAndCash)
-                  && v.Entries.Any(c =>
-                      (c.Account!.Category == AccountCategory.Debtors || c.Account.Category == AccountCategory.Creditors)
-                      && !c.IsOneTime
-                      && (c.Account.System == SystemAccount.None || c.Account.System == SystemAccount.ProvisionForIncomeTax))
+            from v in db.Vouchers
+            where v.Status == DocumentStatus.Posted
+                  && v.Entries.Any(c => bankLedgers.Contains(c.AccountId))
+                  && v.Entries.Any(c => partyLedgers.Contains(c.AccountId))
             from e in v.Entries
-            where (e.Account!.Category == AccountCategory.Debtors || e.Account.Category == AccountCategory.Creditors)
-                  && !e.IsOneTime
-                  && (e.Account.System == SystemAccount.None || e.Account.System == SystemAccount.ProvisionForIncomeTax)
+            where partyLedgers.Contains(e.AccountId)
+            let link = v.Entries.FirstOrDefault(c => bankLedgers.Contains(c.AccountId))
             select new
             {
                 Id = e.Id,
@@ -53,24 +53,22 @@ public sealed partial class AccountsController
                 Narration = v.Narration,
                 Debit = e.Debit,
                 Credit = e.Credit,
-                PaymentMode = v.PaymentLink!.PaymentMode,
-                InstrumentNo = v.PaymentLink.InstrumentNo,
-                InstrumentDate = v.PaymentLink.InstrumentDate,
-                ClearedOn = v.PaymentLink.ClearedOn
+                PaymentMode = link!.PaymentMode,
+                InstrumentNo = link.InstrumentNo,
+                InstrumentDate = link.InstrumentDate,
+                ClearedOn = link.ClearedOn
             }).ToListAsync();
 
         // Uses the same voucher filter as the entry query but keeps the bank and cash entries. For
         // each voucher it joins up to three distinct known account names, so Bank A, Bank A, Cash
         // gives "Bank A, Cash".
         Dictionary<Guid, string> particulars = (await (
-            from v in mt.Vouchers
-            where v.IsCleared && v.Type != VoucherType.IncomeTax
-                  && v.Entries.Any(c => c.Account!.Category == AccountCategory.BankAndCash)
-                  && v.Entries.Any(c =>
-                      (c.Account!.Category == AccountCategory.Debtors || c.Account.Category == AccountCategory.Creditors)
-                      && !c.IsOneTime && (c.Account.System == SystemAccount.None || c.Account.System == SystemAccount.ProvisionForIncomeTax))
+            from v in db.Vouchers
+            where v.Status == DocumentStatus.Posted
+                  && v.Entries.Any(c => bankLedgers.Contains(c.AccountId))
+                  && v.Entries.Any(c => partyLedgers.Contains(c.AccountId))
             from e in v.Entries
-            where e.Account!.Category == AccountCategory.BankAndCash
+            where bankLedgers.Contains(e.AccountId)
             select new
             {
                 VoucherId = v.Id,

@@ -10,12 +10,12 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using BririVex.Domain.Accounting;
 using BririVex.Domain.Common;
-using BririVex.Infrastructure.Common;
+using BririVex.Api.Security;
+using BririVex.Domain.Security;
 using BririVex.Infrastructure.Data;
 
 namespace BririVex.Api.Controllers;
 
-[ApiController][Authorize][Route("api/accounts")]
 public sealed partial class AccountsController : ControllerBase
 {
     /// <summary>A bank ledger's statement (bank book): its journal lines over a date
@@ -23,7 +23,7 @@ public sealed partial class AccountsController : ControllerBase
     /// balance cleared at the bank by the range end, and the uncleared deposits and
     /// withdrawals. Read-only.</summary>
     [HttpGet("{accountId:guid}/statement")]
-    [Authorize(Roles = UserRole.MasterPosting)]
+    [Permission("accounts.bank-reco", PermissionAction.View)]
     public async Task<IActionResult> Statement(
         Guid accountId, DateOnly from, DateOnly to, string? status = null /* cleared|uncleared */)
     {

@@ -3,7 +3,7 @@
  * View rights on the voucher's type. The voucher and its entries are loaded untracked. The entries
  * returned by Originals are ordered, then given account names and groups from AccountInfoAsync.
  * Category and party names are added, along with the bill allocations linked to the voucher.
- * Payment details come from the first ordered entry that is not the counter account.
+ * Payment details come from the first ordered entry on a bank or cash account.
  */
 using System;
 using System.Linq;
@@ -38,10 +38,9 @@ public sealed partial class AccountsController : ControllerBase
         if (!allowed) return StatusCode(403, new { error = "You do not have rights to view this voucher." });
 
         var names = await AccountInfoAsync();
-        // Debit lines come first, then lines by SortOrder, with counter-account lines last among
-        // ties; a debit with SortOrder 2 still precedes a credit with SortOrder 1.
+        // Debit lines come first, then credit lines, each side in posting order.
         var entries = Originals(v)
-            .OrderBy(e => e.Debit > 0 ? 0 : 1).ThenBy(e => e.SortOrder).ThenBy(e => e.AccountId == v.CounterAccountId ? 1 : 0)
+            .OrderBy(e => e.Debit > 0 ? 0 : 1)
             .ToList();
 
         // Bill-reference allocations against open bills.
@@ -59,9 +58,9 @@ public sealed partial class AccountsController : ControllerBase
         if (v.PartyId is { } p0)
             partyName = await _db.Parties.Where(x => x.Id == p0).Select(x => x.Name).FirstOrDefaultAsync();
 
-        // With no counter account, any entry with a non-empty account qualifies; if none does, the
-        // four payment fields are null.
-        var first = entries.FirstOrDefault(e => e.AccountId != Guid.Empty && (v.CounterAccountId == null || e.AccountId != v.CounterAccountId));
+        // The money leg is the first bank or cash entry; if none exists, the four payment fields
+        // are null.
+        var first = entries.FirstOrDefault(e => e.AccountId != Guid.Empty && names.TryGetValue(e.AccountId, out var m) && m.IsBankOrCash);
 
         // Amount is the sum of debits only, unknown accounts get empty name and group, and
         // allocations fetched past query filters are dropped here when IsDeleted.
@@ -89,9 +88,9 @@ public sealed partial class AccountsController : ControllerBase
             {
                 id = e.Id,
                 accountId = e.AccountId, accName = names.TryGetValue(e.AccountId, out var a) ? a.Name : "",
-                flagged = e.BillToBill, accGroup = names.TryGetValue(e.AccountId, out var a2) ? a2.Group : "",
+                accGroup = names.TryGetValue(e.AccountId, out var a2) ? a2.Group : "",
                 debit = e.Debit, credit = e.Credit,
-                memo = e.Memo, remarks = e.Remarks, billNo = e.BillNo, instrumentDate = e.InstrumentDate
+                memo = e.Narration, instrumentDate = e.InstrumentDate
             }),
             allocations = allocations.Where(a => !a.IsDeleted).Select(a => new { openBillId = a.OpenBillId, a.BillNo, a.BillDate, a.Amount })
         });

@@ -30,9 +30,17 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
     private readonly IRequestContext _ctx = ctx;
     private readonly VoucherPostingService _posting = posting;
 
-    private static readonly string[] TradingSystem;
+    /// <summary>The ledgers the sales and purchase bills post to; the expense and income pickers leave them out.</summary>
+    private static readonly string[] TradingSystem =
+        [nameof(SystemAccount.Sales), nameof(SystemAccount.SalesReturn), nameof(SystemAccount.Purchase), nameof(SystemAccount.PurchaseReturn)];
     private const string ReversalPrefix = "Reversal: ";
-    private static readonly SystemAccount[] TaxOrDiscount;
+    /// <summary>The GST input and output ledgers and the two discount ledgers, told apart by their SystemAccount.</summary>
+    private static readonly SystemAccount[] TaxOrDiscount =
+    [
+        SystemAccount.InputCgst, SystemAccount.InputSgst, SystemAccount.InputIgst, SystemAccount.InputCess,
+        SystemAccount.OutputCgst, SystemAccount.OutputSgst, SystemAccount.OutputIgst, SystemAccount.OutputCess,
+        SystemAccount.DiscountAllowed, SystemAccount.DiscountReceived,
+    ];
 
     /// <summary>
     /// Both unwrap nullable context values, so they throw when the request context has no company
@@ -77,7 +85,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
     // PUT = EDIT: re-post the existing voucher identified by id.
     [HttpPut("expense/{id:guid}")]
     [Permission("accounts.expense", PermissionAction.Edit)]
-    public Task<IActionResult> EditExpense(Guid id, ExpenseDto d) => Run(() => _posting.PostExpenseIncomeAsync(Company, Branch, isExpense: true, Map(d), replaceVoucherId: id));
+    public Task<IActionResult> EditExpense(Guid id, ExpenseDto d) => Run(() => _posting.PostExpenseIncomeAsync(Company, Branch, isExpense: true, Map(d), replaces: id));
 
     [HttpPost("income")]
     [Permission("accounts.income", PermissionAction.Create)]
@@ -85,7 +93,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
 
     [HttpPut("income/{id:guid}")]
     [Permission("accounts.income", PermissionAction.Edit)]
-    public Task<IActionResult> EditIncome(Guid id, ExpenseDto d) => Run(() => _posting.PostExpenseIncomeAsync(Company, Branch, isExpense: false, Map(d), replaceVoucherId: id));
+    public Task<IActionResult> EditIncome(Guid id, ExpenseDto d) => Run(() => _posting.PostExpenseIncomeAsync(Company, Branch, isExpense: false, Map(d), replaces: id));
 
     /// <summary>
     /// Contra and journal bodies already have the service's request shape and go through without
@@ -97,7 +105,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
 
     [HttpPut("contra/{id:guid}")]
     [Permission("accounts.contra", PermissionAction.Edit)]
-    public Task<IActionResult> EditContra(Guid id, ContraRequest d) => Run(() => _posting.PostContraAsync(Company, Branch, d, replaceVoucherId: id));
+    public Task<IActionResult> EditContra(Guid id, ContraRequest d) => Run(() => _posting.PostContraAsync(Company, Branch, d, replaces: id));
 
     [HttpPost("voucher")]
     [Permission("accounts.voucher", PermissionAction.Create)]
@@ -105,7 +113,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
 
     [HttpPut("voucher/{id:guid}")]
     [Permission("accounts.voucher", PermissionAction.Edit)]
-    public Task<IActionResult> EditLedgerVoucher(Guid id, LedgerVoucherDto d) => Run(() => _posting.PostLedgerVoucherAsync(Company, Branch, Map(d), replaceVoucherId: id));
+    public Task<IActionResult> EditLedgerVoucher(Guid id, LedgerVoucherDto d) => Run(() => _posting.PostLedgerVoucherAsync(Company, Branch, Map(d), replaces: id));
 
     /// <summary>
     /// Receipt and payment share SettlementDto; isReceipt alone sets the direction of the
@@ -117,7 +125,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
 
     [HttpPut("receipt/{id:guid}")]
     [Permission("accounts.receipt", PermissionAction.Edit)]
-    public Task<IActionResult> EditReceipt(Guid id, SettlementDto d) => Run(() => _posting.PostSettlementAsync(Company, Branch, isReceipt: true, Map(d), replaceVoucherId: id));
+    public Task<IActionResult> EditReceipt(Guid id, SettlementDto d) => Run(() => _posting.PostSettlementAsync(Company, Branch, isReceipt: true, Map(d), replaces: id));
 
     [HttpPost("payment")]
     [Permission("accounts.payment", PermissionAction.Create)]
@@ -125,7 +133,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
 
     [HttpPut("payment/{id:guid}")]
     [Permission("accounts.payment", PermissionAction.Edit)]
-    public Task<IActionResult> EditPayment(Guid id, SettlementDto d) => Run(() => _posting.PostSettlementAsync(Company, Branch, isReceipt: false, Map(d), replaceVoucherId: id));
+    public Task<IActionResult> EditPayment(Guid id, SettlementDto d) => Run(() => _posting.PostSettlementAsync(Company, Branch, isReceipt: false, Map(d), replaces: id));
 
     [HttpPost("journal")]
     [Permission("accounts.journal", PermissionAction.Create)]
@@ -133,7 +141,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
 
     [HttpPut("journal/{id:guid}")]
     [Permission("accounts.journal", PermissionAction.Edit)]
-    public Task<IActionResult> EditJournal(Guid id, JournalRequest d) => Run(() => _posting.PostJournalAsync(Company, Branch, d, replaceVoucherId: id));
+    public Task<IActionResult> EditJournal(Guid id, JournalRequest d) => Run(() => _posting.PostJournalAsync(Company, Branch, d, replaces: id));
 
     /// <summary>
     /// The posting call is passed as a lambda so it runs inside this try; only PostingException is

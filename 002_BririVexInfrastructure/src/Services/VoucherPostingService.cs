@@ -556,6 +556,19 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
     }
 
     /// <summary>
+    /// The ledgers among <paramref name="ledgerIds"/> whose balance is not zero: the opening balance plus the
+    /// entries of posted vouchers, as <see cref="BalanceAsync"/> works it out.
+    /// </summary>
+    public async Task<List<Guid>> LedgersWithBalanceAsync(IQueryable<Guid> ledgerIds, CancellationToken ct = default) =>
+        await db.Accounts.AsNoTracking()
+            .Where(a => ledgerIds.Contains(a.Id)
+                && a.OpeningBalance + db.VoucherEntries.Join(db.Vouchers, e => e.VoucherId, v => v.Id, (e, v) => new { e, v })
+                    .Where(x => x.e.AccountId == a.Id && x.v.Status == DocumentStatus.Posted)
+                    .Sum(x => x.e.Debit - x.e.Credit) != 0)
+            .Select(a => a.Id)
+            .ToListAsync(ct);
+
+    /// <summary>
     /// Copies the resolved mode and instrument details onto the line, so the cash or bank entry
     /// records how the money moved.
     /// </summary>
