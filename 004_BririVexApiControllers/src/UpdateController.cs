@@ -108,6 +108,8 @@ public sealed class UpdateService
     /// </summary>
     public sealed record Feed(string Version, string Released, string Download, string Sha256, long Size, string[] Notes);
     public const string FeedUrl = "https://update-server.example/version.json";
+    /// <summary>Where the feed is read from: the Update:FeedUrl setting, else <see cref="FeedUrl"/>.</summary>
+    private readonly string _feedUrl;
     /// <summary>
     /// Together with _feedAt and _feedError this forms the cache; _feedAt is stamped after every
     /// attempt, success or failure, so a failed check is also cached for three hours.
@@ -116,7 +118,7 @@ public sealed class UpdateService
     private DateTime _feedAt;
     private string? _feedError;
 
-    public UpdateService(IHttpClientFactory http, ILogger<UpdateService> log) { _http = http; _log = log; State = "idle"; }
+    public UpdateService(IHttpClientFactory http, ILogger<UpdateService> log, IConfiguration config) { _http = http; _log = log; _feedUrl = config["Update:FeedUrl"] ?? FeedUrl; State = "idle"; }
 
     /// <summary>Fetch version.json (cached for three hours unless forced).</summary>
     public async Task<(Feed? Feed, string? Error)> CheckAsync(bool force, CancellationToken ct)
@@ -129,7 +131,7 @@ public sealed class UpdateService
         {
             using var c = _http.CreateClient();
             c.Timeout = TimeSpan.FromSeconds(15);
-            var body = await c.GetStringAsync(FeedUrl + "?v=" + Current, ct);
+            var body = await c.GetStringAsync(_feedUrl + "?v=" + Current, ct);
             using var doc = JsonDocument.Parse(body);
             var r = doc.RootElement;
             // GetProperty throws when version, released, download, sha256 or size is missing, and

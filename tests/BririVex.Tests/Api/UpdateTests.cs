@@ -1,0 +1,41 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using BririVex.Stubs.UpdateFeed;
+
+namespace BririVex.Tests.Api;
+
+/// <summary>The software update screen against the update-feed stand-in in stubs/.</summary>
+public class UpdateTests
+{
+    [Fact]
+    public async Task The_update_check_reports_the_newer_version_the_feed_setting_points_at()
+    {
+        var releases = Directory.CreateTempSubdirectory("bririvex-feed-").FullName;
+        await File.WriteAllBytesAsync(Path.Combine(releases, "Setup-1.9.0.exe"), new byte[10]);
+        await File.WriteAllBytesAsync(Path.Combine(releases, "Setup-99.1.0.exe"), new byte[4096]);
+        await File.WriteAllTextAsync(Path.Combine(releases, "Setup-99.1.0.exe.txt"), "Faster billing\n");
+        await using var feed = FeedServer.Build(["--urls", "http://127.0.0.1:0", "--Feed:Folder", releases]);
+        await feed.StartAsync();
+
+        using var api = new ApiFactory();
+        api.Settings["Update:FeedUrl"] = feed.Urls.First() + "/version.json";
+        var admin = await api.AdminAsync();
+        var update = await admin.GetFromJsonAsync<JsonElement>("/api/update");
+        Assert.Equal(JsonValueKind.Null, update.GetProperty("error").ValueKind);
+        Assert.Equal("99.1.0", update.GetProperty("latest").GetString());
+        Assert.True(update.GetProperty("available").GetBoolean());
+        Assert.Equal(4096, update.GetProperty("size").GetInt64());
+        Assert.Equal(["Faster billing"], update.GetProperty("notes").EnumerateArray().Select(n => n.GetString()));
+
+        if (!OperatingSystem.IsWindows())
+        {
+            var install = await admin.PostAsync("/api/update/install", null);
+            Assert.Equal(HttpStatusCode.BadRequest, install.StatusCode);
+            Assert.Equal("Updates install on Windows only.", (await install.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        }
+        var progress = await admin.GetFromJsonAsync<JsonElement>("/api/update/progress");
+        Assert.Equal("idle", progress.GetProperty("state").GetString());
+        await feed.StopAsync();
+    }
+}
