@@ -13,6 +13,7 @@ using BririVex.Infrastructure;
 using BririVex.Infrastructure.Data;
 using BririVex.Infrastructure.Licensing;
 using BririVex.Infrastructure.Services;
+using BririVex.Infrastructure.Services.Reports;
 using BririVex.Infrastructure.Sync;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -55,7 +56,7 @@ foreach (var t in new[]
     typeof(SettingsService), typeof(SettingsAdminService), typeof(DocumentNumberService), typeof(DataSeeder),
     typeof(StockService), typeof(SalesPostingService), typeof(SalesAdminService), typeof(PurchasePostingService),
     typeof(VoucherPostingService), typeof(CashSessionService), typeof(StockAdjustmentService), typeof(StoresService),
-    typeof(RepackService), typeof(SecurityAdminService), typeof(BackupService),
+    typeof(RepackService), typeof(SecurityAdminService), typeof(BackupService), typeof(ReportService),
     typeof(SyncEngine),
 })
     services.AddScoped(t);
