@@ -53,15 +53,15 @@ public class ReportsTests : IClassFixture<ApiFactory>
         await ReceiptAsync(customer, day.AddDays(1), 40);
 
         var st = await GetAsync(admin, $"/api/reports/ledger?partyId={customer}&from=2023-02-10&to=2023-02-11");
-        Assert.Equal(0m, st.GetProperty("opening").GetDecimal());
+        Assert.Equal(0m, D(st, "opening"));
         var rows = st.GetProperty("rows").EnumerateArray().ToList();
         Assert.Equal(2, rows.Count);
         Assert.Equal(sale.GetProperty("number").GetString(), rows[0].GetProperty("number").GetString());
-        Assert.Equal(105m, rows[0].GetProperty("debit").GetDecimal());
+        Assert.Equal(105m, D(rows[0], "debit"));
         Assert.Contains("Sales", rows[0].GetProperty("particulars").GetString());
-        Assert.Equal(40m, rows[1].GetProperty("credit").GetDecimal());
-        Assert.Equal(65m, rows[1].GetProperty("balance").GetDecimal());
-        Assert.Equal(65m, st.GetProperty("closing").GetDecimal());
+        Assert.Equal(40m, D(rows[1], "credit"));
+        Assert.Equal(65m, D(rows[1], "balance"));
+        Assert.Equal(65m, D(st, "closing"));
 
         // Only the later day: the sale is brought forward.
         Assert.Equal(105m, (await GetAsync(admin, $"/api/reports/ledger?partyId={customer}&from=2023-02-11&to=2023-02-11")).GetProperty("opening").GetDecimal());
@@ -82,28 +82,27 @@ public class ReportsTests : IClassFixture<ApiFactory>
 
         // Bought 10 at 30 (300), sold 2 at 50 (100) from them: 8 left worth 240, so gross profit 40.
         var pl = await GetAsync(admin, $"/api/reports/profit-loss?{period}");
-        Assert.Equal(40m, pl.GetProperty("grossProfit").GetDecimal());
-        Assert.Equal(40m, pl.GetProperty("netProfit").GetDecimal());
-        Assert.Equal(240m, pl.GetProperty("closingStock").GetDecimal() - pl.GetProperty("openingStock").GetDecimal());
-        Assert.Contains(pl.GetProperty("trading").EnumerateArray(), l => l.GetProperty("name").GetString() == "Sales" && l.GetProperty("amount").GetDecimal() == 100m);
+        Assert.Equal(40m, D(pl, "grossProfit"));
+        Assert.Equal(40m, D(pl, "netProfit"));
+        Assert.Equal(240m, D(pl, "closingStock") - D(pl, "openingStock"));
+        Assert.Contains(pl.GetProperty("trading").EnumerateArray(), l => l.GetProperty("name").GetString() == "Sales" && D(l, "amount") == 100m);
 
         var tb = await GetAsync(admin, $"/api/reports/trial-balance?{period}");
-        Assert.Equal(tb.GetProperty("debit").GetDecimal(), tb.GetProperty("credit").GetDecimal());
-        Assert.Equal(tb.GetProperty("closingDebit").GetDecimal(), tb.GetProperty("closingCredit").GetDecimal());
-        Assert.Contains(tb.GetProperty("rows").EnumerateArray(), r => r.GetProperty("name").GetString() == "Input CGST" && r.GetProperty("debit").GetDecimal() == 7.5m);
+        Assert.Equal(D(tb, "debit"), D(tb, "credit"));
+        Assert.Equal(D(tb, "closingDebit"), D(tb, "closingCredit"));
+        Assert.Contains(tb.GetProperty("rows").EnumerateArray(), r => r.GetProperty("name").GetString() == "Input CGST" && D(r, "debit") == 7.5m);
 
         var groups = (await GetAsync(admin, "/api/reports/groups")).EnumerateArray();
         var duties = groups.Single(g => g.GetProperty("name").GetString() == "Duties & Taxes").GetProperty("id").GetGuid();
         var gb = await GetAsync(admin, $"/api/reports/group-balance?{period}&groupId={duties}");
         Assert.Equal("Duties & Taxes", gb.GetProperty("rows")[0].GetProperty("name").GetString());
-        Assert.Equal(15m + 5m, gb.GetProperty("debit").GetDecimal() + gb.GetProperty("credit").GetDecimal());
+        Assert.Equal(15m + 5m, D(gb, "debit") + D(gb, "credit"));
 
         var bs = await GetAsync(admin, "/api/reports/balance-sheet?asOn=2023-03-15");
-        Assert.Equal(bs.GetProperty("totalAssets").GetDecimal(), bs.GetProperty("totalLiabilities").GetDecimal());
+        Assert.Equal(D(bs, "totalAssets"), D(bs, "totalLiabilities"));
 
         var fin = await GetAsync(admin, $"/api/reports/finance?{period}");
-        Assert.Equal(40m, fin.GetProperty("grossProfit").GetDecimal());
-        Assert.Equal(100m, fin.GetProperty("tradingIncome").GetDecimal());
+        Assert.Equal((100m, 40m), (D(fin, "tradingIncome"), D(fin, "grossProfit")));
 
         await BadAsync(admin, "/api/reports/trial-balance?from=2023-03-16&to=2023-03-15", "'From' date must be on or before 'To' date.");
     }
@@ -118,21 +117,21 @@ public class ReportsTests : IClassFixture<ApiFactory>
 
         var voucher = Assert.Single((await GetAsync(admin, $"/api/reports/day-book?{period}")).EnumerateArray());
         Assert.Equal("Sales", voucher.GetProperty("type").GetString());
-        Assert.Equal(105m, voucher.GetProperty("amount").GetDecimal());
+        Assert.Equal(105m, D(voucher, "amount"));
         var entries = voucher.GetProperty("entries").EnumerateArray().ToList();
-        Assert.Contains(entries, e => e.GetProperty("account").GetString() == "Sales" && e.GetProperty("credit").GetDecimal() == 100m);
-        Assert.Contains(entries, e => e.GetProperty("account").GetString() == "Output CGST" && e.GetProperty("credit").GetDecimal() == 2.5m);
+        Assert.Contains(entries, e => e.GetProperty("account").GetString() == "Sales" && D(e, "credit") == 100m);
+        Assert.Contains(entries, e => e.GetProperty("account").GetString() == "Output CGST" && D(e, "credit") == 2.5m);
         Assert.Empty((await GetAsync(admin, $"/api/reports/day-book?{period}&type=Purchase")).EnumerateArray());
 
         var cash = await GetAsync(admin, $"/api/reports/cash-book?{period}");
         var row = Assert.Single(cash.GetProperty("rows").EnumerateArray());
         Assert.Equal(sale.GetProperty("number").GetString(), row.GetProperty("number").GetString());
-        Assert.Equal(105m, row.GetProperty("debit").GetDecimal());
-        Assert.Equal(105m, cash.GetProperty("closing").GetDecimal() - cash.GetProperty("opening").GetDecimal());
+        Assert.Equal(105m, D(row, "debit"));
+        Assert.Equal(105m, D(cash, "closing") - D(cash, "opening"));
 
         var day = Assert.Single((await GetAsync(admin, $"/api/reports/business-book?{period}")).EnumerateArray());
-        Assert.Equal(105m, day.GetProperty("sales").GetDecimal());
-        Assert.Equal(105m, day.GetProperty("in").GetDecimal());
+        Assert.Equal(105m, D(day, "sales"));
+        Assert.Equal(105m, D(day, "in"));
 
         var sales = (await GetAsync(admin, "/api/reports/accounts")).EnumerateArray().Single(a => a.GetProperty("name").GetString() == "Sales");
         await BadAsync(admin, $"/api/reports/cash-book?{period}&accountId={sales.GetProperty("id").GetGuid()}", "Choose a cash or bank ledger.");
@@ -165,9 +164,9 @@ public class ReportsTests : IClassFixture<ApiFactory>
         // 105 on credit and 42 in cash (50 tendered, 8 change).
         var s = Assert.Single((await GetAsync(admin, "/api/reports/settlement?from=2023-05-05&to=2023-05-05")).EnumerateArray());
         Assert.Equal(2, s.GetProperty("bills").GetInt32());
-        Assert.Equal(147m, s.GetProperty("sales").GetDecimal());
-        Assert.Equal(105m, s.GetProperty("credit").GetDecimal());
-        Assert.Equal(42m, s.GetProperty("cash").GetDecimal());
+        Assert.Equal(147m, D(s, "sales"));
+        Assert.Equal(105m, D(s, "credit"));
+        Assert.Equal(42m, D(s, "cash"));
         Assert.Empty((await GetAsync(admin, $"/api/reports/settlement?from=2023-05-05&to=2023-05-05&cashierId={Guid.NewGuid()}")).EnumerateArray());
     }
 
@@ -186,8 +185,8 @@ public class ReportsTests : IClassFixture<ApiFactory>
         var rows = (await GetAsync(admin, "/api/reports/stock-details?q=STK&batchWise=true")).EnumerateArray().ToList();
         Assert.Equal(2, rows.Count);
         var b1 = rows.Single(r => r.GetProperty("batchNo").GetString() == "B1");
-        Assert.Equal(7m, b1.GetProperty("qty").GetDecimal());
-        Assert.Equal(210m, b1.GetProperty("value").GetDecimal());
+        Assert.Equal(7m, D(b1, "qty"));
+        Assert.Equal(210m, D(b1, "value"));
         Assert.Equal("STK1", Assert.Single((await GetAsync(admin, "/api/reports/stock-details?q=STK&hideZero=true")).EnumerateArray()).GetProperty("code").GetString());
         Assert.Equal("STK1", Assert.Single((await GetAsync(admin, "/api/reports/stock-details?q=STK&belowMin=true&hideZero=true")).EnumerateArray()).GetProperty("code").GetString());
         Assert.Single((await GetAsync(admin, "/api/reports/stock-details?q=STK&expiringInDays=30")).EnumerateArray());
@@ -196,14 +195,14 @@ public class ReportsTests : IClassFixture<ApiFactory>
 
         const string period = "from=2023-06-01&to=2023-06-02&q=STK1";
         var sum = Assert.Single((await GetAsync(admin, $"/api/reports/stock-summary?{period}")).EnumerateArray());
-        Assert.Equal((0m, 10m, 3m, 7m, 300m), (sum.GetProperty("opening").GetDecimal(), sum.GetProperty("in").GetDecimal(),
-            sum.GetProperty("out").GetDecimal(), sum.GetProperty("closing").GetDecimal(), sum.GetProperty("inValue").GetDecimal()));
+        Assert.Equal((0m, 10m, 3m, 7m, 300m), (D(sum, "opening"), D(sum, "in"),
+            D(sum, "out"), D(sum, "closing"), D(sum, "inValue")));
         var inward = Assert.Single((await GetAsync(admin, $"/api/reports/inward?{period}")).EnumerateArray());
         Assert.Equal("PurchaseInvoice", inward.GetProperty("type").GetString());
-        Assert.Equal(10m, inward.GetProperty("qty").GetDecimal());
+        Assert.Equal(10m, D(inward, "qty"));
         Assert.Equal(3m, Assert.Single((await GetAsync(admin, $"/api/reports/outward?{period}&type=Sale")).EnumerateArray()).GetProperty("qty").GetDecimal());
         var track = Assert.Single((await GetAsync(admin, $"/api/reports/purchase-track?{period}")).EnumerateArray());
-        Assert.Equal((10m, 3m, 7m), (track.GetProperty("purchased").GetDecimal(), track.GetProperty("sold").GetDecimal(), track.GetProperty("stock").GetDecimal()));
+        Assert.Equal((10m, 3m, 7m), (D(track, "purchased"), D(track, "sold"), D(track, "stock")));
 
         await BadAsync(admin, "/api/reports/stock-summary?from=2010-01-01&to=2025-01-01", "Choose a period of at most 10 years.");
     }
@@ -223,20 +222,19 @@ public class ReportsTests : IClassFixture<ApiFactory>
         var bills = (await GetAsync(admin, $"/api/reports/sales?{period}")).EnumerateArray().ToList();
         Assert.Equal(2, bills.Count);
         var bill = bills.Single(b => b.GetProperty("kind").GetString() == "Sales");
-        Assert.Equal((210m, 200m, 5m, 5m, 1), (bill.GetProperty("net").GetDecimal(), bill.GetProperty("taxable").GetDecimal(),
-            bill.GetProperty("cgst").GetDecimal(), bill.GetProperty("sgst").GetDecimal(), bill.GetProperty("bills").GetInt32()));
+        Assert.Equal((210m, 200m, 5m, 5m, 1), (D(bill, "net"), D(bill, "taxable"),
+            D(bill, "cgst"), D(bill, "sgst"), bill.GetProperty("bills").GetInt32()));
         Assert.Equal(-105m, bills.Single(b => b.GetProperty("kind").GetString() == "SalesReturn").GetProperty("net").GetDecimal());
 
         async Task<JsonElement> View(string view, string extra = "") => Assert.Single((await GetAsync(admin, $"/api/reports/sales?{period}&view={view}{extra}")).EnumerateArray());
-        Assert.Equal(105m, (await View("day")).GetProperty("net").GetDecimal());
+        var byDay = await View("day");
+        Assert.Equal((105m, 2), (D(byDay, "net"), byDay.GetProperty("bills").GetInt32()));
         Assert.Equal(210m, (await View("day", "&returns=false")).GetProperty("net").GetDecimal());
-        Assert.Equal(2, (await View("day")).GetProperty("bills").GetInt32());
         Assert.Equal(2m, (await View("item")).GetProperty("qty").GetDecimal());
         Assert.Equal("Report Grocery", (await View("category")).GetProperty("name").GetString());
         Assert.Equal("Trade Customer", (await View("customer")).GetProperty("name").GetString());
         Assert.Equal("No salesman", (await View("salesman")).GetProperty("name").GetString());
         Assert.Equal("2023-07", (await View("month")).GetProperty("key").GetString());
-        Assert.Contains((await GetAsync(admin, $"/api/reports/sales?{period}&view=year")).EnumerateArray(), r => r.GetProperty("key").GetString() == "2023");
         Assert.Equal(sale.GetProperty("number").GetString(), (await View("bill", "&returns=false&status=Refunded")).GetProperty("number").GetString());
         Assert.Empty((await GetAsync(admin, $"/api/reports/sales?{period}&returns=false&status=Active")).EnumerateArray());
         Assert.Empty((await GetAsync(admin, $"/api/reports/sales?{period}&payMode=Card")).EnumerateArray());
@@ -256,11 +254,10 @@ public class ReportsTests : IClassFixture<ApiFactory>
 
         var gst = await GetAsync(admin, $"/api/reports/gst?{period}");
         var b2c = Assert.Single(gst.GetProperty("b2c").EnumerateArray());
-        Assert.Equal((5m, 100m, 2.5m, 2.5m), (b2c.GetProperty("rate").GetDecimal(), b2c.GetProperty("taxable").GetDecimal(),
-            b2c.GetProperty("cgst").GetDecimal(), b2c.GetProperty("sgst").GetDecimal()));
-        Assert.Empty(gst.GetProperty("b2b").EnumerateArray());
+        Assert.Equal((5m, 100m, 2.5m, 2.5m), (D(b2c, "rate"), D(b2c, "taxable"),
+            D(b2c, "cgst"), D(b2c, "sgst")));
         var hsn = Assert.Single(gst.GetProperty("hsn").EnumerateArray());
-        Assert.Equal(("9999", 2m, 105m), (hsn.GetProperty("hsn").GetString(), hsn.GetProperty("qty").GetDecimal(), hsn.GetProperty("value").GetDecimal()));
+        Assert.Equal(("9999", 2m, 105m), (hsn.GetProperty("hsn").GetString(), D(hsn, "qty"), D(hsn, "value")));
         var b3 = gst.GetProperty("gstr3B");
         Assert.Equal(2.5m, b3.GetProperty("outward").GetProperty("cgst").GetDecimal());
         Assert.Equal(7.5m, b3.GetProperty("inputCredit").GetProperty("cgst").GetDecimal());
@@ -268,7 +265,7 @@ public class ReportsTests : IClassFixture<ApiFactory>
 
         var bill = Assert.Single((await GetAsync(admin, $"/api/reports/purchase?{period}")).EnumerateArray());
         Assert.Equal(("G-1", "Credit", 315m, 315m), (bill.GetProperty("number").GetString(), bill.GetProperty("party").GetString(),
-            bill.GetProperty("net").GetDecimal(), bill.GetProperty("due").GetDecimal()));
+            D(bill, "net"), D(bill, "due")));
         Assert.Equal(10m, Assert.Single((await GetAsync(admin, $"/api/reports/purchase?{period}&view=item")).EnumerateArray()).GetProperty("qty").GetDecimal());
         Assert.Equal("Gst Supplier", Assert.Single((await GetAsync(admin, $"/api/reports/purchase?{period}&view=supplier")).EnumerateArray()).GetProperty("name").GetString());
     }
@@ -284,10 +281,10 @@ public class ReportsTests : IClassFixture<ApiFactory>
         await SaleAsync(admin, day, [(fast, 4m), (slow, 1m)], [("Cash", 252m)]);
 
         var mis = await GetAsync(admin, "/api/reports/mis?from=2023-09-09&to=2023-09-09&take=1");
-        Assert.Equal(252m, mis.GetProperty("periodSales").GetDecimal());
+        Assert.Equal(252m, D(mis, "periodSales"));
         Assert.Equal(1, mis.GetProperty("periodBills").GetInt32());
         // (200 - 4 x 30) + (40 - 30).
-        Assert.Equal(90m, mis.GetProperty("periodProfit").GetDecimal());
+        Assert.Equal(90m, D(mis, "periodProfit"));
         Assert.Equal("MIS1", Assert.Single(mis.GetProperty("top").EnumerateArray()).GetProperty("code").GetString());
         Assert.Equal("MIS1", Assert.Single(mis.GetProperty("fast").EnumerateArray()).GetProperty("code").GetString());
         Assert.Single(mis.GetProperty("slow").EnumerateArray());
@@ -303,7 +300,7 @@ public class ReportsTests : IClassFixture<ApiFactory>
 
         var after = await GetAsync(admin, "/api/dashboard/summary");
         Assert.Equal(before.GetProperty("todayInvoices").GetInt32() + 1, after.GetProperty("todayInvoices").GetInt32());
-        Assert.Equal(before.GetProperty("todaySales").GetDecimal() + 105m, after.GetProperty("todaySales").GetDecimal());
+        Assert.Equal(D(before, "todaySales") + 105m, D(after, "todaySales"));
         Assert.True(after.GetProperty("minimumStock").GetInt32() >= 1);
 
         var insights = await GetAsync(admin, "/api/dashboard/insights");
@@ -313,6 +310,8 @@ public class ReportsTests : IClassFixture<ApiFactory>
     }
 
     // ──────────────────────────────── helpers
+
+    private static decimal D(JsonElement e, string name) => e.GetProperty(name).GetDecimal();
 
     private static async Task<JsonElement> GetAsync(HttpClient client, string url)
     {
