@@ -105,6 +105,8 @@ public sealed class SyncController : ControllerBase
     /// <summary>
     /// Returns null when either header is missing, the id is not a GUID, the node is absent or
     /// deleted, or the key fails the hash check; callers turn null into 401.
+    /// A node that passes is stamped as seen straight in the database, so the stamp is not logged
+    /// as a change to sync.
     /// </summary>
     private async Task<Node?> AuthenticateNodeAsync()
     {
@@ -112,7 +114,9 @@ public sealed class SyncController : ControllerBase
         if (!Request.Headers.TryGetValue(SyncClient.HeaderKey, out var key)) return null;
         if (!Guid.TryParse(idHeader.ToString(), out var id)) return null;
         var node = await _db.Nodes.SingleOrDefaultAsync(n => n.Id == id && !n.IsDeleted);
-        return node is not null && _hasher.Verify(key.ToString(), node.SyncKeyHash) ? node : null;
+        if (node is null || !_hasher.Verify(key.ToString(), node.SyncKeyHash)) return null;
+        await _db.Nodes.Where(n => n.Id == id).ExecuteUpdateAsync(s => s.SetProperty(n => n.LastSeenUtc, DateTime.UtcNow));
+        return node;
     }
 
     public sealed record RegisterTerminalRequest(string Code, string Name, Guid? BranchId);

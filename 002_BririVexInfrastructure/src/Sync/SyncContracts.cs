@@ -13,6 +13,8 @@ public sealed record ChangeDto(
     Guid EntityId,
     Guid? CompanyId,
     Guid? BranchId,
+    // The server writes enums by name, so a counter reads the op by name too.
+    [property: System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
     BririVex.Domain.Sync.ChangeOp Op,
     string Payload,
     long Version,
