@@ -39,7 +39,7 @@ public sealed class PosController : ControllerBase
     [HttpGet("scan")]
     [Api.Security.Permission("sales.pos", Domain.Security.PermissionAction.View)]
     public async Task<IActionResult> Scan(
-        [FromQuery] string code, [FromQuery] PricingMode mode = PricingMode.Retail)
+        [FromQuery, System.ComponentModel.DataAnnotations.Required] string code, [FromQuery] PricingMode mode = PricingMode.Retail)
     {
         var result = await _stock.ScanAsync(Company, Branch, code, mode);
         return Ok(result);

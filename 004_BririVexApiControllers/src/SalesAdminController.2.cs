@@ -6,9 +6,6 @@ public sealed partial class SalesAdminController : ControllerBase
 {
     // ---------------- contracts ----------------
 
-    /// <summary>One query over the register: filters, search, pagination, sorting.</summary>
-    public sealed partial record RegisterQuery;
-
     /// <summary>One bill row, with its tax, payment, balance and profit columns.</summary>
     public sealed record RegisterRow(
         Guid Id, string Number, DateOnly Date, DateTime BilledAtUtc, string Status,

@@ -14,9 +14,6 @@ using BririVex.Infrastructure;
 
 namespace BririVex.Api.Controllers;
 
-[ApiController]
-[Authorize]
-[Route("api/sales-admin")]
 public sealed partial class SalesAdminController : ControllerBase
 {
     private async Task<object> ToOperationDetailDto(SalesDocument d)

@@ -17,13 +17,13 @@ public sealed partial class SalesAdminController : ControllerBase
     [HttpGet("salesman-list")]
     public async Task<IActionResult> GetSalesmanList()
     {
-        var users = await _db.Users.AsNoTracking()
+        var users = await db.Users.AsNoTracking()
             .OrderBy(u => u.FullName)
             .Select(u => new { u.Id, Name = u.FullName, u.UserName })
             .ToListAsync();
 
         // Counters of the active branch, ordered by code.
-        var counters = await _db.Nodes.AsNoTracking()
+        var counters = await db.Nodes.AsNoTracking()
             .Where(n => n.BranchId == Branch)
             .OrderBy(n => n.Code)
             .Select(n => new { n.Id, n.Code, Name = n.Name })
@@ -48,7 +48,7 @@ public sealed partial class SalesAdminController : ControllerBase
         q = (q ?? "").Trim();
 
         // `take` is clamped to [1, 100].
-        var items = await _db.Items.AsNoTracking()
+        var items = await db.Items.AsNoTracking()
             .Where(i => i.IsActive)
             .WhereMatches(q)
             .OrderBy(i => i.Name)

@@ -25,10 +25,10 @@ public sealed partial class SalesAdminController : ControllerBase
         number = (number ?? "").Trim();
         if (number.Length == 0) return BadRequest(new { error = "Enter the bill number." });
 
-        var d = await cdh.SalesDocuments.AsNoTracking().Include(x => x.Lines).Include(x => x.Tenders)
+        var d = await db.SalesDocuments.AsNoTracking().Include(x => x.Lines).Include(x => x.Tenders)
                     .FirstOrDefaultAsync(x => x.BranchId == Branch
                         && x.Kind == SalesKind.Sales && x.Number == number
-                        && x.Status != DocumentStatus.Cancelled);
+                        && !x.IsDeleted);
         // A stored number may carry a prefix ('<prefix>/00042'). The user types the
         // plain part, so fall back to a match that ENDS with '/<number>' (the '/'
         // keeps '00042' from matching inside '000424').
@@ -38,16 +38,16 @@ public sealed partial class SalesAdminController : ControllerBase
             var tail = "/" + seq.ToString().PadLeft(5, '0');
             // Several bills can end with the same sequence, so the newest by Date wins. Typing
             // '42' or '00042' both search for '/00042'.
-            var cands = await cdh.SalesDocuments.AsNoTracking()
+            var cands = await db.SalesDocuments.AsNoTracking()
                 .Where(x => x.BranchId == Branch
                     && x.Kind == SalesKind.Sales
-                    && x.Status != DocumentStatus.Cancelled
+                    && !x.IsDeleted
                     && x.Number.EndsWith(tail))
                 .OrderByDescending(x => x.Date).Select(x => x.Id).FirstOrDefaultAsync();
             // The query above fetched only the Id, so the bill is reloaded here with its lines and
             // tenders.
             if (cands != Guid.Empty)
-                d = await cdh.SalesDocuments.AsNoTracking().Include(x => x.Lines).Include(x => x.Tenders)
+                d = await db.SalesDocuments.AsNoTracking().Include(x => x.Lines).Include(x => x.Tenders)
                     .FirstAsync(x => x.Id == cands);
         }
         if (d == null) return NotFound(new { error = $"Bill '{number}' not found." });

@@ -10,6 +10,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using BririVex.Api.Security;
 using BririVex.Domain.Common;
 using BririVex.Domain.Organization;
 using BririVex.Domain.Sales;
@@ -24,8 +25,8 @@ public sealed partial class SalesAdminController : ControllerBase
     public record QuotationRequest
     {
         /// <summary>
-        /// Sale is a nullable struct. A missing Sale is the only "empty" case rejected here, so a
-        /// sale with no lines still goes to posting.
+        /// A missing Sale is the only "empty" case rejected here, so a sale with no lines still goes
+        /// to posting.
         /// </summary>
         public SaleRequest? Sale { get; init; }
 
@@ -46,12 +47,13 @@ public sealed partial class SalesAdminController : ControllerBase
     /// <summary>Records a quotation: a saved, unpaid bill carrying its
     /// validity/terms. Optionally replaces (cancels) a quotation being edited.</summary>
     [HttpPost("quotations")]
+    [Permission("sales.quotation", PermissionAction.Create)]
     public async Task<IActionResult> SaveQuotation([FromBody] QuotationRequest req)
     {
         if (req.Sale is null) return BadRequest(new { message = "Quotation is empty." });
 
         // A quotation is unpaid by definition, never held, resumed from no held bill.
-        var sale = req.Sale.Value with
+        var sale = req.Sale with
         {
             Kind = SalesKind.Quotation,
             Hold = false,
@@ -91,15 +93,15 @@ public sealed partial class SalesAdminController : ControllerBase
                 // still posted.
                 if (target.Status == DocumentStatus.Posted)
                 {
-                    await admin.CancelAsync(Company, Branch, ctx.UserId!.Value, old,
+                    await svc.CancelAsync(Company, Branch, ctx.UserId!.Value, old,
                         "Edited — replaced by a new quotation");
                 }
             }
 
-            // canPos passes on whether the user may create POS sales. The sale reaches posting
-            // with no tenders and not held.
+            // canOverridePrice passes on whether the user may create POS sales. The sale reaches
+            // posting with no tenders and not held.
             var doc = await posting.PostAsync(Company, Branch, ctx.UserId!.Value, sale,
-                canPos: await Can("sales.pos", PermissionAction.Create));
+                canOverridePrice: await Can("sales.pos", PermissionAction.Create));
 
             // Validity period for the quotation letterhead, stored once per document.
             if (!await db.QuotationTerms.AnyAsync(t => t.DocumentId == doc.Id))

@@ -100,7 +100,7 @@ public sealed partial class SalesAdminController : ControllerBase
         {
             // A quotation whose terms are expired and unconverted counts as unpaid; otherwise paid
             // is the sum of its tenders, or 0 if it has none.
-            decimal paid = terms.TryGetValue(d.Id, out var t0) && t0.Expired && t0.ConvertedInvoiceId == null ? 0m
+            decimal paid = terms.TryGetValue(d.Id, out var t0) && t0.ValidUntil < today && t0.ConvertedInvoiceId == null ? 0m
                 : tenders.Contains(d.Id) ? tenders[d.Id].Sum(t => t.Amount) : 0m;
             // The tender text lists each tender as type and amount, separated by commas, for
             // example "Cash 300, Card 200".
@@ -112,27 +112,23 @@ public sealed partial class SalesAdminController : ControllerBase
             SalesDocument? inv = tr?.ConvertedInvoiceId != null
                 ? all.FirstOrDefault(i => i.Id == tr.ConvertedInvoiceId) : null;
             // Pay state is Due when nothing is paid, Paid when paid reaches net, and Partial
-            // otherwise. With IGST all tax goes to the IGST column; otherwise it is halved, so 18
-            // becomes 9 CGST and 9 SGST. Outstanding is counted only for posted invoices and never
-            // drops below 0. Profit is taxable minus cost, or null without a cost. A quotation's
-            // balance is its open-bill sum, or its full net when it has no bills.
-            return new RegisterRow(d.Id, d.Number, d.BilledAtUtc,
-                users.GetValueOrDefault(d.CashierId!.Value, ""), nodes.GetValueOrDefault(d.NodeId!.Value, ""),
-                d.CustomerName, d.CustomerMobile,
-                paid == 0m ? "Due" : paid >= d.NetAmount ? "Paid" : "Partial", tender.ToString(),
+            // otherwise. The GST columns are the document's own. Outstanding is counted only for
+            // posted invoices and never drops below 0. A quotation's balance is its open-bill sum,
+            // or its full net when it has no bills; any other document's is its open-bill sum. The
+            // converted invoice number falls back to the one stamped on the quotation's terms.
+            return new RegisterRow(d.Id, d.Number, d.Date, d.BilledAtUtc, d.Status.ToString(),
                 d.TaxType == InvoiceTaxType.IGST ? "IGST" : "CGST+SGST",
-                d.PricingMode == PricingMode.TaxExclusive ? "Tax Exclusive" : "Tax Inclusive",
-                d.ReferenceNumber, d.TaxableAmount,
-                d.TaxType == InvoiceTaxType.IGST ? d.Tax : 0m, d.TaxType == InvoiceTaxType.IGST ? 0m : d.Tax / 2,
-                d.TaxType == InvoiceTaxType.IGST ? 0m : d.Tax / 2, d.NetAmount,
+                d.PricingMode.ToString(), d.CustomerId,
+                d.CustomerName, d.CustomerMobile,
+                users.GetValueOrDefault(d.CashierId, ""), nodes.GetValueOrDefault(d.NodeId, ""),
+                d.TaxableAmount, d.CgstAmount, d.SgstAmount, d.IgstAmount, d.CessAmount,
+                d.CgstAmount + d.SgstAmount + d.IgstAmount + d.CessAmount, d.NetAmount, paid,
+                d.Kind == SalesKind.Quotation ? (open.TryGetValue(d.Id, out var b) ? b : d.NetAmount) : open.GetValueOrDefault(d.Id),
                 d.Status == DocumentStatus.Posted
                     ? (d.Kind == SalesKind.Sales ? Math.Max(0m, d.NetAmount - paid) : 0m) : 0m,
-                returnedAmt, d.Cost == null ? null : d.TaxableAmount - d.Cost.Value,
-                d.Kind == SalesKind.Quotation ? (open.TryGetValue(d.Id, out var b) ? b : d.NetAmount) : null,
-                tr?.ValidUntil, tr == null ? null
-                    : tr.ValidUntil != null && tr.ValidUntil < today ? "Expired" : "Open",
-                inv?.Number, GrNo(_env.WebRootPath ?? "", d.Kind, d.BilledAtUtc, tr?.Number ?? inv?.Number),
-                d.AdminReason);
+                tender.ToString(), paid == 0m ? "Due" : paid >= d.NetAmount ? "Paid" : "Partial",
+                d.TotalItems, d.TotalQty, d.Profit, d.CancelReason, d.ReferenceNumber, d.Remarks,
+                returnedAmt, tr?.ValidUntil, inv?.Number ?? tr?.ConvertedInvoiceNo, tr?.ConvertedInvoiceId);
         }).ToList();
 
         // "pay=Partial/Due/Paid" re-derives each row's pay status.

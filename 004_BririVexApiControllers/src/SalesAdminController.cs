@@ -47,21 +47,21 @@ public sealed partial class SalesAdminController : ControllerBase
     [HttpGet("filters")]
     public async Task<IActionResult> Filters()
     {
-        var counters = await db.Counters.AsNoTracking()
+        var counters = await db.Nodes.AsNoTracking()
             .Where(x => x.CompanyId == Company && x.BranchId == Branch && !x.IsDeleted)
             .OrderBy(x => x.Name).Select(x => x.Name).ToListAsync();
         // Branch-wide, mirroring the POS cashier list - not limited to staff explicitly assigned to the
         // currently signed-in counter. Admin Receipt fetches with no registers selected, so that narrower
         // lookup would always come back empty; the transaction's own CashierId is what the filter
         // actually compares against.
-        var cashierIds = await db.UserBranches.AsNoTracking()
-            .Where(x => x.CompanyId == Company && x.BranchId == Branch && x.Counter == null)
-            .Select(x => x.UserId).ToListAsync();
+        // A user with no branches listed works at every branch.
+        var cashierIds = (await db.Users.AsNoTracking().ToListAsync())
+            .Where(x => x.BranchIds.Count == 0 || x.BranchIds.Contains(Branch))
+            .Select(x => x.Id).ToList();
         var cashiers = await db.Users.AsNoTracking()
-            .Where(x => cashierIds.Contains(x.Id) && !x.IsDeleted && x.Enabled)
-            .OrderBy(x => x.Name).Select(x => x.Name).ToListAsync();
-        var pays = await db.PayModes.AsNoTracking().Where(x => !x.IsDeleted && x.Enabled)
-            .OrderBy(x => x.Name).Select(x => x.Name).ToListAsync();
+            .Where(x => cashierIds.Contains(x.Id) && !x.IsDeleted && x.IsActive)
+            .OrderBy(x => x.FullName).Select(x => x.FullName).ToListAsync();
+        var pays = Enum.GetNames<TenderType>().Order().ToList();
         return Ok(new
         {
             counters,
@@ -72,17 +72,17 @@ public sealed partial class SalesAdminController : ControllerBase
         });
     }
 
-    // Print settings for the reprint dialog: the branch's print header (= details) plus the two company
+    // Print settings for the reprint dialog: the company's print header (= details) plus the two company
     // option flags.
     [HttpGet("print-context")]
     public async Task<IActionResult> PrintContext([FromServices] SettingsService settings)
     {
-        var branch = await db.Branches.AsNoTracking().FirstOrDefaultAsync(x => x.Id == Branch && x.CompanyId == Company);
+        var layout = await posting.BillLayoutAsync(Company);
         var co = await settings.GetOptionsAsync(Company);
         return Ok(new
         {
-            company = branch?.HeaderTwo ?? "",
-            details = branch?.HeaderOne ?? "",
+            company = layout.HeaderTwoText ?? "",
+            details = layout.HeaderOneText ?? "",
             showVatInBill = co.ShowVatInBill,
             printShowQty = co.PrintShowQty,
         });
@@ -101,10 +101,9 @@ public sealed partial class SalesAdminController : ControllerBase
     }
 
     // ---- line item picker (quotation item-suggestion box) --------------------------------
-    // WHERE blocked=0 AND (code LIKE term OR name LIKE term), scoped to company+branch (quotation
-    // carries a branch, unlike the catalog's tenant-global items). Returns enough for the box's
-    // label/value/barcode display and addItemRow() to prefill: salesPrice/taxPrice/taxType/cost/
-    // qty/measurement all sourced from Product (no stock row involved).
+    // Active items whose code or barcode equals a search key or whose name holds the term. Returns
+    // enough for the box's label/value/barcode display and addItemRow() to prefill: sale price/MRP/
+    // tax-inclusive flag/cost/unit all sourced from the item (no stock row involved).
     [HttpGet("items")]
     public async Task<IActionResult> Items([FromQuery] string q, [FromQuery] int take = 40)
     {
@@ -114,10 +113,10 @@ public sealed partial class SalesAdminController : ControllerBase
         take = Math.Clamp(take, 1, 40);
         var keys = new QuotationDraftService().QuotationItemSearchKeys(term);
         if (keys == null) return Ok(Array.Empty<object>()); // too short to search
-        var rows = await db.Products.AsNoTracking().Where(x => x.CompanyId == Company && x.BranchId == Branch && !x.IsDeleted && !x.Blocked
-                && keys.Contains(x.SearchKey) && !(x.Barcodes.Any(b => keys.Contains(b.SearchKey))))
+        var rows = await db.Items.AsNoTracking().Where(x => x.IsActive
+                && (keys.Contains(x.Code) || x.Barcodes.Any(b => keys.Contains(b.Barcode)) || EF.Functions.Like(x.Name, "%" + PortableQueries.LikeEscape(term) + "%", "\\")))
             .OrderBy(x => x.Code).Take(take)
-            .Select(p => new { p.Id, p.Code, p.ShortCode, p.Name, p.BarcodePrimary, p.SalesPrice, p.TaxPrice, p.TaxType, p.CostPrice, p.Qty, p.MeasurementId })
+            .Select(p => new { p.Id, p.Code, p.ShortName, p.Name, Barcode = p.Barcodes.Select(b => b.Barcode).FirstOrDefault(), p.SalePrice, p.Mrp, p.PriceIncludesTax, p.LandingCost, p.UnitId })
             .ToListAsync();
         return Ok(rows);
     }
@@ -132,34 +131,20 @@ public sealed partial class SalesAdminController : ControllerBase
         return Ok(r);
     }
 
-    public sealed partial record RegisterQuery(DateOnly? From, DateOnly? To, string? Q, Guid? CashierId, Guid? CounterId,
-        string? PayMode, string? Status, InvoiceTaxType? TaxType, PricingMode? PricingMode,
-        bool Pending = false, int? Page = null, int? Size = null, string? Sort = null, bool Desc = false);
     [HttpGet("bills")]
     [Permission("sales.register", PermissionAction.View)]
-    public Task<IActionResult> Bills([FromQuery] RegisterQuery q) => Register(SalesKind.Sales, q);
+    public Task<IActionResult> Bills([FromQuery] RegisterQuery f) => Register(SalesKind.Sales, f);
     [HttpGet("returns")]
     [Permission("sales.return-register", PermissionAction.View)]
-    public Task<IActionResult> Returns([FromQuery] RegisterQuery q) => Register(SalesKind.SalesReturn, q);
+    public Task<IActionResult> Returns([FromQuery] RegisterQuery f) => Register(SalesKind.SalesReturn, f);
     [HttpGet("quotations")]
     [Permission("sales.quotation-register", PermissionAction.View)]
-    public Task<IActionResult> Quotations([FromQuery] RegisterQuery q) => Register(SalesKind.Quotation, q);
+    public Task<IActionResult> Quotations([FromQuery] RegisterQuery f) => Register(SalesKind.Quotation, f);
 
-    private async Task<IActionResult> Register(SalesKind kind, RegisterQuery f)
-    {
-        var (bills, q, returns, quotations) = await svc.RegisterAsync(Company, Branch, kind, f.From, f.To, f.Q, f.CashierId, f.CounterId, f.PayMode, f.Status, f.TaxType, f.PricingMode,
-            f.Pending, f.Page, f.Size, f.Sort, f.Desc);
-        return Ok(new
-        {
-            bills,
-            questions = q.Select(x => new { id = x.Id, documentNumber = x.DocumentNumber, date = new { year = x.Date.Year, month = x.Date.Month, day = x.Date.Day }, customerName = x.CustomerName, mobile = x.Mobile, totalAmount = x.TotalAmount, dueDays = x.DueDays, dueText = DueText(x.DueDays), overdue = x.Overdue }),
-            returns,
-            quotations,
-        });
-    }
+    // The register itself is List (.8): filters, paging and totals for one document kind.
+    private Task<IActionResult> Register(SalesKind kind, RegisterQuery f) => List(kind, f);
     private static IEnumerable<RegisterRow> Order<TKey>(IEnumerable<RegisterRow> rows, Func<RegisterRow, TKey> key, bool desc) =>
         desc ? rows.OrderByDescending(key).ThenByDescending(r => r.BilledAtUtc) : rows.OrderBy(key).ThenBy(r => r.BilledAtUtc);
-    private static string DueText(int days) => days > 0 ? $"{days} day{(days == 1 ? "" : "s")} due" : "Due today";
 
     // ---- one document for the row-click detail modal / reprint ---------------------------
     // Full payload the detail modal needs: header (customer, cashier, counter, grand total,
@@ -178,46 +163,46 @@ public sealed partial class SalesAdminController : ControllerBase
     // Trimmed to the fields the sales page actually keys off.
     private async Task<object> DetailAsync(SalesDocument d)
     {
-        var counter = await db.Counters.AsNoTracking().Where(x => x.Id == d.CounterId).Select(x => x.Name).FirstOrDefaultAsync() ?? "";
-        var counterType = await db.Counters.AsNoTracking().Where(x => x.Id == d.CounterId).Select(x => x.CounterTypeId).FirstOrDefaultAsync();
-        var typeName = counterType == null ? "" : (await db.CounterTypes.AsNoTracking().Where(t => t.Id == counterType).Select(t => t.Name).FirstOrDefaultAsync() ?? "");
-        var cashier = await db.Users.AsNoTracking().Where(x => x.Id == d.CashierId).Select(x => x.Name).FirstOrDefaultAsync() ?? "";
-        var owner = await db.Users.AsNoTracking().Where(x => x.Id == d.CreatedBy).Select(x => x.Name).FirstOrDefaultAsync() ?? cashier;
-        var measMap = await db.Measurements.AsNoTracking().Where(x => x.CompanyId == d.CompanyId && x.BranchId == d.BranchId)
-            .ToDictionaryAsync(x => x.Id, x => x.Name ?? "");
-        var measure = (Guid id) => measMap.GetValueOrDefault(id) is { Length: > 0 } n ? n : id.ToString()[..8];
-        var payNames = await db.PayModes.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name ?? "");
-        var company = await db.Branches.AsNoTracking().Where(x => x.Id == d.BranchId).Select(x => x.HeaderOne).FirstOrDefaultAsync() ?? ""; // header-one = details (the page's naming)
+        var counter = await db.Nodes.AsNoTracking().Where(x => x.Id == d.NodeId).Select(x => x.Name).FirstOrDefaultAsync() ?? "";
+        var counterType = await db.Nodes.AsNoTracking().Where(x => x.Id == d.NodeId).Select(x => x.Kind.ToString()).FirstOrDefaultAsync();
+        var typeName = counterType ?? "";
+        var cashier = await db.Users.AsNoTracking().Where(x => x.Id == d.CashierId).Select(x => x.FullName).FirstOrDefaultAsync() ?? "";
+        var owner = await db.Users.AsNoTracking().Where(x => x.Id == d.CreatedBy).Select(x => x.FullName).FirstOrDefaultAsync() ?? cashier;
+        var measMap = await db.Units.AsNoTracking().Where(x => x.CompanyId == d.CompanyId)
+            .ToDictionaryAsync(x => x.Code, x => x.Name ?? "");
+        var measure = (string code) => measMap.GetValueOrDefault(code) is { Length: > 0 } n ? n : code;
         var layout = await posting.BillLayoutAsync(d.CompanyId);
+        var company = layout.HeaderOneText ?? ""; // header-one = details (the page's naming)
+        // A return paid back as a credit note is an exchange: the credit goes on a later bill.
+        var exchange = d.Kind == SalesKind.SalesReturn && d.Tenders.Any(t => t.Type == TenderType.CreditNote);
         return new
         {
             id = d.Id, number = d.Number, date = d.Date.ToString("yyyy-MM-dd"), billedAt = d.BilledAtUtc,
             customerName = d.CustomerName, mobile = d.CustomerMobile,
-            totalAmount = d.GrandTotal, convertedAmount = d.ConvertedAmount, discountPercent = d.DiscountPercent,
-            profitAmount = d.ProfitAmount, syncId = d.SyncId, reference = d.Reference, remark = d.Remark,
+            totalAmount = d.NetAmount, convertedAmount = exchange ? await svc.CreditNoteUsedAsync(d.Id) : 0m,
+            discountPercent = d.GrossAmount == 0 ? 0 : Math.Round((d.ItemDiscount + d.BillDiscount) * 100 / d.GrossAmount, 2),
+            profitAmount = d.Profit, syncId = d.Version, reference = d.ReferenceNumber, remark = d.Remarks,
             cashier, counter, counterTypeName = typeName, owner, company,
             status = d.Status == DocumentStatus.Posted ? "Active" : d.Status == DocumentStatus.Cancelled ? "Cancelled" : "Converted",
             cancelReason = d.Status == DocumentStatus.Cancelled ? d.CancelReason : null,
-            tenders = d.Tenders.Select(t => new { payMode = payNames.GetValueOrDefault(t.PayModeId) ?? "", amount = t.Amount }),
-            lines = d.Lines.OrderBy(x => x.SortOrder).Select(x => new
+            tenders = d.Tenders.Select(t => new { payMode = t.Type.ToString(), amount = t.Amount }),
+            lines = d.Lines.OrderBy(x => x.LineNo).Select(x => new
             {
-                code = x.ItemCode, name = x.Name, qty = x.Qty, measurement = measure(x.MeasurementId),
-                price = x.MrpPrice, netPrice = x.NetPrice, taxAmount = x.TaxAmount, amount = x.Amount,
-                chargeCode = x.ChargeCode, discount = x.Discount,
+                code = x.ItemCode, name = x.ItemName, qty = x.Qty, measurement = measure(x.UnitCode),
+                price = x.Mrp, netPrice = x.Price, taxAmount = x.CgstAmount + x.SgstAmount + x.IgstAmount + x.CessAmount, amount = x.NetAmount,
+                chargeCode = x.HsnCode, discount = x.DiscountAmount,
             }),
-            // Print-header flags live on the document itself (stamped from the company options at
-            // post time); falls back to today's company options for legacy rows saved before the
-            // columns existed.
-            showTitle = d.ShowTitle ?? layout.ShowTitle,
-            showHeaderOne = d.PrintHeader != BillDisplay.Hide || layout.PrintHeader != BillDisplay.Hide,
-            headerOne = d.HeaderOneText ?? layout.HeaderOneText,
-            showHeaderTwo = d.PrintHeader == BillDisplay.Show || (d.StoredPrintHeader is { } ph && ph != BillDisplay.Hide) || layout.PrintHeader == BillDisplay.Show,
-            headerTwo = d.HeaderTwoText ?? layout.HeaderTwoText,
-            showCustomerHeader = d.CustomerHeader ?? layout.CustomerHeader,
-            landscape = d.LandscapeOverride ?? posting.IsLandscape(d.Kind == SalesKind.Sales ? BillKind.InvoiceBill : d.Kind == SalesKind.SalesReturn ? BillKind.ReturnBill : BillKind.Quotation, layout.AppType),
-            exchangeMode = d.ExchangeMode,
+            // Print-header flags come from the company's bill layout (its print settings today).
+            showTitle = layout.ShowTitle,
+            showHeaderOne = layout.PrintHeader != BillDisplay.Hide,
+            headerOne = layout.HeaderOneText,
+            showHeaderTwo = layout.PrintHeader == BillDisplay.Show,
+            headerTwo = layout.HeaderTwoText,
+            showCustomerHeader = layout.CustomerHeader,
+            landscape = posting.IsLandscape(d.Kind == SalesKind.Sales ? BillKind.InvoiceBill : d.Kind == SalesKind.SalesReturn ? BillKind.ReturnBill : BillKind.Quotation, layout.AppType),
+            exchangeMode = exchange,
             blankMode = false,
-            returnType = d.ReturnType,
+            returnType = d.Kind != SalesKind.SalesReturn ? null : exchange ? "Return Exchange" : "Return",
         };
     }
 
@@ -228,7 +213,7 @@ public sealed partial class SalesAdminController : ControllerBase
     {
         var r = await svc.LookupPostedBillAsync(Company, Branch, number ?? "");
         if (r == null) return NotFound(new { error = "No bill found for this number" });
-        return Ok(r);
+        return Ok(await ToOperationDetailDto(r));
     }
 
     [HttpPost("documents/{id:guid}/cancel")]
@@ -259,17 +244,6 @@ public sealed partial class SalesAdminController : ControllerBase
         try
         {
             return Ok(await svc.ReturnAsync(Company, Branch, ctx.UserId!.Value, req, await Can("sales.return", PermissionAction.Delete)));
-        }
-        catch (PostingException ex) { return UnprocessableEntity(new { error = ex.Message }); }
-    }
-
-    [HttpPost("quotations")]
-    [Permission("sales.quotation", PermissionAction.Create)]
-    public async Task<IActionResult> PostQuotation(QuotationRequest req)
-    {
-        try
-        {
-            return Ok(await svc.QuotationAsync(Company, Branch, ctx.UserId!.Value, req, await Can("sales.quotation", PermissionAction.Edit)));
         }
         catch (PostingException ex) { return UnprocessableEntity(new { error = ex.Message }); }
     }

@@ -71,14 +71,14 @@ public sealed class CashSessionService
         // alone.
         var docs = await _db.SalesDocuments.AsNoTracking().Include(d => d.Tenders)
             .Where(d => d.BranchId == s.BranchId && d.CashierId == s.CashierId
-                     && (d.Kind == SalesKind.Sales || d.Kind == SalesKind.PosTab)
+                     && (d.Kind == SalesKind.Sales || d.Kind == SalesKind.SalesReturn)
                      && (d.Status == DocumentStatus.Posted || d.Status == DocumentStatus.Cancelled)
                      && d.BilledAtUtc >= s.OpenedAtUtc && d.BilledAtUtc <= to)
             .ToListAsync(ct);
 
         var sales = docs.Where(d => d.Status == DocumentStatus.Posted).ToList();
         var invoices = sales.Where(d => d.Kind == SalesKind.Sales).ToList();
-        var tabs = sales.Where(d => d.Kind == SalesKind.PosTab).ToList();
+        var tabs = sales.Where(d => d.Kind == SalesKind.SalesReturn).ToList();
 
         // Invoice cash is net of change returned. For example, a cash tender of 500 with 120
         // change counts as 380.
@@ -99,9 +99,9 @@ public sealed class CashSessionService
             .OrderBy(t => t.Type)
             .ToList();
 
-        // Only voided invoices are reported. Voided tabs are loaded but ignored.
+        // Only voided invoices are reported. Cancelled returns are loaded but ignored.
         var voids = docs.Where(d => d.Status == DocumentStatus.Cancelled && d.Kind == SalesKind.Sales).ToList();
-        // For example, a float of 1000, cash sales of 380 and tab cash of 50 give an expected
+        // For example, a float of 1000, cash sales of 380 and cash refunds of 50 give an expected
         // 1330.
         var expected = s.OpeningFloat + cashSales - tabCash;
 

@@ -231,6 +231,16 @@ public sealed class SalesAdminService
 
     // ================= Sales return =================
 
+    /// <summary>The customer (any party but a supplier) with this mobile number, or null.</summary>
+    public Task<Party?> GetCustomerByMobileAsync(string mobile, CancellationToken ct = default)
+        => _db.Parties.AsNoTracking().FirstOrDefaultAsync(p => p.Mobile == mobile && p.Type != PartyType.Supplier, ct);
+
+    /// <summary>The posted sale of the branch with this printed number, with its lines and tenders, or null.</summary>
+    public Task<SalesDocument?> LookupPostedBillAsync(Guid companyId, Guid branchId, string number, CancellationToken ct = default)
+        => _db.SalesDocuments.AsNoTracking().Include(d => d.Lines).Include(d => d.Tenders)
+            .FirstOrDefaultAsync(d => d.CompanyId == companyId && d.BranchId == branchId && d.Kind == SalesKind.Sales
+                                      && d.Status == DocumentStatus.Posted && d.Number == number.Trim(), ct);
+
     /// <summary>Qty already returned per (item, batch) against a bill.</summary>
     public async Task<Dictionary<(Guid ItemId, Guid? BatchId), decimal>> ReturnedQtyAsync(Guid billId, CancellationToken ct = default)
     {

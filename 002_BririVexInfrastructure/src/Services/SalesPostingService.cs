@@ -220,6 +220,7 @@ public sealed class SalesPostingService
             SalesKind.SalesReturn => DocumentType.SalesReturn,
             SalesKind.CreditNote => DocumentType.CreditNote,
             SalesKind.PurchaseReturn => DocumentType.PurchaseReturn,
+            SalesKind.Quotation => DocumentType.SalesQuote,
             _ when billOnly => DocumentType.Bill,
             _ => DocumentType.TaxInvoice,
         };
@@ -329,6 +330,28 @@ public sealed class SalesPostingService
         await tx.CommitAsync(ct);
         return doc;
     }
+
+    /// <summary>
+    /// The company's bill layout: the title, header and customer-block switches and the paper from
+    /// the company-level settings, the two header texts from the company (sub-heading, then name).
+    /// </summary>
+    public async Task<BillLayout> BillLayoutAsync(Guid companyId, CancellationToken ct = default)
+    {
+        var company = await _db.Companies.AsNoTracking().FirstAsync(c => c.Id == companyId, ct);
+        return new BillLayout(
+            await _settings.GetBoolAsync(companyId, SettingsService.Keys.PrintTitle),
+            Enum.TryParse<BillDisplay>(await _settings.GetAsync(companyId, SettingsService.Keys.PrintHeader), out var h) ? h : BillDisplay.Show,
+            company.SubHeading, company.Name,
+            await _settings.GetBoolAsync(companyId, SettingsService.Keys.PrintCustomerHeader),
+            await _settings.GetAsync(companyId, SettingsService.Keys.ReceiptWidthMm) ?? "");
+    }
+
+    /// <summary>
+    /// A receipt roll (58 or 80 mm) prints every bill portrait; on sheet paper invoices and returns
+    /// print landscape and a quotation, a letter, portrait.
+    /// </summary>
+    public bool IsLandscape(BillKind kind, string appType)
+        => kind != BillKind.Quotation && appType is not ("58" or "80");
 
     /// <summary>
     /// Runs the same three posting steps for a document built elsewhere. It neither saves nor opens

@@ -58,6 +58,13 @@ public sealed class SettingsService
                System.Globalization.CultureInfo.InvariantCulture,
                out var v) ? v : 0m;
 
+    /// <summary>
+    /// The company-level bill print options the reprint dialog reads: whether the GST (formerly
+    /// VAT) slab table and the total quantity print on the bill.
+    /// </summary>
+    public async Task<(bool ShowVatInBill, bool PrintShowQty)> GetOptionsAsync(Guid companyId)
+        => (await GetBoolAsync(companyId, Keys.ReceiptPrintGstSlab), await GetBoolAsync(companyId, Keys.PrintShowQty));
+
     /// <summary>Built-in fallbacks when a key is unset everywhere (the DB seed normally covers this).</summary>
     public static readonly IReadOnlyDictionary<string, string> Defaults = new Dictionary<string, string>
     {
@@ -83,6 +90,10 @@ public sealed class SettingsService
         [Keys.CreditNeedsCustomer] = "true",     // Save becomes Save & Next until a customer is attached
         [Keys.ReceiptWidthMm] = "80",            // normal print receipt paper width in mm
         [Keys.ReceiptCopies] = "1",              // how many copies the print receipt auto-prints
+        [Keys.PrintTitle] = "true",              // the bill title line (TAX INVOICE, QUOTATION…)
+        [Keys.PrintHeader] = "Show",             // Show | Hide — the letterhead lines at the top of the bill
+        [Keys.PrintCustomerHeader] = "true",     // the customer block under the header
+        [Keys.PrintShowQty] = "true",            // the total quantity line at the foot of the bill
     };
 
     /// <summary>Well-known keys used by the sales flows — single source of truth for the strings.</summary>
@@ -111,6 +122,10 @@ public sealed class SettingsService
         public const string CreditNeedsCustomer = "sales.creditNeedsCustomer";
         public const string ReceiptWidthMm = "print.receiptWidth";
         public const string ReceiptCopies = "print.copies";
+        public const string PrintTitle = "print.title";
+        public const string PrintHeader = "print.header";
+        public const string PrintCustomerHeader = "print.customerHeader";
+        public const string PrintShowQty = "print.showQty";
         /// <summary>
         /// PrintLayout and LabelLayout have no entry in Defaults, so when unset they resolve
         /// through SettingsCatalog.Find and otherwise come back as "".
