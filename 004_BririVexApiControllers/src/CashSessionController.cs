@@ -117,8 +117,8 @@ public sealed class CashSessionController(BririVexDbContext db, IRequestContext 
             .OrderByDescending(x => x.OpenedAtUtc)
             .FirstOrDefaultAsync();
 
-        // No open shift gives 200 with a null body, not 404.
-        return Ok(s is null ? null : await DetailAsync(s));
+        // No open shift gives 200 with a null body, not 404 (Ok(null) would answer 204 with no body).
+        return s is null ? new JsonResult(null) : Ok(await DetailAsync(s));
     }
 
     /// <summary>GET /api/cash-sessions/{id}.</summary>

@@ -131,6 +131,7 @@ public sealed partial class SalesAdminController : ControllerBase
         return Ok(r);
     }
 
+    // The query binds without a prefix; a parameter named q would take the search key "q" as its prefix.
     [HttpGet("bills")]
     [Permission("sales.register", PermissionAction.View)]
     public Task<IActionResult> Bills([FromQuery] RegisterQuery f) => Register(SalesKind.Sales, f);

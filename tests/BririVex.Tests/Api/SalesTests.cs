@@ -314,6 +314,7 @@ public class SalesTests : IClassFixture<ApiFactory>
     {
         var c = await UserAsync("Cashier", "till-shift");
         Assert.Contains((await Ok(await c.GetAsync("/api/cash-sessions/denominations"))).EnumerateArray(), d => d.GetProperty("key").GetString() == "c10");
+        Assert.Equal(JsonValueKind.Null, (await Ok(await c.GetAsync("/api/cash-sessions/current"))).ValueKind);
         Assert.Equal("Opening cash cannot be negative.", await Error(await c.PostAsJsonAsync("/api/cash-sessions/open", new { openingFloat = -1m }), HttpStatusCode.UnprocessableEntity));
         var shift = (await Ok(await c.PostAsJsonAsync("/api/cash-sessions/open", new { openingFloat = 500m }))).GetProperty("session").GetProperty("id").GetGuid();
         Assert.Equal(shift, (await Ok(await c.GetAsync("/api/cash-sessions/current"))).GetProperty("session").GetProperty("id").GetGuid());
