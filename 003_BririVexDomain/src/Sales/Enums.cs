@@ -14,8 +14,7 @@ public enum SalesKind
     CreditNote,
     PurchaseReturn,
     Quotation,
-    SalesOrder,
-    PosTab
+    SalesOrder
 }
 
 /// <summary>Which GST treatment a bill gets.</summary>
