@@ -3,16 +3,14 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using BririVex.Domain.Accounting;
-using BririVex.Domain.Parties;
 using BririVex.Infrastructure.Data;
 
 namespace BririVex.Tests.Api;
 
 /// <summary>
 /// Manual vouchers, balances, open bills, pickers and bank reconciliation through /api/accounts.
-/// The masters endpoints are not part of this area, so each test adds its own ledgers, party and
-/// open bill straight through the DbContext; the cash ledger is the one setup seeds.
+/// Each test adds its own ledgers and a customer with an opening bill through /api/masters; the cash
+/// ledger is the one setup seeds.
 /// </summary>
 public class AccountsTests : IClassFixture<ApiFactory>
 {
@@ -20,32 +18,21 @@ public class AccountsTests : IClassFixture<ApiFactory>
     private readonly ApiFactory _api;
     public AccountsTests(ApiFactory api) => _api = api;
 
-    /// <summary>A bank, an expense, an income and a customer ledger, the customer with a receivable bill of 1000.</summary>
-    private sealed record Books(Guid Cash, Guid Bank, Guid Expense, Guid Income, Guid Party, Guid PartyLedger, string Tag);
+    /// <summary>A bank, an expense, an income and a customer ledger, the customer with an opening receivable of 1000.</summary>
+    private sealed record Books(Guid Cash, Guid Bank, Guid Expense, Guid Income, Guid Party, string Tag);
 
     private async Task<(HttpClient, Books)> BooksAsync()
     {
         var admin = await _api.AdminAsync();
-        using var scope = _api.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<BririVexDbContext>();
-        var company = await db.Companies.SingleAsync();
-        var branch = await db.Branches.FirstAsync();
-        var groups = await db.AccountGroups.ToDictionaryAsync(g => g.Name, g => g.Id);
+        var groups = (await Json(await admin.GetAsync("/api/masters/account-groups"))).EnumerateArray().ToDictionary(g => g.GetProperty("name").GetString()!, Id);
         var tag = Guid.NewGuid().ToString("N")[..6];
-        Guid Ledger(string group, string name, bool bank = false, decimal opening = 0)
-        {
-            var a = new Account { CompanyId = company.Id, GroupId = groups[group], Code = tag, Name = $"{name} {tag}", IsBankOrCash = bank, OpeningBalance = opening };
-            db.Accounts.Add(a);
-            return a.Id;
-        }
-        var partyLedger = Ledger("Sundry Debtors", "Customer");
-        var party = new Party { CompanyId = company.Id, Code = tag, Name = $"Customer {tag}", Type = PartyType.Customer, LedgerId = partyLedger };
-        db.Parties.Add(party);
-        db.OpenBills.Add(new OpenBill { CompanyId = company.Id, BranchId = branch.Id, PartyId = party.Id, BillNo = $"S-{tag}", BillDate = Day.AddDays(-5), IsReceivable = true, Amount = 1000 });
-        var books = new Books(await db.Accounts.Where(a => a.System == SystemAccount.Cash).Select(a => a.Id).SingleAsync(),
-            Ledger("Bank Accounts", "Bank", bank: true), Ledger("Indirect Expenses", "Rent"), Ledger("Indirect Incomes", "Commission"),
-            party.Id, partyLedger, tag);
-        await db.SaveChangesAsync();
+        async Task<Guid> Ledger(string group, string name, bool bank = false) => Id(await Json(await admin.PostAsJsonAsync("/api/masters/accounts",
+            new { name = $"{name} {tag}", groupId = groups[group], isBankOrCash = bank, opening = 0, openingIsDebit = true })));
+        var party = Id(await Json(await admin.PostAsJsonAsync("/api/masters/parties",
+            new { type = "Customer", code = tag, name = $"Customer {tag}", openingBalance = 1000, openingIsDebit = true })));
+        var books = new Books((await Json(await admin.GetAsync("/api/accounts/paymode-banks"))).GetProperty("Cash").GetGuid(),
+            await Ledger("Bank Accounts", "Bank", bank: true), await Ledger("Indirect Expenses", "Rent"), await Ledger("Indirect Incomes", "Commission"),
+            party, tag);
         return (admin, books);
     }
 
@@ -201,7 +188,7 @@ public class AccountsTests : IClassFixture<ApiFactory>
 
         var open = await Json(await api.GetAsync($"/api/accounts/open-bills?partyId={b.Party}&receivable=true"));
         Assert.Equal(600m, open.GetProperty("receivable").GetDecimal());
-        Assert.Equal(-400m, open.GetProperty("ledgerBalance").GetDecimal());
+        Assert.Equal(600m, open.GetProperty("ledgerBalance").GetDecimal());   // the opening 1000 less the receipt
         // While that receipt is being edited, its own allocation counts as free.
         var editing = await Json(await api.GetAsync($"/api/accounts/open-bills?partyId={b.Party}&editingVoucherId={receipt}"));
         Assert.Equal(1000m, editing.GetProperty("receivable").GetDecimal());
@@ -214,19 +201,16 @@ public class AccountsTests : IClassFixture<ApiFactory>
     public async Task Party_and_account_pickers_and_the_paymode_bank_map()
     {
         var (api, b) = await BooksAsync();
-        using (var scope = _api.Services.CreateScope())
+        // A second customer with no bills: pending only while its ledger holds a balance.
+        var other = Id(await Json(await api.PostAsJsonAsync("/api/masters/parties", new { type = "Customer", code = b.Tag + "o", name = $"Opening {b.Tag}", openingBalance = 0 })));
+        var ledger = (await Json(await api.GetAsync($"/api/masters/parties/{other}"))).GetProperty("ledgerId").GetGuid();
+        await Json(await api.PostAsJsonAsync("/api/accounts/journal", new
         {
-            // A second customer with no bills: pending only while its ledger holds a balance.
-            var db = scope.ServiceProvider.GetRequiredService<BririVexDbContext>();
-            var ledger = await db.Accounts.SingleAsync(a => a.Id == b.PartyLedger);
-            var other = new Account { CompanyId = ledger.CompanyId, GroupId = ledger.GroupId, Name = $"Opening {b.Tag}", OpeningBalance = 250 };
-            db.Accounts.Add(other);
-            db.Parties.Add(new Party { CompanyId = ledger.CompanyId, Code = b.Tag + "o", Name = $"Opening {b.Tag}", Type = PartyType.Customer, LedgerId = other.Id });
-            await db.SaveChangesAsync();
-        }
+            date = Day, lines = new[] { new { accountId = ledger, debit = 250, credit = 0 }, new { accountId = b.Income, debit = 0, credit = 250 } },
+        }));
 
         var party = Assert.Single((await Json(await api.GetAsync($"/api/accounts/parties?type=Customer&id={b.Party}"))).EnumerateArray());
-        Assert.Equal((1000m, 0m), (party.GetProperty("closingBalance").GetDecimal(), party.GetProperty("balance").GetDecimal()));
+        Assert.Equal((1000m, 1000m), (party.GetProperty("closingBalance").GetDecimal(), party.GetProperty("balance").GetDecimal()));
         var pending = (await Json(await api.GetAsync("/api/accounts/parties?type=Customer&pendingOnly=true"))).EnumerateArray()
             .Select(p => p.GetProperty("name").GetString()).ToList();
         Assert.Contains($"Customer {b.Tag}", pending);

@@ -1,18 +1,13 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using BririVex.Domain.Accounting;
 using BririVex.Domain.Parties;
-using BririVex.Infrastructure.Data;
 
 namespace BririVex.Tests.Api;
 
 /// <summary>
 /// Purchase entry, orders, returns, the register and barcode labels through /api/purchase.
-/// Parties are written through the host's DbContext (the masters routes are not in this build);
-/// items go through POST /api/items.
+/// Parties go through POST /api/masters/parties and items through POST /api/items.
 /// </summary>
 public class PurchaseTests : IClassFixture<ApiFactory>
 {
@@ -21,23 +16,14 @@ public class PurchaseTests : IClassFixture<ApiFactory>
 
     private static readonly string Today = DateOnly.FromDateTime(DateTime.Now).ToString("yyyy-MM-dd");
 
-    /// <summary>A party with its own ledger; a supplier in Maharashtra (27) against the company's Karnataka (29).</summary>
+    /// <summary>A party made on the masters screen; a supplier in Maharashtra (27) against the company's Karnataka (29).</summary>
     private async Task<Guid> PartyAsync(string code, PartyType type, string stateCode = "27")
     {
-        using var scope = _api.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<BririVexDbContext>();
-        var company = await db.Companies.SingleAsync();
-        var group = await db.AccountGroups.FirstAsync(g => g.Name == (type == PartyType.Customer ? "Sundry Debtors" : "Sundry Creditors"));
-        var ledger = new Account { CompanyId = company.Id, GroupId = group.Id, Code = code, Name = "Party " + code };
-        var party = new Party
+        var res = await (await _api.AdminAsync()).PostAsJsonAsync("/api/masters/parties", new
         {
-            CompanyId = company.Id, Type = type, Code = code, Name = "Party " + code, LedgerId = ledger.Id,
-            Gstin = stateCode + "ABCDE1234F1Z5", CreditDays = 30,
-        };
-        party.Address.StateCode = stateCode;
-        db.AddRange(ledger, party);
-        await db.SaveChangesAsync();
-        return party.Id;
+            type = type.ToString(), code, name = "Party " + code, gstin = stateCode + "ABCDE1234F1Z5", creditDays = 30,
+        });
+        return (await OkJson(res)).GetProperty("id").GetGuid();
     }
 
     private static async Task<Guid> ItemAsync(HttpClient admin, string code, bool batches = false)

@@ -1,22 +1,13 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using BririVex.Domain.Accounting;
-using BririVex.Domain.Catalog;
-using BririVex.Domain.Parties;
-using BririVex.Domain.Purchasing;
-using BririVex.Infrastructure.Data;
-using BririVex.Infrastructure.Services;
 
 namespace BririVex.Tests.Api;
 
 /// <summary>
-/// Reports over documents posted through the real endpoints (items, POS sales and returns). Purchases
-/// and receipts go through PurchasePostingService and VoucherPostingService from the host's services,
-/// since their endpoints are not in this build. Each test works on its own dates and items, so the
-/// shared database does not disturb its figures.
+/// Reports over documents posted through the real endpoints (masters, items, purchases, POS sales and
+/// returns, receipts). Each test works on its own dates and items, so the shared database does not
+/// disturb its figures.
 /// </summary>
 public class ReportsTests : IClassFixture<ApiFactory>
 {
@@ -179,7 +170,7 @@ public class ReportsTests : IClassFixture<ApiFactory>
         await ItemAsync(admin, "STK2");
         var expiry = DateOnly.FromDateTime(DateTime.Today).AddDays(10);
         await PurchaseAsync(await SupplierAsync("Stock Supplier"), day, lot, 10, 30, "S-1", "B1", expiry);
-        var batch = await BatchAsync(lot);
+        var batch = await BatchAsync("STK1");
         await SaleAsync(admin, day.AddDays(1), [(lot, 3m)], [("Cash", 158m)], batch: batch);
 
         var rows = (await GetAsync(admin, "/api/reports/stock-details?q=STK&batchWise=true")).EnumerateArray().ToList();
@@ -360,47 +351,32 @@ public class ReportsTests : IClassFixture<ApiFactory>
         return await res.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    /// <summary>Runs <paramref name="act"/> on the host's services with the company, branch and administrator ids.</summary>
-    private async Task<T> ServicesAsync<T>(Func<IServiceProvider, BririVexDbContext, (Guid Company, Guid Branch, Guid User), Task<T>> act)
+    private async Task<Guid> PostAsync(string url, object body)
     {
-        await _api.AdminAsync();
-        using var scope = _api.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<BririVexDbContext>();
-        var company = (await db.Companies.FirstAsync()).Id;
-        var branch = (await db.Branches.FirstAsync()).Id;
-        var user = (await db.Users.FirstAsync(u => u.UserName == "admin")).Id;
-        return await act(scope.ServiceProvider, db, (company, branch, user));
+        var res = await (await _api.AdminAsync()).PostAsJsonAsync(url, body);
+        Assert.True(res.IsSuccessStatusCode, $"{url}: {(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
+        return (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
     }
 
-    /// <summary>A registered supplier of the home state, with its ledger under Sundry Creditors.</summary>
-    private Task<Guid> SupplierAsync(string name) => ServicesAsync(async (_, db, ids) =>
+    /// <summary>A registered supplier of the home state, made on the masters screen (its ledger goes under Sundry Creditors).</summary>
+    private Task<Guid> SupplierAsync(string name) => PostAsync("/api/masters/parties", new { type = "Supplier", name, gstin = "29ABCDE1234F1Z5" });
+
+    private Task<Guid> CategoryAsync(string name) => PostAsync("/api/masters/categories", new { name });
+
+    private async Task<Guid> BatchAsync(string code) =>
+        (await GetAsync(await _api.AdminAsync(), "/api/pos/scan?code=" + code)).GetProperty("candidates")[0].GetProperty("batchId").GetGuid();
+
+    /// <summary>A credit purchase of <paramref name="qty"/> at <paramref name="rate"/> + 5% GST, posted through /api/purchase/documents.</summary>
+    private Task<Guid> PurchaseAsync(Guid supplier, DateOnly date, Guid item, decimal qty, decimal rate, string invoice,
+        string? batchNo = null, DateOnly? expiry = null) => PostAsync("/api/purchase/documents", new
+        {
+            clientDocumentId = Guid.NewGuid(), kind = "Bill", supplierId = supplier, date, supplierInvoiceNo = invoice,
+            lines = new[] { new { itemId = item, packs = qty, packRate = rate, gstPercent = 5m, batchNo, expiryDate = expiry } },
+        });
+
+    /// <summary>A cash receipt from a customer, settled against its bills oldest first, through /api/accounts/receipt.</summary>
+    private Task<Guid> ReceiptAsync(Guid customer, DateOnly date, decimal amount) => PostAsync("/api/accounts/receipt", new
     {
-        var ledger = new Account { CompanyId = ids.Company, GroupId = (await db.AccountGroups.FirstAsync(g => g.Name == "Sundry Creditors")).Id, Name = name, Code = name };
-        var party = new Party { CompanyId = ids.Company, Type = PartyType.Supplier, Code = name, Name = name, Gstin = "29ABCDE1234F1Z5", LedgerId = ledger.Id };
-        db.AddRange(ledger, party);
-        await db.SaveChangesAsync();
-        return party.Id;
+        date, partyId = customer, amount, payMode = "Cash", autoAllocate = true, allocations = Array.Empty<object>(),
     });
-
-    private Task<Guid> CategoryAsync(string name) => ServicesAsync(async (_, db, ids) =>
-    {
-        var category = new Category { CompanyId = ids.Company, Name = name };
-        db.Add(category);
-        await db.SaveChangesAsync();
-        return category.Id;
-    });
-
-    private Task<Guid> BatchAsync(Guid item) => ServicesAsync(async (_, db, _) => (await db.Batches.SingleAsync(b => b.ItemId == item)).Id);
-
-    /// <summary>A credit purchase of <paramref name="qty"/> at <paramref name="rate"/> + 5% GST, posted by PurchasePostingService.</summary>
-    private Task<PurchaseDocument> PurchaseAsync(Guid supplier, DateOnly date, Guid item, decimal qty, decimal rate, string invoice,
-        string? batchNo = null, DateOnly? expiry = null)
-        => ServicesAsync((sp, _, ids) => sp.GetRequiredService<PurchasePostingService>().PostAsync(ids.Company, ids.Branch, ids.User,
-            new PurchaseRequest(Guid.NewGuid(), PurchaseKind.Bill, supplier,
-                [new PurchaseLineRequest(item, qty, PackRate: rate, GstPercent: 5, BatchNo: batchNo, ExpiryDate: expiry)], date, invoice)));
-
-    /// <summary>A cash receipt from a customer, settled against its bills oldest first, posted by VoucherPostingService.</summary>
-    private Task<Voucher> ReceiptAsync(Guid customer, DateOnly date, decimal amount)
-        => ServicesAsync((sp, _, ids) => sp.GetRequiredService<VoucherPostingService>().PostSettlementAsync(ids.Company, ids.Branch, true,
-            new PartySettlementRequest(date, customer, amount, new MoneyLeg())));
 }
