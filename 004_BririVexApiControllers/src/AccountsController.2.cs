@@ -57,6 +57,7 @@ public sealed partial class AccountsController : ControllerBase
             .FirstOrDefaultAsync(x => x.Id == id);
         if (v is null) return NotFound(new { error = "Voucher not found." });
         if (!await AllowedFor(v.Type, PermissionAction.View)) return Forbid();
+        v.Entries = Originals(v); // a cancelled voucher's figures leave out its reversal entries
 
         var accountIds = v.Entries.Select(e => e.AccountId).ToList();
         // Query filters are bypassed, but the company check keeps the lookup inside the caller's

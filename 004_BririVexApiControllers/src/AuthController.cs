@@ -51,9 +51,17 @@ public sealed class AuthController : ControllerBase
         // The state code must be exactly two characters, and the company name must not be blank.
         if (string.IsNullOrWhiteSpace(r.CompanyName) || r.StateCode.Length != 2)
             return BadRequest(new { error = "Company name and 2-digit GST state code are required." });
-        var company = await _seeder.SeedAsync(new SeedRequest(
-            r.CompanyName.Trim(), r.StateCode, r.State, r.AdminUserName.Trim(), r.AdminPassword, r.Gstin));
-        return Ok(new { companyId = company.Id });
+        try
+        {
+            var company = await _seeder.SeedAsync(new SeedRequest(
+                r.CompanyName.Trim(), r.StateCode, r.State, r.AdminUserName.Trim(), r.AdminPassword, r.Gstin));
+            return Ok(new { companyId = company.Id });
+        }
+        catch (ArgumentException ex)
+        {
+            // The seeder refuses a short admin password before anything is saved.
+            return BadRequest(new { error = ex.Message });
+        }
     }
 
     public sealed record SetupRequest(string CompanyName, string StateCode, string State, string Gstin,

@@ -311,8 +311,8 @@ public sealed partial class MastersController
     {
         var prefix = type == PartyType.Supplier ? "S" : "C";
         // Codes are matched by prefix only, so a code starting with "C" or "S" counts whatever the
-        // party's type.
-        var used = await ccq.Parties.Where(p => p.Code.StartsWith(prefix)).Select(p => p.Code).ToListAsync();
+        // party's type. Deleted parties keep their codes, so they count too.
+        var used = await ccq.Parties.IgnoreQueryFilters().Where(p => p.CompanyId == Company && p.Code.StartsWith(prefix)).Select(p => p.Code).ToListAsync();
         // "C0012" parses to 12. A code like "CX1", or one longer than seven characters, counts as
         // 0. With no matches the maximum is 0, so the first code is "C0001".
         var max = used.Select(c =>
@@ -339,8 +339,8 @@ public sealed partial class MastersController
             return "GSTIN format is not valid (15 characters).";
         if (d.OpeningBalance < 0) return "Enter the opening balance as a positive number and choose Dr / Cr.";
         var code = N(d.Code);
-        // Codes must be unique across all parties, customers and suppliers alike.
-        if (code is not null && await ccq.Parties.AnyAsync(p => p.Code == code && p.Id != id))
+        // Codes must be unique across all parties, customers and suppliers alike, deleted ones included.
+        if (code is not null && await ccq.Parties.IgnoreQueryFilters().AnyAsync(p => p.CompanyId == Company && p.Code == code && p.Id != id))
             return $"Code {code} is already used.";
         // For a supplier, parties typed `Customer` are skipped, and for any other type, parties
         // typed `Supplier` are skipped. The same mobile can therefore sit on one customer and one

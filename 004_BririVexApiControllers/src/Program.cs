@@ -20,9 +20,9 @@ var builder = WebApplication.CreateBuilder(args);
 var cfg = builder.Configuration;
 var services = builder.Services;
 
+// "Central" is the controllers' other name for Server; it is mapped before the section is bound.
+if (string.Equals(cfg["BririVex:Mode"], "Central", StringComparison.OrdinalIgnoreCase)) cfg["BririVex:Mode"] = nameof(DeploymentMode.Server);
 var options = cfg.GetSection("BririVex").Get<BririVexOptions>() ?? new BririVexOptions();
-// "Central" is the controllers' other name for Server.
-if (string.Equals(cfg["BririVex:Mode"], "Central", StringComparison.OrdinalIgnoreCase)) options.Mode = DeploymentMode.Server;
 var auth = cfg.GetSection("Auth").Get<AuthOptions>() ?? new AuthOptions();
 var connection = cfg.GetConnectionString("BririVex") ?? "Data Source=bririvex.db";
 var sqlServer = string.Equals(options.DatabaseProvider, "SqlServer", StringComparison.OrdinalIgnoreCase);

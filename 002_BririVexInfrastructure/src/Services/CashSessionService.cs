@@ -99,8 +99,9 @@ public sealed class CashSessionService
             .OrderBy(t => t.Type)
             .ToList();
 
-        // Only voided invoices are reported. Cancelled returns are loaded but ignored.
-        var voids = docs.Where(d => d.Status == DocumentStatus.Cancelled && d.Kind == SalesKind.Sales).ToList();
+        // Only voided invoices are reported. Cancelled returns are loaded but ignored, and so are
+        // held drafts (HOLD- numbers) cancelled when resumed or discarded: they were never posted.
+        var voids = docs.Where(d => d.Status == DocumentStatus.Cancelled && d.Kind == SalesKind.Sales && !d.Number.StartsWith("HOLD-")).ToList();
         // For example, a float of 1000, cash sales of 380 and cash refunds of 50 give an expected
         // 1330.
         var expected = s.OpeningFloat + cashSales - tabCash;

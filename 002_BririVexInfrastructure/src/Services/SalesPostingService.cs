@@ -421,6 +421,7 @@ public sealed class SalesPostingService
             {
                 case TenderType.LoyaltyPoints: E(await SystemAccountAsync(doc.CompanyId, SystemAccount.LoyaltyRedeemed, ct), amt, "Points redeemed"); break;
                 case TenderType.CreditAgainstInvoice: break;              // party debited with the balance due below
+                case TenderType.CreditNote when ret: break;               // a return's credit note is the balance due below
                 default:
                     // A tender with no account falls back to the cash account here, even when it
                     // is not cash. The surcharge is added to the debit, and the card charges total

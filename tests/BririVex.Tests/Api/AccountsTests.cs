@@ -110,6 +110,7 @@ public class AccountsTests : IClassFixture<ApiFactory>
 
         Assert.Equal(HttpStatusCode.Forbidden, (await (await CashierAsync(api)).DeleteAsync($"/api/accounts/vouchers/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await api.DeleteAsync($"/api/accounts/vouchers/{id}?reason=typo")).StatusCode);
+        Assert.Equal(400m, (await Json(await api.GetAsync($"/api/accounts/vouchers/{id}"))).GetProperty("total").GetDecimal());
         await AssertError(await api.DeleteAsync($"/api/accounts/vouchers/{id}"), HttpStatusCode.UnprocessableEntity, "is already cancelled");
         Assert.Equal(HttpStatusCode.NotFound, (await api.DeleteAsync($"/api/accounts/vouchers/{Guid.NewGuid()}")).StatusCode);
 

@@ -50,6 +50,9 @@ public class AuthTests : IClassFixture<ApiFactory>
         Assert.False((await Json(await client.GetAsync("/api/setup/status"))).GetProperty("initialised").GetBoolean());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/setup", Setup(" ", "29"))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/setup", Setup("Shop", "2"))).StatusCode);
+        var shortPassword = await client.PostAsJsonAsync("/api/setup", new { companyName = "Shop", stateCode = "29", state = "Karnataka", adminUserName = "boss", adminPassword = "short" });
+        Assert.Equal(HttpStatusCode.BadRequest, shortPassword.StatusCode);
+        Assert.Equal("Admin password must be at least 8 characters.", (await shortPassword.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
 
         await Json(await client.PostAsJsonAsync("/api/setup", Setup("Shop", "29")));
         Assert.True((await Json(await client.GetAsync("/api/setup/status"))).GetProperty("initialised").GetBoolean());

@@ -17,6 +17,15 @@ public class HostTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task Central_starts_a_store_server()
+    {
+        await using var central = new ApiFactory();
+        central.Settings["BririVex:Mode"] = "Central";
+        var status = await (await central.AdminAsync()).GetFromJsonAsync<JsonElement>("/api/sync-status");
+        Assert.Equal("Server", status.GetProperty("mode").GetString());
+    }
+
+    [Fact]
     public async Task A_token_opens_what_the_role_may_view_and_nothing_else()
     {
         var admin = await _api.AdminAsync();

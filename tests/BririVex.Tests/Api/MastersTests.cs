@@ -145,6 +145,10 @@ public class MastersTests : IClassFixture<ApiFactory>
 
         await AssertBad(await c.PostAsJsonAsync("/api/masters/parties", new { type = "customer", name = "Short", mobile = "12345" }), "Mobile must be a 10-digit Indian number.");
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/masters/parties/{cus}")).StatusCode);
+        // A deleted party keeps its code: the next one skips it, and it is refused when given.
+        var deleted = detail.GetProperty("code").GetString();
+        Assert.NotEqual(deleted, (await Json(await c.PostAsJsonAsync("/api/masters/parties", new { type = "customer", name = "Next Stores" }))).GetProperty("code").GetString());
+        await AssertBad(await c.PostAsJsonAsync("/api/masters/parties", new { type = "customer", code = deleted, name = "Same Code" }), $"Code {deleted} is already used.");
         Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync($"/api/masters/parties/{cus}")).StatusCode);
         Assert.DoesNotContain((await c.GetFromJsonAsync<JsonElement>("/api/masters/accounts?q=Ravi")).EnumerateArray(), a => Id(a) == detail.GetProperty("ledgerId").GetGuid());
     }

@@ -277,6 +277,23 @@ public class SalesTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task A_return_refunded_as_a_credit_note_posts_once_and_stays_open_for_bills()
+    {
+        var c = await _api.AdminAsync();
+        var id = await ItemAsync(c, "CR1");
+        var customer = (await Ok(await c.PostAsJsonAsync("/api/pos/customers", new { mobile = "9845044444", name = "Credit Chitra" }))).GetProperty("id").GetGuid();
+        var bill = await Ok(await SellAsync(c, id, 2, 210, mobile: "9845044444"));
+        await Ok(await c.PostAsJsonAsync("/api/sales-admin/returns", new
+        {
+            clientDocumentId = Guid.NewGuid(), billId = bill.GetProperty("id").GetGuid(), refundMode = "CreditNote",
+            lines = new[] { new { itemId = id, qty = 1m } },
+        }));
+        Assert.Equal(9m, await StockAsync(c, "CR1"));
+        var open = await Ok(await c.GetAsync($"/api/accounts/open-bills?partyId={customer}"));
+        Assert.Equal((105m, -105m), (open.GetProperty("payable").GetDecimal(), open.GetProperty("ledgerBalance").GetDecimal()));
+    }
+
+    [Fact]
     public async Task A_quotation_is_numbered_apart_edited_picked_and_converted_once()
     {
         var c = await _api.AdminAsync();
@@ -342,5 +359,16 @@ public class SalesTests : IClassFixture<ApiFactory>
         var history = await Ok(await c.GetAsync("/api/cash-sessions?page=1"));
         Assert.Contains(history.GetProperty("items").EnumerateArray(), s => s.GetProperty("id").GetGuid() == shift && s.GetProperty("status").GetString() == "Closed");
         Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync($"/api/cash-sessions/{Guid.NewGuid()}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_resumed_held_bill_is_not_counted_as_a_cancelled_bill_of_the_shift()
+    {
+        var c = await UserAsync("Cashier", "till-held");
+        await Ok(await c.PostAsJsonAsync("/api/cash-sessions/open", new { openingFloat = 0m }));
+        var id = await ItemAsync(await _api.AdminAsync(), "CS2");
+        var held = (await Ok(await SellAsync(c, id, 1, 0, hold: true))).GetProperty("id").GetGuid();
+        await Ok(await SellAsync(c, id, 1, 105, resumedHeldId: held));
+        Assert.Equal(0, (await Ok(await c.GetAsync("/api/cash-sessions/current"))).GetProperty("summary").GetProperty("cancelledBills").GetInt32());
     }
 }

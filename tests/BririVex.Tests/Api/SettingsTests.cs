@@ -48,7 +48,8 @@ public class SettingsTests : IClassFixture<ApiFactory>
     public async Task Printers_counter_devices_and_label_templates()
     {
         var admin = await _api.AdminAsync();
-        (await admin.PutAsJsonAsync("/api/settings/printer", new { values = new Dictionary<string, string> { ["print.copies"] = "3", ["label.costCipher"] = "ABCDEFGHIJ" } })).EnsureSuccessStatusCode();
+        (await admin.PutAsJsonAsync("/api/settings/printer", new { values = new Dictionary<string, string> { ["print.copies"] = "3", ["label.costCipher"] = "ABCDEFGHIJ", ["print.showQty"] = "false" } })).EnsureSuccessStatusCode();
+        Assert.False((await admin.GetFromJsonAsync<JsonElement>("/api/sales-admin/print-context")).GetProperty("printShowQty").GetBoolean());
         var printer = await admin.GetFromJsonAsync<JsonElement>("/api/settings/printer");
         Assert.Equal("3", Row(printer.GetProperty("settings"), "print.copies").GetProperty("effective").GetString());
         var node = printer.GetProperty("nodes")[0].GetProperty("id").GetGuid();
