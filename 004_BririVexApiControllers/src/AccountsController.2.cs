@@ -98,10 +98,10 @@ public sealed partial class AccountsController : ControllerBase
         // With no bank leg the key becomes Guid.Empty, which yields null unless some account
         // carries that id.
         var accountLine = names.GetValueOrDefault(bankLeg?.AccountId ?? Guid.Empty)?.Name;
-        // The returned entries are only the bank or cash legs on the debit side, so credit-side
-        // bank legs and all counter legs are left out.
+        // The returned entries are the counter legs: every entry that is not on a bank or cash
+        // account, whichever side the bank leg sits on.
         var counterEntries =
-            v.Entries.Where(e => names.TryGetValue(e.AccountId, out var n) && n.IsBankOrCash && e.Debit > 0).ToList();
+            v.Entries.Where(e => names.GetValueOrDefault(e.AccountId)?.IsBankOrCash != true).ToList();
         return Ok(new
         {
             id = v.Id,
@@ -235,8 +235,8 @@ public sealed partial class AccountsController : ControllerBase
         // pendingOnly: only parties with an outstanding balance.
         if (pendingOnly)
         {
-            // Any bill on the ledger qualifies here, whatever its remaining amount.
-            var ownParties = query.Where(p => db.OpenBills.Any(b => b.PartyId == p.Id));
+            // A bill qualifies only while some of it is still outstanding.
+            var ownParties = query.Where(p => db.OpenBills.Any(b => b.PartyId == p.Id && b.Amount != b.Settled));
 
             // A party's own ledger can carry an opening balance with no bills against it.
             var withOpening = (await posting.LedgersWithBalanceAsync(query.Select(p => p.LedgerId))).ToList();
@@ -366,8 +366,7 @@ public sealed partial class AccountsController : ControllerBase
             var e = entries.FirstOrDefault(x => x.Id == i.EntryId);
             if (e is null || !by.TryGetValue(e.VoucherId, out var v)) return BadRequest(new { error = "An entry no longer exists. Reload." });
 
-            // Only Posted vouchers accept a change here; every other status, Approved included,
-            // gets this response.
+            // Only Posted vouchers accept a change here; a cancelled one gets this response.
             if (v.Status != DocumentStatus.Posted)
                 return UnprocessableEntity(new { error = $"Voucher {v.Number} is cancelled." });
 

@@ -25,7 +25,7 @@ public sealed partial class AccountsController
     /// <param name="status">The clearance state: uncleared, cleared or both.</param>
     /// <returns>The opening balance, the matching entries and the uncleared totals.</returns>
     [HttpGet("clearedbalances")]
-    public async Task<IActionResult> GetClearedBalances(DateOnly from, DateOnly to, string status)
+    public async Task<IActionResult> GetClearedBalances(DateOnly from, DateOnly to, string status = "all")
     {
         // The account id keys the names; particulars use only the Name of each entry.
         Dictionary<Guid, AccInfo> names = await AccountInfoAsync();
@@ -85,13 +85,13 @@ public sealed partial class AccountsController
         // example, debits of 500 and credits of 200 give 300.
         decimal opening = vouchers.Where(x => x.Date < from).Where(x => x.ClearedOn.HasValue && x.ClearedOn.Value <= to)
             .Sum(x => x.Debit - x.Credit);
-        // "uncleared" ignores the start date and keeps rows not cleared by the end date. "cleared"
-        // keeps rows from the start date that have any clearance date. Any other value keeps all
-        // rows from the start date.
-        var entries = vouchers.Where(x => status switch
+        // Only rows dated up to the end date are listed. "uncleared" ignores the start date and
+        // keeps rows not cleared by the end date. "cleared" keeps rows from the start date cleared
+        // by the end date. Any other value keeps all rows from the start date.
+        var entries = vouchers.Where(x => x.Date <= to && status switch
         {
             "uncleared" => x.ClearedOn == null || x.ClearedOn > to,
-            "cleared" => x.Date >= from && x.ClearedOn.HasValue,
+            "cleared" => x.Date >= from && x.ClearedOn <= to,
             _ => x.Date >= from
         }).Select(x => new
         {
@@ -109,11 +109,11 @@ public sealed partial class AccountsController
             x.InstrumentDate,
             x.ClearedOn
         }).ToList();
-        // Counts every loaded row not cleared by the end date, whatever its voucher date, and sums
-        // its debits as deposits.
-        decimal unclearedDeposits = vouchers.Where(x => x.ClearedOn == null || x.ClearedOn > to).Sum(x => x.Debit);
+        // Counts every loaded row dated up to the end date and not cleared by it, and sums its
+        // debits as deposits.
+        decimal unclearedDeposits = vouchers.Where(x => x.Date <= to && (x.ClearedOn == null || x.ClearedOn > to)).Sum(x => x.Debit);
         // Uses the same uncleared rule as the deposits and sums credits as withdrawals.
-        decimal unclearedWithdrawals = vouchers.Where(x => x.ClearedOn == null || x.ClearedOn > to).Sum(x => x.Credit);
+        decimal unclearedWithdrawals = vouchers.Where(x => x.Date <= to && (x.ClearedOn == null || x.ClearedOn > to)).Sum(x => x.Credit);
         return Ok(new { opening, entries, unclearedDeposits, unclearedWithdrawals });
     }
 }

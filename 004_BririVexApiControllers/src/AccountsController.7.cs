@@ -35,7 +35,7 @@ public sealed partial class AccountsController : ControllerBase
     /// only narrows the set and never changes how a row is classified.
     /// </summary>
     [HttpGet]
-    public async Task<IActionResult> List([FromQuery] string kind)
+    public async Task<IActionResult> List([FromQuery] string kind = "all")
     {
         // Keyed by group Id, so each account finds its group with one lookup instead of a query
         // per row.

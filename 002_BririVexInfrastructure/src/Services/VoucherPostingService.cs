@@ -33,8 +33,8 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
     /// <summary>The amounts the voucher being replaced held against each bill, so the on-account FIFO that runs
     /// for its new version treats them as free. Filled by <see cref="ReleasePreviewAsync"/>.</summary>
     private Dictionary<Guid, decimal> _released = [];
-    /// <summary>The ids of the system accounts already looked up, by kind.</summary>
-    private readonly Dictionary<SystemAccount, Guid> _system = [];
+    /// <summary>The ids of the system accounts already looked up, by company and kind.</summary>
+    private readonly Dictionary<(Guid, SystemAccount), Guid> _system = [];
 
     /// <summary>
     /// Rounds to two places with halves going away from zero, so 2.345 becomes 2.35 and -2.345
@@ -520,13 +520,15 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
         // Returns an empty list when there are no bills or the amount is zero or less.
         List<BillAllocationRequest> result = [];
         var left = amount;
+        // The freed amounts serve this one run only, so a later FIFO on the same instance frees nothing.
+        var released = _released; _released = [];
         // Fully settled bills are fetched too, because one held entirely by the voucher being
         // replaced becomes free again once _released is added.
         foreach (var b in await OpenBillsAsync(partyId, receivable, includeSettled: true, ct: ct))
         {
             if (left <= 0) break;
             // Free again when the voucher being replaced is the one holding it.
-            var open = b.Balance + _released.GetValueOrDefault(b.Id);
+            var open = b.Balance + released.GetValueOrDefault(b.Id);
             // Bills with nothing free are skipped, and the loop stops once the amount is used up.
             if (open <= 0) continue;
             var amt = Math.Min(open, left);
@@ -636,13 +638,13 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
 
     private async Task<Guid> SystemAsync(Guid companyId, SystemAccount sys, CancellationToken ct)
     {
-        // Kinds already looked up come from _system, which is keyed by kind alone.
-        if (_system.TryGetValue(sys, out var id)) return id;
+        // Kinds already looked up for this company come from _system.
+        if (_system.TryGetValue((companyId, sys), out var id)) return id;
         id = await db.Accounts.Where(a => a.CompanyId == companyId && a.System == sys).Select(a => a.Id).FirstOrDefaultAsync(ct);
         // FirstOrDefaultAsync yields an empty GUID when no such account exists, and that is
         // reported as a setup error.
         if (id == Guid.Empty) throw new PostingException($"Default account '{sys}' is not set up (Settings → Default posting accounts).");
-        return _system[sys] = id;
+        return _system[(companyId, sys)] = id;
     }
 
     /// <summary>

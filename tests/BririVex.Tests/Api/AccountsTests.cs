@@ -164,6 +164,14 @@ public class AccountsTests : IClassFixture<ApiFactory>
 
         var o = await Json(await api.GetAsync($"/api/accounts/voucher/{id}/original"));
         Assert.Equal(b.Cash, o.GetProperty("moneyAccountId").GetGuid());
+        // A payment's cash leg is a credit; its counter leg is the party's ledger, debited.
+        var ledger = (await Json(await api.GetAsync($"/api/masters/parties/{b.Party}"))).GetProperty("ledgerId").GetGuid();
+        var pay = Id(await Json(await api.PostAsJsonAsync("/api/accounts/payment", new
+        {
+            date = Day, partyId = b.Party, amount = 100, discount = 0, payMode = "Cash", autoAllocate = false, allocations = Array.Empty<object>(),
+        })));
+        var leg = Assert.Single((await Json(await api.GetAsync($"/api/accounts/vouchers/{pay}"))).GetProperty("entries").EnumerateArray());
+        Assert.Equal((ledger, 100m), (leg.GetProperty("accountId").GetGuid(), leg.GetProperty("debit").GetDecimal()));
         Assert.Equal(1180m, o.GetProperty("amount").GetDecimal());
         var lines = o.GetProperty("entries").EnumerateArray().ToList();
         Assert.Equal(4, lines.Count);
@@ -209,6 +217,12 @@ public class AccountsTests : IClassFixture<ApiFactory>
         {
             date = Day, lines = new[] { new { accountId = ledger, debit = 250, credit = 0 }, new { accountId = b.Income, debit = 0, credit = 250 } },
         }));
+        // A customer whose only bill a receipt settled in full owes nothing.
+        var settled = Id(await Json(await api.PostAsJsonAsync("/api/masters/parties", new { type = "Customer", code = b.Tag + "s", name = $"Settled {b.Tag}", openingBalance = 300, openingIsDebit = true })));
+        await Json(await api.PostAsJsonAsync("/api/accounts/receipt", new
+        {
+            date = Day, partyId = settled, amount = 300, discount = 0, payMode = "Cash", autoAllocate = true, allocations = Array.Empty<object>(),
+        }));
 
         var party = Assert.Single((await Json(await api.GetAsync($"/api/accounts/parties?type=Customer&id={b.Party}"))).EnumerateArray());
         Assert.Equal((1000m, 1000m), (party.GetProperty("closingBalance").GetDecimal(), party.GetProperty("balance").GetDecimal()));
@@ -216,6 +230,7 @@ public class AccountsTests : IClassFixture<ApiFactory>
             .Select(p => p.GetProperty("name").GetString()).ToList();
         Assert.Contains($"Customer {b.Tag}", pending);
         Assert.Contains($"Opening {b.Tag}", pending);
+        Assert.DoesNotContain($"Settled {b.Tag}", pending);
 
         var expense = (await Json(await api.GetAsync("/api/accounts?kind=expense"))).EnumerateArray().Select(Id).ToList();
         Assert.Contains(b.Expense, expense);
@@ -226,6 +241,9 @@ public class AccountsTests : IClassFixture<ApiFactory>
         var banks = (await Json(await api.GetAsync("/api/accounts?kind=bank"))).EnumerateArray().Select(Id).ToList();
         Assert.Contains(b.Bank, banks);
         Assert.Contains(b.Cash, banks);
+        var all = (await Json(await api.GetAsync("/api/accounts"))).EnumerateArray().Select(Id).ToList();
+        Assert.Contains(b.Bank, all);
+        Assert.Contains(b.Expense, all);
 
         var modes = await Json(await api.GetAsync("/api/accounts/paymode-banks"));
         Assert.Equal(b.Cash, modes.GetProperty("Cash").GetGuid());
@@ -266,5 +284,23 @@ public class AccountsTests : IClassFixture<ApiFactory>
         var line = Assert.Single(report.GetProperty("entries").EnumerateArray(), e => e.GetProperty("instrumentNo").GetString() == "000123");
         Assert.Equal((200m, "Cheque"), (line.GetProperty("withdrawal").GetDecimal(), line.GetProperty("payMode").GetString()));
         Assert.StartsWith("Bank", line.GetProperty("particulars").GetString());
+
+        // A receipt dated after the range is no line of it and owes nothing uncleared at its end.
+        var before = await Json(await api.GetAsync($"/api/accounts/clearedbalances?{range}&status=uncleared"));
+        await Json(await api.PostAsJsonAsync("/api/accounts/receipt", new
+        {
+            date = Day.AddDays(10), partyId = b.Party, amount = 70, discount = 0, payMode = "Cheque", instrumentNo = b.Tag, accountId = b.Bank,
+            autoAllocate = true, allocations = Array.Empty<object>(),
+        }));
+        var after = await Json(await api.GetAsync($"/api/accounts/clearedbalances?{range}&status=uncleared"));
+        Assert.DoesNotContain(after.GetProperty("entries").EnumerateArray(), e => e.GetProperty("instrumentNo").GetString() == b.Tag);
+        Assert.Equal(before.GetProperty("unclearedWithdrawals").GetDecimal(), after.GetProperty("unclearedWithdrawals").GetDecimal());
+        // A line cleared only after the range end is no cleared line of the range.
+        Assert.Equal(HttpStatusCode.NoContent, (await api.PutAsJsonAsync("/api/accounts/bank-reco", new[] { new { entryId = cheque, clearedOn = Day.AddDays(8) } })).StatusCode);
+        report = await Json(await api.GetAsync($"/api/accounts/clearedbalances?{range}&status=cleared"));
+        Assert.DoesNotContain(report.GetProperty("entries").EnumerateArray(), e => e.GetProperty("instrumentNo").GetString() == "000123");
+        // Without a status the report lists every line of the range.
+        Assert.Contains((await Json(await api.GetAsync($"/api/accounts/clearedbalances?{range}"))).GetProperty("entries").EnumerateArray(),
+            e => e.GetProperty("instrumentNo").GetString() == "000123");
     }
 }
