@@ -40,9 +40,9 @@ public sealed class DashboardController : ControllerBase
             .Select(s => s.NetAmount)
             .ToListAsync();
 
-        // Outstanding udhaar = customer receivables + supplier payables.
+        // Outstanding udhaar = customer receivables + supplier payables of this branch.
         // Computed from OpenBill directly; only positive dues are counted.
-        var bills = await _db.OpenBills.AsNoTracking()
+        var bills = await _db.OpenBills.AsNoTracking().Where(b => b.BranchId == branch)
             .Select(b => new { b.IsReceivable, Due = b.Amount - b.Settled })
             .ToListAsync();
 

@@ -258,9 +258,10 @@ public sealed class HelpController : ControllerBase
             var outTask = p.StandardOutput.ReadToEndAsync();
             var errTask = p.StandardError.ReadToEndAsync();
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20)); // a wedged netsh must not hang the request
-            // After 20 seconds this throws OperationCanceledException, which the catch turns into
-            // (-1, message).
-            await p.WaitForExitAsync(cts.Token);
+            // After 20 seconds this throws OperationCanceledException; the child is ended and the
+            // catch turns it into (-1, message).
+            try { await p.WaitForExitAsync(cts.Token); }
+            catch (OperationCanceledException) { p.Kill(true); throw; }
             var code = p.ExitCode;
             var output = await outTask;
             var errOut = await errTask;

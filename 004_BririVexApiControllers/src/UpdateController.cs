@@ -210,7 +210,8 @@ public sealed class UpdateService
             if (feed is null) throw new InvalidOperationException(err ?? "No update information.");
             // Only update-server.example downloads get installed — never a URL the feed points anywhere else.
             if (!Uri.TryCreate(feed.Download, UriKind.Absolute, out var src)
-                || src.Scheme != "https" || !src.Host.EndsWith("update-server.example", StringComparison.OrdinalIgnoreCase))
+                || src.Scheme != "https" || !(src.Host.Equals("update-server.example", StringComparison.OrdinalIgnoreCase)
+                    || src.Host.EndsWith(".update-server.example", StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidOperationException("The update address is not on update-server.example.");
             // The version becomes part of the file name and the task command line, so only
             // letters, digits, dots and hyphens are accepted, which keeps slashes and quotes out
@@ -309,9 +310,9 @@ public sealed class UpdateService
             RedirectStandardOutput = true, RedirectStandardError = true
         };
         using var p = System.Diagnostics.Process.Start(psi)!;
-        p.WaitForExit(20000);
-        // Waits at most 20 seconds; a process still running then yields -1, which Launch treats as
-        // a failure.
+        if (!p.WaitForExit(20000)) p.Kill(true);
+        // Waits at most 20 seconds; a process still running then is ended and yields -1, which
+        // Launch treats as a failure.
         return p.HasExited ? p.ExitCode : -1;
     }
 }

@@ -124,8 +124,11 @@ public static partial class SchemaUpgrader
                     // Nullable, unless the model pins the column NOT NULL. "NOT NULL DEFAULT x" is the
                     // cheapest statement ALTER accepts — no rebuild, so the rows and keys on the table
                     // survive untouched. Columns of owned types are always added nullable.
+                    // A nullable column keeps the model's default when it declares one; on SQL Server
+                    // WITH VALUES gives it to the existing rows too, as SQLite does by itself.
                     var nullability = p.IsColumnNullable(storeObject) || (p.DeclaringType as IEntityType)?.IsOwned() == true
-                        ? "NULL"
+                        ? (p.GetDefaultValue() ?? p.GetDefaultValueSql()) is null ? "NULL"
+                            : $"NULL DEFAULT {DefaultLiteral(p, sqlite)}" + (sqlite ? "" : " WITH VALUES")
                         : $"NOT NULL DEFAULT {DefaultLiteral(p, sqlite)}";
 
                     // For a nullable Note column this gives ALTER TABLE "account" ADD "Note" TEXT
@@ -176,8 +179,10 @@ public static partial class SchemaUpgrader
     {
         var sql = p.GetDefaultValueSql();
         // Raw SQL defaults are wrapped in parentheses, so CURRENT_TIMESTAMP becomes
-        // (CURRENT_TIMESTAMP).
-        if (!string.IsNullOrWhiteSpace(sql)) return $"({sql})";
+        // (CURRENT_TIMESTAMP). SQLite adds a column to a table with rows only with a constant
+        // default, so there any SQL default but a plain number or string takes the literal below.
+        if (!string.IsNullOrWhiteSpace(sql) && (!sqlite || Regex.IsMatch(sql, @"^[\s(]*(-?[0-9.]+|'([^']|'')*')[\s)]*$")))
+            return $"({sql})";
 
         var v = p.GetDefaultValue();
         // The type decides the literal form: the declared default's runtime type wins, otherwise

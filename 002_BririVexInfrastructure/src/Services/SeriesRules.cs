@@ -69,9 +69,9 @@ public static class SeriesRules
         // A series that restarts every year but has no year in its pattern would
         // keep handing out numbers that already exist — refuse it.
         bool variesByYear = s.Pattern.Contains("{FY}") || s.Pattern.Contains("{FY4}") || s.Pattern.Contains("{YYYY}");
-        // Only GST types are held to this, and {MM} alone does not count as a year, e.g. a yearly
+        // Every type is held to this, and {MM} alone does not count as a year, e.g. a yearly
         // reset with "INV/{MM}/{SEQ}" is refused.
-        if (IsGstDocument(s.DocumentType) && s.ResetEachFinancialYear && !variesByYear)
+        if (s.ResetEachFinancialYear && !variesByYear)
             return "This series restarts every financial year, so the pattern needs {FY} (or {FY4}/{YYYY}) to keep numbers unique.";
 
         return null;

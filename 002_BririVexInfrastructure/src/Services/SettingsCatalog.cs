@@ -136,7 +136,7 @@ public static class SettingsCatalog
         // ---------------- Printing ----------------
         new SettingDef("print.gstSlab", Printer, "Printing", "GST slab table on bill", SettingKind.Bool, "true",
             "Legacy GST: print the tax-rate-wise summary on the receipt."),
-        new SettingDef("print.logo", Variables, "Printing", "Print logo on bill", SettingKind.Bool, "false", "Legacy Logo."),
+        new SettingDef("print.logo", Printer, "Printing", "Print logo on bill", SettingKind.Bool, "false", "Legacy Logo."),
         new SettingDef("print.localNames", Printer, "Printing", "Local (any language) item names on bill", SettingKind.Bool, "false",
             "Print the local (Tamil) name instead of the English item name."),
         new SettingDef("print.savingsText", Printer, "Printing", "Savings line text", SettingKind.Text, "Your savings today",

@@ -3,7 +3,7 @@
  * central server and keeps a SyncStatus for callers. Each cycle first pushes unsent change-log
  * rows in pages and marks them sent. It then pulls server changes from the stored server sequence
  * and applies them through SyncEngine. A semaphore lets only one cycle run at a time, whether it
- * is started by the loop or by a direct SyncNowAsync call. Network, cancellation, database and
+ * is started by the loop or by a direct SyncNowAsync call. Network, cancellation, database, JSON and
  * invalid-operation failures are recorded in the status instead of stopping the loop.
  */
 using System.Net.Http.Json;
@@ -168,7 +168,7 @@ public sealed class SyncClient : BackgroundService
             Status = new SyncStatus(true, DateTime.UtcNow, pendingCount, null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException
-            or DbUpdateException or System.Data.Common.DbException)
+            or DbUpdateException or System.Data.Common.DbException or System.Text.Json.JsonException)
         {
             _log.LogInformation("Sync deferred: {Message}", ex.Message);
             // The with expression keeps LastSuccessUtc and PendingUploads from the last successful

@@ -1,6 +1,11 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using BririVex.Infrastructure.Data;
 
 namespace BririVex.Tests.Api;
 
@@ -41,5 +46,30 @@ public class HostTests : IClassFixture<ApiFactory>
         })).EnsureSuccessStatusCode();
         var till = await _api.LoginAsync("till1", "till-pass-1");
         Assert.Equal(HttpStatusCode.Forbidden, (await till.GetAsync("/api/settings/users")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_upgrade_adds_new_columns_with_their_defaults_to_a_table_with_rows()
+    {
+        await using var api = new ApiFactory();
+        await api.AdminAsync();
+        var options = new DbContextOptionsBuilder<BririVexDbContext>()
+            .UseSqlite($"Data Source={Path.Combine(api.Folder, "test.db")}")
+            .ReplaceService<IModelCustomizer, NewColumns>().Options;
+        await using var db = new BririVexDbContext(options, new SystemRequestContext());
+        await SchemaUpgrader.UpgradeAsync(db, NullLogger.Instance);
+        var row = await db.Units.Select(u => new { Label = EF.Property<string?>(u, "Label"), Stamped = EF.Property<DateTime>(u, "Stamped") }).FirstAsync();
+        Assert.Equal("pcs", row.Label);
+    }
+
+    /// <summary>The model with two new unit columns: a stamp taken from the clock and a label with a default.</summary>
+    private sealed class NewColumns(ModelCustomizerDependencies dependencies) : RelationalModelCustomizer(dependencies)
+    {
+        public override void Customize(ModelBuilder mb, DbContext context)
+        {
+            base.Customize(mb, context);
+            mb.Entity<BririVex.Domain.Catalog.Unit>().Property<DateTime>("Stamped").HasDefaultValueSql("CURRENT_TIMESTAMP");
+            mb.Entity<BririVex.Domain.Catalog.Unit>().Property<string?>("Label").HasDefaultValue("pcs");
+        }
     }
 }

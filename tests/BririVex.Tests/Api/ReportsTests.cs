@@ -300,6 +300,23 @@ public class ReportsTests : IClassFixture<ApiFactory>
         Assert.Equal(30, insights.GetProperty("daily").GetArrayLength());
     }
 
+    [Fact]
+    public async Task Dashboard_dues_are_those_of_the_signed_in_branch()
+    {
+        var admin = await _api.AdminAsync();
+        var item = await ItemAsync(admin, "DASH2");
+        var customer = await CustomerAsync(admin, "9000000009", "Branch Customer");
+        var branch = await PostAsync("/api/company/branches", new { code = "BR2", name = "Second branch", isHeadOffice = false });
+        var login = await _api.CreateClient().PostAsJsonAsync("/api/auth/login", new { userName = "admin", password = ApiFactory.AdminPassword, branchId = branch });
+        var other = _api.CreateClient();
+        other.DefaultRequestHeaders.Authorization = new("Bearer", (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString());
+
+        var before = await GetAsync(admin, "/api/dashboard/summary");
+        await SaleAsync(other, DateOnly.FromDateTime(DateTime.Now), [(item, 2m)], [], customer);
+        Assert.Equal(D(before, "outstanding"), D(await GetAsync(admin, "/api/dashboard/summary"), "outstanding"));
+        Assert.Equal(105m, D(await GetAsync(other, "/api/dashboard/summary"), "outstanding"));
+    }
+
     // ──────────────────────────────── helpers
 
     private static decimal D(JsonElement e, string name) => e.GetProperty(name).GetDecimal();

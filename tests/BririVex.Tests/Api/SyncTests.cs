@@ -165,4 +165,31 @@ public class SyncTests : IClassFixture<SyncTests.ServerFactory>
         Assert.Equal("Terminal", status.GetProperty("mode").GetString());
         Assert.Equal(broken.GetProperty("lastError").GetString(), status.GetProperty("status").GetProperty("lastError").GetString());
     }
+
+    [Fact]
+    public async Task A_pull_answer_that_is_not_json_is_kept_in_the_counters_status()
+    {
+        await using var counterHost = new ApiFactory();
+        foreach (var (k, v) in new Dictionary<string, string?>
+        {
+            ["BririVex:Mode"] = "Terminal", ["Node:Id"] = Guid.NewGuid().ToString(), ["Node:Code"] = "G1",
+            ["Sync:ServerUrl"] = "http://server/", ["Sync:NodeKey"] = "key", ["Sync:IntervalSeconds"] = "3600",
+        })
+            counterHost.Settings[k] = v;
+        var counter = counterHost.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            s.AddHttpClient("sync").ConfigurePrimaryHttpMessageHandler(() => new HtmlPage())));
+
+        var sync = counter.Services.GetRequiredService<SyncClient>();
+        for (var i = 0; i < 100 && sync.Status.LastError is null; i++) await Task.Delay(100);
+        Assert.False(sync.Status.Online);
+        Assert.False(string.IsNullOrEmpty(sync.Status.LastError));
+        Assert.False((await sync.SyncNowAsync(CancellationToken.None)).Online);
+    }
+
+    /// <summary>A proxy that answers every request with an HTML page.</summary>
+    private sealed class HtmlPage : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("<html>Gateway error</html>", System.Text.Encoding.UTF8, "text/html") });
+    }
 }

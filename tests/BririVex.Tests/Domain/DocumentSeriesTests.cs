@@ -52,4 +52,16 @@ public class DocumentSeriesTests
         Assert.Equal(next, s.NextNumber);
         Assert.Equal("2025-26", s.CurrentFinancialYear);
     }
+
+    [Theory]
+    [InlineData(DocumentType.TaxInvoice, "INV/{SEQ}", false)]
+    [InlineData(DocumentType.StockTransfer, "ST/{SEQ}", false)]
+    [InlineData(DocumentType.Receipt, "RC/{SEQ}", false)]
+    [InlineData(DocumentType.StockTransfer, "ST/{FY}/{SEQ}", true)]
+    public void A_series_restarting_each_year_needs_a_year_in_its_pattern(DocumentType type, string pattern, bool valid)
+    {
+        var s = new DocumentSeries { DocumentType = type, Name = "S", Pattern = pattern, Digits = 4, ResetEachFinancialYear = true };
+
+        Assert.Equal(valid, BririVex.Infrastructure.Services.SeriesRules.Validate(s, "T1", Jan2026) is null);
+    }
 }
