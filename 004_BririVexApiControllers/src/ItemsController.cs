@@ -314,8 +314,8 @@ public sealed class ItemsController(BririVexDbContext db, IRequestContext ctx) :
         Unit unit = await db.Units.FirstOrDefaultAsync(u => u.Code == d.UnitCode) ?? await db.Units.FirstAsync(u => u.Code == "NOS");
         // An exact non-exempt GST and cess match is preferred.
         TaxRate? tax = await db.TaxRates.FirstOrDefaultAsync(t => t.GstPercent == d.GstPercent && t.CessPercent == d.CessPercent && !t.IsExempt);
-        // No exact match: with no cess asked for, any rate with the same GST percent will do.
-        tax ??= d.CessPercent == 0 ? await db.TaxRates.FirstOrDefaultAsync(t => t.GstPercent == d.GstPercent) : null;
+        // No exact match: with no cess asked for, a rate with the same GST percent and no cess will do.
+        tax ??= d.CessPercent == 0 ? await db.TaxRates.FirstOrDefaultAsync(t => t.GstPercent == d.GstPercent && t.CessPercent == 0 && !t.IsExempt) : null;
         if (tax is null)
         {
             // The name is built from the percents, e.g. GST 18 with cess 12 gives "GST 18% + Cess

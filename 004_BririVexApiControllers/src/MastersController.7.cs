@@ -42,7 +42,8 @@ public sealed partial class MastersController : ControllerBase
             // The key is built from the enum name, so it comes out the same whatever form PayMode
             // was sent in.
             var key = SettingsService.Keys.PayModeBank(tender.ToString());
-            var row = await db.Settings.FirstOrDefaultAsync(s => s.Key == key && s.BranchId == null && s.NodeId == null);
+            var row = db.Settings.Local.FirstOrDefault(s => s.Key == key && s.BranchId == null && s.NodeId == null)
+                      ?? await db.Settings.FirstOrDefaultAsync(s => s.Key == key && s.BranchId == null && s.NodeId == null);
             row ??= db.Settings.Add(new Setting { CompanyId = Company, Key = key }).Entity;
             // An empty value stands for no link.
             row.Value = l.AccountId?.ToString() ?? "";

@@ -443,7 +443,7 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
             return Denied("purchase.barcode-print", PermissionAction.View);
         // The whole candidate set, with each line's packing sizes, is loaded in one query.
         var q = db.PurchaseDocuments.AsNoTracking()
-            .Where(x => x.Status != DocumentStatus.Cancelled
+            .Where(x => x.BranchId == Branch && x.Status != DocumentStatus.Cancelled
                         && x.Kind == PurchaseKind.Bill);
         if (documentId is { } docId) q = q.Where(x => x.Id == docId);
         else
@@ -476,10 +476,10 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
 
         var rows = new List<object>();
         foreach (var pq in lines.GroupBy(l => l.date))
-          foreach (var it in pq.GroupBy(i => i.itemId))
+          foreach (var it in pq.GroupBy(i => (i.itemId, i.batchId)))
           {
-            // At most one row per (line, packing). The packing set is the line's packing
-            // plus the item's pack barcodes.
+            // At most one row per (line, packing). The packing set is the packing of the lines
+            // of the same batch plus the item's pack barcodes.
             var sizes = it.Select(l => l.itemPacking).Concat(it.SelectMany(l => l.itemExtras))
                     .Where(v => v > 0).ToHashSet();
             foreach (var l in it)

@@ -85,6 +85,8 @@ public sealed class StockAdjustmentService
         {
             if (!items.TryGetValue(l.ItemId, out var item))
                 throw new PostingException("An item on the adjustment no longer exists.");
+            if (l.BatchId.HasValue && !batches.ContainsKey(l.BatchId.Value))
+                throw new PostingException("A batch on the adjustment no longer exists.");
             Batch? batch = l.BatchId.HasValue && batches.TryGetValue(l.BatchId.Value, out var b)
                 ? b : null;
 

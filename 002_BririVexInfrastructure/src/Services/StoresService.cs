@@ -253,12 +253,12 @@ public sealed class StoresService
             else
                 t.Received = false;
         }
-        else if (doc.Kind == StoreDocKind.GoodsInward)
+        if (doc.Kind == StoreDocKind.GoodsInward)
         {
             // Cancelling stock in takes stock back out — make sure that is still possible.
             var items = await _db.Items.Where(i => doc.Lines.Select(l => l.ItemId).Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
-            // This branch runs only for a transfer-in entry with no linked transfer record, and
-            // its lines are checked against current stock before the reversal removes them.
+            // Every stock-in entry, a received transfer included, has its lines checked against
+            // current stock before the reversal removes them.
             await CheckStockAsync(companyId, branchId, doc.Lines.Select(l => (l.ItemId, l.BatchId, l.Qty)), items, ct);
         }
 

@@ -107,6 +107,10 @@ public class InventoryTests : IClassFixture<ApiFactory>
             clientDocumentId = Guid.NewGuid(), reason = "Damage",
             lines = new[] { new { itemId = id, qty = -1m }, new { itemId = id, qty = -2m } },
         }), HttpStatusCode.UnprocessableEntity, "An item is entered twice");
+        await AssertFailsAsync(c.PostAsJsonAsync("/api/stock-adjustments", new
+        {
+            clientDocumentId = Guid.NewGuid(), reason = "Damage", lines = new[] { new { itemId = id, batchId = Guid.NewGuid(), qty = -1m } },
+        }), HttpStatusCode.UnprocessableEntity, "batch on the adjustment no longer exists");
     }
 
     [Fact]
@@ -195,6 +199,12 @@ public class InventoryTests : IClassFixture<ApiFactory>
             HttpStatusCode.UnprocessableEntity, "already received");
         Assert.Equal("Received", (await c.GetFromJsonAsync<JsonElement[]>("/api/stores/issues"))
             .Single(r => r.GetProperty("id").GetGuid() == sent).GetProperty("transferState").GetString());
+
+        // Once part of the received stock is gone, the receipt can no longer be cancelled.
+        await OkJsonAsync(other.PostAsJsonAsync("/api/stores/damage", new { lines = new[] { new { itemId = id, qty = 2m } }, reason = "Damage" }));
+        await AssertFailsAsync(other.PostAsJsonAsync($"/api/stores/inward/{inward}/cancel", new { reason = "wrong" }),
+            HttpStatusCode.UnprocessableEntity, "only 1 in stock");
+        await AssertStockAsync(other, id, code, 1);
     }
 
     [Fact]

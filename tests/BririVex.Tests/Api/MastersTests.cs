@@ -215,4 +215,21 @@ public class MastersTests : IClassFixture<ApiFactory>
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/items/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync($"/api/items/{id}")).StatusCode);
     }
+
+    [Fact]
+    public async Task An_item_without_cess_gets_a_rate_without_cess()
+    {
+        var c = await _api.AdminAsync();
+        object Body(string code, decimal cess) => new
+        {
+            code, name = "Item " + code, unitCode = "NOS", gstPercent = 40, cessPercent = cess, mrp = 0, salePrice = 10, wholesalePrice = 0, purchasePrice = 8,
+            minStock = 0, reorderLevel = 0,
+        };
+        var withCess = Id(await Json(await c.PostAsJsonAsync("/api/items", Body("CESS-1", 15))));
+        var without = Id(await Json(await c.PostAsJsonAsync("/api/items", Body("CESS-2", 0))));
+        Assert.Equal(15m, (await c.GetFromJsonAsync<JsonElement>($"/api/items/{withCess}")).GetProperty("cessPercent").GetDecimal());
+        var item = await c.GetFromJsonAsync<JsonElement>($"/api/items/{without}");
+        Assert.Equal(40m, item.GetProperty("gstPercent").GetDecimal());
+        Assert.Equal(0m, item.GetProperty("cessPercent").GetDecimal());
+    }
 }

@@ -267,4 +267,34 @@ public class PurchaseTests : IClassFixture<ApiFactory>
         Assert.Equal("L100", prints[0].GetProperty("itemCode").GetString());
         Assert.Equal("SUP-L1", prints[0].GetProperty("supplierCode").GetString());
     }
+
+    [Fact]
+    public async Task Barcode_labels_keep_to_the_branch_and_to_each_batchs_own_packing()
+    {
+        var admin = await _api.AdminAsync();
+        var supplier = await PartyAsync("SUP-L2", PartyType.Supplier);
+        var item = await ItemAsync(admin, "L200", batches: true);
+        await OkJson(await admin.PostAsJsonAsync("/api/purchase/documents", Doc("Bill", supplier, item, 2, "L-6", perPack: 6)));
+        await OkJson(await admin.PostAsJsonAsync("/api/purchase/documents", Doc("Bill", supplier, item, 2, "L-12", perPack: 12)));
+        // Each batch's line is labelled in its own packing (and the item barcode's), not the other batch's.
+        var packs = (await Get(admin, $"/api/purchase/label-lines?from={Today}&to={Today}&supplierId={supplier}")).EnumerateArray()
+            .GroupBy(r => r.GetProperty("lineId").GetGuid(), r => r.GetProperty("packQty").GetDecimal()).ToList();
+        Assert.Equal(2, packs.Count);
+        Assert.All(packs, p => Assert.Equal(2, p.Count()));
+        Assert.All(packs, p => Assert.False(p.Contains(6m) && p.Contains(12m)));
+
+        // A bill of another branch is not listed at this one.
+        var branch = (await OkJson(await admin.PostAsJsonAsync("/api/company/branches", new
+        {
+            code = "BRL2", name = "Branch L2", address = (object?)null, phone = (string?)null, gstin = (string?)null, isHeadOffice = false,
+        }))).GetProperty("id").GetGuid();
+        var login = await OkJson(await _api.CreateClient().PostAsJsonAsync("/api/auth/login",
+            new { userName = "admin", password = ApiFactory.AdminPassword, branchId = branch }));
+        var other = _api.CreateClient();
+        other.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", login.GetProperty("token").GetString());
+        var otherSupplier = await PartyAsync("SUP-L3", PartyType.Supplier);
+        await OkJson(await other.PostAsJsonAsync("/api/purchase/documents", Doc("Bill", otherSupplier, item, 3, "L-3")));
+        Assert.Equal(1, (await Get(other, $"/api/purchase/label-lines?from={Today}&to={Today}&supplierId={otherSupplier}")).GetArrayLength());
+        Assert.Equal(0, (await Get(admin, $"/api/purchase/label-lines?from={Today}&to={Today}&supplierId={otherSupplier}")).GetArrayLength());
+    }
 }
