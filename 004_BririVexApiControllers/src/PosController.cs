@@ -119,7 +119,7 @@ public sealed class PosController : ControllerBase
                 Line1 = c.Address,
                 // GSTIN's first two digits are the state code — carry it when the
                 // GSTIN is given without an explicit place of supply.
-                StateCode = c.StateCode ?? (c.Gstin?.Length >= 2 ? c.Gstin[..2] : null),
+                StateCode = c.StateCode ?? (c.Gstin?.Trim() is { Length: >= 2 } g ? g[..2] : null),
             },
         };
         _db.Accounts.Add(ledger);
@@ -206,7 +206,7 @@ public sealed class PosController : ControllerBase
     /// so it stops showing in Held Bills.
     /// </summary>
     [HttpDelete("held/{id:guid}")]
-    [Api.Security.Permission("sales.held-bills", Domain.Security.PermissionAction.View)]
+    [Api.Security.Permission("sales.held-bills", Domain.Security.PermissionAction.Create)]
     public async Task<IActionResult> DiscardHeld(Guid id)
     {
         var doc = await _db.SalesDocuments.FirstOrDefaultAsync(x => x.Id == id

@@ -73,6 +73,8 @@ public sealed partial class SalesAdminController : ControllerBase
 
         try
         {
+            // The cancel of the edited quotation and the replacement commit together.
+            await using var tx = await db.Database.BeginTransactionAsync();
             if (req.ReplacesId is { } old)
             {
                 // Edit rights are required only when replacing an existing quotation. A fresh
@@ -119,6 +121,7 @@ public sealed partial class SalesAdminController : ControllerBase
                 await db.SaveChangesAsync();
             }
 
+            await tx.CommitAsync();
             return Ok(doc);
         }
         catch (PostingException ex)

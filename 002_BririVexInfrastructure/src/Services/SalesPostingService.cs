@@ -151,8 +151,8 @@ public sealed class SalesPostingService
             {
                 var onHand = await _stock.OnHandAsync(companyId, branchId, item.Id, batch?.Id, ct);
                 // Free quantity also leaves stock, so it counts against on-hand: on-hand 5, qty 4
-                // and free 2 throws.
-                if (onHand < line.Qty + line.FreeQty)
+                // and free 2 throws. Every line of the same item and batch counts together.
+                if (onHand < req.Lines.Where(l => l.ItemId == line.ItemId && l.BatchId == line.BatchId).Sum(l => l.Qty + l.FreeQty))
                     throw new PostingException($"{item.Name}: only {onHand:0.###} in stock.");
             }
 
@@ -212,8 +212,9 @@ public sealed class SalesPostingService
         }
 
         // Everything before this line is reads and checks. If any step below throws, the
-        // transaction is disposed without a commit and nothing is saved.
-        await using var tx = await _db.Database.BeginTransactionAsync(ct);
+        // transaction is disposed without a commit and nothing is saved. A caller's open
+        // transaction is joined instead, and the caller commits it.
+        await using var tx = _db.Database.CurrentTransaction is null ? await _db.Database.BeginTransactionAsync(ct) : null;
 
         var kind = req.Kind switch
         {
@@ -327,7 +328,7 @@ public sealed class SalesPostingService
         // loyalty row, the customer's new points and any cancelled draft together, and the commit
         // then makes them visible.
         await _db.SaveChangesAsync(ct);
-        await tx.CommitAsync(ct);
+        if (tx is not null) await tx.CommitAsync(ct);
         return doc;
     }
 
@@ -410,13 +411,13 @@ public sealed class SalesPostingService
         var partyAccount = customer?.LedgerId ?? await SystemAccountAsync(doc.CompanyId, SystemAccount.WalkInCustomer, ct);
         var cash = await SystemAccountAsync(doc.CompanyId, SystemAccount.Cash, ct);
 
-        decimal cardCharges = 0;
+        decimal cardCharges = 0, changeLeft = doc.ChangeReturned;
         foreach (var t in doc.Tenders)
         {
             var amt = t.Amount;
-            // The change handed back is taken off the cash tender, so only the cash kept is
+            // The change handed back is taken off the cash tenders once, so only the cash kept is
             // debited: cash 500 on a 450 net bill debits 450.
-            if (t.Type == TenderType.Cash) amt -= doc.ChangeReturned;     // only the amount kept is cash-in
+            if (t.Type == TenderType.Cash) { var back = Math.Min(changeLeft, amt); amt -= back; changeLeft -= back; }     // only the amount kept is cash-in
             switch (t.Type)
             {
                 case TenderType.LoyaltyPoints: E(await SystemAccountAsync(doc.CompanyId, SystemAccount.LoyaltyRedeemed, ct), amt, "Points redeemed"); break;
@@ -469,16 +470,18 @@ public sealed class SalesPostingService
 
     async Task PostLoyaltyAsync(SalesDocument doc, Party? customer, Guid companyId, Guid branchId, CancellationToken ct)
     {
-        // Loyalty is skipped for walk-ins and whenever the enabled setting is off.
-        if (customer is null || !await _settings.GetBoolAsync(companyId, "loyalty.enabled", branchId)) return;
+        // Loyalty is skipped for walk-ins; with the enabled setting off no points are earned, but
+        // a points tender still takes its points off.
+        if (customer is null) return;
+        var enabled = await _settings.GetBoolAsync(companyId, "loyalty.enabled", branchId);
 
         var perPoint = await _settings.GetDecimalAsync(companyId, "loyalty.rupeesPerPoint", branchId);
         var pointValue = await _settings.GetDecimalAsync(companyId, "loyalty.pointValue", branchId);
         var redeemed = doc.Tenders.Where(t => t.Type == TenderType.LoyaltyPoints).Sum(t => t.Amount);
-        var redeemedPts = pointValue > 0 ? redeemed / pointValue : 0;
+        var redeemedPts = redeemed / (pointValue <= 0 ? 1 : pointValue);
         // Points are earned only on the part not paid with points, and the result is floored. Net
         // 1050, points tender 50 and 100 rupees per point gives floor(1000/100) = 10.
-        var earned = perPoint > 0 ? Math.Floor((doc.NetAmount - redeemed) / perPoint) : 0;
+        var earned = enabled && perPoint > 0 ? Math.Floor((doc.NetAmount - redeemed) / perPoint) : 0;
 
         // A return takes back the points its net would have earned and never counts redemption.
         if (doc.Kind == SalesKind.SalesReturn) { earned = -earned; redeemedPts = 0; }

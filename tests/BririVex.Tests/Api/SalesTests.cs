@@ -147,6 +147,12 @@ public class SalesTests : IClassFixture<ApiFactory>
         Assert.Equal(9m, await StockAsync(c, "HB1"));
 
         var other = (await Ok(await SellAsync(c, id, 2, 0, hold: true))).GetProperty("id").GetGuid();
+        // Seeing held bills is no right to discard them.
+        var role = (await Ok(await c.PostAsJsonAsync("/api/settings/roles", new { name = "Held viewer", copyFrom = (Guid?)null }))).GetProperty("id").GetGuid();
+        (await c.PutAsJsonAsync($"/api/settings/roles/{role}/rights", new[] { new { screen = "sales.held-bills", view = true, create = false, edit = false, delete = false, print = false, export = false, approve = false } })).EnsureSuccessStatusCode();
+        var viewer = await UserAsync("Held viewer", "held-viewer");
+        Assert.Equal(HttpStatusCode.OK, (await viewer.GetAsync("/api/pos/held")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.DeleteAsync($"/api/pos/held/{other}")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/pos/held/{other}")).StatusCode);
         Assert.DoesNotContain((await Ok(await c.GetAsync("/api/pos/held"))).EnumerateArray(), h => h.GetProperty("id").GetGuid() == other);
         Assert.Equal(HttpStatusCode.NotFound, (await c.DeleteAsync($"/api/pos/held/{other}")).StatusCode);
@@ -311,7 +317,11 @@ public class SalesTests : IClassFixture<ApiFactory>
         Assert.StartsWith("Q", first.GetProperty("number").GetString());
         Assert.Equal(10m, await StockAsync(c, "QT1"));
         var edited = await Ok(await c.PostAsJsonAsync("/api/sales-admin/quotations", Quote(3, first.GetProperty("id").GetGuid())));
+        // A replacement that fails to post leaves the quotation being edited active.
+        Assert.Equal("Quantity must be greater than zero.", (await (await c.PostAsJsonAsync("/api/sales-admin/quotations", Quote(0, edited.GetProperty("id").GetGuid())))
+            .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
         var quotes = (await Ok(await c.GetAsync("/api/sales-admin/quotations?q=Quote Qadir"))).EnumerateArray().ToList();
+        Assert.Equal("Posted", quotes.Single(q => q.GetProperty("id").GetGuid() == edited.GetProperty("id").GetGuid()).GetProperty("status").GetString());
         Assert.Equal("Cancelled", quotes.Single(q => q.GetProperty("id").GetGuid() == first.GetProperty("id").GetGuid()).GetProperty("status").GetString());
         Assert.Equal("2099-12-31", quotes.Single(q => q.GetProperty("id").GetGuid() == edited.GetProperty("id").GetGuid()).GetProperty("validUntil").GetString());
 
@@ -324,6 +334,34 @@ public class SalesTests : IClassFixture<ApiFactory>
         Assert.Equal(7m, await StockAsync(c, "QT1"));
         Assert.Contains("is already converted to invoice", await Error(await convert(), HttpStatusCode.UnprocessableEntity));
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/sales-admin/quotations", new { terms = "no sale" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Two_cash_tenders_give_change_once_lines_of_one_item_share_its_stock_and_points_tenders_take_points()
+    {
+        var c = await _api.AdminAsync();
+        var id = await ItemAsync(c, "TS1");
+        object Sale(decimal[] qtys, params object[] tenders) => new
+        {
+            clientDocumentId = Guid.NewGuid(), kind = "Sales", customerMobile = "9845055555",
+            lines = qtys.Select(qty => new { itemId = id, qty }).ToArray(), tenders,
+        };
+        await Ok(await c.PostAsJsonAsync("/api/pos/customers", new { mobile = "9845055555", name = "Points Padma" }));
+        (await c.PutAsJsonAsync("/api/settings/variables", new { values = new Dictionary<string, string> { ["stock.blockNegative"] = "true", ["loyalty.pointValue"] = "0" } })).EnsureSuccessStatusCode();
+
+        // 210 paid with cash 100 + cash 200: 90 change, taken off the cash once.
+        var bill = await Ok(await c.PostAsJsonAsync("/api/pos/sales", Sale([2m], new { type = "Cash", amount = 100m }, new { type = "Cash", amount = 200m })));
+        Assert.Equal(90m, bill.GetProperty("changeReturned").GetDecimal());
+
+        // Two lines of 5 against the 8 left.
+        Assert.Equal("Item TS1: only 8 in stock.", await Error(await c.PostAsJsonAsync("/api/pos/sales",
+            Sale([5m, 5m], new { type = "Cash", amount = 1050m })), HttpStatusCode.UnprocessableEntity));
+        Assert.Equal(8m, await StockAsync(c, "TS1"));
+
+        // 2 points earned so far; with no point value set, a points tender of 2 takes 2 points.
+        Assert.Equal(2m, (await Ok(await c.GetAsync("/api/pos/customer?mobile=9845055555"))).GetProperty("loyaltyPoints").GetDecimal());
+        await Ok(await c.PostAsJsonAsync("/api/pos/sales", Sale([1m], new { type = "LoyaltyPoints", amount = 2m }, new { type = "Cash", amount = 103m })));
+        Assert.Equal(1m, (await Ok(await c.GetAsync("/api/pos/customer?mobile=9845055555"))).GetProperty("loyaltyPoints").GetDecimal());
     }
 
     [Fact]
