@@ -91,7 +91,8 @@ public sealed class CashSessionService
             .SelectMany(d => d.Tenders.Select(t => new
             {
                 t.Type,
-                Amount = t.Type == TenderType.Cash ? t.Amount - d.ChangeReturned : t.Amount
+                // The change comes off the bill's first cash tender only, so two cash tenders lose it once.
+                Amount = t.Type == TenderType.Cash && t == d.Tenders.First(x => x.Type == TenderType.Cash) ? t.Amount - d.ChangeReturned : t.Amount
             }))
             .Where(t => t.Type != TenderType.BankTransfer) // transfers have no branch till
             .GroupBy(t => t.Type)

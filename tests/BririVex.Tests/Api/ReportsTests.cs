@@ -137,7 +137,7 @@ public class ReportsTests : IClassFixture<ApiFactory>
         var small = await ItemAsync(admin, "OUT2", price: 40);
         var customer = await CustomerAsync(admin, "9000000005", "Owing Customer");
         await SaleAsync(admin, day, [(item, 2m)], [], customer);
-        await SaleAsync(admin, day, [(small, 1m)], [("Cash", 50m)]);
+        await SaleAsync(admin, day, [(small, 1m)], [("Cash", 20m), ("Cash", 30m)]);
         await ReceiptAsync(customer, day.AddDays(2), 40);
         var supplier = await SupplierAsync("Owed Supplier");
         await PurchaseAsync(supplier, day, item, 10, 30, "O-1");
@@ -152,7 +152,7 @@ public class ReportsTests : IClassFixture<ApiFactory>
         Assert.Equal(315m, Balance(await GetAsync(admin, $"/api/reports/outstanding?asOn=2023-05-05&side=payable&partyId={supplier}")));
         Assert.Empty((await GetAsync(admin, $"/api/reports/outstanding?asOn=2023-05-05&partyId={supplier}")).EnumerateArray());
 
-        // 105 on credit and 42 in cash (50 tendered, 8 change).
+        // 105 on credit and 42 in cash (20 + 30 tendered, 8 change taken off once).
         var s = Assert.Single((await GetAsync(admin, "/api/reports/settlement?from=2023-05-05&to=2023-05-05")).EnumerateArray());
         Assert.Equal(2, s.GetProperty("bills").GetInt32());
         Assert.Equal(147m, D(s, "sales"));

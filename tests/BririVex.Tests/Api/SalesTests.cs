@@ -376,14 +376,21 @@ public class SalesTests : IClassFixture<ApiFactory>
 
         var admin = await _api.AdminAsync();
         var id = await ItemAsync(admin, "CS1");
-        var bill = await Ok(await SellAsync(c, id, 2, 300));
+        // 210 paid with cash 100 + cash 200: 90 change.
+        var bill = await Ok(await c.PostAsJsonAsync("/api/pos/sales", new
+        {
+            clientDocumentId = Guid.NewGuid(), kind = "Sales", lines = new[] { new { itemId = id, qty = 2m } },
+            tenders = new[] { new { type = "Cash", amount = 100m }, new { type = "Cash", amount = 200m } },
+        }));
         await Ok(await c.PostAsJsonAsync("/api/sales-admin/returns", new
         {
             clientDocumentId = Guid.NewGuid(), billId = bill.GetProperty("id").GetGuid(), refundMode = "Cash",
             lines = new[] { new { itemId = id, qty = 1m } },
         }));
-        // 500 float + 210 cash kept on the bill − 105 refunded
-        Assert.Equal(605m, (await Ok(await c.GetAsync($"/api/cash-sessions/{shift}"))).GetProperty("summary").GetProperty("expectedCash").GetDecimal());
+        // 500 float + 210 cash kept on the bill − 105 refunded; the cash tenders total what was kept.
+        var summary = (await Ok(await c.GetAsync($"/api/cash-sessions/{shift}"))).GetProperty("summary");
+        Assert.Equal(605m, summary.GetProperty("expectedCash").GetDecimal());
+        Assert.Equal(210m, summary.GetProperty("tenders").EnumerateArray().Single(t => t.GetProperty("type").GetString() == "Cash").GetProperty("amount").GetDecimal());
 
         Assert.Equal("Unknown denomination '3000'.", await Error(await c.PostAsJsonAsync($"/api/cash-sessions/{shift}/close",
             new { denominations = new Dictionary<string, int> { ["3000"] = 1 } }), HttpStatusCode.UnprocessableEntity));

@@ -241,7 +241,8 @@ public sealed class ReportService(BririVexDbContext db)
             var tenders = mine.SelectMany(d => d.Tenders.Select(t => new
             {
                 t.Type,
-                Amount = (d.Kind == SalesKind.SalesReturn ? -1 : 1) * (t.Type == TenderType.Cash ? t.Amount - d.ChangeReturned : t.Amount),
+                // The change comes off the bill's first cash tender only, so two cash tenders lose it once.
+                Amount = (d.Kind == SalesKind.SalesReturn ? -1 : 1) * (t.Type == TenderType.Cash && t == d.Tenders.First(x => x.Type == TenderType.Cash) ? t.Amount - d.ChangeReturned : t.Amount),
             })).GroupBy(t => t.Type).OrderBy(g => g.Key.ToString())
               .Select(g => new TenderTotal(g.Key.ToString(), g.Sum(t => t.Amount), g.Count())).ToList();
             var shifts = sessions.Where(x => x.CashierId == id).ToList();
