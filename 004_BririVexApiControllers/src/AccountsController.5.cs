@@ -32,12 +32,13 @@ public sealed partial class AccountsController
         // A party's ledger stands for a debtor or creditor account; bank and cash ledgers carry the flag.
         var partyLedgers = db.Parties.Select(p => p.LedgerId);
         var bankLedgers = db.Accounts.Where(a => a.IsBankOrCash).Select(a => a.Id);
-        // Returns one row per qualifying party entry, so a voucher with two such entries gives two
-        // rows that share the same payment fields, those of its first bank or cash line.
+        // Returns one row per qualifying party entry dated up to the end date, so a voucher with two
+        // such entries gives two rows that share the same payment fields, those of its first bank or
+        // cash line.
         var vouchers = await (
 
             from v in db.Vouchers
-            where v.Status == DocumentStatus.Posted
+            where v.Status == DocumentStatus.Posted && v.Date <= to
                   && v.Entries.Any(c => bankLedgers.Contains(c.AccountId))
                   && v.Entries.Any(c => partyLedgers.Contains(c.AccountId))
             from e in v.Entries
@@ -85,10 +86,10 @@ public sealed partial class AccountsController
         // example, debits of 500 and credits of 200 give 300.
         decimal opening = vouchers.Where(x => x.Date < from).Where(x => x.ClearedOn.HasValue && x.ClearedOn.Value <= to)
             .Sum(x => x.Debit - x.Credit);
-        // Only rows dated up to the end date are listed. "uncleared" ignores the start date and
-        // keeps rows not cleared by the end date. "cleared" keeps rows from the start date cleared
-        // by the end date. Any other value keeps all rows from the start date.
-        var entries = vouchers.Where(x => x.Date <= to && status switch
+        // "uncleared" ignores the start date and keeps rows not cleared by the end date. "cleared"
+        // keeps rows from the start date cleared by the end date. Any other value keeps all rows
+        // from the start date.
+        var entries = vouchers.Where(x => status switch
         {
             "uncleared" => x.ClearedOn == null || x.ClearedOn > to,
             "cleared" => x.Date >= from && x.ClearedOn <= to,
@@ -109,11 +110,11 @@ public sealed partial class AccountsController
             x.InstrumentDate,
             x.ClearedOn
         }).ToList();
-        // Counts every loaded row dated up to the end date and not cleared by it, and sums its
-        // debits as deposits.
-        decimal unclearedDeposits = vouchers.Where(x => x.Date <= to && (x.ClearedOn == null || x.ClearedOn > to)).Sum(x => x.Debit);
+        // Counts every loaded row not cleared by the end date, whatever its voucher date, and sums
+        // its debits as deposits.
+        decimal unclearedDeposits = vouchers.Where(x => x.ClearedOn == null || x.ClearedOn > to).Sum(x => x.Debit);
         // Uses the same uncleared rule as the deposits and sums credits as withdrawals.
-        decimal unclearedWithdrawals = vouchers.Where(x => x.Date <= to && (x.ClearedOn == null || x.ClearedOn > to)).Sum(x => x.Credit);
+        decimal unclearedWithdrawals = vouchers.Where(x => x.ClearedOn == null || x.ClearedOn > to).Sum(x => x.Credit);
         return Ok(new { opening, entries, unclearedDeposits, unclearedWithdrawals });
     }
 }

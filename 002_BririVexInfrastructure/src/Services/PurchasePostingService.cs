@@ -648,16 +648,18 @@ public sealed class PurchasePostingService
         foreach (var l in doc.Lines)
         {
             // Every line gets a lot barcode, even when its item does not track batches or expiry.
+            var typed = l.LotBarcode != null;
             if (l.LotBarcode == null) l.LotBarcode = prefix + (n++).ToString("0000");
             // Items that track neither batches nor expiry get no batch, so their BatchId stays
-            // whatever the request gave; their lot barcode still appears once and is not one in use.
+            // whatever the request gave; their lot barcode still appears once, and a typed one is not
+            // one in use (a generated one follows the day's highest and is new).
             if (!items[l.ItemId].TrackBatches && !items[l.ItemId].TrackExpiry)
             {
                 if (doc.Lines.Count(x => x.LotBarcode == l.LotBarcode) > 1)
                     throw new PostingException("Lot barcode " + l.LotBarcode + " is used twice on this bill.");
-                if (await _db.Batches.AnyAsync(x => x.LotBarcode == l.LotBarcode, ct)
+                if (typed && (await _db.Batches.AnyAsync(x => x.LotBarcode == l.LotBarcode, ct)
                     || await _db.PurchaseLines.AnyAsync(x => x.LotBarcode == l.LotBarcode && _db.PurchaseDocuments
-                        .Any(d => d.Id == x.DocumentId && d.Kind == PurchaseKind.Bill && d.Status != DocumentStatus.Cancelled), ct))
+                        .Any(d => d.Id == x.DocumentId && d.Kind == PurchaseKind.Bill && d.Status != DocumentStatus.Cancelled), ct)))
                     throw new PostingException("Lot barcode " + l.LotBarcode + " is already used. Leave it blank to generate a new one.");
                 continue;
             }
