@@ -55,6 +55,6 @@ public static class ScaleBarcode
             sum += (code[i] - '0') * (i % 2 == 0 ? 1 : 3);
         }
         int check = (10 - (sum % 10)) % 10;
-        return check == code[12] - '1' + 1;
+        return check == code[12] - '0';
     }
 }

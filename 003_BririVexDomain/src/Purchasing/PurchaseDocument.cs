@@ -12,8 +12,8 @@ using BririVex.Domain.Parties;
 namespace BririVex.Domain.Purchasing;
 
 /// <summary>
-/// A direct purchase / GRN (implementation plan §4.2.1). Landing cost per unit is computed
-/// at line level with weight allocation (rule R7); stock enters via <see cref="StockLedgerEntry"/>.
+/// A direct purchase / GRN. Landing cost per unit is computed
+/// at line level with weight allocation; stock enters via <see cref="Inventory.StockMovement"/>.
 /// </summary>
 public class PurchaseDocument : Entity, IBranchScoped, IPostedDocument
 {
@@ -51,7 +51,7 @@ public class PurchaseDocument : Entity, IBranchScoped, IPostedDocument
 
     /// <summary>
     /// Config(205): update each item's sale/purchase price when the bill is saved with PRICE UPDATE.
-    /// Default On — a bill does, by the line's <see cref="PurchaseLine.PriceUpdateOnBilling"/>.
+    /// Default On — a bill does.
     /// </summary>
     public bool UpdateItemPrices { get; set; } = true;
     public bool ReverseCharge { get; set; }
@@ -71,7 +71,7 @@ public class PurchaseDocument : Entity, IBranchScoped, IPostedDocument
     public decimal IgstAmount { get; set; }
     public decimal CessAmount { get; set; }
 
-    /// <summary>Freight is allocated into item cost (R7) though printed separately.</summary>
+    /// <summary>Freight is allocated into item cost though printed separately.</summary>
     public decimal FreightAmount { get; set; }
 
     /// <summary>The GST rate on freight.</summary>
@@ -92,7 +92,7 @@ public class PurchaseDocument : Entity, IBranchScoped, IPostedDocument
     public decimal RoundOff { get; set; }
     public decimal NetAmount { get; set; }
 
-    /// <summary>The supplier's own tax amount, kept for the mismatch report (PURCHASE_AMT vs bill total, R17).</summary>
+    /// <summary>The supplier's own tax amount, kept for the mismatch report (PURCHASE_AMT vs bill total).</summary>
     public decimal SupplierStatedTax { get; set; }
 
     // --- payment -----------------------------------------------------------------------------

@@ -14,11 +14,11 @@ using BririVex.Domain.Security;
 namespace BririVex.Domain.Sales;
 
 /// <summary>
-/// A sales bill / invoice / order (implementation plan §4.2.1). One entity covers the five
+/// A sales bill / invoice / order. One entity covers the five
 /// bill shapes the legacy kept in separate tables — GST invoice, trading invoice, order bill,
 /// return bill, point-sale bill (card/bank/RD invoices are point bills routed through
 /// <see cref="Tender"/>s, not tables any more). <see cref="TaxType"/> selects composition vs
-/// exempt (rules R9/R12).
+/// exempt.
 /// </summary>
 public class SalesDocument : Entity, IBranchScoped, IPostedDocument
 {
@@ -65,7 +65,7 @@ public class SalesDocument : Entity, IBranchScoped, IPostedDocument
     public Guid? CashSessionId { get; set; }
     public Guid NodeId { get; set; }
 
-    // --- references (settlement chains, plan R5) ----------------------------------------------
+    // --- references (settlement chains) -------------------------------------------------------
     public Guid? ReferenceDocumentId { get; set; }
 
     /// <summary>Free-text reference from an imported OLEDB bill (which had no invoice links); not resolvable to <see cref="ReferenceDocumentId"/>.</summary>
@@ -123,7 +123,7 @@ public class SalesDocument : Entity, IBranchScoped, IPostedDocument
     public string? Remarks { get; set; }
     public string? CancelReason { get; set; }
 
-    /// <summary>NIC IRN / ack number (implementation plan §12 — recorded, not certified).</summary>
+    /// <summary>NIC IRN / ack number (recorded, not certified).</summary>
     public string? EInvoiceIrn { get; set; }
 
     public string? EInvoiceAckNo { get; set; }
@@ -148,7 +148,7 @@ public class ChargeLine
 }
 
 /// <summary>
-/// One billed item line (implementation plan §4.1 rules R1-R7). Stock is identified by
+/// One billed item line. Stock is identified by
 /// <see cref="ItemId"/> (+ optional <see cref="BatchId"/>) — the legacy product-name
 /// carried everywhere is gone; <see cref="ItemName"/> is a display snapshot only.
 /// </summary>
@@ -183,7 +183,7 @@ public class SalesLine : Entity
     // --- quantities & rates ------------------------------------------------------------------
     public decimal Qty { get; set; }
 
-    /// <summary>Free issue (rule R11 — a promotion line, billed stock that attracts no tax).</summary>
+    /// <summary>Free issue (a promotion line, billed stock that attracts no tax).</summary>
     public decimal FreeQty { get; set; }
 
     public decimal Mrp { get; set; }
@@ -198,7 +198,7 @@ public class SalesLine : Entity
     /// <summary>This line's pro-rata slice of the bill discount (populated on save so reports need no re-derivation).</summary>
     public decimal BillDiscountShare { get; set; }
 
-    // --- money (rule R1: extract tax when price is tax-inclusive) -----------------------------
+    // --- money (extract tax when price is tax-inclusive) -------------------------------------
     public decimal TaxableAmount { get; set; }
     public decimal GstPercent { get; set; }
     public decimal CgstAmount { get; set; }
@@ -212,7 +212,7 @@ public class SalesLine : Entity
     public decimal CessAmount { get; set; }
     public decimal NetAmount { get; set; }
 
-    /// <summary>Rule R7: cost = purchase bill + direct expenses + whole-bill indirect expenses × weight (BOM cost for materials).</summary>
+    /// <summary>Cost = purchase bill + direct expenses + whole-bill indirect expenses × weight (BOM cost for materials).</summary>
     public decimal LandingCost { get; set; }
 
     /// <summary>
@@ -223,7 +223,7 @@ public class SalesLine : Entity
     // --- optional line references -------------------------------------------------------------
     public Guid? SalesmanId { get; set; }
 
-    /// <summary>Serial-number ↔ batch link (architecture changes, item 9 of the migration report).</summary>
+    /// <summary>Serial-number ↔ batch link.</summary>
     public string? SerialNumbers { get; set; }
 
     /// <summary>
@@ -235,9 +235,9 @@ public class SalesLine : Entity
 }
 
 /// <summary>
-/// One payment tender (plan §4.2.2 R2-R5): cash, card, bank, cheque, credit (a customer-credit note),
+/// One payment tender: cash, card, bank, cheque, credit (a customer-credit note),
 /// room charge (a customer charged with a surcharge), or an other/point mode whose surcharge settles
-/// with the bank — the legacy PointSale destination, which was a mode with a surcharge (BririVex.cs:13864),
+/// with the bank — the legacy PointSale destination, which was a mode with a surcharge,
 /// never an entity. Only the cash/credit portion moves the cash drawer.
 /// </summary>
 public class Tender : Entity
@@ -269,9 +269,9 @@ public class Tender : Entity
 }
 
 /// <summary>
-/// cash session / counter shift — the legacy Daybook_Collection (plan §4.2.4). A cashier opens
+/// cash session / counter shift — the legacy Daybook_Collection. A cashier opens
 /// a session with a float, bills under it, and closes it with a denomination count; honest
-/// variance reporting is rule R8.
+/// variance reporting.
 /// </summary>
 public class CashSession : Entity, IBranchScoped
 {

@@ -6,7 +6,7 @@
 namespace BririVex.Domain.Security;
 
 /// <summary>
-/// Who changed what, and when (implementation plan §4.4 S3; legacy parity, BririVex.cs:5583-5595). Rows
+/// Who changed what, and when (legacy parity). Rows
 /// are append-only and the table is intentionally NOT a <see cref="Common.Entity"/>, so an audit
 /// write never itself bumps a version or enters the sync tracking.
 /// </summary>

@@ -5,7 +5,7 @@
  */
 namespace BririVex.Domain.Security;
 
-/// <summary>Stored on the central node only (plan §5.1): the trial start and the activation key once bought.</summary>
+/// <summary>Stored on the central node only: the trial start and the activation key once bought.</summary>
 public class LicenceRecord
 {
     public int Id { get; set; }
@@ -23,7 +23,7 @@ public class LicenceRecord
 }
 
 /// <summary>
-/// A device that has logged in, tracked for the multi-PC count and the revoke list (plan §5.4.2).
+/// A device that has logged in, tracked for the multi-PC count and the revoke list.
 /// </summary>
 public class LicenceDevice
 {

@@ -54,7 +54,7 @@ public class AppUser : Entity, ICompanyScoped
 }
 
 /// <summary>
-/// Roles replace the legacy bitmask grid (implementation plan §4.4 redesign R3): each one is a
+/// Roles replace the legacy bitmask grid: each one is a
 /// named set of per-screen view/create/edit/delete/print/export flags. Permissions live in
 /// their own bounded table rather than a JSON column.
 /// </summary>
@@ -96,7 +96,7 @@ public class RolePermission : Entity
 }
 
 /// <summary>
-/// The screen catalogue — legacy menu mapping (implementation plan §11). <see cref="LegacyForm"/>
+/// The screen catalogue — legacy menu mapping. <see cref="LegacyForm"/>
 /// is the Delphi form a screen replaced, so coverage is checkable against the 370-form register.
 /// </summary>
 public sealed record ScreenDef(string Key, string Module, string Title, string? LegacyForm = null,
@@ -119,7 +119,7 @@ public static class Screens
     public static bool Exists(string key) => All.Any(s => s.Key == key);
 
     /// <summary>
-    /// Every screen in the product. <see cref="RoleService.EnsureScreenCoverage"/> merges any key
+    /// Every screen in the product. <c>PermissionUpgrader.EnsureAsync</c> merges any key
     /// missing from an existing database into its system roles on every launch, so adding a screen
     /// here is all the migration it needs.
     /// </summary>

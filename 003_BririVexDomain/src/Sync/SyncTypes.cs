@@ -65,7 +65,7 @@ public class ChangeLogEntry
     /// <summary>
     /// The central node's monotonically-increasing sequence number for this change. Only set on
     /// the rows that travelled to (or through) the central node. Pull results carry a Seq range so
-    /// a client can resume incrementally (plan §6.3).
+    /// a client can resume incrementally.
     /// </summary>
     public long? ServerSeq { get; set; }
 }
@@ -82,12 +82,12 @@ public class SyncState
     /// </summary>
     public int Id { get; set; }
 
-    /// <summary>The peer node this row refers to; equals this node's <see cref="SettingKeys.ThisNodeId"/> for the central row.</summary>
+    /// <summary>The peer node this row refers to; equals this node's <c>NodeIdentity.NodeId</c> for the central row.</summary>
     public Guid NodeId { get; set; }
 
     /// <summary>
     /// The highest central sequence number this node has APPLIED locally. On the client this is
-    /// the cursor passed to <c>SyncApi.Pull(sinceSeq)</c>; the server uses it to detect gaps.
+    /// the cursor passed as <c>since</c> to <c>api/sync/pull</c>; the server uses it to detect gaps.
     /// </summary>
     public long LastPulledServerSeq { get; set; }
 
