@@ -5,7 +5,7 @@ namespace BririVex.Infrastructure.Services.Reports;
 /// server-side query, so the filtering stays inside the EF translation.
 /// <para>
 /// <see cref="Item"/> matches the SKU; <see cref="PayMode"/> matches a payment-mode name
-/// in the view's <c>PaymentMode</c> column (§13 P3 / Appendix B). The line-level filters
+/// in the view's <c>PaymentMode</c> column. The line-level filters
 /// qualify a bill if one of its lines holds the SKU / is in the category / is of the
 /// brand. A blank <see cref="Item"/> is no filter at all.
 /// </para>

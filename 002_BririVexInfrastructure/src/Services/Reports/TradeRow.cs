@@ -11,13 +11,13 @@ namespace BririVex.Infrastructure.Services.Reports;
 
 /// <summary>
 /// One row of the "select set" behind the lists & summaries of the Sales Report and the
-/// Purchase Report (two-sales §13.1 / §13.2 Part 5.3). A single row shape serves every
+/// Purchase Report. A single row shape serves every
 /// dimension — Date / Item / Category / Customer / PaymentMode / GST / Bill / Profit — and
 /// every measure; only the group key (<see cref="Key"/> / <see cref="Name"/> /
 /// <see cref="Sub"/>) differs per dimension, so the <c>Pivot</c> runs on one shared shape.
 /// <see cref="Bills"/> is carried here (COUNT of distinct bills per key) because it
-/// belongs to the measure set, not the dimension set (§13.1 "Measures → COUNT of
-/// distinct bills"). <c>Profit</c> is carried as NET PROFIT (two-sales §10).
+/// belongs to the measure set, not the dimension set (the measures hold a COUNT of
+/// distinct bills). <c>Profit</c> is carried as NET PROFIT.
 /// </summary>
 public sealed record TradeRow
 {
@@ -40,59 +40,59 @@ public sealed record TradeRow
     public System.Guid? DocumentId { get; init; }
 
     /// <summary>Bill number — for a Bill group (paired with <see cref="Date"/>) or the
-    /// Purchase Report's Inv column (§13.2 Part 5.3 — the supplier's own invoice number).</summary>
+    /// Purchase Report's Inv column (the supplier's own invoice number).</summary>
     public string? Number { get; init; }
 
     /// <summary>Posting date — the Date dimension's key, or a Bill group's date.</summary>
     public System.DateOnly? Date { get; init; }
 
     /// <summary>Document kind — sales or returns, for a Bill group in the Sales Report
-    /// (the Returns row tint, §13 C3/G3).</summary>
+    /// (the Returns row tint).</summary>
     public string? Kind { get; init; }
 
     /// <summary>
     /// A Bill group's party (customer), or a Purchase Bill group's purchase mode —
     /// <c>"Purchase"</c>/<c>"Credit"</c> — which the Purchase Report shows as its own
-    /// column (§13.2 Part 5.3). Null when the dimension carries neither.
+    /// column. Null when the dimension carries neither.
     /// </summary>
     public string? Party { get; init; }
 
     /// <summary>The customer's mobile phone — shown as the Bill dimension's sub-line.</summary>
     public string? Mobile { get; init; }
 
-    /// <summary>The customer's GSTIN — the B2B filter (§13 E4).</summary>
+    /// <summary>The customer's GSTIN — the B2B filter.</summary>
     public string? Gstin { get; init; }
 
-    /// <summary>The user name that recorded the bill (§14 G4). Also the Purchase Report's
-    /// Billed-by column (§13.2 Part 5.3).</summary>
+    /// <summary>The user name that recorded the bill. Also the Purchase Report's
+    /// Billed-by column.</summary>
     public string? User { get; init; }
 
     /// <summary>For an Item group — the SKU's category name — and for the
-    /// <c>ItemGst</c> dimension (§13.3) — each line's own resolved GST category name.
-    /// For the Purchase Report (§13.2 Part 5.3) — the Category column. Null when none
+    /// <c>ItemGst</c> dimension — each line's own resolved GST category name.
+    /// For the Purchase Report — the Category column. Null when none
     /// was resolved.</summary>
     public string? Category { get; init; }
 
-    /// <summary>For an Item group, the ItemGst dimension (§13.3) and the Category
-    /// dimension's <b>Bill-wise</b> mode (§13.4) — the SKU's HSN code.
-    /// For the Purchase Report (§13.2) — the selected line's own HSN code.</summary>
+    /// <summary>For an Item group, the ItemGst dimension and the Category
+    /// dimension's <b>Bill-wise</b> mode — the SKU's HSN code.
+    /// For the Purchase Report — the selected line's own HSN code.</summary>
     public string? Hsn { get; init; }
 
     /// <summary>The group's GST rate (%) — the Tax Type dimension, and the ItemGst
-    /// dimension's rate axis (§6.8). On the Purchase Report the selected line's own GST
-    /// rate, the "GST %" column (§13.2).</summary>
+    /// dimension's rate axis. On the Purchase Report the selected line's own GST
+    /// rate, the "GST %" column.</summary>
     public decimal? GstPercent { get; init; }
 
-    /// <summary>The group's bill count — the measure §13.1 asks for: for a Bill key every
+    /// <summary>The group's bill count: for a Bill key every
     /// group is one bill (1); for the other dimensions a bill is counted at most once per
     /// group.</summary>
     public int Bills { get; init; }
 
-    // ---- measures (signed per §9: sales +, returns −) ----------------------
+    // ---- measures (signed: sales +, returns −) ----------------------
 
     public decimal Qty { get; init; }
 
-    /// <summary>Subtotal (§9 — NOT GrossAmt).</summary>
+    /// <summary>Subtotal (NOT GrossAmt).</summary>
     public decimal Gross { get; init; }
 
     /// <summary>
@@ -130,7 +130,7 @@ public sealed record TradeRow
     /// </summary>
     public decimal Cess { get; init; }
 
-    /// <summary>Per-component tax total — the view's stored TaxAmount (§6.8/§9).</summary>
+    /// <summary>Per-component tax total — the view's stored TaxAmount.</summary>
     public decimal Tax { get; init; }
 
     /// <summary>
@@ -138,15 +138,15 @@ public sealed record TradeRow
     /// </summary>
     public decimal RoundOff { get; init; }
 
-    /// <summary>Net Amount (§9).</summary>
+    /// <summary>Net Amount.</summary>
     public decimal Net { get; init; }
 
-    /// <summary>Stock cost — SUM(COGSAmount) from the view (two-sales §10: the signed
+    /// <summary>Stock cost — SUM(COGSAmount) from the view (the signed
     /// cost absorbed by sales; <b>NOT Qty × CostPriceSnapshot</b>).</summary>
     public decimal Cost { get; init; }
 
     /// <summary>
-    /// Net profit (two-sales §10) — the view's <c>GrossProfitAmount</c> carried verbatim.
+    /// Net profit — the view's <c>GrossProfitAmount</c> carried verbatim.
     /// </summary>
     public decimal Profit { get; init; }
 
