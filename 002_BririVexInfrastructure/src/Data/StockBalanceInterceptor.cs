@@ -14,7 +14,7 @@ using BririVex.Domain.Inventory;
 namespace BririVex.Infrastructure.Data;
 
 /// <summary>
-/// يحدّث كاش <see cref="StockBalance"/> تلقائياً عند كل SaveChanges — في نفس المعاملة. (v0.1)
+/// يحدّث كاش <see cref="StockBalance"/> تلقائياً عند كل SaveChanges — في نفس المعاملة.
 /// الإضافة تُجمع بتعديلات مستندين في نفس الدفعة؛ الإضافة+حذف الناعم للحركة نفسها تتلغى.
 /// </summary>
 public sealed class StockBalanceInterceptor : SaveChangesInterceptor

@@ -10,7 +10,7 @@ using BririVex.Domain.Inventory;
 namespace BririVex.Infrastructure.Data;
 
 /// <summary>
-/// إعادة بناء كاش الرصيد من الريترين (مصدر الحقيقة). يُستدعى عند الإقلاع إن كان
+/// إعادة بناء كاش الرصيد من الحركات (مصدر الحقيقة). يُستدعى عند الإقلاع إن كان
 /// الكاش فارغاً مع وجود حركات (مثلاً بعد ترقية قاعدة قديمة).
 /// </summary>
 public static class StockBalanceRebuilder
@@ -18,7 +18,7 @@ public static class StockBalanceRebuilder
     public static async Task<int> RebuildAsync(BririVexDbContext db, CancellationToken ct = default)
     {
         // تُجلب الأعمدة اللازمة فقط ثم يُجمع في الذاكرة.
-        // الافتتاحي (رصيد أول مدة) يُخزَّن بالغلاف (OpeningQty) لحساب الفارق لاحقاً.
+        // الافتتاحي (رصيد أول مدة) يُخزَّن في الحقل (OpeningQty) لحساب الفارق لاحقاً.
         var movements = await db.StockMovements.AsNoTracking().IgnoreQueryFilters()
             .Where(m => !m.IsDeleted)
             .Select(m => new
