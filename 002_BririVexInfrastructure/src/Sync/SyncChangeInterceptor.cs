@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 using BririVex.Domain.Common;
 using BririVex.Domain.Sync;
 using BririVex.Infrastructure.Data;
-using Id = BririVex.Domain.Common.Ids;
 
 namespace BririVex.Infrastructure.Sync;
 
@@ -60,7 +59,7 @@ public sealed class SyncChangeInterceptor : SaveChangesInterceptor
         var now = DateTime.UtcNow;
         var userId = db.RequestContext.UserId;
         var entries = new List<ChangeLogEntry>();
-        var batchId = Id.New();   // one batch per save → one atomic push unit
+        var batchId = Ids.New();   // one batch per save → one atomic push unit
 
         // ToList takes a copy, so the state changes made inside the loop do not disturb the
         // enumeration; Detached entries are always skipped.
@@ -113,7 +112,7 @@ public sealed class SyncChangeInterceptor : SaveChangesInterceptor
             // to this node when a remote row arrives without one.
             entries.Add(new ChangeLogEntry
             {
-                ChangeId = Id.New(),
+                ChangeId = Ids.New(),
                 BatchId = batchId,
                 EntityType = entry.Metadata.ClrType.Name,
                 EntityId = entry.Entity.Id,
