@@ -71,9 +71,8 @@ public sealed class SyncEngine
                 // its branch being switched off was the same as it not existing.
                 // A change arriving from head office about it must reach it whether
                 // or not the branch is switched on.
-                var typed = await (Task<Entity?>)FindMethod.MakeGenericMethod(type)
+                var existing = await (Task<Entity?>)FindMethod.MakeGenericMethod(type)
                     .Invoke(null, new object[] { db, c.EntityId, ct })!;
-                var existing = typed;
 
                 // A missing row is created with the incoming id and filled from the payload.
                 if (existing is null)
