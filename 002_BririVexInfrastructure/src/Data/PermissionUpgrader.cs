@@ -42,10 +42,10 @@ public static class PermissionUpgrader
 
             foreach (var s in Screens.All.Where(s => !mine.ContainsKey(s.Key)))
             {
-                var add = s.GrantLike;
+                var grantLike = s.GrantLike;
                 // The lookup sees only rows that existed before this run, so a GrantLike screen
                 // that is itself new yields null and every flag false.
-                var like = add != null ? mine.GetValueOrDefault(add) : null;   // else empty grants
+                var like = grantLike != null ? mine.GetValueOrDefault(grantLike) : null;   // else empty grants
                 // The name match is exact and case-sensitive; only a system role named
                 // Administrator gets every flag set to true.
                 bool isAdmin = role.IsSystem && role.Name == "Administrator";
