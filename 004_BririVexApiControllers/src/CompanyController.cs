@@ -19,7 +19,7 @@ using BririVex.Infrastructure.Data;
 namespace BririVex.Api.Controllers;
 
 /// <summary>
-/// P2 §1.2 — the tenant's own company: identity, tax IDs, address, bank, and
+/// The tenant's own company: identity, tax IDs, address, bank, and
 /// the invoice-print footer. Printed on every invoice; the GSTIN decides
 /// CGST+SGST vs IGST on a bill.
 ///
