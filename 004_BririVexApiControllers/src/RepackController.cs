@@ -30,14 +30,14 @@ public sealed class RepackController : ControllerBase
     /// Scoped database context, the request's tenant context, and the repack service; the service
     /// is used only by Post and Cancel.
     /// </summary>
-    BririVexDbContext cdb; IRequestContext cdc; RepackService cdd;
-    public RepackController(BririVexDbContext db, IRequestContext ctx, RepackService repack) { cdb = db; cdc = ctx; cdd = repack; }
+    BririVexDbContext _db; IRequestContext _ctx; RepackService _repack;
+    public RepackController(BririVexDbContext db, IRequestContext ctx, RepackService repack) { _db = db; _ctx = ctx; _repack = repack; }
     /// <summary>
     /// Company and Branch unwrap the request context's ids and assume they are set; Branch scopes
     /// every read and write here, while Company is stamped on new items and bounds code numbering.
     /// </summary>
-    Guid Company => cdc.CompanyId!.Value;
-    Guid Branch => cdc.BranchId!.Value;
+    Guid Company => _ctx.CompanyId!.Value;
+    Guid Branch => _ctx.BranchId!.Value;
     /// <summary>
     /// Business-rule failures from the service reach the client as 422 with a body of the form
     /// {error}, not as a server error.
@@ -65,7 +65,7 @@ public sealed class RepackController : ControllerBase
         // Distinct ids keep the IN list short; an item with no movements gets no key, and callers
         // read it as 0 through GetValueOrDefault.
         var ids = itemIds.Distinct().ToList();
-        var rows = await cdb.StockMovements.AsNoTracking()
+        var rows = await _db.StockMovements.AsNoTracking()
             .Where(m => m.BranchId == Branch && ids.Contains(m.ItemId))
             .Select(m => new { m.ItemId, m.InQty, m.OutQty }).ToListAsync();
         // Sums in memory after a narrow projection: movements in 10, out 3, in 2 give 9, and heavy
@@ -81,10 +81,10 @@ public sealed class RepackController : ControllerBase
     {
         // Only active items whose RepackFromItemId points at this bulk are returned; inactive
         // packs are hidden.
-        var items = await cdb.Items.AsNoTracking().Include(i => i.Barcodes)
+        var items = await _db.Items.AsNoTracking().Include(i => i.Barcodes)
             .Where(i => i.RepackFromItemId == bulkItemId && i.IsActive).ToListAsync();
         // Unit codes come from the whole Units table; an item whose unit is not found shows "NOS".
-        var units = await cdb.Units.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.Code);
+        var units = await _db.Units.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.Code);
         var stock = await StockAsync(items.Select(i => i.Id));
         // Cost falls back to PurchasePrice when LandingCost is zero or less, and the barcode is
         // the first of the included barcodes, with no ordering applied.
@@ -112,7 +112,7 @@ public sealed class RepackController : ControllerBase
     {
         // The bulk item is looked up by id alone, with no active check, and it is tracked though
         // only its fields are read.
-        var bulk = await cdb.Items.FirstOrDefaultAsync(i => i.Id == d.BulkItemId);
+        var bulk = await _db.Items.FirstOrDefaultAsync(i => i.Id == d.BulkItemId);
         if (bulk is null) return BadRequest(new { error = "Choose the bulk item first." });
         if (string.IsNullOrWhiteSpace(d.Name)) return BadRequest(new { error = "Enter the pack item name, e.g. Toor Dal 500 g." });
         if (d.PackSize <= 0) return BadRequest(new { error = "Enter the pack size (bulk quantity in one pack)." });
@@ -124,25 +124,25 @@ public sealed class RepackController : ControllerBase
         // A supplied code is trimmed and used as it is; only a blank one falls back to the next
         // numeric code.
         var code = N(d.Code) ?? await NextCodeAsync();
-        if (await cdb.Items.AnyAsync(i => i.Code == code)) return BadRequest(new { error = $"Item code {code} already exists." });
+        if (await _db.Items.AnyAsync(i => i.Code == code)) return BadRequest(new { error = $"Item code {code} already exists." });
         var barcode = N(d.Barcode);
         // A barcode is rejected if it equals any existing barcode or any existing item code.
-        if (barcode is not null && (await cdb.ItemBarcodes.AnyAsync(b => b.Barcode == barcode)
-                                    || await cdb.Items.AnyAsync(i => i.Code == barcode)))
+        if (barcode is not null && (await _db.ItemBarcodes.AnyAsync(b => b.Barcode == barcode)
+                                    || await _db.Items.AnyAsync(i => i.Code == barcode)))
             return BadRequest(new { error = $"Barcode {barcode} is already used." });
         var name = d.Name.Trim();
         // The duplicate-name check looks only at active items, so the name of an inactive item can
         // be reused.
-        if (await cdb.Items.AnyAsync(i => i.Name == name && i.IsActive))
+        if (await _db.Items.AnyAsync(i => i.Name == name && i.IsActive))
             return BadRequest(new { error = $"An item named {name} already exists. Pick it from the list instead." });
 
         // Unit choice: the requested code if it exists, otherwise "PKT", otherwise "NOS";
         // FirstAsync throws if even "NOS" is missing.
         var unit = N(d.UnitCode) is { } uc
-            ? await cdb.Units.FirstOrDefaultAsync(u => u.Code == uc)
+            ? await _db.Units.FirstOrDefaultAsync(u => u.Code == uc)
             : null;
-        unit ??= await cdb.Units.FirstOrDefaultAsync(u => u.Code == "PKT")
-                 ?? await cdb.Units.FirstAsync(u => u.Code == "NOS");
+        unit ??= await _db.Units.FirstOrDefaultAsync(u => u.Code == "PKT")
+                 ?? await _db.Units.FirstAsync(u => u.Code == "NOS");
         // Estimated cost is the bulk's unit cost times the pack size, rounded to 4 places: a
         // landing cost of 120 per kg with a 0.5 pack gives 60.0000.
         var estCost = Math.Round((bulk.LandingCost > 0 ? bulk.LandingCost : bulk.PurchasePrice) * d.PackSize, 4);
@@ -163,8 +163,8 @@ public sealed class RepackController : ControllerBase
         // The barcode is added through the item's Barcodes collection, so it is saved with the
         // item in the single SaveChanges below.
         if (barcode is not null) item.Barcodes.Add(new ItemBarcode { ItemId = item.Id, Barcode = barcode });
-        cdb.Items.Add(item);
-        await cdb.SaveChangesAsync();
+        _db.Items.Add(item);
+        await _db.SaveChangesAsync();
         // The reply has the same shape as a Packs row, with stock 0 because a new item has no
         // movements yet.
         return Ok(new { item.Id, item.Code, item.Name, item.LocalName, unitCode = unit.Code,
@@ -179,7 +179,7 @@ public sealed class RepackController : ControllerBase
     {
         // IgnoreQueryFilters brings in the company's rows that the default filters would hide, so
         // their numbers are counted too.
-        var codes = await cdb.Items.IgnoreQueryFilters().Where(i => i.CompanyId == Company).Select(i => i.Code).ToListAsync();
+        var codes = await _db.Items.IgnoreQueryFilters().Where(i => i.CompanyId == Company).Select(i => i.Code).ToListAsync();
         // Only codes of up to 9 characters that parse as a long count, and all others count as 0:
         // codes "1005", "ABC" and "1234567890" give a maximum of 1005, so the result is "1006";
         // with no codes, or only "42", the result is "1001".
@@ -195,7 +195,7 @@ public sealed class RepackController : ControllerBase
         {
             // The service does the posting; the reply carries only the entry's id, number, packs,
             // cost and wastage.
-            var d = await cdd.PostAsync(Company, Branch, r);
+            var d = await _repack.PostAsync(Company, Branch, r);
             return Ok(new { d.Id, d.Number, d.TotalPacks, d.TotalCost, d.WastageQty });
         }
         catch (PostingException e) { return Fail(e); }
@@ -206,7 +206,7 @@ public sealed class RepackController : ControllerBase
     public async Task<IActionResult> Get(Guid id)
     {
         // Scoped to the branch, so an entry from another branch answers 404 like a missing one.
-        var d = await cdb.RepackEntries.AsNoTracking().Include(x => x.Lines)
+        var d = await _db.RepackEntries.AsNoTracking().Include(x => x.Lines)
             .FirstOrDefaultAsync(x => x.Id == id && x.BranchId == Branch);
         if (d is null) return NotFound(new { error = "Repack entry not found." });
         // Lines are put in LineNo order in memory before the entity itself is serialised.
@@ -221,7 +221,7 @@ public sealed class RepackController : ControllerBase
         try
         {
             // The reason may be null; success answers 204 with no body.
-            await cdd.CancelAsync(Company, Branch, id, b?.Reason);
+            await _repack.CancelAsync(Company, Branch, id, b?.Reason);
             return NoContent();
         }
         catch (PostingException e) { return Fail(e); }
@@ -239,7 +239,7 @@ public sealed class RepackController : ControllerBase
         var (f, t) = Range(from, to);
         // Entries of every status are listed, cancelled ones included; Lines are included for the
         // packs summary text.
-        var qry = cdb.RepackEntries.AsNoTracking().Include(p => p.Lines)
+        var qry = _db.RepackEntries.AsNoTracking().Include(p => p.Lines)
             .Where(p => p.BranchId == Branch && p.Date >= f && p.Date <= t);
         if (bulkItemId is not null) { var bid = bulkItemId.Value; qry = qry.Where(p => p.BulkItemId == bid); }
         if (!string.IsNullOrWhiteSpace(q))
@@ -287,13 +287,13 @@ public sealed class RepackController : ControllerBase
     {
         // Unlike List, only Posted entries are read, so lines of cancelled repacks never appear.
         var (f, t) = Range(from, to);
-        var entries = cdb.RepackEntries.AsNoTracking()
+        var entries = _db.RepackEntries.AsNoTracking()
             .Where(p => p.BranchId == Branch && p.Date >= f && p.Date <= t && p.Status == DocumentStatus.Posted);
         if (bulkItemId is not null) { var bid = bulkItemId.Value; entries = entries.Where(p => p.BulkItemId == bid); }
         // The date, status and bulk filters run in the database; the item and text filters below
         // run on the joined rows in memory.
         var rows = await entries
-            .Join(cdb.RepackLines.AsNoTracking(),
+            .Join(_db.RepackLines.AsNoTracking(),
                 d => d.Id, l => l.DocumentId,
                 (d, l) => new { d.Id, d.Number, d.Date, d.BulkCode, d.BulkName, d.BulkUnitCode, line = l })
             .ToListAsync();
@@ -339,21 +339,21 @@ public sealed class RepackController : ControllerBase
     public async Task<IActionResult> Labels(Guid id)
     {
         // Branch-scoped like Get; another branch's entry answers 404.
-        var d = await cdb.RepackEntries.AsNoTracking().Include(x => x.Lines)
+        var d = await _db.RepackEntries.AsNoTracking().Include(x => x.Lines)
             .FirstOrDefaultAsync(x => x.Id == id && x.BranchId == Branch);
         if (d is null) return NotFound(new { error = "Repack entry not found." });
 
         var ids = d.Lines.Select(l => l.ItemId).ToList();
         // Items supply barcode, local name, brand, size and wholesale price; a line whose item is
         // not found gets nulls and a wholesale price of 0.
-        var items = await cdb.Items.AsNoTracking().Include(i => i.Barcodes)
+        var items = await _db.Items.AsNoTracking().Include(i => i.Barcodes)
             .Where(i => ids.Contains(i.Id)).ToDictionaryAsync(i => i.Id);
         // The whole Lookups table is loaded to turn brand and size ids into names.
-        var look = await cdb.Lookups.AsNoTracking().ToDictionaryAsync(l => l.Id, l => l.Name);
+        var look = await _db.Lookups.AsNoTracking().ToDictionaryAsync(l => l.Id, l => l.Name);
         return Ok(d.Lines.OrderBy(l => l.LineNo).Select(l =>
         {
             items.TryGetValue(l.ItemId, out var i);
-            return (object)new
+            return new
             {
                 // Supplier fields are always null and price tiers always empty for repack labels;
                 // landing cost and rate both carry the line's unit cost.
@@ -385,16 +385,16 @@ public sealed class RepackController : ControllerBase
     {
         var ids = dto.Lines.Select(l => l.LineId).ToList();
         // Lines are loaded tracked, so the increments below are written by SaveChanges.
-        var lines = await cdb.RepackLines.Where(l => ids.Contains(l.Id)).ToListAsync();
+        var lines = await _db.RepackLines.Where(l => ids.Contains(l.Id)).ToListAsync();
 
         var docIds = lines.Select(l => l.DocumentId).Distinct().ToList();
         // Only lines whose entry belongs to the caller's branch are updated; other ids are skipped
         // without an error.
-        var own = await cdb.RepackEntries.Where(d => docIds.Contains(d.Id) && d.BranchId == Branch)
+        var own = await _db.RepackEntries.Where(d => docIds.Contains(d.Id) && d.BranchId == Branch)
             .Select(d => d.Id).ToListAsync();
         // Batches are loaded tracked, so a line's batch counter can rise with it.
         var batchIds = lines.Where(l => l.BatchId.HasValue).Select(l => l.BatchId!.Value).ToList();
-        var batches = await cdb.Batches.Where(b => batchIds.Contains(b.Id)).ToDictionaryAsync(b => b.Id);
+        var batches = await _db.Batches.Where(b => batchIds.Contains(b.Id)).ToDictionaryAsync(b => b.Id);
 
         // Counts of 0 or less are skipped; repeated lines add up, so two entries of 3 for one line
         // add 6, and lines sharing a batch all add to that batch.
@@ -407,7 +407,7 @@ public sealed class RepackController : ControllerBase
                 batch.LabelsPrinted += p.Count;
         }
         // One save for all lines and batches; the reply is 204 even when nothing matched.
-        await cdb.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         return NoContent();
     }
 }
