@@ -95,16 +95,16 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
                 return this.Bad("Branch not found.");
             }
         }
-        string text;
         // A non-null string from SaveAsync is a validation message; it is returned as 400 before
         // any audit row is added.
-        if ((text = await this._settings.SaveAsync(this.Company, screen, d.BranchId, d.Values ?? new Dictionary<string, string>(), d.ClearSecrets)) != null)
+        string? error = await this._settings.SaveAsync(this.Company, screen, d.BranchId, d.Values ?? new Dictionary<string, string>(), d.ClearSecrets);
+        if (error != null)
         {
-            return this.Bad(text);
+            return this.Bad(error);
         }
         // The audit detail holds only key names, never the values: Values keys followed by
         // ClearSecrets entries. For example, Values {a, b} with ClearSecrets [c] gives 'a, b, c'.
-        this._db.AuditLogs.Add(new global::BririVex.Domain.Security.AuditLog
+        this._db.AuditLogs.Add(new AuditLog
         {
             CompanyId = this.Company,
             BranchId = d.BranchId,
@@ -141,11 +141,10 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         string[] features = SettingsCatalog.K.Features;
         foreach (string k in features)
         {
-            string text = k;
             // Each catalog key is expected to start with 'feature.'. Its first eight characters
             // are cut without checking them, so 'feature.abc' is returned as 'abc'.
-            int num = "feature.".Length;
-            r[text.Substring(num, text.Length - num)] = await this._values.GetBoolAsync(this.Company, k, this._ctx.BranchId);
+            int prefixLength = "feature.".Length;
+            r[k.Substring(prefixLength, k.Length - prefixLength)] = await this._values.GetBoolAsync(this.Company, k, this._ctx.BranchId);
         }
         return this.Ok(r);
     }
@@ -193,18 +192,18 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         }
         // Layouts are company-wide only, so just the row with no branch and no node is read. It is
         // read untracked because it is not changed.
-        Setting? fm = await (from x in this._db.Settings.AsNoTracking()
-                             where x.CompanyId == this.Company && x.BranchId == null && x.NodeId == null && x.Key == LayoutKey(screen)
-                             select x).FirstOrDefaultAsync();
+        Setting? row = await (from x in this._db.Settings.AsNoTracking()
+                              where x.CompanyId == this.Company && x.BranchId == null && x.NodeId == null && x.Key == LayoutKey(screen)
+                              select x).FirstOrDefaultAsync();
         // A missing row, a blank value or unreadable stored JSON all produce an empty layout
         // instead of an error, so a damaged row does not break the form.
-        if (fm == null || string.IsNullOrWhiteSpace(fm.Value))
+        if (row == null || string.IsNullOrWhiteSpace(row.Value))
         {
             return this.Ok(new FormLayoutDto(null, null));
         }
         try
         {
-            return this.Ok(JsonSerializer.Deserialize<FormLayoutDto>(fm.Value, JsonOpts) ?? new FormLayoutDto(null, null));
+            return this.Ok(JsonSerializer.Deserialize<FormLayoutDto>(row.Value, JsonOpts) ?? new FormLayoutDto(null, null));
         }
         catch (JsonException)
         {
@@ -280,13 +279,13 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         }
         // Unlike the save path, this query keeps any query filters, so only a live row is found.
         // When there is none the call still returns 204, so resetting twice does nothing more.
-        Setting? w = await (from x in this._db.Settings
-                            where x.CompanyId == this.Company && x.BranchId == null && x.NodeId == null && x.Key == LayoutKey(screen)
-                            select x).FirstOrDefaultAsync();
-        if (w != null)
+        Setting? row = await (from x in this._db.Settings
+                              where x.CompanyId == this.Company && x.BranchId == null && x.NodeId == null && x.Key == LayoutKey(screen)
+                              select x).FirstOrDefaultAsync();
+        if (row != null)
         {
             // Once the row is removed, GET returns the empty layout again.
-            this._db.Settings.Remove(w);
+            this._db.Settings.Remove(row);
             await this._db.SaveChangesAsync();
         }
         return this.NoContent();
@@ -298,9 +297,9 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         // Branch names are loaded once into a dictionary so each counter can show its branch name;
         // a counter whose branch has no row shows ''.
         Dictionary<Guid, string> branches = await this._db.Branches.AsNoTracking().ToDictionaryAsync((Branch b) => b.Id, (Branch b) => b.Name);
-        List<global::BririVex.Domain.Organization.Node> nodes = await (from n in this._db.Nodes.AsNoTracking()
-                                                                   orderby n.Code
-                                                                   select n).ToListAsync();
+        List<Node> nodes = await (from n in this._db.Nodes.AsNoTracking()
+                                  orderby n.Code
+                                  select n).ToListAsync();
         List<SettingsAdminService.Row> rows = await this._settings.ListAsync(this.Company, "printer", branchId);
         // The response combines the printer setting rows with each counter's own device fields,
         // with kind sent as its enum name.
@@ -319,9 +318,9 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     [HttpPut("printer/nodes/{id:guid}"), Permission("settings.printers", PermissionAction.Edit)]
     public async Task<IActionResult> SaveNodeDevices(Guid id, NodeDevicesDto d)
     {
-        global::BririVex.Domain.Organization.Node? n = await (from x in this._db.Nodes
-                                                          where x.Id == id
-                                                          select x).FirstOrDefaultAsync();
+        Node? n = await (from x in this._db.Nodes
+                         where x.Id == id
+                         select x).FirstOrDefaultAsync();
         if (n == null)
         {
             return this.NotFound(new { error = "Counter not found." });
@@ -359,10 +358,10 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     {
         // Each value is read with the caller's current branch, which lets a branch-level value
         // apply where one is set.
-        string text = await this._values.GetAsync(this.Company, "label.layout", this._ctx.BranchId);
-        string text2 = await this._values.GetAsync(this.Company, "label.defaultSize", this._ctx.BranchId);
-        string reset = await this._values.GetAsync(this.Company, "label.costCipher", this._ctx.BranchId);
-        return this.Ok(new { layout = text, defaultSize = text2, costCipher = reset });
+        string layout = await this._values.GetAsync(this.Company, "label.layout", this._ctx.BranchId);
+        string defaultSize = await this._values.GetAsync(this.Company, "label.defaultSize", this._ctx.BranchId);
+        string costCipher = await this._values.GetAsync(this.Company, "label.costCipher", this._ctx.BranchId);
+        return this.Ok(new { layout, defaultSize, costCipher });
     }
 
     [HttpGet("label-templates/placeholders")]
@@ -390,8 +389,7 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         // Uniqueness is checked on the trimmed name, the same form ApplyTemplate stores, so '
         // Shelf ' clashes with an existing 'Shelf'.
         string nameKey = d.Name.Trim();
-        bool flag = await this._db.LabelTemplates.AnyAsync((LabelTemplate t) => t.Name == nameKey && t.Id != id);
-        if (flag)
+        if (await this._db.LabelTemplates.AnyAsync((LabelTemplate t) => t.Name == nameKey && t.Id != id))
         {
             return "A template named '" + nameKey + "' already exists.";
         }
@@ -412,17 +410,7 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
             return "Label width and height must be between 1 and 200 mm.";
         }
         // Columns across must be 1 to 4 inclusive.
-        int columns = d.Columns;
-        bool flag2;
-        if (columns < 1 || columns > 4)
-        {
-            flag2 = true;
-        }
-        else
-        {
-            flag2 = false;
-        }
-        if (flag2)
+        if (d.Columns < 1 || d.Columns > 4)
         {
             return "Columns across: 1 to 4.";
         }
@@ -459,13 +447,12 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     [HttpPost("label-templates"), Permission("settings.printers", PermissionAction.Create)]
     public async Task<IActionResult> CreateTemplate(LabelTemplateDto d)
     {
-        string text;
         // Validation runs before the entity is created, so a rejected request adds nothing to the
         // context.
-        string? text2 = await this.ValidateTemplate(d, null);
-        if ((text = text2) != null)
+        string? error = await this.ValidateTemplate(d, null);
+        if (error != null)
         {
-            return this.Bad(text);
+            return this.Bad(error);
         }
         LabelTemplate t = new LabelTemplate
         {
@@ -489,12 +476,11 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         {
             return this.NotFound(new { error = "Template not found." });
         }
-        string text;
         // Passing id lets the template keep its own name during the uniqueness check.
-        string? text2 = await this.ValidateTemplate(d, id);
-        if ((text = text2) != null)
+        string? error = await this.ValidateTemplate(d, id);
+        if (error != null)
         {
-            return this.Bad(text);
+            return this.Bad(error);
         }
         await this.ApplyTemplate(t, d);
         await this._db.SaveChangesAsync();
@@ -533,9 +519,9 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
                                 select c.Name).FirstAsync();
         // The cost cipher is read for the caller's current branch and passed into the sample
         // values, so the preview reflects the configured cipher.
-        string reset = await this._settings.GetAsync(this.Company, "label.costCipher", this._ctx.BranchId);
+        string costCipher = await this._settings.GetAsync(this.Company, "label.costCipher", this._ctx.BranchId);
         // A null body renders as an empty template, and nothing is saved.
-        return this.Ok(new { output = LabelTemplateRenderer.Render(d.Body ?? "", LabelTemplateRenderer.Sample(company, reset)) });
+        return this.Ok(new { output = LabelTemplateRenderer.Render(d.Body ?? "", LabelTemplateRenderer.Sample(company, costCipher)) });
     }
 
     [HttpGet("sms"), Permission("settings.messaging", PermissionAction.View)]
@@ -568,9 +554,9 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     /// </summary>
     private async Task<IActionResult?> ValidateSeries(SeriesDto d, Guid? id, DocumentSeries s)
     {
-        global::BririVex.Domain.Organization.Node? node = await (from n in this._db.Nodes.AsNoTracking()
-                                                             where n.Id == d.NodeId
-                                                             select n).FirstOrDefaultAsync();
+        Node? node = await (from n in this._db.Nodes.AsNoTracking()
+                            where n.Id == d.NodeId
+                            select n).FirstOrDefaultAsync();
         if (node == null)
         {
             return this.Bad("Select the counter (node) that issues these numbers.");
@@ -584,10 +570,10 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         // Today is taken from the server's local clock and drives the date parts and financial
         // year of the formatted number.
         DateOnly today = DateOnly.FromDateTime(DateTime.Now);
-        string? text = SeriesRules.Validate(s, node.Code, today, fyStart);
-        if (text != null)
+        string? error = SeriesRules.Validate(s, node.Code, today, fyStart);
+        if (error != null)
         {
-            return this.Bad(text);
+            return this.Bad(error);
         }
         // Builds the exact number the series would issue next, from NextNumber, the counter code
         // and the financial-year start. Only this one number is checked, not later ones.
@@ -640,10 +626,10 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         {
             return;
         }
-        List<DocumentSeries> q = await (from x in this._db.DocumentSeries
-                                        where x.Id != s.Id && x.BranchId == s.BranchId && x.NodeId == s.NodeId && x.DocumentType == s.DocumentType && x.IsDefault
-                                        select x).ToListAsync();
-        foreach (DocumentSeries item in q)
+        List<DocumentSeries> others = await (from x in this._db.DocumentSeries
+                                             where x.Id != s.Id && x.BranchId == s.BranchId && x.NodeId == s.NodeId && x.DocumentType == s.DocumentType && x.IsDefault
+                                             select x).ToListAsync();
+        foreach (DocumentSeries item in others)
         {
             item.IsDefault = false;
         }
@@ -663,10 +649,10 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         // needs.
         int fy = await this.FyStartMonth();
         DateOnly today = DateOnly.FromDateTime(DateTime.Now);
-        List<global::BririVex.Domain.Organization.Node> nodes = await (from n in this._db.Nodes.AsNoTracking()
-                                                                   select n).ToListAsync();
-        List<global::BririVex.Domain.Organization.Branch> branches = await (from b in this._db.Branches.AsNoTracking()
-                                                                        select b).ToListAsync();
+        List<Node> nodes = await (from n in this._db.Nodes.AsNoTracking()
+                                  select n).ToListAsync();
+        List<Branch> branches = await (from b in this._db.Branches.AsNoTracking()
+                                       select b).ToListAsync();
         List<DocumentSeries> all = await (from s in this._db.DocumentSeries.AsNoTracking()
                                           select s).ToListAsync();
         string thisFy = DocumentSeries.FinancialYear(today, fy);
@@ -732,9 +718,9 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         // Dry run for the editor: builds an unsaved series from the request, validates it and
         // formats a sample number, then returns both. It always answers 200, and problems come
         // back in error.
-        global::BririVex.Domain.Organization.Node? node = await (from n in this._db.Nodes.AsNoTracking()
-                                                             where n.Id == d.NodeId
-                                                             select n).FirstOrDefaultAsync();
+        Node? node = await (from n in this._db.Nodes.AsNoTracking()
+                            where n.Id == d.NodeId
+                            select n).FirstOrDefaultAsync();
         DocumentSeries s = new DocumentSeries
         {
             DocumentType = d.DocumentType,
@@ -783,10 +769,10 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         this.ApplySeries(s, d, fyStart);
         // Validation runs on the fully applied entity before it is added to the context, so a
         // rejected request leaves nothing tracked.
-        IActionResult? iar = await this.ValidateSeries(d, null, s);
-        if (iar != null)
+        IActionResult? rejected = await this.ValidateSeries(d, null, s);
+        if (rejected != null)
         {
-            return iar;
+            return rejected;
         }
         // With no existing series for this combination, IsDefault is forced to true, so a
         // combination never starts without a default.
@@ -823,10 +809,10 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         };
         int fyStart = await this.FyStartMonth();
         this.ApplySeries(copy, d, fyStart);
-        IActionResult? iar;
-        if ((iar = await this.ValidateSeries(d, id, copy)) != null)
+        IActionResult? rejected = await this.ValidateSeries(d, id, copy);
+        if (rejected != null)
         {
-            return iar;
+            return rejected;
         }
         fyStart = await this.FyStartMonth();
         this.ApplySeries(s, d, fyStart);
@@ -877,16 +863,14 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     /// </summary>
     private async Task<int> FyStartMonth()
     {
-        int num = await (from c in this._db.Companies.AsNoTracking()
-                         where c.Id == this.Company
-                         select c.FinancialYearStartMonth).FirstAsync();
-        return num;
+        return await (from c in this._db.Companies.AsNoTracking()
+                      where c.Id == this.Company
+                      select c.FinancialYearStartMonth).FirstAsync();
     }
 
     private async Task<string?> SettingValue(string k)
     {
-        string? text = await this._settings.GetAsync(this.Company, k);
-        return text;
+        return await this._settings.GetAsync(this.Company, k);
     }
 
     public sealed record LedgerMapDto(SystemAccount Role, Guid AccountId);
@@ -929,7 +913,7 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     /// </summary>
     private static string Label(SystemAccount r)
     {
-        return SettingsController.LedgerRoles.FirstOrDefault(x => x.Role == r).Label ?? r.ToString();
+        return LedgerRoles.FirstOrDefault(x => x.Role == r).Label ?? r.ToString();
     }
 
     /// <summary>
@@ -963,10 +947,10 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     {
         // An account belongs to a role through its System field, so the current mapping is read
         // directly from the accounts.
-        List<global::BririVex.Domain.Accounting.Account> accounts = await (from a in this._db.Accounts.AsNoTracking()
-                                                                       select a).ToListAsync();
+        List<Account> accounts = await (from a in this._db.Accounts.AsNoTracking()
+                                        select a).ToListAsync();
         Dictionary<Guid, string> groups = await (from g in this._db.AccountGroups.AsNoTracking()
-                                                 select g).ToDictionaryAsync((global::BririVex.Domain.Accounting.AccountGroup g) => g.Id, (global::BririVex.Domain.Accounting.AccountGroup g) => g.Name);
+                                                 select g).ToDictionaryAsync(g => g.Id, g => g.Name);
         // Customer and supplier ledgers (each party's LedgerId) are left out of the choices, along
         // with inactive accounts.
         HashSet<Guid> partyLedgers = (await (from p in this._db.Parties.AsNoTracking()
@@ -983,7 +967,7 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
                          };
         return this.Ok(new
         {
-            roles = from r in SettingsController.LedgerRoles
+            roles = from r in LedgerRoles
                     select new
                     {
                         // For each role, the first account whose System equals it is reported. A
@@ -991,9 +975,9 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
                         role = r.Role.ToString(),
                         r.Label,
                         r.Hint,
-                        accountId = accounts.FirstOrDefault((global::BririVex.Domain.Accounting.Account a) => a.System == r.Role)?.Id,
-                        accountName = accounts.FirstOrDefault((global::BririVex.Domain.Accounting.Account a) => a.System == r.Role)?.Name,
-                        groupName = (accounts.FirstOrDefault((global::BririVex.Domain.Accounting.Account a) => a.System == r.Role) == null) ? null : groups.GetValueOrDefault(accounts.FirstOrDefault((global::BririVex.Domain.Accounting.Account a) => a.System == r.Role)!.GroupId)
+                        accountId = accounts.FirstOrDefault(a => a.System == r.Role)?.Id,
+                        accountName = accounts.FirstOrDefault(a => a.System == r.Role)?.Name,
+                        groupName = (accounts.FirstOrDefault(a => a.System == r.Role) == null) ? null : groups.GetValueOrDefault(accounts.FirstOrDefault(a => a.System == r.Role)!.GroupId)
                     },
             accounts = assignable
         });
@@ -1013,33 +997,33 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
         IGrouping<Guid, LedgerMapDto>? dup = rows.GroupBy((LedgerMapDto r) => r.AccountId).FirstOrDefault((IGrouping<Guid, LedgerMapDto> g) => g.Count() > 1);
         if (dup != null)
         {
-            return this.Bad("One ledger cannot be used for two posting types: " + string.Join(", ", dup.Select((LedgerMapDto d) => SettingsController.Label(d.Role))) + ".");
+            return this.Bad("One ledger cannot be used for two posting types: " + string.Join(", ", dup.Select((LedgerMapDto d) => Label(d.Role))) + ".");
         }
-        List<global::BririVex.Domain.Accounting.Account> accounts = await (from a in this._db.Accounts
-                                                                       select a).ToListAsync();
+        List<Account> accounts = await (from a in this._db.Accounts
+                                        select a).ToListAsync();
         HashSet<Guid> partyLedgers = (await (from p in this._db.Parties.AsNoTracking()
                                              select p.LedgerId).ToListAsync()).ToHashSet();
         // final starts as each account's current role and ends as the role it should hold.
         // Accounts are loaded tracked, so setting System below is saved.
-        Dictionary<Guid, SystemAccount> final = accounts.ToDictionary((global::BririVex.Domain.Accounting.Account a) => a.Id, (global::BririVex.Domain.Accounting.Account a) => a.System);
+        Dictionary<Guid, SystemAccount> final = accounts.ToDictionary(a => a.Id, a => a.System);
         foreach (LedgerMapDto r in rows)
         {
-            global::BririVex.Domain.Accounting.Account? acct = accounts.FirstOrDefault((global::BririVex.Domain.Accounting.Account a) => a.Id == r.AccountId);
+            Account? acct = accounts.FirstOrDefault(a => a.Id == r.AccountId);
             if (acct == null || !acct.IsActive)
             {
-                return this.Bad(SettingsController.Label(r.Role) + ": ledger not found or inactive.");
+                return this.Bad(Label(r.Role) + ": ledger not found or inactive.");
             }
             if (partyLedgers.Contains(acct.Id))
             {
-                return this.Bad(SettingsController.Label(r.Role) + ": a customer / supplier ledger cannot be a default posting ledger.");
+                return this.Bad(Label(r.Role) + ": a customer / supplier ledger cannot be a default posting ledger.");
             }
             // For every requested role, every account that holds it now is freed first, so the
             // role moves to its new account instead of being held twice.
-            foreach (global::BririVex.Domain.Accounting.Account a2 in from a in accounts
-                                                                  where final[a.Id] == r.Role
-                                                                  select a)
+            foreach (Account holder in from a in accounts
+                                       where final[a.Id] == r.Role
+                                       select a)
             {
-                final[a2.Id] = SystemAccount.None;
+                final[holder.Id] = SystemAccount.None;
             }
         }
         // A target account that still holds a role not in this request is refused with 422 rather
@@ -1053,18 +1037,18 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
             SystemAccount cur = final[r.AccountId];
             if (cur != SystemAccount.None && cur != r.Role)
             {
-                return this.UnprocessableEntity(new { error = $"'{accounts.First((global::BririVex.Domain.Accounting.Account a) => a.Id == r.AccountId).Name}' is already the {SettingsController.Label(cur)} ledger. Map {SettingsController.Label(cur)} to another ledger first." });
+                return this.UnprocessableEntity(new { error = $"'{accounts.First(a => a.Id == r.AccountId).Name}' is already the {Label(cur)} ledger. Map {Label(cur)} to another ledger first." });
             }
             final[r.AccountId] = r.Role;
         }
         // Only accounts whose role actually changes are written and counted. Re-sending the
         // current mapping gives changed 0, with no audit row and no save.
         int changed = 0;
-        foreach (global::BririVex.Domain.Accounting.Account a3 in from a in accounts
-                                                               where a.System != final[a.Id]
-                                                               select a)
+        foreach (Account account in from a in accounts
+                                    where a.System != final[a.Id]
+                                    select a)
         {
-            a3.System = final[a3.Id];
+            account.System = final[account.Id];
             changed++;
         }
         if (changed > 0)
