@@ -150,7 +150,7 @@ public sealed class AuthController : ControllerBase
         var user = await _db.Users.FirstAsync(u => u.Id == ctx.UserId);
         if (!_hasher.Verify(r.CurrentPassword, user.PasswordHash))
             return BadRequest(new { error = "Current password is wrong." });
-        if (r.NewPassword.Length < 8)
+        if (r.NewPassword.Length < SecurityAdminService.MinPasswordLength)
             return BadRequest(new { error = "Use at least 8 characters." });
         user.PasswordHash = _hasher.Hash(r.NewPassword);
         // Clears the flag that login reports to the client.

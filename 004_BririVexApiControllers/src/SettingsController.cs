@@ -358,9 +358,9 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
     {
         // Each value is read with the caller's current branch, which lets a branch-level value
         // apply where one is set.
-        string layout = await this._values.GetAsync(this.Company, "label.layout", this._ctx.BranchId);
-        string defaultSize = await this._values.GetAsync(this.Company, "label.defaultSize", this._ctx.BranchId);
-        string costCipher = await this._values.GetAsync(this.Company, "label.costCipher", this._ctx.BranchId);
+        string layout = await this._values.GetAsync(this.Company, SettingsService.Keys.LabelLayout, this._ctx.BranchId);
+        string defaultSize = await this._values.GetAsync(this.Company, SettingsCatalog.K.LabelDefaultSize, this._ctx.BranchId);
+        string costCipher = await this._values.GetAsync(this.Company, SettingsCatalog.K.LabelCostCipher, this._ctx.BranchId);
         return this.Ok(new { layout, defaultSize, costCipher });
     }
 
@@ -519,7 +519,7 @@ public sealed class SettingsController(BririVexDbContext db, IRequestContext ctx
                                 select c.Name).FirstAsync();
         // The cost cipher is read for the caller's current branch and passed into the sample
         // values, so the preview reflects the configured cipher.
-        string costCipher = await this._settings.GetAsync(this.Company, "label.costCipher", this._ctx.BranchId);
+        string costCipher = await this._settings.GetAsync(this.Company, SettingsCatalog.K.LabelCostCipher, this._ctx.BranchId);
         // A null body renders as an empty template, and nothing is saved.
         return this.Ok(new { output = LabelTemplateRenderer.Render(d.Body ?? "", LabelTemplateRenderer.Sample(company, costCipher)) });
     }
