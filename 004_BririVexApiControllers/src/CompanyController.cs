@@ -300,7 +300,7 @@ public sealed class CompanyController(BririVexDbContext db, IRequestContext ctx)
 
         // The pattern fixes the layout: two digits, five letters, four digits, a letter, then a
         // character from 1–9 or A–Z, one letter or digit, and the check character.
-        if (!System.Text.RegularExpressions.Regex.IsMatch(gstin, @"^[0-9]{2}[A-Z]{5}[0-9]{4}[A-Z][1-9A-Z][A-Z0-9][0-9A-Z]$"))
+        if (!Regex.IsMatch(gstin, @"^[0-9]{2}[A-Z]{5}[0-9]{4}[A-Z][1-9A-Z][A-Z0-9][0-9A-Z]$"))
 
             return "GSTIN must be 15 characters like 33ABCDE1234F1Z5.";
 

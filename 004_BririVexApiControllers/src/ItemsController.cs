@@ -190,7 +190,7 @@ public sealed class ItemsController(BririVexDbContext db, IRequestContext ctx) :
             unitCode = units.GetValueOrDefault(i.UnitId, "NOS"),
             i.HsnCode, gstPercent = tax?.GstPercent ?? 0, cessPercent = tax?.CessPercent ?? 0, i.PriceIncludesTax,
             i.Mrp, i.SalePrice, i.WholesalePrice, i.PurchasePrice, i.LandingCost, i.ParcelPrice, i.LabourCost,
-            rate1 = ItemsController.RateOf(i, "Rate 1"), rate2 = ItemsController.RateOf(i, "Rate 2"), rate3 = ItemsController.RateOf(i, "Rate 3"),
+            rate1 = RateOf(i, "Rate 1"), rate2 = RateOf(i, "Rate 2"), rate3 = RateOf(i, "Rate 3"),
             i.MinStock, i.ReorderLevel, i.ReorderQty, i.StoreLocation, i.DisplayOrder, i.Remarks,
             i.TrackBatches, i.TrackExpiry, i.IsWeighed, i.ScalePlu, i.AllowNegativeStock, i.AllowPriceOverride, i.IsActive,
             i.DefaultSupplierId, barcodes = i.Barcodes.Select(b => b.Barcode).ToArray(),

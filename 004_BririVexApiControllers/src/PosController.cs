@@ -75,7 +75,7 @@ public sealed class PosController : ControllerBase
         // collection again.
         var pendingQ = _db.OpenBills.Where(b => b.PartyId == p.Id && b.IsReceivable)
                           .Select(b => b.Amount - b.Settled);
-        var pending = await BririVex.Infrastructure.Data.PortableQueries.SumExactAsync(pendingQ, _db);
+        var pending = await PortableQueries.SumExactAsync(pendingQ, _db);
 
         return Ok(new { p.Id, p.Name, p.Mobile, p.Gstin, p.PriceLevel, p.LoyaltyPoints,
                         previousBalance = pending, stateCode = p.Address.StateCode });
@@ -133,7 +133,7 @@ public sealed class PosController : ControllerBase
     // ---- tax-invoice print context (single authenticated fetch) ----
     [HttpGet("context")]
     [Api.Security.Permission("sales.pos", Domain.Security.PermissionAction.View)]
-    public async Task<IActionResult> Context([FromServices] Infrastructure.Services.SettingsService settings)
+    public async Task<IActionResult> Context([FromServices] SettingsService settings)
     {
         var co = await _db.Companies.AsNoTracking().FirstAsync(c => c.Id == Company);
         var br = await _db.Branches.AsNoTracking().FirstAsync(b => b.Id == Branch);
@@ -148,7 +148,7 @@ public sealed class PosController : ControllerBase
 
         // every settings key in one round trip
         var tillSettings = new Dictionary<string, string?>();
-        foreach (var field in typeof(Infrastructure.Services.SettingsService.Keys).GetFields())
+        foreach (var field in typeof(SettingsService.Keys).GetFields())
         {
             var key = (string)field.GetValue(null)!;
             tillSettings[key] = await S(key);

@@ -82,7 +82,7 @@ public sealed class StockAdjustmentController : ControllerBase
             .Where(a => a.BranchId == this.Branch && a.Date >= f && a.Date <= t);
 
         if (reason is not null)
-            query = query.Where(a => (int)a.Reason == (int)reason.Value);
+            query = query.Where(a => a.Reason == reason.Value);
 
         // Only the exact, case-sensitive strings "Posted" and "Cancelled" filter by status; null
         // or any other value returns both.
