@@ -67,7 +67,7 @@ public sealed class CompanyController(BririVexDbContext db, IRequestContext ctx)
 
         // BranchId is the branch fixed on the token; when it is null or matches no row, `branch`
         // is returned as null rather than failing the call.
-        Branch? h = await _db.Branches.AsNoTracking()
+        Branch? branch = await _db.Branches.AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == _ctx.BranchId);
         if (c is null) return NotFound();
 
@@ -80,7 +80,7 @@ public sealed class CompanyController(BririVexDbContext db, IRequestContext ctx)
             c.Phone,
             c.Address.City,
             c.Address.StateCode,
-            branch = h is null ? null : new { h.Id, h.Code, h.Name }
+            branch = branch is null ? null : new { branch.Id, branch.Code, branch.Name }
         });
     }
 
@@ -178,10 +178,10 @@ public sealed class CompanyController(BririVexDbContext db, IRequestContext ctx)
 
         // The GSTIN already carries the PAN inside it (chars 3–12): a shop whose
         // PAN contradicts its own GSTIN will fail e-invoicing upstream.
-        var glink = U(d.Gstin);
+        var gstin = U(d.Gstin);
         // Substring cannot go out of range: a non-null GSTIN at this point has already matched the
         // 15-character pattern in GstinError.
-        if (glink is not null && pan is not null && glink.Substring(2, 10) != pan)
+        if (gstin is not null && pan is not null && gstin.Substring(2, 10) != pan)
             return Bad("PAN does not match the PAN inside the GSTIN.");
 
 

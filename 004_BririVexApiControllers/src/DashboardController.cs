@@ -139,17 +139,17 @@ public sealed class DashboardController : ControllerBase
         // Tender mix: sum tenders per type, subtract change (cash only).
         var change = await monthDocs.Select(d => d.ChangeReturned).ToListAsync();
         // This is all change returned this month, and all of it is taken off the Cash group.
-        var cash = change.Sum();
+        var changeReturned = change.Sum();
         var tenders = await _db.Tenders.AsNoTracking()
             .Where(t => monthDocs.Any(d => d.Id == t.DocumentId))
             .Select(t => new { t.Type, t.Amount }).ToListAsync();
         // For example, 1000 tendered in cash with 150 change returned gives 850. Groups that net
         // to exactly zero are dropped. If there are no Cash tenders, the change is subtracted
         // nowhere.
-        var cat = tenders.GroupBy(t => t.Type)
-            .Select(g => new { type = g.Key.ToString(), amount = g.Sum(t => t.Amount) - (g.Key == TenderType.Cash ? cash : 0) })
+        var tenderTotals = tenders.GroupBy(t => t.Type)
+            .Select(g => new { type = g.Key.ToString(), amount = g.Sum(t => t.Amount) - (g.Key == TenderType.Cash ? changeReturned : 0) })
             .Where(t => t.amount != 0);
-        var byTender = cat.OrderByDescending(t => t.amount).ToList();
+        var byTender = tenderTotals.OrderByDescending(t => t.amount).ToList();
 
         // This month's top 6 items — grouped after fetch
         var lines = await _db.SalesLines.AsNoTracking().Where(l => monthDocs.Any(d => d.Id == l.DocumentId))
