@@ -4,7 +4,7 @@
 namespace BririVex.Infrastructure;
 
 /// <summary>
-/// وضع تشغيل التطبيق.
+/// The mode the application runs in.
 /// </summary>
 public enum DeploymentMode
 {

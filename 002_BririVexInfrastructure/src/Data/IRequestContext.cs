@@ -4,8 +4,8 @@
 namespace BririVex.Infrastructure.Data;
 
 /// <summary>
-/// سياق الطلب الحالي: الشركة والفرع والمستخدم.
-/// null = لم يُضبط بعد.
+/// The current request's context: company, branch and user.
+/// null = not set yet.
 /// </summary>
 public interface IRequestContext
 {

@@ -14,8 +14,8 @@ using BririVex.Domain.Inventory;
 namespace BririVex.Infrastructure.Data;
 
 /// <summary>
-/// يحدّث كاش <see cref="StockBalance"/> تلقائياً عند كل SaveChanges — في نفس المعاملة.
-/// الإضافة تُجمع بتعديلات مستندين في نفس الدفعة؛ الإضافة+حذف الناعم للحركة نفسها تتلغى.
+/// Updates the <see cref="StockBalance"/> cache automatically on every SaveChanges — in the same transaction.
+/// Changes of several documents in one save are summed together; adding and soft-deleting the same movement cancel out.
 /// </summary>
 public sealed class StockBalanceInterceptor : SaveChangesInterceptor
 {
@@ -49,7 +49,7 @@ public sealed class StockBalanceInterceptor : SaveChangesInterceptor
             var m = entry.Entity;
             var key = new Key(m.CompanyId, m.BranchId, m.ItemId);
             var qty = m.InQty - m.OutQty;
-            var live = !m.IsDeleted; // الحذف الناعم = الحركة لم تعد تُحسب
+            var live = !m.IsDeleted; // soft-deleted = the movement no longer counts
 
             switch (entry.State)
             {
@@ -61,11 +61,11 @@ public sealed class StockBalanceInterceptor : SaveChangesInterceptor
                     break;
 
                 case EntityState.Deleted:
-                    ApplyOriginal(entry, ref delta); // إلغاء تأثير القيم الأصلية
+                    ApplyOriginal(entry, ref delta); // undo the effect of the original values
                     break;
 
                 case EntityState.Modified:
-                    ApplyOriginal(entry, ref delta); // إلغاء تأثير القيم الأصلية
+                    ApplyOriginal(entry, ref delta); // undo the effect of the original values
                     if (live) Accumulate(key, qty, OpeningOf(m.Type, m.BatchId, qty), ref delta);
                     break;
             }
@@ -102,7 +102,7 @@ public sealed class StockBalanceInterceptor : SaveChangesInterceptor
         d[k] = (cur.qty + q, cur.opening + o);
     }
 
-    /// <summary>رصيد افتتاحي = كمية رصيد أول مدة لكل (مخزن،صنف): Opening بلا قطعة.</summary>
+    /// <summary>Opening balance = the first-period quantity per (branch, item): an Opening without a batch.</summary>
     internal static decimal OpeningOf(MovementType t, Guid? batch, decimal q)
         => t == MovementType.Opening && batch is null ? q : 0m;
 
@@ -110,7 +110,7 @@ public sealed class StockBalanceInterceptor : SaveChangesInterceptor
         ref Dictionary<Key, (decimal qty, decimal opening)> d)
     {
         var o = en.OriginalValues;
-        if (o.GetValue<bool>(nameof(StockMovement.IsDeleted))) return; // كان ملغياً أصلاً
+        if (o.GetValue<bool>(nameof(StockMovement.IsDeleted))) return; // already deleted before
         var oq = o.GetValue<decimal>(nameof(StockMovement.InQty)) - o.GetValue<decimal>(nameof(StockMovement.OutQty));
         Accumulate(
             new Key(o.GetValue<Guid>(nameof(StockMovement.CompanyId)),

@@ -10,15 +10,15 @@ using BririVex.Domain.Inventory;
 namespace BririVex.Infrastructure.Data;
 
 /// <summary>
-/// إعادة بناء كاش الرصيد من الحركات (مصدر الحقيقة). يُستدعى عند الإقلاع إن كان
-/// الكاش فارغاً مع وجود حركات (مثلاً بعد ترقية قاعدة قديمة).
+/// Rebuilds the balance cache from the movements (the source of truth). Called at startup when
+/// the cache is empty while movements exist (e.g. after upgrading an old database).
 /// </summary>
 public static class StockBalanceRebuilder
 {
     public static async Task<int> RebuildAsync(BririVexDbContext db, CancellationToken ct = default)
     {
-        // تُجلب الأعمدة اللازمة فقط ثم يُجمع في الذاكرة.
-        // الافتتاحي (رصيد أول مدة) يُخزَّن في الحقل (OpeningQty) لحساب الفارق لاحقاً.
+        // Only the needed columns are fetched, then summed in memory.
+        // The opening (first-period balance) is stored in OpeningQty, to work out the difference later.
         var movements = await db.StockMovements.AsNoTracking().IgnoreQueryFilters()
             .Where(m => !m.IsDeleted)
             .Select(m => new
@@ -52,7 +52,7 @@ public static class StockBalanceRebuilder
         return rows.Count;
     }
 
-    /// <summary>إعادة بناء عند الحاجة: الكاش فارغ مع وجود حركات. (آمن للتشغيل كل إقلاع)</summary>
+    /// <summary>Rebuilds when needed: the cache is empty while movements exist. (Safe to run at every startup.)</summary>
     public static async Task EnsureAsync(BririVexDbContext db, CancellationToken ct = default)
     {
         if (await db.Set<StockBalance>().AnyAsync(ct)) return;

@@ -4,8 +4,8 @@
  */
 namespace BririVex.Infrastructure.Sync;
 
-// Lo que viaja entre hubs. Espejo del Domain.Sync.Change, pero desacoplado
-// para que el protocolo no dependa del layout interno de la entidad.
+// What travels between hubs. Mirrors Domain.Sync.ChangeLogEntry, but decoupled
+// so that the protocol doesn't depend on the entity's internal layout.
 public sealed record ChangeDto(
     Guid ChangeId,
     Guid BatchId,
@@ -33,6 +33,6 @@ public sealed record PushResult(int Applied, int Skipped, int Conflicts);
 public sealed record PullResult(
     IReadOnlyList<ChangeDto> Changes,
     long LastSeq,
-    // true si el server cortó por maxBytes y todavía hay más cambios por
-    // enviar. El cliente puede re-pullear con el nuevo cursor.
+    // true if the server cut the page at max and there are still more changes to
+    // send. The client can pull again with the new cursor.
     bool HasMore);
