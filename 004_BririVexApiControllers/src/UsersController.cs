@@ -49,7 +49,7 @@ public sealed class UsersController : ControllerBase
 
     // ============================ Users ============================
 
-    /// <summary>فهرست کاربران با نام نقش و شعب مجاز</summary>
+    /// <summary>The users, with their role names and allowed branches.</summary>
     [HttpGet("users"), Permission("settings.users", PermissionAction.View)]
     public async Task<IActionResult> Users()
     {
@@ -89,7 +89,7 @@ public sealed class UsersController : ControllerBase
     private static UserInput In(UserDto d) => new(d.UserName ?? "", d.FullName ?? "", d.Mobile, d.RoleId,
         d.BranchIds, d.HomePage, d.IsActive, d.MustChangePassword, d.Password, d.Pin);
 
-    /// <summary>تعریف کاربر جدید</summary>
+    /// <summary>Creates a user.</summary>
     [HttpPost("users"), Permission("settings.users", PermissionAction.Create)]
     public Task<IActionResult> CreateUser(UserDto d) => Run(async () =>
     {
@@ -101,14 +101,14 @@ public sealed class UsersController : ControllerBase
         return Ok(new { u.Id });
     });
 
-    /// <summary>ویرایش کاربر (گذرواژه با تغییر)</summary>
+    /// <summary>Edits a user (the password when changed).</summary>
     [HttpPut("users/{id:guid}"), Permission("settings.users", PermissionAction.Edit)]
     public Task<IActionResult> UpdateUser(Guid id, UserDto d) => Run(async () =>
     {
         // The returned user carries the role after the update, and that RoleId is the one whose
         // cache entry is invalidated below.
         var u = await _svc.UpdateUserAsync(Company, id, In(d), _ctx.UserId);
-        PermissionCache.Invalidate(HttpContext.RequestServices, u.RoleId);   // شاید نقش تغییر کرده
+        PermissionCache.Invalidate(HttpContext.RequestServices, u.RoleId);   // the role may have changed
         Audit("user.update", id, u.UserName);
         await _db.SaveChangesAsync();
         return Ok(new { u.Id });
@@ -120,7 +120,7 @@ public sealed class UsersController : ControllerBase
     /// </summary>
     public sealed record ResetPasswordDto(string NewPassword, bool MustChange = true);
 
-    /// <summary>بازنشانی گذرواژه کاربر</summary>
+    /// <summary>Resets a user's password.</summary>
     [HttpPost("users/{id:guid}/reset-password"), Permission("settings.users", PermissionAction.Edit)]
     public Task<IActionResult> ResetPassword(Guid id, ResetPasswordDto d) => Run(async () =>
     {
@@ -130,7 +130,7 @@ public sealed class UsersController : ControllerBase
         return NoContent();
     });
 
-    /// <summary>باز کردن قفل کاربر</summary>
+    /// <summary>Unlocks a user.</summary>
     [HttpPost("users/{id:guid}/unlock"), Permission("settings.users", PermissionAction.Edit)]
     public Task<IActionResult> Unlock(Guid id) => Run(async () =>
     {
@@ -140,7 +140,7 @@ public sealed class UsersController : ControllerBase
         return NoContent();
     });
 
-    /// <summary>حذف کاربر (خودت و آخرین کاربر فعال حذف نمی‌شوند)</summary>
+    /// <summary>Deletes a user (not yourself, and not the last active user).</summary>
     [HttpDelete("users/{id:guid}"), Permission("settings.users", PermissionAction.Delete)]
     public Task<IActionResult> DeleteUser(Guid id) => Run(async () =>
     {
@@ -152,11 +152,11 @@ public sealed class UsersController : ControllerBase
 
     // ============================ Roles & rights ============================
 
-    /// <summary>فهرست مجوزپذیر</summary>
+    /// <summary>The screens rights can be granted on.</summary>
     [HttpGet("screens"), Permission("settings.roles", PermissionAction.View)]
     public IActionResult ScreenList() => Ok(Screens.All.Select(s => new { s.Key, s.Module, s.Title, s.LegacyForm }));
 
-    /// <summary>فهرست نقش‌ها با تعداد کاربر</summary>
+    /// <summary>The roles, with their user counts.</summary>
     [HttpGet("roles"), Permission("settings.users", PermissionAction.View)]
     public async Task<IActionResult> Roles()
     {
@@ -173,7 +173,7 @@ public sealed class UsersController : ControllerBase
 
     public sealed record RoleDto(string Name, Guid? CopyFrom);
 
-    /// <summary>تعریف نقش جدید</summary>
+    /// <summary>Creates a role.</summary>
     [HttpPost("roles"), Permission("settings.roles", PermissionAction.Create)]
     public Task<IActionResult> CreateRole(RoleDto d) => Run(async () =>
     {
@@ -182,7 +182,7 @@ public sealed class UsersController : ControllerBase
         return Ok(new { r.Id });
     });
 
-    /// <summary>تغییر نام نقش</summary>
+    /// <summary>Renames a role.</summary>
     [HttpPut("roles/{id:guid}"), Permission("settings.roles", PermissionAction.Edit)]
     public Task<IActionResult> RenameRole(Guid id, RoleDto d) => Run(async () =>
     {
@@ -190,7 +190,7 @@ public sealed class UsersController : ControllerBase
         return NoContent();
     });
 
-    /// <summary>حذف نقش بدون کاربر</summary>
+    /// <summary>Deletes a role that has no users.</summary>
     [HttpDelete("roles/{id:guid}"), Permission("settings.roles", PermissionAction.Delete)]
     public Task<IActionResult> DeleteRole(Guid id) => Run(async () =>
     {
@@ -200,7 +200,7 @@ public sealed class UsersController : ControllerBase
         return NoContent();
     });
 
-    /// <summary>دسترسی‌های نقش (همه فهرست + مقدار)</summary>
+    /// <summary>A role's rights (every screen, with its flags).</summary>
     [HttpGet("roles/{id:guid}/rights"), Permission("settings.roles", PermissionAction.View)]
     public async Task<IActionResult> Rights(Guid id)
     {
@@ -217,7 +217,7 @@ public sealed class UsersController : ControllerBase
         }));
     }
 
-    /// <summary>ذخیره دسترسی‌های نقش</summary>
+    /// <summary>Saves a role's rights.</summary>
     [HttpPut("roles/{id:guid}/rights"), Permission("settings.roles", PermissionAction.Edit)]
     public Task<IActionResult> SaveRights(Guid id, List<RightRow> rows) => Run(async () =>
     {
