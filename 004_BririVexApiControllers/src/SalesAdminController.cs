@@ -142,7 +142,7 @@ public sealed partial class SalesAdminController : ControllerBase
     [Permission("sales.quotation-register", PermissionAction.View)]
     public Task<IActionResult> Quotations([FromQuery] RegisterQuery f) => Register(SalesKind.Quotation, f);
 
-    // The register itself is List (.8): filters, paging and totals for one document kind.
+    // The register itself is List (SalesAdminController.Register): filters, paging and totals for one document kind.
     private Task<IActionResult> Register(SalesKind kind, RegisterQuery f) => List(kind, f);
     private static IEnumerable<RegisterRow> Order<TKey>(IEnumerable<RegisterRow> rows, Func<RegisterRow, TKey> key, bool desc) =>
         desc ? rows.OrderByDescending(key).ThenByDescending(r => r.BilledAtUtc) : rows.OrderBy(key).ThenBy(r => r.BilledAtUtc);

@@ -1,6 +1,6 @@
 /*
  * Declares the request shapes for ledger receipts and payments and head-wise expenses (the
- * against-bill settlement shape is in AccountsController.4). It also holds a
+ * against-bill settlement shape is in AccountsController.Records). It also holds a
  * permission helper: the helper looks up the role permission for a module in the check's
  * permission map and passes it, with the check's action, to PermissionAttribute.Allowed.
  */
