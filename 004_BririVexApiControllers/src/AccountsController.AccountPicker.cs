@@ -70,7 +70,7 @@ public sealed partial class AccountsController : ControllerBase
             string effGroup = !string.IsNullOrWhiteSpace(mappedGroup) ? mappedGroup
                 : "Unset";
             // Lower-case members such as `nature` and `group` are what the switch below filters on.
-            return new { a.Id, a.Name, a.Code, nature, a.IsBankOrCash, system = system, group = effGroup };
+            return new { a.Id, a.Name, a.Code, nature, a.IsBankOrCash, system, group = effGroup };
         });
 
         // Lower-casing lets "Expense" and "EXPENSE" match. Any unrecognised value falls to

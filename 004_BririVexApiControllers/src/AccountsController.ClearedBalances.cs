@@ -30,14 +30,14 @@ public sealed partial class AccountsController
         // The account id keys the names; particulars use only the Name of each entry.
         Dictionary<Guid, AccInfo> names = await AccountInfoAsync();
         // A party's ledger stands for a debtor or creditor account; bank and cash ledgers carry the flag.
-        var partyLedgers = db.Parties.Select(p => p.LedgerId);
-        var bankLedgers = db.Accounts.Where(a => a.IsBankOrCash).Select(a => a.Id);
+        var partyLedgers = _db.Parties.Select(p => p.LedgerId);
+        var bankLedgers = _db.Accounts.Where(a => a.IsBankOrCash).Select(a => a.Id);
         // Returns one row per qualifying party entry dated up to the end date, so a voucher with two
         // such entries gives two rows that share the same payment fields, those of its first bank or
         // cash line.
         var vouchers = await (
 
-            from v in db.Vouchers
+            from v in _db.Vouchers
             where v.Status == DocumentStatus.Posted && v.Date <= to
                   && v.Entries.Any(c => bankLedgers.Contains(c.AccountId))
                   && v.Entries.Any(c => partyLedgers.Contains(c.AccountId))
@@ -64,7 +64,7 @@ public sealed partial class AccountsController
         // each voucher it joins up to three distinct known account names, so Bank A, Bank A, Cash
         // gives "Bank A, Cash".
         Dictionary<Guid, string> particulars = (await (
-            from v in db.Vouchers
+            from v in _db.Vouchers
             where v.Status == DocumentStatus.Posted
                   && v.Entries.Any(c => bankLedgers.Contains(c.AccountId))
                   && v.Entries.Any(c => partyLedgers.Contains(c.AccountId))

@@ -52,7 +52,7 @@ public sealed partial class AccountsController : ControllerBase
     [HttpGet("vouchers/{id:guid}")]
     public async Task<IActionResult> Voucher(Guid id)
     {
-        var v = await db.Vouchers.AsNoTracking()
+        var v = await _db.Vouchers.AsNoTracking()
             .Include(x => x.Entries)
             .FirstOrDefaultAsync(x => x.Id == id);
         if (v is null) return NotFound(new { error = "Voucher not found." });
@@ -63,12 +63,12 @@ public sealed partial class AccountsController : ControllerBase
         // Query filters are bypassed, but the company check keeps the lookup inside the caller's
         // company. Entries whose account is not found get a null name and never count as bank or
         // cash.
-        var names = await db.Accounts.IgnoreQueryFilters().AsNoTracking()
+        var names = await _db.Accounts.IgnoreQueryFilters().AsNoTracking()
             .Where(a => a.CompanyId == Company && accountIds.Contains(a.Id))
             .ToDictionaryAsync(a => a.Id, a => new AccInfo(a.Name, a.IsBankOrCash, a.System, ""));
         // The party query runs only when the voucher has a party; otherwise the name stays null.
         var partyName = v.PartyId is null ? null
-            : await db.Parties.AsNoTracking().Where(p => p.Id == v.PartyId).Select(p => p.Name).FirstOrDefaultAsync();
+            : await _db.Parties.AsNoTracking().Where(p => p.Id == v.PartyId).Select(p => p.Name).FirstOrDefaultAsync();
 
         decimal tax = 0; // tax lives on expense/income vouchers only, on the debit side
         if (v.Type is VoucherType.Expense or VoucherType.Income)
@@ -94,7 +94,6 @@ public sealed partial class AccountsController : ControllerBase
                                 && e.Debit > 0).ToList()
             : v.Entries.Where(e => e.Debit > 0).ToList();
         var total = entries.Sum(e => e.Debit);
-        var instrument = bankLeg;
         // With no bank leg the key becomes Guid.Empty, which yields null unless some account
         // carries that id.
         var accountLine = names.GetValueOrDefault(bankLeg?.AccountId ?? Guid.Empty)?.Name;
@@ -112,9 +111,9 @@ public sealed partial class AccountsController : ControllerBase
             account = accountLine,
             partyId = v.PartyId,
             party = partyName,
-            paymentMode = instrument?.PaymentMode,
-            instrumentNo = instrument?.InstrumentNo,
-            instrumentDate = instrument?.InstrumentDate,
+            paymentMode = bankLeg?.PaymentMode,
+            instrumentNo = bankLeg?.InstrumentNo,
+            instrumentDate = bankLeg?.InstrumentDate,
             reference = v.Reference,
             narration = v.Narration,
             remarks = v.Remarks,
@@ -161,7 +160,7 @@ public sealed partial class AccountsController : ControllerBase
 
         // Every matching voucher is loaded with its entries, newest first with ties broken by
         // number descending. No page slice is applied: the page size below is the row count.
-        var vouchers = await db.Vouchers.AsNoTracking()
+        var vouchers = await _db.Vouchers.AsNoTracking()
             .Include(v => v.Entries)
             .Where(v => granted.Contains(v.Type))
             .OrderByDescending(v => v.Date).ThenByDescending(v => v.Number)
@@ -170,8 +169,8 @@ public sealed partial class AccountsController : ControllerBase
         // Categories and users are loaded whole so Summary can resolve names by id without further
         // queries.
         var names = await AccountInfoAsync();
-        var cats = await db.Lookups.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name);
-        var users = await db.Users.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.UserName);
+        var cats = await _db.Lookups.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name);
+        var users = await _db.Users.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.UserName);
 
         var rows = vouchers.Select(v => Summary(v, names, cats, users)).ToList();
         // Cancelled rows still appear but must not add to money totals.
@@ -186,7 +185,7 @@ public sealed partial class AccountsController : ControllerBase
         // exceptions propagate.
         try
         {
-            var (op, debit, credit, balance) = await posting.BalanceAsync(accountId, asOf);
+            var (op, debit, credit, balance) = await _posting.BalanceAsync(accountId, asOf);
             // A balance of exactly zero reports side "Dr".
             return Ok(new { accountId, asOf, opening = op, debit, credit, balance, side = balance >= 0 ? "Dr" : "Cr" });
         }
@@ -201,13 +200,13 @@ public sealed partial class AccountsController : ControllerBase
         [FromQuery] Guid? editingVoucherId)
     {
         // The party is loaded first, so an unknown id returns 404 before any posting call.
-        var p = await db.Parties.AsNoTracking().FirstOrDefaultAsync(x => x.Id == partyId);
+        var p = await _db.Parties.AsNoTracking().FirstOrDefaultAsync(x => x.Id == partyId);
         if (p is null) return NotFound(new { error = "Party not found." });
 
-        var bills = await posting.OpenBillsAsync(partyId, receivable, releaseVoucherId: editingVoucherId);
+        var bills = await _posting.OpenBillsAsync(partyId, receivable, releaseVoucherId: editingVoucherId);
         // Whole-ledger closing balance, so the UI can show balance-before + bills-total
         // = balance-after.
-        var (_, _, _, closing) = await posting.BalanceAsync(p.LedgerId);
+        var (_, _, _, closing) = await _posting.BalanceAsync(p.LedgerId);
         // Receivable and payable sum the Balance of the bills on each side. For example, a
         // receivable bill of 300 and a payable bill of 100 give 300 and 100, reported apart from
         // ledgerBalance.
@@ -226,7 +225,7 @@ public sealed partial class AccountsController : ControllerBase
     public async Task<IActionResult> Parties([FromQuery] string? type = "Customer", [FromQuery] bool pendingOnly = false,
         [FromQuery] Guid? id = null)
     {
-        var query = db.Parties.AsNoTracking();
+        var query = _db.Parties.AsNoTracking();
         // Omitting type filters to customers through the default value. A blank value, "All" or an
         // unparseable value leaves the query unfiltered, and parsing ignores case.
         if (!string.IsNullOrWhiteSpace(type) && type != "All" && Enum.TryParse<PartyType>(type, true, out var wanted))
@@ -236,10 +235,10 @@ public sealed partial class AccountsController : ControllerBase
         if (pendingOnly)
         {
             // A bill qualifies only while some of it is still outstanding.
-            var ownParties = query.Where(p => db.OpenBills.Any(b => b.PartyId == p.Id && b.Amount != b.Settled));
+            var ownParties = query.Where(p => _db.OpenBills.Any(b => b.PartyId == p.Id && b.Amount != b.Settled));
 
             // A party's own ledger can carry an opening balance with no bills against it.
-            var withOpening = (await posting.LedgersWithBalanceAsync(query.Select(p => p.LedgerId))).ToList();
+            var withOpening = (await _posting.LedgersWithBalanceAsync(query.Select(p => p.LedgerId))).ToList();
 
             // withOpening is materialized so Contains can translate to an IN list. Union drops
             // parties that appear in both sets.
@@ -263,13 +262,13 @@ public sealed partial class AccountsController : ControllerBase
                 type = p.Type.ToString(),
                 p.CreditLimit,
                 p.CreditDays,
-                closingBalance = db.OpenBills.Where(b => b.PartyId == p.Id).Sum(b => (decimal?)(b.IsReceivable ? b.Amount - b.Settled : b.Settled - b.Amount))
-                    ?? db.Accounts.Where(a => a.Id == p.LedgerId).Select(a => a.OpeningBalance).FirstOrDefault(),
+                closingBalance = _db.OpenBills.Where(b => b.PartyId == p.Id).Sum(b => (decimal?)(b.IsReceivable ? b.Amount - b.Settled : b.Settled - b.Amount))
+                    ?? _db.Accounts.Where(a => a.Id == p.LedgerId).Select(a => a.OpeningBalance).FirstOrDefault(),
                 // The party's ledger and its balance, Dr-positive: the opening plus the entries of
                 // posted vouchers.
                 p.LedgerId,
-                balance = db.Accounts.Where(a => a.Id == p.LedgerId).Select(a => a.OpeningBalance).FirstOrDefault()
-                    + db.VoucherEntries.Where(e => e.AccountId == p.LedgerId && db.Vouchers.Any(v => v.Id == e.VoucherId && v.Status == DocumentStatus.Posted)).Sum(e => e.Debit - e.Credit),
+                balance = _db.Accounts.Where(a => a.Id == p.LedgerId).Select(a => a.OpeningBalance).FirstOrDefault()
+                    + _db.VoucherEntries.Where(e => e.AccountId == p.LedgerId && _db.Vouchers.Any(v => v.Id == e.VoucherId && v.Status == DocumentStatus.Posted)).Sum(e => e.Debit - e.Credit),
             })
             .ToListAsync();
         // The id filter is applied after pendingOnly, so with pendingOnly set, a party without a
@@ -286,11 +285,11 @@ public sealed partial class AccountsController : ControllerBase
         foreach (var mode in new[] { "Card", "Upi", "Wallet", "Cheque", "BankTransfer" })
         {
             var id = await settings.GetAsync(Company, SettingsService.Keys.PayModeBank(mode), Branch);
-            res[mode] = Guid.TryParse(id, out var g) ? g : (Guid?)null;
+            res[mode] = Guid.TryParse(id, out var g) ? g : null;
         }
         // Cash is resolved from the account marked with the Cash system value rather than from
         // settings. No match gives the default Guid, which is reported as null.
-        var cash = await db.Accounts.AsNoTracking().Where(a => a.System == SystemAccount.Cash).Select(a => a.Id).FirstOrDefaultAsync();
+        var cash = await _db.Accounts.AsNoTracking().Where(a => a.System == SystemAccount.Cash).Select(a => a.Id).FirstOrDefaultAsync();
         res["Cash"] = cash == default ? null : cash;
         return Ok(res);
     }
@@ -301,7 +300,7 @@ public sealed partial class AccountsController : ControllerBase
         [FromQuery] string status = "all")
     {
         // Bank/Cash only.
-        var isBank = await db.Accounts.AsNoTracking()
+        var isBank = await _db.Accounts.AsNoTracking()
             .Where(a => a.Id == accountId)
             .Select(a => (bool?)a.IsBankOrCash)
             .FirstOrDefaultAsync();
@@ -314,14 +313,14 @@ public sealed partial class AccountsController : ControllerBase
         // Entries dated up to "to" are kept, except those cleared before "from". An earlier entry
         // still uncleared, or cleared inside the period, shows up, while one cleared before the
         // period does not.
-        var q = db.VoucherEntries.AsNoTracking()
-            .Join(db.Vouchers, x => x.VoucherId, v => v.Id, (x, Voucher) => new { x.Id, x.AccountId, x.Debit, x.Credit, x.InstrumentNo, x.InstrumentDate, x.ClearedOn, Voucher })
+        var q = _db.VoucherEntries.AsNoTracking()
+            .Join(_db.Vouchers, x => x.VoucherId, v => v.Id, (x, Voucher) => new { x.Id, x.AccountId, x.Debit, x.Credit, x.InstrumentNo, x.InstrumentDate, x.ClearedOn, Voucher })
             .Where(e => e.AccountId == accountId
                      && e.Voucher.Date <= to
                      // Pre-period unclears still show.
                      && (e.ClearedOn == null || e.ClearedOn >= from)
                      // Cancelled vouchers never clear and must not appear.
-                     && (e.Voucher.Status == DocumentStatus.Posted || e.Voucher.Status == DocumentStatus.Posted));
+                     && e.Voucher.Status == DocumentStatus.Posted);
 
         // The status match is case-sensitive. Any other value keeps both cleared and uncleared
         // entries.
@@ -351,11 +350,11 @@ public sealed partial class AccountsController : ControllerBase
         // Entries are loaded with tracking so the ClearedOn assignments below are saved by
         // SaveChangesAsync.
         var ids = items.Select(i => i.EntryId).ToList();
-        var entries = await db.VoucherEntries.Where(e => ids.Contains(e.Id)).ToListAsync();
+        var entries = await _db.VoucherEntries.Where(e => ids.Contains(e.Id)).ToListAsync();
 
         // Each owning voucher's date, number and status.
         var vIds = entries.Select(e => e.VoucherId).Distinct().ToList();
-        var by = await db.Vouchers.AsNoTracking().Where(v => vIds.Contains(v.Id))
+        var by = await _db.Vouchers.AsNoTracking().Where(v => vIds.Contains(v.Id))
             .ToDictionaryAsync(v => v.Id, v => new { v.Date, v.Number, v.Status });
 
         // Checks and assignments run item by item. The first failing item returns before
@@ -377,16 +376,16 @@ public sealed partial class AccountsController : ControllerBase
 
             e.ClearedOn = i.ClearedOn;
         }
-        await db.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         return NoContent();
     }
 
     // Live accounts of the company keyed by id, with whether they are bank/cash, their system role
     // and their group's name.
     private async Task<Dictionary<Guid, AccInfo>> AccountInfoAsync() =>
-        await db.Accounts.AsNoTracking().IgnoreQueryFilters()
+        await _db.Accounts.AsNoTracking().IgnoreQueryFilters()
             .Where(a => a.CompanyId == Company)
-            .Select(a => new { a.Id, Info = new AccInfo(a.Name, a.IsBankOrCash, a.System, db.AccountGroups.IgnoreQueryFilters().Where(g => g.Id == a.GroupId).Select(g => g.Name).FirstOrDefault() ?? "") })
+            .Select(a => new { a.Id, Info = new AccInfo(a.Name, a.IsBankOrCash, a.System, _db.AccountGroups.IgnoreQueryFilters().Where(g => g.Id == a.GroupId).Select(g => g.Name).FirstOrDefault() ?? "") })
             .ToDictionaryAsync(a => a.Id, a => a.Info);
 
     // A cancelled voucher carries its reversal entries; leave them out.

@@ -27,14 +27,14 @@ public sealed partial class AccountsController : ControllerBase
     public async Task<IActionResult> Statement(
         Guid accountId, DateOnly from, DateOnly to, string? status = null /* cleared|uncleared */)
     {
-        var acct = await db.Accounts.AsNoTracking().FirstOrDefaultAsync(a => a.Id == accountId);
+        var acct = await _db.Accounts.AsNoTracking().FirstOrDefaultAsync(a => a.Id == accountId);
         if (acct is null || !acct.IsBankOrCash) return BadRequest(new { error = "Choose a bank ledger." });
         if (to < from) return BadRequest(new { error = "To date is before From date." });
 
         // The query starts at the ledger's first line rather than at From, because the earlier
         // lines are needed for the opening balance and the uncleared totals.
-        var rows = await (from e in db.VoucherEntries.AsNoTracking()
-                          join v in db.Vouchers.AsNoTracking() on e.VoucherId equals v.Id
+        var rows = await (from e in _db.VoucherEntries.AsNoTracking()
+                          join v in _db.Vouchers.AsNoTracking() on e.VoucherId equals v.Id
                           where e.AccountId == accountId && v.Status == DocumentStatus.Posted && v.Date <= to
                           select new
                           {
@@ -45,7 +45,7 @@ public sealed partial class AccountsController : ControllerBase
         // this ledger from repeating in the Contains list.
         var voucherIds = rows.Where(x => x.Date >= from && x.Date <= to)
             .Select(x => x.VoucherId).Distinct().ToList();
-        var contra = await db.VoucherEntries.AsNoTracking()
+        var contra = await _db.VoucherEntries.AsNoTracking()
             .Where(e => voucherIds.Contains(e.VoucherId) && e.AccountId != accountId)
             .Select(e => new { e.VoucherId, e.AccountId }).ToListAsync();
         var names = await AccountInfoAsync();

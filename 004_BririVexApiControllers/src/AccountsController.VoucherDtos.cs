@@ -23,7 +23,7 @@ public sealed partial class AccountsController : ControllerBase
   /// <summary>The role's permission map by screen, and the action HasPermission tests in it.</summary>
   private readonly record struct PermissionCheck(IReadOnlyDictionary<string, RolePermission> perms, PermissionAction action);
 
-  private static bool HasPermission(string module, ref AccountsController.PermissionCheck check)
+  private static bool HasPermission(string module, ref PermissionCheck check)
   {
     // A module with no entry in the map is denied outright, so a missing entry means no access
     // rather than a default allowance.
@@ -32,7 +32,7 @@ public sealed partial class AccountsController : ControllerBase
     {
       // The verdict depends on both the role permission and check.action, so one module can be
       // allowed for one action and denied for another.
-      return BririVex.Api.Security.PermissionAttribute.Allowed(roleperm, check.action);
+      return PermissionAttribute.Allowed(roleperm, check.action);
     }
   }
 }

@@ -255,7 +255,7 @@ public sealed partial class AccountsController(BririVexDbContext db, IRequestCon
         var cats = await _db.Lookups.AsNoTracking().Where(l => catIds.Contains(l.Id)).ToDictionaryAsync(l => l.Id, l => l.Name);
         var userIds = list.Where(v => v.CreatedBy.HasValue).Select(v => v.CreatedBy!.Value).Distinct().ToList();
         var users = await _db.Users.AsNoTracking().Where(u => userIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => u.UserName);
-        var rows = list.Select<Voucher, object>(v => Summary(v, names, cats, users)).ToList();
+        var rows = list.Select(v => Summary(v, names, cats, users)).ToList();
         // The paged and unpaged forms return different shapes: a paged result versus a plain array
         // of summaries.
         return page.HasValue ? Ok(PageSummaries(rows, page, size, sort, desc)) : Ok(rows);
