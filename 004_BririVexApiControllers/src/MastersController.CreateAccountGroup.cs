@@ -1,6 +1,6 @@
 /*
  * Creates ledger account groups for the current company from POSTed data. The handler rejects a
- * blank name or an existing trimmed name, builds the entity, saves it through ccq and returns the
+ * blank name or an existing trimmed name, builds the entity, saves it through db and returns the
  * new Id.
  */
 using Microsoft.AspNetCore.Authorization;
@@ -25,21 +25,21 @@ public sealed partial class MastersController : ControllerBase
         if (string.IsNullOrWhiteSpace(d.Name)) return Bad("Group name is required.");
         // The lookup uses the trimmed name, the same value saved below, so " Cash" and "Cash"
         // count as duplicates.
-        if (await ccq.AccountGroups.AnyAsync(g => g.Name == d.Name.Trim())) return Bad("This group already exists.");
+        if (await db.AccountGroups.AnyAsync(g => g.Name == d.Name.Trim())) return Bad("This group already exists.");
         var nature = d.Nature;
         // A found parent's nature overrides the requested one. For example, Income requested under
         // an Expense parent stores Expense. If no group has that ParentId, the requested nature is
         // kept.
         if (d.ParentId is { } pid)
-            nature = (await ccq.AccountGroups.FirstOrDefaultAsync(g => g.Id == pid))?.Nature ?? nature;
-        var g2 = new AccountGroup
+            nature = (await db.AccountGroups.FirstOrDefaultAsync(g => g.Id == pid))?.Nature ?? nature;
+        var group = new AccountGroup
         {
             CompanyId = Company, Name = d.Name.Trim(), ParentId = d.ParentId, Nature = nature,
             AffectsGrossProfit = d.AffectsGrossProfit, PrintOrder = d.PrintOrder
         };
-        ccq.AccountGroups.Add(g2);
+        db.AccountGroups.Add(group);
         // Id is read only after SaveChangesAsync, so a key the store sets on insert is returned.
-        await ccq.SaveChangesAsync();
-        return Ok(new { Id = g2.Id });
+        await db.SaveChangesAsync();
+        return Ok(new { Id = group.Id });
     }
 }

@@ -17,9 +17,6 @@ namespace BririVex.Api.Controllers;
 /// <summary>Account ledgers and customer/supplier masters.</summary>
 public sealed partial class MastersController
 {
-    /// <summary>The shared DbContext, under the name the ledger, party and account-group actions use.</summary>
-    private BririVexDbContext ccq => db;
-
     // --- Account groups / ledgers ------------------------------------------
 
     [HttpDelete("account-groups/{id:guid}")]
@@ -28,14 +25,14 @@ public sealed partial class MastersController
     {
         // Built-in groups and groups that still hold ledgers or sub-groups are refused, so the
         // hard delete below only removes a group that nothing points at.
-        var g = await ccq.AccountGroups.FirstOrDefaultAsync(x => x.Id == id);
+        var g = await db.AccountGroups.FirstOrDefaultAsync(x => x.Id == id);
         if (g is null) return NotFound();
         if (g.IsSystem) return Bad("Built-in groups cannot be deleted.");
-        var any = await ccq.Accounts.AnyAsync(a => a.GroupId == id) ||
-                  await ccq.AccountGroups.AnyAsync(x => x.ParentId == id);
+        var any = await db.Accounts.AnyAsync(a => a.GroupId == id) ||
+                  await db.AccountGroups.AnyAsync(x => x.ParentId == id);
         if (any) return Bad("This group has ledgers or sub-groups.");
-        ccq.AccountGroups.Remove(g);
-        await ccq.SaveChangesAsync();
+        db.AccountGroups.Remove(g);
+        await db.SaveChangesAsync();
         return NoContent();
     }
 
@@ -45,8 +42,8 @@ public sealed partial class MastersController
     {
         // Group names are loaded once into a dictionary instead of joined. A ledger whose group is
         // missing gets a null `groupName`.
-        var groups = await ccq.AccountGroups.AsNoTracking().ToDictionaryAsync(g => g.Id, g => g.Name);
-        var aq = ccq.Accounts.AsNoTracking();
+        var groups = await db.AccountGroups.AsNoTracking().ToDictionaryAsync(g => g.Id, g => g.Name);
+        var aq = db.Accounts.AsNoTracking();
         if (groupId is { } gid) aq = aq.Where(a => a.GroupId == gid);
         if (bankOnly == true) aq = aq.Where(a => a.IsBankOrCash);
         if (!string.IsNullOrWhiteSpace(q))
@@ -59,7 +56,7 @@ public sealed partial class MastersController
         var list = await aq.OrderBy(a => a.Name).ToListAsync();
         // Every party ledger id is read into a set so each listed ledger can be flagged `isParty`
         // without a query per row.
-        var partySet = (await ccq.Parties.AsNoTracking().Select(p => p.LedgerId).ToListAsync()).ToHashSet();
+        var partySet = (await db.Parties.AsNoTracking().Select(p => p.LedgerId).ToListAsync()).ToHashSet();
         return Ok(list.Select(a => new
         {
             a.Id,
@@ -85,8 +82,8 @@ public sealed partial class MastersController
         // `CompanyId` is set here because `MapAccount` never touches it.
         var a = new Account { CompanyId = Company };
         MapAccount(d, a);
-        ccq.Accounts.Add(a);
-        await ccq.SaveChangesAsync();
+        db.Accounts.Add(a);
+        await db.SaveChangesAsync();
         return Ok(new { a.Id });
     }
 
@@ -94,7 +91,7 @@ public sealed partial class MastersController
     [Security.Permission("master.accounts", Domain.Security.PermissionAction.Edit)]
     public async Task<IActionResult> UpdateAccount(Guid id, AccountDto d)
     {
-        var a = await ccq.Accounts.FirstOrDefaultAsync(x => x.Id == id);
+        var a = await db.Accounts.FirstOrDefaultAsync(x => x.Id == id);
         if (a is null) return NotFound();
         var err = await ValidateAccount(d, id);
         if (err is not null) return Bad(err);
@@ -103,7 +100,7 @@ public sealed partial class MastersController
         if (a.System != SystemAccount.None && a.Name != d.Name.Trim())
             return Bad("Built-in ledgers cannot be renamed.");
         MapAccount(d, a);
-        await ccq.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return NoContent();
     }
 
@@ -111,22 +108,22 @@ public sealed partial class MastersController
     [Security.Permission("master.accounts", Domain.Security.PermissionAction.Delete)]
     public async Task<IActionResult> DeleteAccount(Guid id)
     {
-        var a = await ccq.Accounts.FirstOrDefaultAsync(x => x.Id == id);
+        var a = await db.Accounts.FirstOrDefaultAsync(x => x.Id == id);
         if (a is null) return NotFound();
         if (a.System != SystemAccount.None) return Bad("Built-in ledgers cannot be deleted.");
         // Party ledgers go through `DeleteParty`, which also removes the party and its open bills.
-        if (await ccq.Parties.AnyAsync(p => p.LedgerId == id))
+        if (await db.Parties.AnyAsync(p => p.LedgerId == id))
             return Bad("This is a customer/supplier ledger. Delete it from Ledger Master.");
         // Any voucher entry keeps the row. It is only flagged inactive and the call returns 200
         // with `deactivated` instead of 204.
-        if (await ccq.VoucherEntries.AnyAsync(e => e.AccountId == id))
+        if (await db.VoucherEntries.AnyAsync(e => e.AccountId == id))
         {
             a.IsActive = false; // has transactions — deactivate instead of losing history
-            await ccq.SaveChangesAsync();
+            await db.SaveChangesAsync();
             return Ok(new { deactivated = true });
         }
-        ccq.Accounts.Remove(a);
-        await ccq.SaveChangesAsync();
+        db.Accounts.Remove(a);
+        await db.SaveChangesAsync();
         return NoContent();
     }
 
@@ -135,9 +132,9 @@ public sealed partial class MastersController
         // Checks run in order and the first failure message is returned. On create `id` is null,
         // so the duplicate-name test matches every ledger.
         if (string.IsNullOrWhiteSpace(d.Name)) return "Ledger name is required.";
-        if (!await ccq.AccountGroups.AnyAsync(g => g.Id == d.GroupId)) return "Choose the group.";
+        if (!await db.AccountGroups.AnyAsync(g => g.Id == d.GroupId)) return "Choose the group.";
         if (d.Opening < 0) return "Enter the opening amount as a positive number and choose Dr / Cr.";
-        if (await ccq.Accounts.AnyAsync(a => a.Name == d.Name.Trim() && a.Id != id))
+        if (await db.Accounts.AnyAsync(a => a.Name == d.Name.Trim() && a.Id != id))
             return "A ledger with this name already exists.";
         return null;
     }
@@ -208,7 +205,7 @@ public sealed partial class MastersController
     [HttpGet("parties/{id:guid}")]
     public async Task<IActionResult> Party(Guid id)
     {
-        var p = await ccq.Parties.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id);
+        var p = await db.Parties.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id);
         return p is null ? NotFound() : Ok(Flat(p, null));
     }
 
@@ -226,7 +223,7 @@ public sealed partial class MastersController
         var err = await ValidateParty(d, null);
         if (err is not null) return Bad(err);
         // `FirstAsync` throws if no group has exactly the chosen name.
-        var group = await ccq.AccountGroups.FirstAsync(g => g.Name == (d.Type == PartyType.Supplier ? "Sundry Creditors" : "Sundry Debtors"));
+        var group = await db.AccountGroups.FirstAsync(g => g.Name == (d.Type == PartyType.Supplier ? "Sundry Creditors" : "Sundry Debtors"));
         var p = new Party { CompanyId = Company, Type = d.Type };
         // A code from the request is used as given, otherwise the next free one is generated.
         // Party and ledger get the same code.
@@ -238,19 +235,19 @@ public sealed partial class MastersController
         MapParty(d with { Code = code }, p);
         // This runs after `MapParty` because it reads the party's mapped opening fields.
         ledger.OpeningBalance = p.OpeningIsDebit ? p.OpeningBalance : -p.OpeningBalance;
-        ccq.Accounts.Add(ledger);
-        ccq.Parties.Add(p);
+        db.Accounts.Add(ledger);
+        db.Parties.Add(p);
         // This is called before the single save, so whatever it stages is committed together with
         // the party and its ledger.
         await SyncOpeningBill(p);
-        await ccq.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return Ok(new { p.Id, p.Code });
     }
 
     [HttpPut("parties/{id:guid}")]
     public async Task<IActionResult> UpdateParty(Guid id, PartyDto d)
     {
-        var p = await ccq.Parties.FirstOrDefaultAsync(x => x.Id == id);
+        var p = await db.Parties.FirstOrDefaultAsync(x => x.Id == id);
         if (p is null) return NotFound();
         // Permission comes from the stored type, not from `d.Type`.
         if (!await Allowed(ScreenFor(p.Type), Domain.Security.PermissionAction.Edit)) return Forbid();
@@ -258,7 +255,7 @@ public sealed partial class MastersController
         if (err is not null) return Bad(err);
         // An empty code in the request keeps the party's current code.
         MapParty(d with { Code = N(d.Code) ?? p.Code }, p);
-        var ledger = await ccq.Accounts.FirstOrDefaultAsync(a => a.Id == p.LedgerId);
+        var ledger = await db.Accounts.FirstOrDefaultAsync(a => a.Id == p.LedgerId);
         // When the ledger row is missing, only the party is updated.
         if (ledger is not null)
         {
@@ -268,34 +265,34 @@ public sealed partial class MastersController
             ledger.OpeningBalance = p.OpeningIsDebit ? p.OpeningBalance : -p.OpeningBalance;
         }
         await SyncOpeningBill(p);
-        await ccq.SaveChangesAsync();
+        await db.SaveChangesAsync();
         return NoContent();
     }
 
     [HttpDelete("parties/{id:guid}")]
     public async Task<IActionResult> DeleteParty(Guid id)
     {
-        var p = await ccq.Parties.FirstOrDefaultAsync(x => x.Id == id);
+        var p = await db.Parties.FirstOrDefaultAsync(x => x.Id == id);
         if (p is null) return NotFound();
         if (!await Allowed(ScreenFor(p.Type), Domain.Security.PermissionAction.Delete)) return Forbid();
         // A party used by sales, purchases or vouchers is only flagged inactive. Its ledger's
         // `IsActive` is left unchanged.
-        var used = await ccq.SalesDocuments.AnyAsync(s => s.CustomerId == id)
-                   || await ccq.PurchaseDocuments.AnyAsync(x => x.SupplierId == id)
-                   || await ccq.VoucherEntries.AnyAsync(e => e.AccountId == p.LedgerId);
+        var used = await db.SalesDocuments.AnyAsync(s => s.CustomerId == id)
+                   || await db.PurchaseDocuments.AnyAsync(x => x.SupplierId == id)
+                   || await db.VoucherEntries.AnyAsync(e => e.AccountId == p.LedgerId);
         if (used)
         {
             p.IsActive = false;
-            await ccq.SaveChangesAsync();
+            await db.SaveChangesAsync();
             return Ok(new { deactivated = true });
         }
         // An unused party is removed with its ledger and open bills in one save.
-        var ledger = await ccq.Accounts.FirstOrDefaultAsync(a => a.Id == p.LedgerId);
-        if (ledger is not null) ccq.Accounts.Remove(ledger);
-        foreach (var ob in await ccq.OpenBills.Where(b => b.PartyId == id).ToListAsync())
-            ccq.OpenBills.Remove(ob);
-        ccq.Parties.Remove(p);
-        await ccq.SaveChangesAsync();
+        var ledger = await db.Accounts.FirstOrDefaultAsync(a => a.Id == p.LedgerId);
+        if (ledger is not null) db.Accounts.Remove(ledger);
+        foreach (var ob in await db.OpenBills.Where(b => b.PartyId == id).ToListAsync())
+            db.OpenBills.Remove(ob);
+        db.Parties.Remove(p);
+        await db.SaveChangesAsync();
         return NoContent();
     }
 
@@ -312,7 +309,7 @@ public sealed partial class MastersController
         var prefix = type == PartyType.Supplier ? "S" : "C";
         // Codes are matched by prefix only, so a code starting with "C" or "S" counts whatever the
         // party's type. Deleted parties keep their codes, so they count too.
-        var used = await ccq.Parties.IgnoreQueryFilters().Where(p => p.CompanyId == Company && p.Code.StartsWith(prefix)).Select(p => p.Code).ToListAsync();
+        var used = await db.Parties.IgnoreQueryFilters().Where(p => p.CompanyId == Company && p.Code.StartsWith(prefix)).Select(p => p.Code).ToListAsync();
         // "C0012" parses to 12. A code like "CX1", or one longer than seven characters, counts as
         // 0. With no matches the maximum is 0, so the first code is "C0001".
         var max = used.Select(c =>
@@ -340,12 +337,12 @@ public sealed partial class MastersController
         if (d.OpeningBalance < 0) return "Enter the opening balance as a positive number and choose Dr / Cr.";
         var code = N(d.Code);
         // Codes must be unique across all parties, customers and suppliers alike, deleted ones included.
-        if (code is not null && await ccq.Parties.IgnoreQueryFilters().AnyAsync(p => p.CompanyId == Company && p.Code == code && p.Id != id))
+        if (code is not null && await db.Parties.IgnoreQueryFilters().AnyAsync(p => p.CompanyId == Company && p.Code == code && p.Id != id))
             return $"Code {code} is already used.";
         // For a supplier, parties typed `Customer` are skipped, and for any other type, parties
         // typed `Supplier` are skipped. The same mobile can therefore sit on one customer and one
         // supplier.
-        if (mobile is not null && await ccq.Parties.AnyAsync(p => p.Mobile == mobile && p.Id != id
+        if (mobile is not null && await db.Parties.AnyAsync(p => p.Mobile == mobile && p.Id != id
                                                                   && (d.Type == PartyType.Supplier ? p.Type != PartyType.Customer : p.Type != PartyType.Supplier)))
             return "Another party already has this mobile number.";
         return null;

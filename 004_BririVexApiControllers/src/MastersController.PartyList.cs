@@ -57,7 +57,7 @@ public sealed partial class MastersController : ControllerBase
                 p.Email,
                 City = p.Address.City,
                 p.Gstin,
-                area = p.AreaId is null || !areas.TryGetValue(p.AreaId.Value, out var anm) ? (string?)null : anm,
+                area = p.AreaId is null || !areas.TryGetValue(p.AreaId.Value, out var anm) ? null : anm,
             }));
         }
 
@@ -68,10 +68,9 @@ public sealed partial class MastersController : ControllerBase
         var rows = await db.OpenBills.AsNoTracking().Where(b => b.IsReceivable == receivable).Select(b => new { b.PartyId, b.Amount, b.Settled }).ToListAsync();
         // A party with bills of 100 settled 40 and 50 settled 50 gets a balance of 60.
         var due = rows.GroupBy(b => b.PartyId).ToDictionary(g => g.Key, g => g.Sum(b => b.Amount - b.Settled));
-        var ctx = query;
         // Statuses are read before the status filter, so every count covers the whole search
         // result.
-        var stats = await ctx.Select(p => new { p.Id, p.IsActive }).ToListAsync();
+        var stats = await query.Select(p => new { p.Id, p.IsActive }).ToListAsync();
         // Only positive balances count as due; zero or credit balances are left out.
         var dueIds = stats.Where(p => due.GetValueOrDefault(p.Id) > 0).Select(p => p.Id).ToList();
 
@@ -101,13 +100,13 @@ public sealed partial class MastersController : ControllerBase
             "isactive" => desc ? query.OrderByDescending(p => p.IsActive) : query.OrderBy(p => p.IsActive),
             _ => desc ? query.OrderByDescending(p => p.Name) : query.OrderBy(p => p.Name),
         };
-        var p0 = Paging.Page(page); var s0 = Paging.Size(size);
+        var pageNo = Paging.Page(page); var pageSize = Paging.Size(size);
         // Id breaks ties so that rows with equal sort keys keep a stable order from page to page.
-        var items = await Paging.PageOf(ordered.ThenBy(p => p!.Id), p0, s0).ToListAsync();
+        var items = await Paging.PageOf(ordered.ThenBy(p => p.Id), pageNo, pageSize).ToListAsync();
         // An unknown or missing stat falls back to the "all" count, matching the unfiltered
         // default above.
         var totalF = counts.TryGetValue(stat ?? "", out var c) ? c : counts["all"];
-        return Ok(new PageResult<object>(items!.Select(p => (object)new
+        return Ok(new PageResult<object>(items.Select(p => (object)new
         {
             p.Id,
             p.Name,
@@ -120,7 +119,7 @@ public sealed partial class MastersController : ControllerBase
             p.Email,
             City = p.Address.City,
             p.Gstin,
-            area = p.AreaId is null || !areas.TryGetValue(p.AreaId.Value, out var anm) ? (string?)null : anm,
-        }).ToList(), totalF, p0, s0, counts, dueTotals));
+            area = p.AreaId is null || !areas.TryGetValue(p.AreaId.Value, out var anm) ? null : anm,
+        }).ToList(), totalF, pageNo, pageSize, counts, dueTotals));
     }
 }
