@@ -37,7 +37,7 @@ public sealed partial class PurchaseController : ControllerBase
         // Part payment selector = Cash/Bank accounts.
         var banks = await db.Accounts.AsNoTracking()
             .Where(a => a.IsBankOrCash && a.IsActive).OrderBy(a => a.Name)
-            .Select(a => new { a.Id, a.Name, isCash = (int)a.System == 1 })
+            .Select(a => new { a.Id, a.Name, isCash = a.System == SystemAccount.Cash })
             .ToListAsync();
 
         // Purchase tax rates from config, never hardcoded; dropdown = distinct configured rates.
@@ -53,7 +53,7 @@ public sealed partial class PurchaseController : ControllerBase
 
         // userName is null when no user is signed in or no row matches.
         var userName = await db.Users.AsNoTracking()
-            .Where(u => (Guid?)u.Id == ctx.UserId)
+            .Where(u => u.Id == ctx.UserId)
             .Select(u => u.FullName)
             .FirstOrDefaultAsync();
 

@@ -99,7 +99,7 @@ namespace BririVex.Api.Controllers
             // Open-bill balance per document (Amount − Settled), summed client-side.
             var balLines = await db.OpenBills.AsNoTracking()
                 .Where(b => b.DocumentId != null && ids.Contains(b.DocumentId!.Value))
-                .Select(b => new { DocId = (Guid?)b.DocumentId, b.Amount, b.Settled })
+                .Select(b => new { DocId = b.DocumentId, b.Amount, b.Settled })
                 .ToListAsync();
             // Balances are summed per document over its open bills: bills of 1000 with 400 settled
             // and 500 with none settled give 1100. Documents with no open bill show 0 below. The

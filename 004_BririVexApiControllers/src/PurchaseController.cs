@@ -475,14 +475,14 @@ public sealed partial class PurchaseController(BririVexDbContext db, IRequestCon
             .ToListAsync();
 
         var rows = new List<object>();
-        foreach (var pq in lines.GroupBy(l => l.date))
-          foreach (var it in pq.GroupBy(i => (i.itemId, i.batchId)))
+        foreach (var dayLines in lines.GroupBy(l => l.date))
+          foreach (var itemLines in dayLines.GroupBy(i => (i.itemId, i.batchId)))
           {
             // At most one row per (line, packing). The packing set is the packing of the lines
             // of the same batch plus the item's pack barcodes.
-            var sizes = it.Select(l => l.itemPacking).Concat(it.SelectMany(l => l.itemExtras))
+            var sizes = itemLines.Select(l => l.itemPacking).Concat(itemLines.SelectMany(l => l.itemExtras))
                     .Where(v => v > 0).ToHashSet();
-            foreach (var l in it)
+            foreach (var l in itemLines)
             {
                 var received = l.quantity;
                 if (received <= 0) continue;
