@@ -38,7 +38,7 @@ public sealed partial class SalesAdminController : ControllerBase
             var tail = "/" + seq.ToString().PadLeft(5, '0');
             // Several bills can end with the same sequence, so the newest by Date wins. Typing
             // '42' or '00042' both search for '/00042'.
-            var cands = await db.SalesDocuments.AsNoTracking()
+            var matchId = await db.SalesDocuments.AsNoTracking()
                 .Where(x => x.BranchId == Branch
                     && x.Kind == SalesKind.Sales
                     && !x.IsDeleted
@@ -46,9 +46,9 @@ public sealed partial class SalesAdminController : ControllerBase
                 .OrderByDescending(x => x.Date).Select(x => x.Id).FirstOrDefaultAsync();
             // The query above fetched only the Id, so the bill is reloaded here with its lines and
             // tenders.
-            if (cands != Guid.Empty)
+            if (matchId != Guid.Empty)
                 d = await db.SalesDocuments.AsNoTracking().Include(x => x.Lines).Include(x => x.Tenders)
-                    .FirstAsync(x => x.Id == cands);
+                    .FirstAsync(x => x.Id == matchId);
         }
         if (d == null) return NotFound(new { error = $"Bill '{number}' not found." });
         // Cancelled bills are still found, then refused with 422 rather than 404.

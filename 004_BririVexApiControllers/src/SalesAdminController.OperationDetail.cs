@@ -29,7 +29,7 @@ public sealed partial class SalesAdminController : ControllerBase
 
         // Unpaid part of the open bills booked against this document
         var openBills = await db.OpenBills.AsNoTracking()
-            .Where(b => b.DocumentId == (Guid?)d.Id)
+            .Where(b => b.DocumentId == d.Id)
             .ToListAsync();
         // Each bill adds Amount minus Settled, and with no bills the sum is zero.
         var outstanding = openBills.Sum(b => b.Amount - b.Settled);
@@ -41,7 +41,7 @@ public sealed partial class SalesAdminController : ControllerBase
 
         var returns = d.Kind == SalesKind.Sales
             ? await db.SalesDocuments.AsNoTracking()
-                .Where(x => x.ReferenceDocumentId == (Guid?)d.Id && x.Kind == SalesKind.SalesReturn && x.Status == DocumentStatus.Posted)
+                .Where(x => x.ReferenceDocumentId == d.Id && x.Kind == SalesKind.SalesReturn && x.Status == DocumentStatus.Posted)
                 .Select(x => new { x.Id, x.Number, x.Date, x.NetAmount })
                 .ToListAsync()
             : null;

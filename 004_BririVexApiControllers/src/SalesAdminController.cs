@@ -165,8 +165,7 @@ public sealed partial class SalesAdminController : ControllerBase
     private async Task<object> DetailAsync(SalesDocument d)
     {
         var counter = await db.Nodes.AsNoTracking().Where(x => x.Id == d.NodeId).Select(x => x.Name).FirstOrDefaultAsync() ?? "";
-        var counterType = await db.Nodes.AsNoTracking().Where(x => x.Id == d.NodeId).Select(x => x.Kind.ToString()).FirstOrDefaultAsync();
-        var typeName = counterType ?? "";
+        var counterType = await db.Nodes.AsNoTracking().Where(x => x.Id == d.NodeId).Select(x => x.Kind.ToString()).FirstOrDefaultAsync() ?? "";
         var cashier = await db.Users.AsNoTracking().Where(x => x.Id == d.CashierId).Select(x => x.FullName).FirstOrDefaultAsync() ?? "";
         var owner = await db.Users.AsNoTracking().Where(x => x.Id == d.CreatedBy).Select(x => x.FullName).FirstOrDefaultAsync() ?? cashier;
         var measMap = await db.Units.AsNoTracking().Where(x => x.CompanyId == d.CompanyId)
@@ -183,7 +182,7 @@ public sealed partial class SalesAdminController : ControllerBase
             totalAmount = d.NetAmount, convertedAmount = exchange ? await svc.CreditNoteUsedAsync(d.Id) : 0m,
             discountPercent = d.GrossAmount == 0 ? 0 : Math.Round((d.ItemDiscount + d.BillDiscount) * 100 / d.GrossAmount, 2),
             profitAmount = d.Profit, syncId = d.Version, reference = d.ReferenceNumber, remark = d.Remarks,
-            cashier, counter, counterTypeName = typeName, owner, company,
+            cashier, counter, counterTypeName = counterType, owner, company,
             status = d.Status == DocumentStatus.Posted ? "Active" : d.Status == DocumentStatus.Cancelled ? "Cancelled" : "Converted",
             cancelReason = d.Status == DocumentStatus.Cancelled ? d.CancelReason : null,
             tenders = d.Tenders.Select(t => new { payMode = t.Type.ToString(), amount = t.Amount }),
