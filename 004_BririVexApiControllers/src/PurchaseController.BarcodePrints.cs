@@ -20,9 +20,9 @@ namespace BririVex.Api.Controllers;
 
 public sealed partial class PurchaseController : ControllerBase
 {
-    // ---- أكواد طباعة باركود الموردين ----
+    // ---- supplier barcode print codes ----
 
-    /// <summary>سجل أكواد طباعة باركود الصنف لموردين، مجمّع على مستوى السطر.</summary>
+    /// <summary>The item barcode print log of supplier bills, one row per bill line.</summary>
     [HttpGet("barcode-prints")]
     public async Task<IActionResult> ListBarcodePrints([FromQuery] Guid? documentId, [FromQuery] DateOnly? from,
         [FromQuery] DateOnly? to, [FromQuery] Guid? supplierId)
@@ -45,7 +45,7 @@ public sealed partial class PurchaseController : ControllerBase
             if (supplierId.HasValue) q = q.Where(d => d.SupplierId == supplierId.Value);
         }
 
-        // سطر الفاتورة مسطّح (purchase_lines)
+        // the bill's lines, flat (purchase_lines)
         var rows = await q
             .Join(db.PurchaseLines.AsNoTracking(), d => d.Id, l => l.DocumentId, (d, l) => new { d, l })
             .OrderByDescending(x => x.d.Date).ThenBy(x => x.d.Number).ThenBy(x => x.l.LineNo)
@@ -85,7 +85,7 @@ public sealed partial class PurchaseController : ControllerBase
                 productionDate = r.line.MfgDate, expiryDate = r.line.ExpiryDate,
                 priceSale = it?.SalePrice ?? 0m, priceCost = r.line.LandingCost,
                 altConv = r.line.PerPack, vat = r.line.GstPercent,
-                // تسعير الجملة من شرائح الصنف (الكمية/السعر)
+                // wholesale pricing from the item's quantity breaks (quantity/price)
                 prices = it == null ? new List<object>() : it.PriceTiers.Where(t => t.Level == null).OrderBy(t => t.MinQty)
                     .Select(t => (object)new { quantity = t.MinQty, price = t.Price }).ToList(),
                 // The item's named rate levels ("Rate 1".."Rate 3").
