@@ -16,7 +16,7 @@ namespace BririVex.Infrastructure.Services;
 
 /// <summary>
 /// Stock & scanning. On-hand is always derived = SUM(InQty) − SUM(OutQty)
-/// over STOCK_MOVEMENT (append-only, ARCHITECTURE §3) — never stored.
+/// over STOCK_MOVEMENT (append-only) — never stored.
 /// </summary>
 public sealed class StockService
 {
@@ -208,11 +208,11 @@ public sealed class StockService
     private static ScanCandidate Candidate(
         Item i, Batch? b, TaxRate? tax, string unit, decimal stock, PricingMode mode)
     {
-        // Pricing-mode aware base price (Test_BB): RETAIL reads SalePrice,
+        // Pricing-mode aware base price: RETAIL reads SalePrice,
         // WHOLESALE reads WholesalePrice. A batch may carry its own retail /
         // wholesale override; otherwise the item's. On a WHOLESALE scan with
-        // WholesalePrice unset the engine falls back to SalePrice (Test_BB
-        // case 3); the retail base is never overridden by the wholesale one.
+        // WholesalePrice unset the engine falls back to SalePrice;
+        // the retail base is never overridden by the wholesale one.
         var basePrice = mode == PricingMode.Wholesale
             ? (b is { WholesalePrice: > 0 } ? b.WholesalePrice
                : i.WholesalePrice > 0 ? i.WholesalePrice : i.SalePrice)
@@ -229,23 +229,22 @@ public sealed class StockService
     }
 
     /// <summary>
-    /// Resolve an item's sale price for a given pricing mode + quantity —
-    /// Test_CC / Task 32 decision:
+    /// Resolve an item's sale price for a given pricing mode + quantity:
     ///
     ///   "QtyTier, else BatchRetail (mode-chosen), else item price"
     ///
-    ///   1. <b>Qty tier</b> (DATA_MODEL §2.2 PRICE_TIER) — the best tier whose
+    ///   1. <b>Qty tier</b> — the best tier whose
     ///      min qty ≤ <paramref name="qty"/>, unscoped by batch (a tier list
     ///      prices the whole code). Null when no tier applies.
     ///   2. <b>Batch retail for the mode</b> — passed in as
     ///      <paramref name="basePrice"/> by the caller, which resolves RETAIL
     ///      → <c>Batch.SalePrice</c> (falling back to item) vs WHOLESALE →
     ///      <c>Batch.WholesalePrice</c> (falling back to item, which falls
-    ///      back to SalePrice — Test_BB case 3).
+    ///      back to SalePrice).
     ///   3. <b>Item flat price</b> — <paramref name="basePrice"/> already
     ///      falls back here when the batch override is absent/zero.
     ///
-    /// Rationale lives in ARCHITECTURE §17: the qty tier is a demand-side
+    /// Rationale: the qty tier is a demand-side
     /// volume discount and wins; the batch retail is the already-negotiated
     /// stock-side price.
     ///
