@@ -78,12 +78,12 @@ public sealed class CashSessionService
 
         var sales = docs.Where(d => d.Status == DocumentStatus.Posted).ToList();
         var invoices = sales.Where(d => d.Kind == SalesKind.Sales).ToList();
-        var tabs = sales.Where(d => d.Kind == SalesKind.SalesReturn).ToList();
+        var returns = sales.Where(d => d.Kind == SalesKind.SalesReturn).ToList();
 
         // Invoice cash is net of change returned. For example, a cash tender of 500 with 120
         // change counts as 380.
         var cashSales = invoices.Sum(d => d.Tenders.Where(t => t.Type == TenderType.Cash).Sum(t => t.Amount) - d.ChangeReturned);
-        var tabCash = tabs.Sum(d => d.Tenders.Where(t => t.Type == TenderType.Cash).Sum(t => t.Amount));
+        var cashRefunds = returns.Sum(d => d.Tenders.Where(t => t.Type == TenderType.Cash).Sum(t => t.Amount));
 
         // The Count in each TenderTotal is the number of tender lines of that type, not the number
         // of invoices. Groups are ordered by the tender type's name.
@@ -105,11 +105,11 @@ public sealed class CashSessionService
         var voids = docs.Where(d => d.Status == DocumentStatus.Cancelled && d.Kind == SalesKind.Sales && !d.Number.StartsWith("HOLD-")).ToList();
         // For example, a float of 1000, cash sales of 380 and cash refunds of 50 give an expected
         // 1330.
-        var expected = s.OpeningFloat + cashSales - tabCash;
+        var expected = s.OpeningFloat + cashSales - cashRefunds;
 
         return new SessionSummary(s.Id, s.OpeningFloat,
             invoices.Count, invoices.Sum(d => d.NetAmount),
-            cashSales, tabCash, tabs.Count, tabs.Sum(d => d.NetAmount),
+            cashSales, cashRefunds, returns.Count, returns.Sum(d => d.NetAmount),
             invoices.Sum(d => d.BalanceDue),
             voids.Count, voids.Sum(d => d.NetAmount),
             expected, totals, s.OpenedAtUtc, to);

@@ -97,9 +97,9 @@ public sealed class LegacyImportService
             // column all leave it null.
             try
             {
-                var name2 = await Query(c, "select top 1 * from Company_Master where Company_ID = " + suffix);
-                if (name2.Rows.Count > 0)
-                    cname = name2.Columns.Contains("Company_Name") ? name2.Rows[0]["Company_Name"]?.ToString() : null;
+                var companyRows = await Query(c, "select top 1 * from Company_Master where Company_ID = " + suffix);
+                if (companyRows.Rows.Count > 0)
+                    cname = companyRows.Columns.Contains("Company_Name") ? companyRows.Rows[0]["Company_Name"]?.ToString() : null;
             }
             catch (SqlException) { }
             found.Add(new LegacyCompany(suffix, items, cust, sup, cname));
@@ -161,15 +161,15 @@ public sealed class LegacyImportService
         {
             if (string.IsNullOrWhiteSpace(name)) return null;
             name = name.Trim();
-            var ctx = cats.FirstOrDefault(k => string.Equals(k.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (ctx == null)
+            var category = cats.FirstOrDefault(k => string.Equals(k.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (category == null)
             {
-                ctx = new Category { CompanyId = companyId, Name = name };
-                db.Categories.Add(ctx);
-                cats.Add(ctx);
+                category = new Category { CompanyId = companyId, Name = name };
+                db.Categories.Add(category);
+                cats.Add(category);
                 res.CategoriesCreated++;
             }
-            return ctx.Id;
+            return category.Id;
         }
 
         // Lookups are kept apart by group, and a new one gets the next three-digit code in its
@@ -364,10 +364,8 @@ public sealed class LegacyImportService
             // and nothing from the party phase has been added by then.
             var arGrp = await db.AccountGroups.FirstAsync(g => g.Name == "Sundry Debtors", ct);
             var apGrp = await db.AccountGroups.FirstAsync(g => g.Name == "Sundry Creditors", ct);
-            // Codes compare case-insensitively; taken is the same set, so codes added during the
-            // run block later reuse.
+            // Codes compare case-insensitively, and codes added during the run block later reuse.
             var codes = (await db.Parties.Select(p => p.Code).ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var taken = codes;
             // Stores name plus mobile as the duplicate key, with a null mobile becoming an empty
             // string so it matches the key built for a party with no usable number.
             var phones = (await db.Parties.Select(p => p.Name + "|" + (p.Mobile ?? "")).ToListAsync(ct))
@@ -404,10 +402,10 @@ public sealed class LegacyImportService
                 var rawCode = S(r, "Code");
                 // The legacy code is kept when it is present and free; otherwise a prefixed code
                 // with a four-digit sequence is generated.
-                string code = (rawCode is { Length: > 0 } && !taken.Contains(rawCode)) ? rawCode
+                string code = (rawCode is { Length: > 0 } && !codes.Contains(rawCode)) ? rawCode
                     : (supplier ? "S" + si++.ToString("0000") : "C" + ci++.ToString("0000"));
-                while (taken.Contains(code)) code = (supplier ? "S" : "C") + (supplier ? si++ : ci++).ToString("0000");
-                taken.Add(code);
+                while (codes.Contains(code)) code = (supplier ? "S" : "C") + (supplier ? si++ : ci++).ToString("0000");
+                codes.Add(code);
                 if (mob != null) mobiles.Add(mob);
 
                 // With no balance at all, customers default to the debit side and suppliers to the

@@ -90,8 +90,8 @@ public sealed class PurchasePostingService
         if (inclusive && gstPercent + cessPercent > 0)
         {
             // Absorb the rounding difference in the GST so the line adds up to the inclusive amount.
-            var totalTax = lineNet - (taxable + gst + cess);
-            gst += totalTax;
+            var roundingDiff = lineNet - (taxable + gst + cess);
+            gst += roundingDiff;
         }
         (cgst, sgst, igst) = GstCalculator.Split(gst, interState);
         var net = taxable + gst + cess;
@@ -99,8 +99,8 @@ public sealed class PurchasePostingService
         // Landing cost here is taxable value per unit, with free units included so that they
         // dilute the cost. Example: taxable 200 over 20 bought and 0 free gives 10. When the lines
         // are posted, ApplyLandingCost replaces this value with one that includes freight.
-        decimal landingPerRate = (qty + freeQty) > 0 ? Math.Round(taxable / (qty + freeQty), 4, MidpointRounding.AwayFromZero) : 0;
-        return new PurchaseLineCalc(qty, rate, gross, disc, taxable, cgst, sgst, igst, cess, net, landingPerRate);
+        decimal landingPerUnit = (qty + freeQty) > 0 ? Math.Round(taxable / (qty + freeQty), 4, MidpointRounding.AwayFromZero) : 0;
+        return new PurchaseLineCalc(qty, rate, gross, disc, taxable, cgst, sgst, igst, cess, net, landingPerUnit);
     }
 
     public static (decimal Gross, decimal Cgst, decimal Sgst, decimal Igst) FreightTax(
@@ -313,12 +313,12 @@ public sealed class PurchasePostingService
         var taxRates = await _db.TaxRates.ToListAsync(ct);
         // The lookup is keyed by tax rate id. The lines use it to read the cess of the item's own
         // tax rate.
-        var taxByPct = taxRates.ToDictionary(t => t.Id);
+        var taxById = taxRates.ToDictionary(t => t.Id);
 
         // Return against a specific bill: cap the quantity at what was bought, less
         // anything already returned against that bill.
         PurchaseDocument? reference = null;
-        var returnedAlready = new Dictionary<Guid, decimal>();
+        var returnable = new Dictionary<Guid, decimal>();
         // A reference is optional. A bill may point to an order and a return may point to a bill.
         // Any other pairing, or an order with a reference at all, is rejected below.
         if (req.ReferenceDocumentId is { } refId)
@@ -348,7 +348,7 @@ public sealed class PurchasePostingService
                 // bought and 2 free with 5 already returned leave 7. An item that is not on the
                 // bill gets 0, so any return of it fails.
                 foreach (var grp in reference.Lines.GroupBy(l => l.ItemId))
-                    returnedAlready[grp.Key] = grp.Sum(l => l.Qty + l.FreeQty) -
+                    returnable[grp.Key] = grp.Sum(l => l.Qty + l.FreeQty) -
                         earlierReturns.SelectMany(d => d.Lines).Where(l => l.ItemId == grp.Key).Sum(l => l.Qty + l.FreeQty);
             }
         }
@@ -408,7 +408,7 @@ public sealed class PurchasePostingService
                 throw new PostingException($"{item.Name}: GST {gstPct:0.##}% is not a valid rate.");
             // Cess comes from the item's own tax rate, not from the row, and only on a tax
             // invoice.
-            var cess = req.IsTaxInvoice && taxByPct.TryGetValue(item.TaxRateId, out var taxRate)
+            var cess = req.IsTaxInvoice && taxById.TryGetValue(item.TaxRateId, out var taxRate)
                 ? taxRate.CessPercent : 0m;
             var calc = CalcLine(l, gstPct, cess, req.RatesIncludeTax, inter);
 
@@ -428,13 +428,13 @@ public sealed class PurchasePostingService
             // reference is limited later by stock on hand.
             if (req.Kind == PurchaseKind.Return && reference is not null)
             {
-                var max = returnedAlready.GetValueOrDefault(item.Id);
+                var max = returnable.GetValueOrDefault(item.Id);
                 // Free units count toward the cap because the reference total includes them.
                 if (calc.Qty + l.FreeQty > max)
                     throw new PostingException($"{item.Name}: only {max:0.###} can be returned against {reference.Number}.");
                 // Lowers the remaining allowance, so that several rows of the same item share one
                 // cap.
-                returnedAlready[item.Id] = max - calc.Qty - l.FreeQty;
+                returnable[item.Id] = max - calc.Qty - l.FreeQty;
             }
 
             // Line numbers follow the order of the filtered rows, starting at 1.

@@ -75,12 +75,12 @@ public sealed class SalesAdminService
 
         // FirstAsync throws if the company row is missing, so the lock check never runs against a
         // null company.
-        var acc = await _db.Companies.FirstAsync(c => c.Id == companyId, ct);
+        var company = await _db.Companies.FirstAsync(c => c.Id == companyId, ct);
         // The lock is compared with today, not the document date, because every reversal below is
         // dated today. For example, with books locked up to 31-03 a March bill can still be
         // cancelled on 01-04.
         var today = DateOnly.FromDateTime(DateTime.Now);
-        if (acc.BooksLockedUpTo is { } lk && today <= lk)
+        if (company.BooksLockedUpTo is { } lk && today <= lk)
             throw new PostingException($"Books are locked up to {lk:dd-MM-yyyy}.");
 
         // An estimate/order produced a voucher only once it had been converted to an invoice. While it's
@@ -272,12 +272,12 @@ public sealed class SalesAdminService
         if (lines.Count == 0) throw new PostingException("Enter the quantity returned for at least one item.");
         if (lines.Any(l => l.Qty < 0)) throw new PostingException("Return quantity must be greater than zero.");
 
-        var acc = await _db.Companies.FirstAsync(c => c.Id == companyId, ct);
+        var company = await _db.Companies.FirstAsync(c => c.Id == companyId, ct);
         var br = await _db.Branches.FirstAsync(b => b.Id == branchId, ct);
         // With no date in the request the return is dated with the local date today. The books
         // lock is checked against that return date.
         var date = req.Date ?? DateOnly.FromDateTime(DateTime.Now);
-        if (acc.BooksLockedUpTo is { } lk && date <= lk)
+        if (company.BooksLockedUpTo is { } lk && date <= lk)
             throw new PostingException($"Books are locked up to {lk:dd-MM-yyyy}.");
         // A missing or unrecognised "sales.rounding" setting falls back to NearestRupee, so rounding
         // below always has a mode.
@@ -400,9 +400,9 @@ public sealed class SalesAdminService
 
             // Place of supply falls back from the branch's state to the company's. The customer's
             // state, when known, decides whether the return is inter-state.
-            var pos = br.Address.StateCode ?? acc.Address.StateCode ?? "";
-            var toState = customer?.Address.StateCode ?? pos;
-            var isInter = GstCalculator.IsInterState(pos, toState);
+            var supplierState = br.Address.StateCode ?? company.Address.StateCode ?? "";
+            var toState = customer?.Address.StateCode ?? supplierState;
+            var isInter = GstCalculator.IsInterState(supplierState, toState);
 
             var itemIds = lines.Select(l => l.ItemId).Distinct().ToList();
             // Items, batches, tax rates and unit codes are each loaded in one query keyed by id,
@@ -531,7 +531,7 @@ public sealed class SalesAdminService
         // Number and day serial are taken inside the transaction, just before the document is
         // added. The count excludes the new return, so the first return of the day gets serial 1.
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
-        doc.Number = await _numbers.NextAsync(companyId, branchId, DocumentType.SalesReturn, date, acc.FinancialYearStartMonth, ct);
+        doc.Number = await _numbers.NextAsync(companyId, branchId, DocumentType.SalesReturn, date, company.FinancialYearStartMonth, ct);
         doc.DaySerial = await _db.SalesDocuments.CountAsync(d => d.BranchId == branchId && d.Date == date && d.Kind == SalesKind.SalesReturn, ct) + 1;
         _db.SalesDocuments.Add(doc);
         // Posting receives the already built document and the resolved customer. The adjustment

@@ -170,17 +170,17 @@ public sealed class SettingsAdminService
     {
         // Rows for every branch of the key come back, and the one matching the requested branch is
         // picked in memory.
-        var row = await _db.Settings.AsNoTracking()
+        var rows = await _db.Settings.AsNoTracking()
             .Where(s => s.CompanyId == companyId && s.Key == key && s.NodeId == null)
             .ToListAsync();
 
         string? v = branchId is null
             ? null
-            : row.FirstOrDefault(r => r.BranchId == branchId)?.Value;
+            : rows.FirstOrDefault(r => r.BranchId == branchId)?.Value;
 
         // The catalog default is the last fallback, so null is returned only when DefaultOf itself
         // gives null.
-        v ??= row.FirstOrDefault(r => r.BranchId == null)?.Value
+        v ??= rows.FirstOrDefault(r => r.BranchId == null)?.Value
               ?? SettingsCatalog.DefaultOf(key);
 
         return v;

@@ -177,7 +177,7 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
         {
             // On an edit, the old version's holdings must be recorded before FIFO runs. Otherwise
             // the bills it already covers look settled and are skipped.
-            if (replaces is { } r0) await ReleasePreviewAsync(r0, ct);
+            if (replaces is { } oldId) await ReleasePreviewAsync(oldId, ct);
             // A receipt settles the party's receivable bills and a payment its payable ones,
             // oldest first, up to the rounded amount.
             allocations = await FifoAsync(party.Id, r.IsReceipt, amt, ct);
@@ -249,7 +249,7 @@ public sealed class VoucherPostingService(BririVexDbContext db, DocumentNumberSe
         {
             // The release is recorded only when FIFO is about to run, because explicit picks come
             // from the dialog as they are.
-            if (replaces is { } r0) await ReleasePreviewAsync(r0, ct);
+            if (replaces is { } oldId) await ReleasePreviewAsync(oldId, ct);
             // FIFO is capped at the total rather than the cash amount, because the discount also
             // settles bills.
             allocations = await FifoAsync(party.Id, isReceipt, total, ct);
