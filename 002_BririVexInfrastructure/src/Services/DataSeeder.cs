@@ -69,7 +69,7 @@ public sealed class DataSeeder
         // that check whatever password is given.
         if (await IsInitialisedAsync(ct))
             throw new InvalidOperationException("Already initialised.");
-        if (r.AdminPassword.Length < 8)
+        if (r.AdminPassword.Length < SecurityAdminService.MinPasswordLength)
             throw new ArgumentException("Admin password must be at least 8 characters.");
 
         // Ids are read from these new objects and wired into branch, node, accounts and roles
