@@ -2,7 +2,7 @@ using BririVex.Domain.Sales;
 
 namespace BririVex.Infrastructure.Services;
 
-/// <summary>الطلب المُدخَل لبند واحد في الفاتورة.</summary>
+/// <summary>The request entered for one line of the bill.</summary>
 public sealed record SaleLineRequest(
     Guid ItemId,
     decimal Qty,
@@ -15,7 +15,7 @@ public sealed record SaleLineRequest(
     string? SerialNumbers = null,
     string? ScannedBarcode = null);
 
-/// <summary>دفعة النقدية/الشيك/الشبكة.</summary>
+/// <summary>A cash / cheque / card payment.</summary>
 public sealed record TenderRequest(
     TenderType Type,
     decimal Amount,

@@ -3,7 +3,7 @@
  */
 namespace BririVex.Infrastructure.Services;
 
-/// <summary>نوع حقل الإعداد: يحدد عنصر واجهة الإدخال (تعديل خاصية لا شكل صفحة).</summary>
+/// <summary>The kind of a setting field: it picks the input control (a property edit, not a page layout).</summary>
 public enum SettingKind
 {
     Bool,
@@ -11,5 +11,5 @@ public enum SettingKind
     Select,
     Text,
     TextArea,
-    Secret, // نص مقنّع مع عين: لا يُعرَض ولا يُلمس إن لم تتغير قيمته
+    Secret, // masked text with an eye: never shown, and left untouched unless its value changes
 }

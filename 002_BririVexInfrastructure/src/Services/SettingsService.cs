@@ -86,7 +86,7 @@ public sealed class SettingsService
         [Keys.ReceiptFooter2] = "",
         [Keys.ReceiptLocalNames] = "false",      // item lines use local-language names when present
         [Keys.ScalePrefix] = "21",               // the scale barcode's weight/qty prefix digits
-        [Keys.ScaleValueKind] = "WeightGrams",   // WeightGrams | QuantityHundredths — weigh machines in sales
+        [Keys.ScaleValueKind] = "WeightGrams",   // WeightGrams | PricePaise — weigh machines in sales
         [Keys.CreditNeedsCustomer] = "true",     // Save becomes Save & Next until a customer is attached
         [Keys.ReceiptWidthMm] = "80",            // normal print receipt paper width in mm
         [Keys.ReceiptCopies] = "1",              // how many copies the print receipt auto-prints

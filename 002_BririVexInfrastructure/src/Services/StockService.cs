@@ -84,7 +84,7 @@ public sealed class StockService
         var kindRaw = await _settings.GetAsync(
             companyId, "scale.valueKind", branchId);
         // Both settings are read per branch; a value kind that does not parse as a ScaleValueKind
-        // falls back to Amount.
+        // falls back to PricePaise.
         var format = new ScaleBarcodeFormat(
             prefix, 5, 5,
             Enum.TryParse<ScaleValueKind>(kindRaw, out var k) ? k : ScaleValueKind.PricePaise,
