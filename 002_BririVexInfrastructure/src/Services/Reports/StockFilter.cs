@@ -1,7 +1,7 @@
 namespace BririVex.Infrastructure.Services.Reports;
 
 /// <summary>
-/// Inventory Analysis scope. Like <see cref="ReportFilter"/> it is applied
+/// Inventory Analysis scope. Like <see cref="ReportScope"/> it is applied
 /// to the query, so the filtering stays inside the EF translation.
 /// </summary>
 public sealed record StockFilter(

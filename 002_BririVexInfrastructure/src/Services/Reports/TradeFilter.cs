@@ -1,7 +1,7 @@
 namespace BririVex.Infrastructure.Services.Reports;
 
 /// <summary>
-/// Sales & Purchase Reports scope. Like <see cref="ReportFilter"/> it is applied to the
+/// Sales & Purchase Reports scope. Like <see cref="ReportScope"/> it is applied to the
 /// server-side query, so the filtering stays inside the EF translation.
 /// <para>
 /// <see cref="Item"/> matches the SKU; <see cref="PayMode"/> matches a payment-mode name
